@@ -1,0 +1,34 @@
+using System;
+using System.Globalization;
+using System.Windows.Data;
+
+namespace BrileDor.CephLib.Converter
+{
+    /// <summary>
+    /// Displays a date as short date text, with a placeholder when no date is bound.
+    /// </summary>
+    public class DateConverter : IValueConverter
+    {
+        #region IValueConverter Members
+
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            if (!(value is DateTime))
+                return "YYYY/MM/DD";
+            return ((DateTime) value).ToShortDateString();
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            // An unparsable string yields DateTime.MinValue because TryParse's result is ignored;
+            // a non-string throws InvalidCastException.
+            if (value is DateTime)
+                return value;
+            var result = new DateTime();
+            DateTime.TryParse((string) value, out result);
+            return result;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,7 @@
+namespace BrileDor.MathLib
+{
+    /// <summary>
+    /// Integer values match coordinate indices, with W as the homogeneous component.
+    /// </summary>
+    public enum AxisDir :int { X = 0, Y = 1, Z = 2, W = 3 };
+}

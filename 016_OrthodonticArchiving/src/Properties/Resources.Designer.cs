@@ -1,0 +1,55 @@
+namespace Orthodontic_Archiving.Properties
+{
+    //此類別是自動產生的，方法是使用 StronglyTypedResourceBuilder
+    //類別透過類似 ResGen 或 Visual Studio 的工具自動產生。
+    //若要加入或移除成員，請編輯 .ResX 檔，然後重新執行 ResGen
+    //(具有 /str 選項) 或重建 VS 專案。
+    /// <summary>
+    ///   用於查詢當地語系化字串等的山型資料類別。
+    /// </summary>
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    internal class Resources
+    {
+        private static global::System.Resources.ResourceManager resourceMan;
+        private static global::System.Globalization.CultureInfo resourceCulture;
+
+        [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
+        internal Resources()
+        {
+        }
+        /// <summary>
+        ///   傳回這個類別使用的快取 ResourceManager 執行個體。
+        /// </summary>
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Resources.ResourceManager ResourceManager
+        {
+            get
+            {
+                if (object.ReferenceEquals(resourceMan, null))
+                {
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Orthodontic_Archiving.Properties.Resources", typeof(Resources).Assembly);
+                    resourceMan = temp;
+                }
+                return resourceMan;
+            }
+        }
+        /// <summary>
+        ///   覆寫目前執行緒的 CurrentUICulture 屬性，對象
+        ///   使用這個強數型別的資源類別的所有資源查閱。
+        /// </summary>
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Globalization.CultureInfo Culture
+        {
+            get
+            {
+                return resourceCulture;
+            }
+            set
+            {
+                resourceCulture = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace FormDll
+{
+    /// <summary>
+    /// Pairs a distance with the index it was measured for.
+    /// </summary>
+    public class DistanceValueIndex
+    {
+        public double DValue;
+        public int Ndx;
+    }
+    
+}

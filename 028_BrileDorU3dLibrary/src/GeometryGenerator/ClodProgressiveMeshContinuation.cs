@@ -1,0 +1,449 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using BrileDor.MathLib;
+using BrileDor.U3dLibrary.FileStructure;
+using BrileDor.U3dLibrary.IO;
+using BrileDor.U3dLibrary.Resource;
+
+namespace BrileDor.U3dLibrary.GeometryGenerator
+{
+    public class ClodProgressiveMeshContinuation: U3dBlock
+    {
+        IList<ModifierChain> modifierChains = new List<ModifierChain>();
+        public IList<HVector> PosArray { get; } = new List<HVector>();
+        public IList<HVector> NorArray { get; } = new List<HVector>();
+        public IList<FColorA> DiffColorArray { get; } = new List<FColorA>();
+        public IList<FColorA> SpecColorArray { get; } = new List<FColorA>();
+        public IList<TexCoord> TexArray { get; } = new List<TexCoord>();
+        public IList<uint> PosIdxArray { get; } = new List<uint>();
+        public IList<uint> NorIdxArray { get; } = new List<uint>();
+        public IList<uint> DiffIdxArray { get; } = new List<uint>();
+        public IList<uint> SpecIdxArray { get; } = new List<uint>();
+        public IList<uint> TexIdxArray { get; } = new List<uint>();
+
+        const byte LeftOrientation = 0x01;
+        const byte RightOrientation = 0x02;
+
+        //
+        // Third Position Encoding Methods
+        //
+        const byte LocalThirdPositionIndex = 0x01;
+        const byte GlobalThirdPositionIndex = 0x02;
+
+        public ClodProgressiveMeshContinuation() : base(0xFFFFFF3C) { }
+        public ClodProgressiveMeshContinuation(IBitStreamRead reader, Encoding encoding, IList<ModifierChain> modifierChain) : this()
+        {
+            if(modifierChain != null)
+            {
+                modifierChains = modifierChain;
+            }
+            Read(reader, encoding);
+        }
+
+        public GeometryDeclatation Declaration { get; set; }
+        public InverseQuantization InverseQuantization { get { return Declaration.InverseQuantization; } }
+
+        public override void Read(IBitStreamRead reader, Encoding encoding)
+        {
+            Name = reader.GetText(encoding);
+            ChainIndex = reader.ReadU32();
+            var originalMaxMeshResolution = reader.ReadU32();
+            uint finalMaxMeshRelution = reader.ReadU32();
+
+            foreach (var index in modifierChains)
+            {
+                foreach (var cm in index.ModifierDeclarationList)
+                {
+                    if (cm.Name == Name)
+                    {
+                        Declaration = cm as ClodMeshDeclaration;
+                        break;
+                    }
+                }
+            }
+
+            if (Declaration == null)
+            {
+                throw new System.IO.FileLoadException("No MeshDeclaration found");
+            }
+
+            try
+            {
+                for (uint l = originalMaxMeshResolution; l < finalMaxMeshRelution; l++)
+                {
+                    ReadResolutionUpdate(reader, l);
+                }
+                Console.WriteLine($"\t {reader.pos} / {reader.len}");
+            }
+            catch (System.Exception e)
+            {
+                Console.WriteLine("******** " + e.Message + " ********");
+            }
+        }
+
+        void ReadResolutionUpdate(IBitStreamRead reader, uint curPos)
+        {
+            Console.WriteLine($"ResolutionUpdate\nrCurrentPosCount = {curPos}");
+            uint splitPositionIndex = reader.ReadCompressedU32((uint)(PosArray.Count > 0 ? 1024 + PosArray.Count : 1023));
+            Console.WriteLine($"SplitPositionIndex = {splitPositionIndex}");
+
+            ReadNewDiffuseColorInfo(reader);
+            ReadNewSpecularColorInfo(reader);
+            ReadNewTextureCoordInfo(reader);
+
+            uint newFaceCount = reader.ReadCompressedU32(1);
+            Console.WriteLine($"NewFaceCount = {newFaceCount}");
+
+            //
+            // 3次元 の隣接関係を構築する
+            //
+            SortedSet<uint> coinciding = new SortedSet<uint>();
+            for (int i = 0; i < newFaceCount; i++)
+            {
+                ReadNewFacePosInfo(reader, splitPositionIndex, coinciding);
+            }
+            uint prevFaceCount = newFaceCount;
+            List<uint> actions = new List<uint>();
+            for (int i = 0; i < prevFaceCount; i++)
+            {
+                byte action = 0;
+                reader.ReadCompressedU8(27u + action);
+            }
+
+            for (int i = 0; i < actions.Count; i++)
+            {
+                ReadMoveFaceInfo(reader);
+            }
+            for (int i = 0; i < newFaceCount; i++)
+            {
+                ReadNewFaceInfo(reader);
+            }
+
+            //
+            // 位置解像度情報を補正する
+            //
+            HVector prediction = PosArray.Count > splitPositionIndex ? PosArray[(int)splitPositionIndex] : new HVector(0, 0, 0, 1);
+            PosArray.Add(ReadNewPositionInfo(reader, prediction, InverseQuantization.PosInverseQuant));
+            Console.WriteLine($"{PosArray.Last()}");
+            int newNormalCount = 0;
+            for (int i = 0; i < newNormalCount; i++)
+            {
+                ReadNewNormalInfo(reader);
+            }
+            Console.WriteLine(string.Empty);
+        }
+
+        void ReadNewDiffuseColorInfo(IBitStreamRead reader)
+        {
+            ushort newDiffuseColorInfoCount = reader.ReadCompressedU16(1);
+            Console.WriteLine($"newDiffuseColorInfoCount: {newDiffuseColorInfoCount}");
+            for (int c = 0; c < newDiffuseColorInfoCount; c++)
+            {
+                FColorA diffColor = U3dReader.InvQuantizeFColorA(
+                    new QuantizedVal4(reader.ReadCompressedU8(2), reader.ReadCompressedU32(3), reader.ReadCompressedU32(4), reader.ReadCompressedU32(5), reader.ReadCompressedU32(6)),
+                    new FColorA(0, 0, 0, 0),
+                    InverseQuantization.DiffuseColorInverseQuant
+                );
+                DiffColorArray.Add(diffColor);
+            }
+        }
+
+        void ReadNewSpecularColorInfo(IBitStreamRead reader)
+        {
+            ushort newSpecularColorInfoCount = reader.ReadCompressedU16(8);
+            Console.WriteLine($"newSpecularColorInfoCount: {newSpecularColorInfoCount}");
+            for (int c = 0; c < newSpecularColorInfoCount; c++)
+            {
+                FColorA specColor = U3dReader.InvQuantizeFColorA(
+                    new QuantizedVal4(reader.ReadCompressedU8(9), reader.ReadCompressedU32(3), reader.ReadCompressedU32(4), reader.ReadCompressedU32(5), reader.ReadCompressedU32(6)),
+                    new FColorA(0, 0, 0, 0),
+                    InverseQuantization.SpecularColorInverseQuant
+                );
+                SpecColorArray.Add(specColor);
+            }
+        }
+
+        void ReadNewTextureCoordInfo(IBitStreamRead reader)
+        {
+            ushort newTexCoordInfoCount = reader.ReadCompressedU16(16);
+            Console.WriteLine($"newTexCoodInfoCount: {newTexCoordInfoCount}");
+            for (int c = 0; c < newTexCoordInfoCount; c++)
+            {
+                TexCoord texCoord = U3dReader.InvQuantizeTexCoord(
+                    new QuantizedVal4(reader.ReadCompressedU8(17), reader.ReadCompressedU32(18), reader.ReadCompressedU32(19), reader.ReadCompressedU32(20), reader.ReadCompressedU32(21)),
+                    new TexCoord(0, 0, 0, 0),
+                    InverseQuantization.TexCoordInverseQuant
+                );
+                TexArray.Add(texCoord);
+            }
+        }
+
+        void ReadNewFacePosInfo(IBitStreamRead reader, uint splitPos, SortedSet<uint> set)
+        {
+            uint shadingID = reader.ReadCompressedU32(1);
+            Console.WriteLine($"shadingID: {shadingID}");
+
+            byte faceOrientation = reader.ReadCompressedU8(24);
+            Console.WriteLine($"faceOrientation: {faceOrientation}");
+            switch (faceOrientation)
+            {
+                case LeftOrientation:
+                    {
+                        PosIdxArray.Add(splitPos);
+                        PosIdxArray.Add((uint)PosArray.Count);
+                        break;
+                    }
+                case RightOrientation:
+                    {
+                        PosIdxArray.Add((uint)PosArray.Count);
+                        PosIdxArray.Add(splitPos);
+                        break;
+                    }
+            }
+
+            byte thirdPosType = reader.ReadCompressedU8(25);
+            Console.WriteLine($"thirdPosType: {thirdPosType}");
+            switch (thirdPosType)
+            {
+                case LocalThirdPositionIndex:
+                    {
+                        uint localThirdPosIndex = reader.ReadCompressedU32(26);
+                        Console.WriteLine($"localThirdPosIndex: {localThirdPosIndex}");
+                        PosIdxArray.Add(localThirdPosIndex);
+                        set.Add(localThirdPosIndex);
+                        break;
+                    }
+                case GlobalThirdPositionIndex:
+                    {
+                        uint globalThirdPosIndex = reader.ReadCompressedU32((uint)(1024 + PosArray.Count));
+                        Console.WriteLine($"globalThirdPosIndex: {globalThirdPosIndex}");
+                        PosIdxArray.Add(globalThirdPosIndex);
+                        break;
+                    }
+            }
+        }
+
+        void ReadMoveFaceInfo(IBitStreamRead reader)
+        {
+            DiffuseColorFaceUpdate(reader);
+            SpecularColorFaceUpdate(reader);
+            for (uint t = 0; t < Declaration.ShadingDescriptions[0].TexLayerCount; t++)
+            {
+                TextureCoordinateFaceUpdate(reader);
+            }
+        }
+
+        void DiffuseColorFaceUpdate(IBitStreamRead reader)
+        {
+            reader.ReadCompressedU8(32);
+            byte diffuseColorIndex = reader.ReadCompressedU8(33);
+            switch (diffuseColorIndex)
+            {
+                case 1:
+                    reader.ReadCompressedU32(34);
+                    break;
+                case 2:
+                    reader.ReadCompressedU32(35);
+                    break;
+                case 3:
+                    reader.ReadCompressedU32(36);
+                    break;
+            }
+        }
+
+        void SpecularColorFaceUpdate(IBitStreamRead reader)
+        {
+            reader.ReadCompressedU8(37);
+            byte specularColorIndex = reader.ReadCompressedU8(38);
+            switch (specularColorIndex)
+            {
+                case 1:
+                    reader.ReadCompressedU32(39);
+                    break;
+                case 2:
+                    reader.ReadCompressedU32(40);
+                    break;
+                case 3:
+                    reader.ReadCompressedU32(41);
+                    break;
+            }
+        }
+
+        void TextureCoordinateFaceUpdate(IBitStreamRead reader)
+        {
+            reader.ReadCompressedU8(42);
+            byte texCoordIndex = reader.ReadCompressedU8(43);
+            switch (texCoordIndex)
+            {
+                case 1:
+                    reader.ReadCompressedU32(44);
+                    break;
+                case 2:
+                    reader.ReadCompressedU32(45);
+                    break;
+                case 3:
+                    reader.ReadCompressedU32(46);
+                    break;
+            }
+        }
+
+        void ReadNewFaceInfo(IBitStreamRead reader)
+        {
+            ReadNewFaceDiffuseColorInfo(reader);
+            ReadNewFaceSpecularColorInfo(reader);
+            ReadNewFaceTextureCoordInfo(reader);
+        }
+
+        void ReadNewFaceDiffuseColorInfo(IBitStreamRead reader)
+        {
+            byte diffuseColorRefType = reader.ReadCompressedU8(48);
+            if (diffuseColorRefType == 1)
+            {
+                ReadSpitVertexDiffuseColor(reader);
+            }
+            if (diffuseColorRefType == 2)
+            {
+                ReadNewVertexDiffuseColor(reader);
+            }
+            if (diffuseColorRefType == 4)
+            {
+                ReadThirdVertexDiffuseColor(reader);
+            }
+        }
+
+        void ReadSpitVertexDiffuseColor(IBitStreamRead reader)
+        {
+            uint diffuseColorRelativeEncoding = ReadColorIndex(reader);
+        }
+
+        uint ReadColorIndex(IBitStreamRead reader)
+        {
+            byte colorRelativeEncoding = reader.ReadCompressedU8(49);
+            switch (colorRelativeEncoding)
+            {
+                case 2: return reader.ReadCompressedU32(50);
+                case 3: return reader.ReadCompressedU32(51);
+                default: return 0;
+            }
+        }
+
+        void ReadNewVertexDiffuseColor(IBitStreamRead reader)
+        {
+            uint diffuseColorRelativeEncoding = ReadColorIndex(reader);
+        }
+
+        void ReadThirdVertexDiffuseColor(IBitStreamRead reader)
+        {
+            uint diffuseColorRelativeEncoding = ReadColorIndex(reader);
+        }
+
+        void ReadNewFaceSpecularColorInfo(IBitStreamRead reader)
+        {
+            byte specularColorRefType = reader.ReadCompressedU8(48);
+            if (specularColorRefType == 1)
+            {
+                ReadSpitVertexSpecularColor(reader);
+            }
+            if (specularColorRefType == 2)
+            {
+                ReadNewVertexSpecularColor(reader);
+            }
+            if (specularColorRefType == 4)
+            {
+                ReadThirdVertexSpecularColor(reader);
+            }
+        }
+
+        void ReadSpitVertexSpecularColor(IBitStreamRead reader)
+        {
+            uint specularColorRelativeEncoding = ReadColorIndex(reader);
+        }
+
+        void ReadNewVertexSpecularColor(IBitStreamRead reader)
+        {
+            uint specularColorRelativeEncoding = ReadColorIndex(reader);
+        }
+
+        void ReadThirdVertexSpecularColor(IBitStreamRead reader)
+        {
+            uint specularColorRelativeEncoding = ReadColorIndex(reader);
+        }
+
+        void ReadNewFaceTextureCoordInfo(IBitStreamRead reader)
+        {
+            for (uint t = 0; t < Declaration.ShadingDescriptions[0].TexLayerCount; t++)
+            {
+                byte texCoordRefType = reader.ReadCompressedU8(52);
+                if (texCoordRefType == 1)
+                {
+                    ReadSpitVertexTexCoord(reader);
+                }
+                if (texCoordRefType == 2)
+                {
+                    ReadNewVertexTexCoord(reader);
+                }
+                if (texCoordRefType == 4)
+                {
+                    ReadThirdVertexTexCoord(reader);
+                }
+            }
+        }
+
+        void ReadSpitVertexTexCoord(IBitStreamRead reader)
+        {
+            uint texCoordRelativeEncoding = ReadTexCoordIndex(reader);
+        }
+
+        uint ReadTexCoordIndex(IBitStreamRead reader)
+        {
+            byte texCoordRelativeEncoding = reader.ReadCompressedU8(53);
+            switch (texCoordRelativeEncoding)
+            {
+                case 2: return reader.ReadCompressedU32(54);
+                case 3: return reader.ReadCompressedU32(55);
+                default: return 0;
+            }
+        }
+
+        void ReadNewVertexTexCoord(IBitStreamRead reader)
+        {
+            uint texCoordRelativeEncoding = ReadTexCoordIndex(reader);
+        }
+
+        void ReadThirdVertexTexCoord(IBitStreamRead reader)
+        {
+            uint texCoordRelativeEncoding = ReadTexCoordIndex(reader);
+        }
+
+        public static HVector ReadNewPositionInfo(IBitStreamRead reader, HVector prediction, float posInverseQuant)
+        {
+            return U3dReader.InvQuantizeHVector(new QuantizedVal3(reader.ReadCompressedU8(56), reader.ReadCompressedU32(57), reader.ReadCompressedU32(58), reader.ReadCompressedU32(59)), prediction, posInverseQuant);
+        }
+
+        void ReadNewNormalInfo(IBitStreamRead reader)
+        {
+            uint newNormalCount = reader.ReadCompressedU32(64);
+            Console.WriteLine($"\t newNormalCount = {newNormalCount}");
+            for (int n = 0; n < newNormalCount; n++)
+            {
+                HVector newNormal = U3dReader.InvQuantizeHVector(
+                    new QuantizedVal3(reader.ReadCompressedU8(65), reader.ReadCompressedU32(66), reader.ReadCompressedU32(67), reader.ReadCompressedU32(68)),
+                    new HVector(0, 0, 0, 1),
+                    InverseQuantization.NorInverseQuant
+                );
+                NorArray.Add(newNormal);
+            }
+        }
+
+        public static void WriteNewPositionInfo(IBitStreamWrite bitWriter, HVector posDiff, float posInverseQuant)
+        {
+            QuantizedVal3 vec = U3dWriter.QuantizeVector(posDiff, posInverseQuant);
+            bitWriter.WriteCompressedU8(56, vec.Signs);
+            bitWriter.WriteCompressedU32(57, vec.DiffVal1);
+            bitWriter.WriteCompressedU32(58, vec.DiffVal2);
+            bitWriter.WriteCompressedU32(59, vec.DiffVal3);
+        }
+    }
+}
