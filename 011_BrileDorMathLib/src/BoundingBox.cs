@@ -285,6 +285,11 @@ namespace BrileDor.MathLib
         }
 
         /// <summary>
+        /// The corner selected by the bits of <paramref name="code"/>, as get_Corner gives it.
+        /// </summary>
+        public HVector this[int code] => get_Corner((byte)code);
+
+        /// <summary>
         /// Returns the corner selected by the bits of <paramref name="code"/> (1: X, 2: Y, 4: Z).
         /// </summary>
         public Point3D GetCorner(byte code)

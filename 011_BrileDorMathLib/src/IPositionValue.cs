@@ -16,4 +16,23 @@ namespace BrileDor.MathLib
         HVector Pos { get; set; }
         Point3D Point { get; set; }
     } 
+
+    public interface INotifyPosValue : IPositionValue, System.ComponentModel.INotifyPropertyChanged
+    {
+    }
+
+    public interface INotifyNamedPosValue : INotifyPosValue, INamedPosition
+    {
+    }
+
+    /// <summary>
+    /// Orders vectors by W, smallest first.
+    /// </summary>
+    public class SortVectorAscendingHelper : System.Collections.Generic.IComparer<HVector>
+    {
+        public int Compare(HVector a, HVector b)
+        {
+            return a.W.CompareTo(b.W);
+        }
+    }
 }

@@ -1016,8 +1016,8 @@ namespace BrileDor.MathLib
 
         private void OnPosChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            // Only changes to a point's Content refit the curve.
-            if (e.PropertyName == nameof(IPositionValue.Content))
+            // Only changes to a point's Content (as VectorList names them) refit the curve.
+            if (e.PropertyName == "Content")
                 OnDataChanged(sender, e);
         }
 

@@ -175,7 +175,7 @@ namespace BrileDor.MathLib
         /// <summary>
         /// Converted as a position, with z = 0 and w = 1.
         /// </summary>
-        public static explicit operator HVector(Point2D point)
+        public static implicit operator HVector(Point2D point)
         {
             return new HVector(point.X,point.Y,0,1);
         }

@@ -10,6 +10,9 @@ namespace BrileDor.MathLib
     /// </summary>
     public static class Utilities
     {
+        public const double halfpi = Math.PI / 2;
+        public const double twopi = Math.PI * 2;
+
         /// <summary>
         /// Limits the value to a specified range.
         /// </summary>

@@ -333,7 +333,7 @@ namespace BrileDor.MathLib
 
                 // Vector 0 is crossed with an axis it is not dominated by, so the cross product
                 // cannot vanish.
-                if (EigenVectors[0].MaxAxis() is Axis.X)
+                if (EigenVectors[0].MaxAxis() is AxisDir.X)
                 {
                     EigenVectors[2] = (EigenVectors[0].Cross(new HVector(0, 1, 0, 1))).Normal;
                     EigenVectors[1] = (EigenVectors[2].Cross(EigenVectors[0])).Normal;
