@@ -193,7 +193,7 @@ namespace MyGeometry
                 proj = line23.PointProjection(p);
                 return dt23;
             }
-            if ((dt31 < dt12) && (dt31 < dt12) &&
+            if ((dt31 < dt12) && (dt31 < dt23) &&
                 (dt31 < dtp1) && (dt31 < dtp2) && (dt31 < dtp3))
             {
                 proj = line31.PointProjection(p);
