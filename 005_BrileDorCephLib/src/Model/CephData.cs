@@ -31,7 +31,6 @@ namespace  BrileDor.CephLib.Model
         /// </summary>
         private double pixelSpacing = 3.6;
         private string clinidId = string.Empty;
-        private IValueConverter nameConverter = new EnumConverter();
         private ScanDeviceParameters device;
 
         #endregion

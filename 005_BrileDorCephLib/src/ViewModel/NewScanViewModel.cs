@@ -85,8 +85,6 @@ namespace BrileDor.CephLib.ViewModel
 					if (CephImage != null)
 					{
 						var width = PixelSpacing * CephImage.Width;
-						// While Magnification stays at its default of 0, this sets the width to 0,
-						// and the width setter then divides by 0.
 						PhysicalWidth = width * Magnification;
 					}
 				}
@@ -94,7 +92,7 @@ namespace BrileDor.CephLib.ViewModel
 		}
 		public Bitmap CephImage { get; private set; }
 		public ICommand LoadCephImageCommand { get; }
-		public double Magnification { get; private set; }
+		public double Magnification { get; private set; } = 1;
 
 		public NewScanViewModel(CephData data, ICollection<string> clinics)
 		{

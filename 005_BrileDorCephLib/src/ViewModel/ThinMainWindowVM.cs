@@ -63,6 +63,8 @@ namespace BrileDor.CephLib.ViewModel
 
 		public PatientEntry Patient { get; set; }
 
+		public PatientEntry SelectedPatient => Patient;
+
 		public IBasicCephProject CephProject { get; set; }
 
 		private string fileName;
@@ -108,6 +110,7 @@ namespace BrileDor.CephLib.ViewModel
 			{
 				Logger.Info($"New Patient {viewModel.Selected.Name}");
 				Patient = viewModel.Selected;
+				NotifyPropertyChanged("SelectedPatient");
 				// The picked photo is copied into the local Thumbnails folder under the patient
 				// id, and ThumbnailPath is repointed to the copy. A relative folder resolves
 				// against the process working directory.

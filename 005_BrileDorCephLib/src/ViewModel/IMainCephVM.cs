@@ -1,0 +1,11 @@
+using BrileDor.Tools.ViewModel;
+
+namespace BrileDor.CephLib.ViewModel
+{
+	/// <summary>
+	/// Main window view model of a ceph client.
+	/// </summary>
+	public interface IMainCephVM : IMainVM
+	{
+	}
+}
