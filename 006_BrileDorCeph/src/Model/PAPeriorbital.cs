@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using BrileDor.MathLib;
+using Vector = System.Windows.Vector;
 namespace BrileDor.Ceph.Model
 {
     /// <summary>

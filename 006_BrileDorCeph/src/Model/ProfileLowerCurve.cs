@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using BrileDor.MathLib;
+using Vector = System.Windows.Vector;
 
 namespace BrileDor.Ceph.Model
 {

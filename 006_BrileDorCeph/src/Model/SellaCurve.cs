@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using BrileDor.MathLib;
+using Vector = System.Windows.Vector;
 
 namespace BrileDor.Ceph.Model
 {

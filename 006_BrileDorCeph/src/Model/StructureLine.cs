@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using BrileDor.MathLib;
+using Vector = System.Windows.Vector;
 using BrileDor.Tools;
 
 namespace BrileDor.Ceph.Model

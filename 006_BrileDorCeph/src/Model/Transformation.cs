@@ -2,9 +2,9 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using ChoiceTools;
 using BrileDor.Ceph.Model.Model;
 using BrileDor.MathLib;
+using Vector = System.Windows.Vector;
 
 namespace BrileDor.Ceph.Model
 {

@@ -1,4 +1,3 @@
-using Microsoft.Xaml.Behaviors.Core;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -12,7 +11,6 @@ using System.Xml;
 using BrileDor.Ceph.Helper;
 using BrileDor.Ceph.Model;
 using BrileDor.Ceph.Model.Model;
-using BrileDor.Ceph.Model.PatientInfo;
 using BrileDor.Ceph.Properties;
 using BrileDor.Ceph.View;
 using BrileDor.MathLib;
@@ -58,7 +56,7 @@ namespace BrileDor.Ceph.ViewModel
         /// curves up in CurveTemplate. Patient data loads before PASelectionVM is built because
         /// that view model receives PatientInformation.
         /// </summary>
-        public MainWindowVM(string workingPath, IDependencyFactory factory, string pName, CultureInfo cInfo)
+        public MainWindowVM(string workingPath, IDependencyFactory factory, string pName, CultureInfo cInfo = null)
         {
             AddCephImageCmd = new RelayCommand(AddCephImageCmdExecute);
             SuperpositionCmd = new RelayCommand(SuperpositionCmdExecute, SuperpositionCmdCanExecute);
@@ -83,7 +81,7 @@ namespace BrileDor.Ceph.ViewModel
             // loaded, it falls back to en-US.
             try
             {
-                StringResources = Application.LoadComponent(new System.Uri("/CephLib2;component/Resources/StringResources." + cInfo.Name + ".xaml", System.UriKind.Relative)) as ResourceDictionary;
+                StringResources = Application.LoadComponent(new System.Uri("/CephLib2;component/Resources/StringResources." + (cInfo ?? CultureInfo.CurrentUICulture).Name + ".xaml", System.UriKind.Relative)) as ResourceDictionary;
             }
             catch (Exception)
             {

@@ -16,6 +16,7 @@ using BrileDor.Tools.Collections;
 using BrileDor.Ceph.Model.Model;
 using BrileDor.Tools.Commands;
 using BrileDor.MathLib;
+using Vector = System.Windows.Vector;
 using System.Diagnostics;
 using System.ComponentModel;
 using Point = System.Windows.Point;

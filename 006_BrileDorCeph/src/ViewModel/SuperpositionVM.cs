@@ -14,6 +14,7 @@ using System.ComponentModel;
 using BrileDor.Tools.Commands;
 using BrileDor.Tools.ViewModel;
 using BrileDor.MathLib;
+using Vector = System.Windows.Vector;
 using BrileDor.Ceph.ViewModel;
 using BrileDor.Ceph.Helper;
 using BrileDor.Ceph.Model;
@@ -29,7 +30,7 @@ using Utilities = BrileDor.MathLib.Utilities;
 
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using iTextSharp.awt.geom;
+using System.Drawing.Drawing2D;
 
 namespace BrileDor.Ceph.ViewModel
 {
@@ -288,7 +289,7 @@ namespace BrileDor.Ceph.ViewModel
                     var BBox = new BoundingBox();
                     foreach (CurveData each in Curves)
                     {
-                        cephtemplate.SetRGBColorStroke(each.Color.R, each.Color.G, each.Color.B);
+                        cephtemplate.SetRgbColorStroke(each.Color.R, each.Color.G, each.Color.B);
                         for (int i = 0; i < each.DataPt.Count; i++)
                         {
                             Point pt = each.DataPt[i];
@@ -308,7 +309,7 @@ namespace BrileDor.Ceph.ViewModel
                     double scale = Math.Min(width / BBox.Dimension.X, height / BBox.Dimension.Y);
                     foreach (CurveData each in Curves)
                     {
-                        cephtemplate.SetRGBColorStroke(each.Color.R, each.Color.G, each.Color.B);
+                        cephtemplate.SetRgbColorStroke(each.Color.R, each.Color.G, each.Color.B);
                         for (int i = 0; i < each.DataPt.Count; i++)
                         {
                             Point pt = each.DataPt[i];
@@ -348,7 +349,7 @@ namespace BrileDor.Ceph.ViewModel
                     pdfDoc.NewPage();
 
                     {
-                        Image myimg = Image.GetInstance(ContentImg, ImageFormat.Png);
+                        Image myimg = Image.GetInstance(ContentImg.ToBytes(ImageFormat.Png));
                         myimg.ScaleToFit(pdfDoc.PageSize.Width -pdfDoc.LeftMargin,
                                          pdfDoc.PageSize.Height-pdfDoc.TopMargin);
                         pdfDoc.Add(myimg);
@@ -507,30 +508,28 @@ namespace BrileDor.Ceph.ViewModel
             img.ScaleToFit(100f, 100f);
             // Shifting by -0.5 centres the unit image square on the origin, so scaling and
             // rotation act about the image centre.
-            AffineTransform translate =AffineTransform.GetTranslateInstance(-0.5, -0.5);
+            var imagetrans = new System.Drawing.Drawing2D.Matrix();
+            imagetrans.Translate(-0.5f, -0.5f);
             // pixelpermm * 10 * 2.54 is pixels per inch, and 72 converts that to PDF points. For
             // example, at 10 pixels per mm a 100-pixel width becomes 100 * 72 / 254, about 28.3
             // points.
             double scalex=img.ScaledWidth*data.Scale.X*72 /(pixelpermm*10*2.54);
             double scaley=img.ScaledHeight*data.Scale.Y*72 /(pixelpermm*10*2.54);
-            AffineTransform scale =AffineTransform.GetScaleInstance(scalex, scaley);    
-            AffineTransform rotate =AffineTransform.GetRotateInstance(-data.RotateAngle * Math.PI / 180);
             double transx=data.Translation.X * 72 /(pixelpermm*10*2.54)+xshift;
             double transy=data.Translation.Y * 72 /(pixelpermm*10*2.54);
             // Y is flipped because image coordinates grow downward and PDF coordinates grow
             // upward.
             transy=height-transy;
             transy+=yshift;
-            AffineTransform newAffineTransform = AffineTransform.GetTranslateInstance(transx, transy);
 
-            // Each preConcatenate step applies after the previous one, giving the order centre,
+            // Each appended step applies after the previous one, giving the order centre,
             // scale, rotate, then place.
-            AffineTransform imagetrans = (AffineTransform)translate.Clone();
-            imagetrans.preConcatenate(scale);
-            imagetrans.preConcatenate(rotate);
-            imagetrans.preConcatenate(newAffineTransform);
+            imagetrans.Scale((float)scalex, (float)scaley, MatrixOrder.Append);
+            imagetrans.Rotate((float)-data.RotateAngle, MatrixOrder.Append);
+            imagetrans.Translate((float)transx, (float)transy, MatrixOrder.Append);
+            var m = imagetrans.Elements;
            
-            cephtemplate.AddImage(img, imagetrans);
+            cephtemplate.AddImage(img, m[0], m[1], m[2], m[3], m[4], m[5]);
         }
 
         /// <summary>
@@ -621,7 +620,7 @@ namespace BrileDor.Ceph.ViewModel
                         cphbitmap.SetPixel(i, j, to);
                     }
                 }
-            return Image.GetInstance(cphbitmap, ImageFormat.Png);
+            return Image.GetInstance(cphbitmap.ToBytes(ImageFormat.Png));
         }
     }
 }

@@ -10,9 +10,9 @@ using System.Windows.Media;
 using BrileDor.Ceph.Model;
 using BrileDor.Ceph.ViewModel;
 using BrileDor.MathLib;
+using Vector = System.Windows.Vector;
 using BrileDor.Tools;
 using BrileDor.Tools.Collections;
-using ChoiceTools;
 using System.Windows.Controls;
 
 
