@@ -74,9 +74,9 @@ namespace BrileDor.MathLib
             // Spacing between knots; order 3 with 5 points gives 1/3.
             double constV = 1.0 / (NumberOfCtrlPoint - (Order - 1.0));
 
-            for (int i = this.Order - 1; i < this.NumberOfCtrlPoint; i++)
+            for (int i = this.Order - 1; i <= this.NumberOfCtrlPoint; i++)
             {
-                // Indices order-1 through NumberOfCtrlPoint run from 0 upward in steps of constV.
+                // Indices order-1 through NumberOfCtrlPoint run from 0 to 1 in steps of constV.
                 Knots[i] = (i - (this.Order - 1)) * constV;
             }
 
@@ -85,8 +85,6 @@ namespace BrileDor.MathLib
                 // Front knots continue below zero instead of repeating, so this vector is not
                 // clamped.
                 Knots[this.Order - 1 - i] = -i * constV;
-                // Reads the knot at NumberOfCtrlPoint, so that entry must already be set before
-                // the back knots are extended from it.
                 Knots[(int)this.NumberOfCtrlPoint + i] = this.Knots[(int)this.NumberOfCtrlPoint] + i * constV;
             }
         }

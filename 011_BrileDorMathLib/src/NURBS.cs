@@ -974,10 +974,10 @@ namespace BrileDor.MathLib {
         #region Curvature
         // Calculate the curvature at u, v along the du, dv direction
         public double Curvature(double u, double v, double du, double dv) {
-            // This branch is taken when the control array has exactly one entry. It evaluates
+            // This branch is taken for a curve (one u control point). It evaluates
             // along v only, using first and second v derivatives with the same quotient rule as
             // d2Position.
-            if (_ctrlPts.GetLength(0) == 1) {
+            if (_uDirection.NumberOfCtrlPoint == 1) {
                 HVector Pu, Puu;
                 HVector P = new HVector(0, 0, 0, 0);
                 Pu = new HVector(0, 0, 0, 0);
@@ -1086,7 +1086,7 @@ namespace BrileDor.MathLib {
             K1 = 0.0;
             K2 = 0.0;
 
-            if (_ctrlPts.GetLength(0) == 1) {
+            if (_uDirection.NumberOfCtrlPoint == 1) {
                 return (0.0);
             }
 

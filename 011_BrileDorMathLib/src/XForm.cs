@@ -667,8 +667,6 @@ namespace BrileDor.MathLib
             // and ToLower throws.
             if (reader.GetAttribute("Mode").ToLower() == "base64")
             {
-                // One 32-byte buffer is reused for all four components.
-                byte[] data = new byte[32];
                 while (reader.Read())
                 {
                     switch (reader.NodeType)
@@ -677,20 +675,20 @@ namespace BrileDor.MathLib
                             switch (reader.Name)
                             {
                                 case "X-COM":
-                                    reader.ReadElementContentAsBase64(data, 0, 32);
-                                    ret.X = new HVector(Utilities.GetDoubles(data));
+                                    reader.Read();
+                                    ret.X = new HVector(Utilities.GetDoubles(Convert.FromBase64String(reader.Value)));
                                     break;
                                 case "Y-COM":
-                                    reader.ReadElementContentAsBase64(data, 0, 32);
-                                    ret.Y = new HVector(Utilities.GetDoubles(data));
+                                    reader.Read();
+                                    ret.Y = new HVector(Utilities.GetDoubles(Convert.FromBase64String(reader.Value)));
                                     break;
                                 case "Z-COM":
-                                    reader.ReadElementContentAsBase64(data, 0, 32);
-                                    ret.Z = new HVector(Utilities.GetDoubles(data));
+                                    reader.Read();
+                                    ret.Z = new HVector(Utilities.GetDoubles(Convert.FromBase64String(reader.Value)));
                                     break;
                                 case "T-COM":
-                                    reader.ReadElementContentAsBase64(data, 0, 32);
-                                    ret.Translation = new HVector(Utilities.GetDoubles(data));
+                                    reader.Read();
+                                    ret.Translation = new HVector(Utilities.GetDoubles(Convert.FromBase64String(reader.Value)));
                                     break;
                             }
                             break;

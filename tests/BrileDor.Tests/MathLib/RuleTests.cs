@@ -1,0 +1,98 @@
+using System;
+using System.Linq;
+using BrileDor.MathLib;
+using BrileDor.MathLib.Collection;
+using Xunit;
+
+namespace BrileDor.Tests.MathLib
+{
+    public class RuleTests
+    {
+        [Fact]
+        public void CurveRefitsWhenAPointOfItsListMovesOrIsAdded()
+        {
+            var list = new VectorList(JobTests.Arc(7));
+            var curve = new NurbsCurve(4, list);
+            int refits = 0;
+            curve.PropertyChanged += (s, e) => refits += e.PropertyName == "Curve" ? 1 : 0;
+            var moved = new HVector(0, 15, 0, 1);
+            list[3] = moved;
+            Assert.Equal(1, refits);
+            Assert.True(curve.DistanceTo(moved, out _) < 1e-6);
+            list.Add(new HVector(-10, -5, 0, 1));
+            Assert.Equal(2, refits);
+            Assert.True(((Point3D)list[7] - curve.GetPoint(1)).Length < 1e-6);
+
+            var loop = new NurbsCurve(4, new VectorList(JobTests.Arc(8)), true);
+            loop.PosValues[0] = new HVector(12, 0, 0, 1);
+            Assert.True(((Point3D)loop.PosValues[0] - loop.GetPoint(0)).Length < 1e-6);
+        }
+
+        [Fact]
+        public void CurveKeepsItsShapeWhenFewerPointsThanOrderRemain()
+        {
+            var list = new VectorList(JobTests.Arc(4));
+            var curve = new NurbsCurve(4, list);
+            var before = curve.GetPoint(0.5);
+            list.RemoveAt(0);
+            Assert.Equal(0, (curve.GetPoint(0.5) - before).Length, 12);
+        }
+
+        [Fact]
+        public void ApproximateLoopClosesOnItself()
+        {
+            var pts = Enumerable.Range(0, 36).Select(i => new HVector(5 * Math.Cos(i * Math.PI / 18), 3 * Math.Sin(i * Math.PI / 18), 0, 1)).ToList();
+            var loop = NurbsCurve.ApproximateLoop(12, pts, 0.001);
+            Assert.True((loop.GetPoint(0) - loop.GetPoint(1)).Length < 1e-6);
+            Assert.True(pts.Max(p => loop.DistanceTo(p, out _)) < 0.01);
+        }
+
+        [Fact]
+        public void SingularAndMismatchedMatrices()
+        {
+            var m = new Matrix(3, 3);
+            double[] v = { 1, 2, 0, 2, 4, 0, 0, 0, 1 };
+            for (uint i = 0; i < 9; i++) m[i / 3, i % 3] = v[i];
+            Assert.Equal(0, m.GetDeterminat(), 12);
+            Assert.Equal(2u, m.Rank());
+            var inv = m.GetInverse();
+            Assert.Contains(Enumerable.Range(0, 9).Select(i => inv[(uint)i / 3, (uint)i % 3]), x => double.IsNaN(x) || double.IsInfinity(x));
+            Assert.Throws<InvalidOperationException>(() => new Matrix(2, 3).GetInverse());
+            Assert.Throws<InvalidOperationException>(() => new Matrix(2, 3) * new Matrix(2, 3));
+            Assert.Throws<ArgumentException>(() => new Eigen(new Matrix(2, 2)));
+            Assert.Throws<IndexOutOfRangeException>(() => m[3, 0]);
+        }
+
+        [Fact]
+        public void SolversRejectLeadingZeroAndGiveComplexRoots()
+        {
+            Assert.Throws<ArgumentException>(() => new QuadraticSolver(0, 1, 1));
+            Assert.Throws<ArgumentException>(() => new CubicSolver(0, 1, 1, 1));
+            Assert.Throws<ArgumentException>(() => new QuarticSolver(0, 1, 1, 1, 1));
+            var q = new QuadraticSolver(1, 2, 5);
+            Assert.Equal(new[] { -2.0, 2.0 }, new[] { q.Root0.Img, q.Root1.Img }.OrderBy(x => x));
+            Assert.Equal(-1, q.Root0.Real, 12);
+            var c = new CubicSolver(1, 0, 0, -8);
+            Assert.Equal(2, c.Root0, 9);
+            Assert.Equal(Math.Sqrt(3), Math.Abs(c.Root1.Img), 9);
+        }
+
+        [Fact]
+        public void LineParallelToPlaneHasNoIntersectionPoint()
+        {
+            var plane = new Plane(new HVector(0, 0, 1, 0), new HVector(0, 0, 2, 1));
+            Assert.Equal(0, plane.Intersect(new Line(new HVector(0, 0, 0, 1), new HVector(1, 0, 0, 0))).W);
+        }
+
+        [Fact]
+        public void ReadOnlyVectorListIgnoresEdits()
+        {
+            var list = new VectorList(JobTests.Arc(3)) { IsReadOnly = true };
+            list.Add(new HVector(1, 1, 1, 1));
+            list[0] = new HVector(5, 5, 5, 1);
+            list.RemoveAt(1);
+            Assert.Equal(3, list.Count);
+            Assert.Equal(10, list[0].X);
+        }
+    }
+}
