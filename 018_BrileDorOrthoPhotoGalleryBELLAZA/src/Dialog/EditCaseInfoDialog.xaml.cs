@@ -23,13 +23,13 @@ namespace BrileDor.OrthoPhotoGalleryBELLAZA.Dialog
             this.idTB.Text = cXML.ID;
             this.fnTB.Text = cXML.Patient.FirstName;
             this.lnTB.Text = cXML.Patient.LastName;
-            // Only the exact strings "Male" and "FeMale" select a button; any other value,
+            // Only the exact strings "Male" and "Female" select a button; any other value,
             // including empty, leaves both unchecked.
             if (cXML.Patient.Gender == "Male")
             {
                 this.mCB.IsChecked = true;
                 this.fCB.IsChecked = false;
-            } else if(cXML.Patient.Gender == "FeMale")
+            } else if(cXML.Patient.Gender == "Female")
             {
                 this.mCB.IsChecked = false;
                 this.fCB.IsChecked = true;

@@ -263,7 +263,7 @@ namespace BrileDor.OrthoPhotoGalleryBELLAZA.ViewModel
 			// For "113-007ChenAmy" this gives "ChenAmy". Names shorter than seven characters
 			// throw.
 			string ceph_id = selectedItem.ToString().Substring(7);
-			MainWindowVM vm = new MainWindowVM(path2Open, new DependencyFactory(), ceph_id);
+			MainWindowVM vm = new MainWindowVM(path2Open, new DependencyFactory(), ceph_id, System.Globalization.CultureInfo.CurrentCulture);
 			BrileDor.Ceph.MainWindow cw = new BrileDor.Ceph.MainWindow();
 			cw.DataContext = vm;
 			// The Ceph resources are added to the application dictionaries on every open, so

@@ -1,0 +1,14 @@
+using System;
+
+namespace OrthodonticPhotoGallery.Method
+{
+    public class StringEventArgs : EventArgs
+    {
+        public string Value { get; private set; }
+
+        public StringEventArgs(string value)
+        {
+            Value = value;
+        }
+    }
+}

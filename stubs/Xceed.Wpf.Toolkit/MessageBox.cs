@@ -1,0 +1,13 @@
+// Stand-in for the Xceed WPF Toolkit's MessageBox (not served): shows the plain WPF message box.
+using System.Windows;
+
+namespace Xceed.Wpf.Toolkit
+{
+    public static class MessageBox
+    {
+        public static MessageBoxResult Show(string messageText) => System.Windows.MessageBox.Show(messageText);
+        public static MessageBoxResult Show(string messageText, string caption) => System.Windows.MessageBox.Show(messageText, caption);
+        public static MessageBoxResult Show(string messageText, string caption, MessageBoxButton button) => System.Windows.MessageBox.Show(messageText, caption, button);
+        public static MessageBoxResult Show(string messageText, string caption, MessageBoxButton button, MessageBoxImage icon) => System.Windows.MessageBox.Show(messageText, caption, button, icon);
+    }
+}
