@@ -7,6 +7,7 @@ using log4net;
 using BrileDor.Graphics.Model;
 using BrileDor.Graphics.ViewModel;
 using BrileDor.MathLib;
+using Vector = System.Windows.Vector;
 using BrileDor.Tools.Commands;
 
 namespace BrileDor.Graphics.Command

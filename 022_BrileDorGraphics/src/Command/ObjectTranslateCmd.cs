@@ -6,6 +6,7 @@ using System.Windows.Media.Media3D;
 using log4net;
 using BrileDor.Graphics.Model;
 using BrileDor.MathLib;
+using Vector = System.Windows.Vector;
 using BrileDor.Tools.Commands;
 
 namespace BrileDor.Graphics.Command

@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using BrileDor.Graphics.ViewModel;
 using BrileDor.MathLib;
+using Vector = System.Windows.Vector;
 using BrileDor.Tools.Commands;
 
 namespace BrileDor.Graphics.Command

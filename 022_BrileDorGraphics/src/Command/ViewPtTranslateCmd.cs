@@ -1,6 +1,7 @@
 using System.Windows;
 using BrileDor.Graphics.ViewModel;
 using BrileDor.MathLib;
+using Vector = System.Windows.Vector;
 using BrileDor.Tools.Commands;
 
 namespace BrileDor.Graphics.Command

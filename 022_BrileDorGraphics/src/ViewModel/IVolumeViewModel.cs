@@ -5,6 +5,7 @@ using System.Windows.Media;
 using BrileDor.Graphics.DataAccess;
 using BrileDor.Graphics.Model;
 using BrileDor.MathLib;
+using Line = BrileDor.Graphics.Model.Line;
 using BrileDor.Tools.ViewModel;
 
 namespace BrileDor.Graphics.ViewModel

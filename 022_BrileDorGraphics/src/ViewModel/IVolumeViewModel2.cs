@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using ChoiceTools;
 using BrileDor.Graphics.DataAccess;
 using BrileDor.Graphics.Model;
 using BrileDor.MathLib;

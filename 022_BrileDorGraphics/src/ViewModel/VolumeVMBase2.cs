@@ -14,13 +14,12 @@ using BrileDor.Graphics.DataAccess;
 using BrileDor.Graphics.Model;
 using BrileDor.Graphics.View;
 using BrileDor.MathLib;
+using Line = BrileDor.Graphics.Model.Line;
 using BrileDor.Tools.Commands;
 using BrileDor.Tools.ViewModel;
 
 namespace BrileDor.Graphics.ViewModel
 {
-
-   public enum ProjectionMode : int { ORTHOGONAL, PERSPECTIVE }
 
    public abstract class VolumeVMBase2 : ViewModelBase, IVolumeViewModel, IVolumeViewModel2
    {
@@ -87,7 +86,9 @@ namespace BrileDor.Graphics.ViewModel
       public ICollection<Line> Grid { get; } = new ObservableCollection<Line>();
 
       public Color MarkerColor { get; } = Color.FromArgb(127, 0, 255, 127);
-      public IList<IPositionValue> Markers { get; } = new MarkerCollection();
+      public MarkerCollection Markers { get; } = new MarkerCollection();
+      IList<IPositionValue> IVolumeViewModel.Markers => Markers;
+      IList<IPositionValue> IVolumeViewModel2.Markers => Markers;
 
       public double MaxRadius { get; set; } = 2;
       public INodeFactory NodeFactory { get; set; }

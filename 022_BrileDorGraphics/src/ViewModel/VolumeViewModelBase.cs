@@ -15,6 +15,7 @@ using BrileDor.Graphics.DataAccess;
 using BrileDor.Graphics.Model;
 using BrileDor.Graphics.View;
 using BrileDor.MathLib;
+using Line = BrileDor.Graphics.Model.Line;
 using BrileDor.Tools.Commands;
 using BrileDor.Tools.ViewModel;
 
@@ -830,7 +831,9 @@ namespace BrileDor.Graphics.ViewModel
 
         public Color MarkerColor { get; } = Color.FromArgb(0x7F, 0x00, 0xFF, 0x7F);
 
-        public IList<IPositionValue> Markers { get; } = new MarkerCollection();
+        public MarkerCollection Markers { get; } = new MarkerCollection();
+
+        IList<IPositionValue> IVolumeViewModel.Markers => Markers;
 
         public double MaxRadius { get; set; } = 2.0;
 

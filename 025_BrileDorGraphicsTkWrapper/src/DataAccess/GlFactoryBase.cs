@@ -25,6 +25,18 @@ namespace BrileDor.Graphics.TkWrapper.DataAccess {
             return ret;
         }
 
+        /// <summary>
+        /// A new node on the same mesh, with the colours and a copy of the transform of the given node.
+        /// </summary>
+        public IGeometryNode GeoNode(string name, IGeometryNode node) {
+            var ret = GeoNode(name, node.IMesh);
+            ret.Color = node.Color;
+            ret.Specular = node.Specular;
+            ret.BackDiffuse = node.BackDiffuse;
+            ret.Transform = node.Transform.Clone() as XForm;
+            return ret;
+        }
+
 
         /// <summary>
         /// The type string is passed unchanged to GlLightNode.GenLight.

@@ -16,11 +16,11 @@ namespace BrileDor.Graphics.TkWrapper.Model
             // A hidden light is disabled outright rather than set to black.
             if (!Visibility)
             {
-                GL.Disable(LightID);
+                GL.Disable((EnableCap)LightID);
             }
             else
             {
-                GL.Enable(LightID);
+                GL.Enable((EnableCap)LightID);
                 var noColor = new float[] { 0f, 0f, 0f, 1f };
                 GL.Light(LightID, LightParameter.Diffuse, noColor);
                 GL.Light(LightID, LightParameter.Specular, noColor);

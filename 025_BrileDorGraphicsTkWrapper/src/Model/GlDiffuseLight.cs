@@ -39,10 +39,10 @@ namespace BrileDor.Graphics.TkWrapper.Model
             // lighting the scene.
             if (!Visibility)
             {
-                GL.Disable(LightID);
+                GL.Disable((EnableCap)LightID);
                 return;
             }
-            GL.Enable(LightID);
+            GL.Enable((EnableCap)LightID);
 
             float[] wColor = { 0.0f, 0.0f, 0.0f, 1.0f };
             GL.Light(LightID, LightParameter.Ambient, wColor);

@@ -57,7 +57,7 @@ namespace BrileDor.Graphics.TkWrapper.Model
             GL.PushMatrix();
             // OpenGL expects column-major matrices, so the row-major transform is passed
             // transposed.
-            GL.MultMatrix(Transform.GetTranspose());
+            GL.MultMatrix((double[])Transform.GetTranspose());
 
             // initialize vbo
             if (vboIndexID == 0)

@@ -75,7 +75,7 @@ namespace BrileDor.Graphics.TkWrapper.Model
             if (!Visibility)
                 return;
             GL.PushMatrix();
-            GL.MultMatrix(Transform.GetTranspose());
+            GL.MultMatrix((double[])Transform.GetTranspose());
 
             // initialize vbo
             if (vboVertexID == 0)

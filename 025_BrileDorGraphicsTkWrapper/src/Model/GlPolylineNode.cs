@@ -75,7 +75,7 @@ namespace BrileDor.Graphics.TkWrapper.Model
             if (!Visibility)
                 return;
             GL.PushMatrix();
-            GL.MultMatrix(Transform.GetTranspose());
+            GL.MultMatrix((double[])Transform.GetTranspose());
             // Points mode uses the width as point size; every other mode draws line strips.
             if (DrawMode == RenderMode.Points)
                 GL.PointSize(LineWidth);

@@ -38,11 +38,11 @@ namespace BrileDor.Graphics.TkWrapper.Model
         {
             if (!Visibility)
             {
-                GL.Disable(LightID);
+                GL.Disable((EnableCap)LightID);
             }
             else
             {
-                GL.Enable(LightID);
+                GL.Enable((EnableCap)LightID);
 
                 float[] wColor = { 0.0f, 0.0f, 0.0f, 1f };
                 GL.Light(LightID, LightParameter.Ambient, wColor);

@@ -19,7 +19,7 @@ namespace BrileDor.Graphics.TkWrapper.View
               "Position",
               typeof(HVector),
               typeof(Camera),
-              new PropertyMetadata(null));
+              new PropertyMetadata(new HVector()));
 
         // LookDirection
         private static readonly DependencyProperty LookDirectionProperty =
@@ -27,7 +27,7 @@ namespace BrileDor.Graphics.TkWrapper.View
               "LookDirection",
               typeof(HVector),
               typeof(Camera),
-              new PropertyMetadata(null));
+              new PropertyMetadata(new HVector()));
 
         // UpDirection
         private static readonly DependencyProperty UpDirectionProperty =
@@ -35,7 +35,7 @@ namespace BrileDor.Graphics.TkWrapper.View
               "UpDirection",
               typeof(HVector),
               typeof(Camera),
-              new PropertyMetadata(null));
+              new PropertyMetadata(new HVector()));
 
         #endregion
 
@@ -68,7 +68,7 @@ namespace BrileDor.Graphics.TkWrapper.View
 
         /// <summary>
         /// Loads a view matrix built from Position, LookDirection and UpDirection. All three must
-        /// be set first, since their metadata default is null. The matrix is loaded into whatever
+        /// be set first, since their default is the zero vector. The matrix is loaded into whatever
         /// matrix mode is current, so call this after SetProjection has switched back to Modelview.
         /// </summary>
         public void MoveCamera()

@@ -44,30 +44,30 @@ namespace BrileDor.Graphics.TkWrapper.View
                 GL.PushMatrix();
                 GL.Color4(Colour.R, Colour.G, Colour.B, Colour.A);
                 // MultMatrix reads the array column by column, so the transpose is passed.
-                GL.MultMatrix(Transform.GetTranspose());
+                GL.MultMatrix((double[])Transform.GetTranspose());
                 GL.LineWidth(LineWidth);
                 // One strip walks the face 0-1-3-2-0, steps along edge 0-4, then walks the
                 // opposite face 4-5-7-6-4. Swapping 3 and 2 would draw face diagonals.
                 GL.Begin(PrimitiveType.LineStrip);
-                GL.Vertex3(ExtendBox.GetCorner(0));
-                GL.Vertex3(ExtendBox.GetCorner(1));
-                GL.Vertex3(ExtendBox.GetCorner(3));
-                GL.Vertex3(ExtendBox.GetCorner(2));
-                GL.Vertex3(ExtendBox.GetCorner(0));
-                GL.Vertex3(ExtendBox.GetCorner(4));
-                GL.Vertex3(ExtendBox.GetCorner(5));
-                GL.Vertex3(ExtendBox.GetCorner(7));
-                GL.Vertex3(ExtendBox.GetCorner(6));
-                GL.Vertex3(ExtendBox.GetCorner(4));
+                GL.Vertex3((double[])ExtendBox.GetCorner(0));
+                GL.Vertex3((double[])ExtendBox.GetCorner(1));
+                GL.Vertex3((double[])ExtendBox.GetCorner(3));
+                GL.Vertex3((double[])ExtendBox.GetCorner(2));
+                GL.Vertex3((double[])ExtendBox.GetCorner(0));
+                GL.Vertex3((double[])ExtendBox.GetCorner(4));
+                GL.Vertex3((double[])ExtendBox.GetCorner(5));
+                GL.Vertex3((double[])ExtendBox.GetCorner(7));
+                GL.Vertex3((double[])ExtendBox.GetCorner(6));
+                GL.Vertex3((double[])ExtendBox.GetCorner(4));
                 GL.End();
                 // The three edges the strip leaves out: 1-5, 2-6 and 3-7.
                 GL.Begin(PrimitiveType.Lines);
-                GL.Vertex3(ExtendBox.GetCorner(1));
-                GL.Vertex3(ExtendBox.GetCorner(5));
-                GL.Vertex3(ExtendBox.GetCorner(2));
-                GL.Vertex3(ExtendBox.GetCorner(6));
-                GL.Vertex3(ExtendBox.GetCorner(3));
-                GL.Vertex3(ExtendBox.GetCorner(7));
+                GL.Vertex3((double[])ExtendBox.GetCorner(1));
+                GL.Vertex3((double[])ExtendBox.GetCorner(5));
+                GL.Vertex3((double[])ExtendBox.GetCorner(2));
+                GL.Vertex3((double[])ExtendBox.GetCorner(6));
+                GL.Vertex3((double[])ExtendBox.GetCorner(3));
+                GL.Vertex3((double[])ExtendBox.GetCorner(7));
 
                 GL.End();
                 // Matrix is restored before lighting is re-enabled; lighting comes back on

@@ -54,7 +54,7 @@ namespace BrileDor.Graphics.TkWrapper.View
 			{
 				// Push/pop confines Transform to this line.
 				GL.PushMatrix();
-				GL.MultMatrix(Transform.GetTranspose());
+				GL.MultMatrix((double[])Transform.GetTranspose());
 				// Width and lighting state are set inside the pushed matrix. Lighting is
 				// re-enabled before the pop regardless of its earlier state.
 				GL.LineWidth(Thickness);

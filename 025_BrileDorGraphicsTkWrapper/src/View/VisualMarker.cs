@@ -24,7 +24,7 @@ namespace BrileDor.Graphics.TkWrapper.View
 		/// DrawMode for each point, so it keeps whatever was set last. Zero specular and shininess
 		/// give it no highlights.
 		/// </summary>
-		internal static IGeometryNode Sphere { get; } = new GlGeometryNode("sphere", MeshFactory.MakeSphere(16))
+		internal static IGeometryNode Sphere { get; } = new GlGeometryNode("sphere", MeshFactory.MakeSphere(16, 1, 1, 1))
 		{ Specular = Color.FromArgb(0, 0, 0, 0), Shininess = 0 };
 
 		/// <summary>

@@ -85,7 +85,7 @@ namespace BrileDor.Graphics.TkWrapper.View
             // is deleted first so each rebuild leaves just one texture per volume.
             if (Voxel.Reset && Voxel.LA != null)
             {
-                GL.Enable(EnableCap.Texture3D);
+                GL.Enable(EnableCap.Texture3DExt);
                 if (Voxel.texID != 0)
                 {
                     GL.DeleteTexture(Voxel.texID);
@@ -143,7 +143,7 @@ namespace BrileDor.Graphics.TkWrapper.View
             var invXf = Transform.GetInverse();
             // draw with texture
             GL.Enable(EnableCap.CullFace);
-            GL.Enable(EnableCap.Texture3D);
+            GL.Enable(EnableCap.Texture3DExt);
             GL.BindTexture(TextureTarget.Texture3D, Voxel.texID);
 
             GL.Material(MaterialFace.Front, MaterialParameter.Specular, new float[] { 0, 0, 0, 0, 1 });
@@ -212,7 +212,7 @@ namespace BrileDor.Graphics.TkWrapper.View
                 }
             }
             GL.BindTexture(TextureTarget.Texture3D, 0);
-            GL.Disable(EnableCap.Texture3D);
+            GL.Disable(EnableCap.Texture3DExt);
             GL.Disable(EnableCap.CullFace);
         }
 
