@@ -183,7 +183,7 @@ namespace BrileDor.Geometry.Tracing
                 // The first pass goes to the lower side while i + 1 is below half of HeaderLength;
                 // every later pair goes to the upper side. The split is on the byte offset, not on
                 // a point count.
-                boundIndicated = i + 1 < (HeaderLength / 2) ? BoundarySide.lower : BoundarySide.upper;
+                boundIndicated = i + 1 < (HeaderLength / 2) ? BoundarySide.Lingual : BoundarySide.Buccal;
                 toFill[boundIndicated].Add((HVector)ConvertBytesToShort2D(header, i));
                 // The cursor advances by one point, which is two shorts.
                 i += NumBytesPerShort * 2;

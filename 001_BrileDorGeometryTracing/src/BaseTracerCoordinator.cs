@@ -18,7 +18,7 @@ namespace BrileDor.Geometry.Tracing
 {
     public class BaseTracerCoordinator
     {
-        internal static string ComponentPath = OtherTools.AssemblyDirectory + "\\AutomaticProcessing_Models\\";
+        internal static string ComponentPath = Path.Combine(OtherTools.AssemblyDirectory, "AutomaticProcessing_Models") + Path.DirectorySeparatorChar;
 
         internal static readonly Tuple<TracerPurpose, Type>[] DefaultTracerList = new Tuple<TracerPurpose, Type>[]
         {
@@ -41,7 +41,7 @@ namespace BrileDor.Geometry.Tracing
         public static DirectoryInfo BatchOutputDirectory { get; set; }
         private string GetOutputDirectory()
         {
-            return (BatchOutputDirectory == null ? OtherTools.AssemblyDirectory : BatchOutputDirectory.FullName) + "\\";
+            return (BatchOutputDirectory == null ? OtherTools.AssemblyDirectory : BatchOutputDirectory.FullName) + Path.DirectorySeparatorChar;
         }
 
         internal static IMesh[] DentalModels;
@@ -112,7 +112,7 @@ namespace BrileDor.Geometry.Tracing
             IMesh output;
             using (FileStream stream = new FileStream(ComponentPath + nameComponent.ToString() + ".stl", FileMode.Open, FileAccess.Read))
             {
-                output = MeshFactory.LoadStl(stream);
+                output = MeshFactory.LoadStl(stream, (float)Criteria.MeshConstructionTolerance);
             }
             // Close must be called on the loaded mesh before it is used.
             output.Close();
@@ -160,7 +160,7 @@ namespace BrileDor.Geometry.Tracing
         internal void ApplyLatestParameters(CoordinatorParameter parameterCurrent)
         {
             if (parameterCurrent == null)
-                parameterCurrent = CoordinatorParameter.KumaSanta_2024;
+                parameterCurrent = CoordinatorParameter.BrinonoSanta_2024;
 
             Dictionary<int, double> newRatio = new Dictionary<int, double>();
             // Builds a ratio for indices 1 to 8 for each named set. Set objects are matched with
@@ -211,7 +211,7 @@ namespace BrileDor.Geometry.Tracing
                 ElevationHeight = 2;
                 ToHandleDiastema = true;
             }
-            else if (parameterCurrent.Equals(CoordinatorParameter.Kuma_20240731))
+            else if (parameterCurrent.Equals(CoordinatorParameter.Brinono_20240731))
             {
                 for (int ind = 1; ind <= 8; ind++)
                 {
@@ -222,14 +222,14 @@ namespace BrileDor.Geometry.Tracing
                 }
                 ElevationHeight = 2;
             }
-            else if (parameterCurrent.Equals(CoordinatorParameter.Kuma_20241007))
+            else if (parameterCurrent.Equals(CoordinatorParameter.Brinono_20241007))
             {
                 for (int ind = 1; ind <= 8; ind++)
                     newRatio.Add(ind, 1);
                 ElevationHeight = 2;
                 ToHandleDiastema = true;
             }
-            else if (parameterCurrent.Equals(CoordinatorParameter.KumaSanta_2024))
+            else if (parameterCurrent.Equals(CoordinatorParameter.BrinonoSanta_2024))
             {
                 for (int ind = 1; ind <= 8; ind++)
                     newRatio.Add(ind, 1);
@@ -300,7 +300,7 @@ namespace BrileDor.Geometry.Tracing
             MatrixToGeneralProcessingPos = GetDefaultProcessingMatrix();
             // Applied after all setup, this replaces the placeholder parameters and runs
             // InitializeParameters again.
-            ApplyLatestParameters(CoordinatorParameter.SOV_20230531); // First parameter set in SOV
+            ApplyLatestParameters(CoordinatorParameter.VALVONIX_20230531); // First parameter set in SOV
         }
 
         private void InitializeIndicesAndTrimmers(IDictionary<int, IMesh> teethExternal = null)
@@ -340,10 +340,10 @@ namespace BrileDor.Geometry.Tracing
 
             BaseGenerator currGenerator = CoordGenerator;
             IList<IPolyline2> lstToTraceCuttingGiven;
-            // Only SOV_20230531 and Kuma_20240731 take traced lines from the generator's
+            // Only VALVONIX_20230531 and Brinono_20240731 take traced lines from the generator's
             // subgingival polylines; other sets take gingival lines from the trimmers, which also
             // fill teethClosed.
-            if (!(parameters.ParameterVersionName.Equals("SOV_20230531") || parameters.ParameterVersionName.Equals("Kuma_20240731")))
+            if (!(parameters.ParameterVersionName.Equals("VALVONIX_20230531") || parameters.ParameterVersionName.Equals("Brinono_20240731")))
             {
                 IList<IPolyline2> lstToTraceCuttingNotGiven = parameters.ApplyToTrimmersAndRetrieveGingivalLines(indicesAndTrimmers, out teethClosed).Values.ToList();
                 lstToTraceCuttingGiven = lstToTraceCuttingNotGiven;
@@ -351,7 +351,7 @@ namespace BrileDor.Geometry.Tracing
             else
             {
                 lstToTraceCuttingGiven = CoordGenerator.GetSubgingivalPolylinesToTrace(3.0 * FiveAxisTracer.Limit_Z,
-                    parameters.ParameterVersionName.Equals("Kuma_20240731") ? new double[] { 1, 0.825 } : new double[] { 0.80, 0.50 });
+                    parameters.ParameterVersionName.Equals("Brinono_20240731") ? new double[] { 1, 0.825 } : new double[] { 0.80, 0.50 });
             }
 
             currGenerator.PolylinesToTrace = lstToTraceCuttingGiven;
@@ -684,7 +684,7 @@ namespace BrileDor.Geometry.Tracing
             if (WorkingBatch == null || !WorkingBatch.ContainsKey(tagUnit))
                 return null;
 
-            string pathToSave = GetOutputDirectory() + tagUnit + "\\";
+            string pathToSave = GetOutputDirectory() + tagUnit + Path.DirectorySeparatorChar;
             if (!Directory.Exists(pathToSave))
                 Directory.CreateDirectory(pathToSave);
 
@@ -767,7 +767,7 @@ namespace BrileDor.Geometry.Tracing
 
                 string fileName = GetDentalModelPathToSave(labelUnit);
                 byte[] bytesHeader = GetBytesFromHeaderInformationPoints(labelUnit);
-                toSave.Save(fileName, bytesHeader);
+                toSave.Save(fileName, bytesHeader, null);
 
                 if (unit[TracerPurpose.Cutting] is MillingTracer unitCutting)
                     unitCutting.PathReferenceBase = fileName;
@@ -812,7 +812,7 @@ namespace BrileDor.Geometry.Tracing
                 if (this[tagUnit].errMessage.Count != 0)
                     tagsAndErrorMsgs.Add(tagUnit, this[tagUnit].errMessage);
 
-                string fileName = new FileInfo(kvpCurr.Value.Item1).DirectoryName + "\\";
+                string fileName = new FileInfo(kvpCurr.Value.Item1).DirectoryName + Path.DirectorySeparatorChar;
                 AutomaticProcessing.GetQrCode(tagUnit).Save(fileName + "ToPrint.bmp");
                 File.WriteAllLines(fileName + "ToPrint.txt", AutomaticProcessing.GetQrCodeTextFile(tagUnit));
                 foreach (TracerPurpose tag in kvpCurr.Value.Item2.Keys)
@@ -988,25 +988,25 @@ namespace BrileDor.Geometry.Tracing
             if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.Parameter_20230308.ParameterVersionName))
             {
                 unitAdj = -1.0;
-                output[BaseGenerator.BoundarySide.FaceLingual] = output[BaseGenerator.BoundarySide.Occlusal] = XForm.Translate(unitAdj * CoordGenerator.BasePlane.Normal);
+                output[BaseGenerator.BoundarySide.Lingual] = output[BaseGenerator.BoundarySide.Buccal] = XForm.Translate(unitAdj * CoordGenerator.BasePlane.Normal);
             }
             else
             if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.Parameter_20230314.ParameterVersionName))
             {
                 unitAdj = 1.25;
-                output[BaseGenerator.BoundarySide.FaceLingual] = output[BaseGenerator.BoundarySide.Occlusal] = XForm.Translate(unitAdj * CoordGenerator.BasePlane.Normal);
+                output[BaseGenerator.BoundarySide.Lingual] = output[BaseGenerator.BoundarySide.Buccal] = XForm.Translate(unitAdj * CoordGenerator.BasePlane.Normal);
             }
             else
             if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.Parameter_20230317.ParameterVersionName))
             {
                 unitAdj = 0.5 * BurrRadius;
-                output[BaseGenerator.BoundarySide.FaceLingual] = output[BaseGenerator.BoundarySide.Occlusal] = XForm.Translate(unitAdj * CoordGenerator.BasePlane.Normal);
+                output[BaseGenerator.BoundarySide.Lingual] = output[BaseGenerator.BoundarySide.Buccal] = XForm.Translate(unitAdj * CoordGenerator.BasePlane.Normal);
             }
             else
             if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.Parameter_20240115.ParameterVersionName))
             {
                 unitAdj = 0.5 * BurrRadius;
-                output[BaseGenerator.BoundarySide.FaceLingual] = output[BaseGenerator.BoundarySide.Occlusal] = XForm.Translate(unitAdj * CoordGenerator.BasePlane.Normal);
+                output[BaseGenerator.BoundarySide.Lingual] = output[BaseGenerator.BoundarySide.Buccal] = XForm.Translate(unitAdj * CoordGenerator.BasePlane.Normal);
             }
             else
             if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.Parameter_20240308.ParameterVersionName))
@@ -1014,24 +1014,24 @@ namespace BrileDor.Geometry.Tracing
                 unitAdj = 0.40 * BurrRadius;
                 // With a burr radius of 3.5, the offset is 1.4, so occlusal gets 2.2 and
                 // face-lingual gets 0.6.
-                output[BaseGenerator.BoundarySide.Occlusal] = XForm.Translate((unitAdj + 0.80) * CoordGenerator.BasePlane.Normal);
-                output[BaseGenerator.BoundarySide.FaceLingual] = XForm.Translate((unitAdj - 0.80) * CoordGenerator.BasePlane.Normal);
+                output[BaseGenerator.BoundarySide.Buccal] = XForm.Translate((unitAdj + 0.80) * CoordGenerator.BasePlane.Normal);
+                output[BaseGenerator.BoundarySide.Lingual] = XForm.Translate((unitAdj - 0.80) * CoordGenerator.BasePlane.Normal);
             }
             else
-            if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.Kuma_20241007.ParameterVersionName))
+            if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.Brinono_20241007.ParameterVersionName))
             {
                 unitAdj = 1.1 * BurrRadius;
-                output[BaseGenerator.BoundarySide.Occlusal] = XForm.Translate(unitAdj * CoordGenerator.BasePlane.Normal);
-                output[BaseGenerator.BoundarySide.FaceLingual] = XForm.Translate(0.80 * unitAdj * CoordGenerator.BasePlane.Normal);
+                output[BaseGenerator.BoundarySide.Buccal] = XForm.Translate(unitAdj * CoordGenerator.BasePlane.Normal);
+                output[BaseGenerator.BoundarySide.Lingual] = XForm.Translate(0.80 * unitAdj * CoordGenerator.BasePlane.Normal);
             }
             else
-            if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.KumaSanta_2024.ParameterVersionName))
+            if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.BrinonoSanta_2024.ParameterVersionName))
             {
                 unitAdj = -0.25;
-                output[BaseGenerator.BoundarySide.Occlusal] = XForm.Translate(unitAdj * CoordGenerator.BasePlane.Normal);
+                output[BaseGenerator.BoundarySide.Buccal] = XForm.Translate(unitAdj * CoordGenerator.BasePlane.Normal);
                 // With -0.25, occlusal moves -0.25 and face-lingual moves -0.75 along the base
                 // normal.
-                output[BaseGenerator.BoundarySide.FaceLingual] = XForm.Translate(3.0 * unitAdj * CoordGenerator.BasePlane.Normal);
+                output[BaseGenerator.BoundarySide.Lingual] = XForm.Translate(3.0 * unitAdj * CoordGenerator.BasePlane.Normal);
             }
             return output;
         }
@@ -1054,9 +1054,9 @@ namespace BrileDor.Geometry.Tracing
             if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.Parameter_20240308.ParameterVersionName))
                 ratioValid = 0.8;
             else
-                if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.Kuma_20241007.ParameterVersionName))
+                if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.Brinono_20241007.ParameterVersionName))
                 ratioValid = 0.95;
-            else if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.KumaSanta_2024.ParameterVersionName))
+            else if (CoordParameters.ParameterVersionName.Equals(CoordinatorParameter.BrinonoSanta_2024.ParameterVersionName))
                 ratioValid = 0.8;
 
             List<HVector> lstGingivalPolylineMid = CoordGenerator.PolylinesToTrace.Where(poly => poly != null && poly.Length != 0).Select(poly => OtherTools.GetAverageHVector(poly)).ToList();
@@ -1120,7 +1120,7 @@ namespace BrileDor.Geometry.Tracing
                 if (ind == 0 || ind == (segsInit.Count - 1))
                     output.Add(new LineSeg(MatrixToGeneralProcessingPos * target.Org, MatrixToGeneralProcessingPos * target.Dest));
                 else
-                    output.Add(new LineSeg(MatrixToGeneralProcessingPos * heightAdj[BaseGenerator.BoundarySide.Occlusal] * target.Org, MatrixToGeneralProcessingPos * heightAdj[BaseGenerator.BoundarySide.FaceLingual] * target.Dest));
+                    output.Add(new LineSeg(MatrixToGeneralProcessingPos * heightAdj[BaseGenerator.BoundarySide.Buccal] * target.Org, MatrixToGeneralProcessingPos * heightAdj[BaseGenerator.BoundarySide.Lingual] * target.Dest));
             }
 
             return output;
@@ -1189,7 +1189,7 @@ namespace BrileDor.Geometry.Tracing
                         Tuple.Create(new HVector(0, 0, 1), new HVector(0, 1, 0)),
                         Tuple.Create(new HVector(0, 0, 1), dirZ));
 
-                output.Add(XForm.Translate(basePlane.Project(tipSeg.Mid)).Rotate(unitQuat, unitQuat.W));
+                output.Add(XForm.Translate(basePlane.Project(tipSeg.Mid)) * XForm.Rotate(unitQuat, unitQuat.W));
             }
 
             return output;
@@ -1235,7 +1235,7 @@ namespace BrileDor.Geometry.Tracing
 
             try
             {
-                HVector closestProjectionPt = new LineDetector(meshTarget).FindProjection(boxMid, guideFromCenter);
+                HVector closestProjectionPt = new LineDetector(meshTarget).FindProjection(boxMid, guideFromCenter, new XForm());
                 return meshTarget.PointSet.FindClosestIndexToPt(
                     Convert.ToSingle(closestProjectionPt.X),
                     Convert.ToSingle(closestProjectionPt.Y),
@@ -1258,7 +1258,7 @@ namespace BrileDor.Geometry.Tracing
 
             try
             {
-                HVector closestProjectionPt = new LineDetector(meshTarget).FindProjection(mid, guideFromCenter);
+                HVector closestProjectionPt = new LineDetector(meshTarget).FindProjection(mid, guideFromCenter, new XForm());
                 return meshTarget.PointSet.FindClosestIndexToPt(
                     Convert.ToSingle(closestProjectionPt.X),
                     Convert.ToSingle(closestProjectionPt.Y),
@@ -1730,7 +1730,7 @@ namespace BrileDor.Geometry.Tracing
 
                 // The saved STL is the elevated assembly, not the model the cutting code was
                 // computed against; the header bytes carry the boundary points of this unit.
-                toSave.Save(fileName, bytesHeader);
+                toSave.Save(fileName, bytesHeader, null);
 
                 return new KeyValuePair<string, (string, Dictionary<TracerPurpose, string>)>(labelUnit, (fileName, kvpCurr));
             }));
@@ -1988,15 +1988,15 @@ namespace BrileDor.Geometry.Tracing
                 {
                     IEnumerable<HVector> sidePts = HeaderInformationPoints[side].Select(pt => (HVector)pt - trimmerHeight);
                     // The occlusal points are reversed so the two sides join into one closed loop.
-                    contour.AddRange(side == BaseGenerator.BoundarySide.Occlusal ? sidePts.Reverse() : sidePts);
+                    contour.AddRange(side == BaseGenerator.BoundarySide.Buccal ? sidePts.Reverse() : sidePts);
                 }
                 // The first point is repeated so the wall loop closes.
                 contour.Add(contour.First());
 
                 IMesh output = MeshFactory.MakeMesh(new BoundingBox(contour), BrileDor.MathLib.Criteria.MeshConstructionTolerance);
 
-                List<AutomaticProcessing.Short2D> ptsOcclusal = HeaderInformationPoints[BaseGenerator.BoundarySide.Occlusal];
-                List<AutomaticProcessing.Short2D> ptsFaceLingual = HeaderInformationPoints[BaseGenerator.BoundarySide.FaceLingual];
+                List<AutomaticProcessing.Short2D> ptsOcclusal = HeaderInformationPoints[BaseGenerator.BoundarySide.Buccal];
+                List<AutomaticProcessing.Short2D> ptsFaceLingual = HeaderInformationPoints[BaseGenerator.BoundarySide.Lingual];
                 // This assumes both sides hold the same number of points, which
                 // GetHeaderInformationPoints gives them.
                 for (int ind = 1; ind < ptsOcclusal.Count; ind++)

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using MathNetTools = BrileDor.Geometry.Utilities.MeshAndPolylineTool;
 using BrileDor.Geometry.DataAccess;
 using BrileDor.MathLib;
-using MathLibTools = BrileDor.MathLib.Utilities.UtilityMath;
 using BrileDor.Tools;
 
 namespace BrileDor.Geometry

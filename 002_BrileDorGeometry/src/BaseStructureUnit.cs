@@ -163,10 +163,10 @@ namespace BrileDor.Geometry
             get
             {
                 double meshTol = Criteria.MeshConstructionTolerance;
-                var ply = new Polyline(CapUpper, meshTol);
+                var ply = new Polyline(CapUpper, (float)meshTol);
                 // The lower cap is appended in reverse so that the loop runs along the upper cap
                 // and back along the lower one.
-                foreach (var pt in CapLower.Reverse())
+                foreach (var pt in CapLower.AsEnumerable().Reverse())
                     ply.Add(pt);
                 return ply;
             }

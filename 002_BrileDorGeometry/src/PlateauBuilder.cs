@@ -47,7 +47,7 @@ namespace BrileDor.Geometry
 
         public PlateauBuilder(LineSeg xAxisRef, IList<HVector> ptsFittingEq, IList<double> wsFittingEq = null)
         {
-            var ptRef = ptsFittingEq.GetAverageHVector();
+            var ptRef = GetAverageHVector(ptsFittingEq);
             // The x axis follows the reference segment, and the origin is taken from the centroid
             // of the fitted points.
             MatrixFromOrgToEq = GetTransformationMatrix(ptRef, xAxisRef.Org, xAxisRef.Dest);
@@ -69,7 +69,7 @@ namespace BrileDor.Geometry
 
         public PlateauBuilder(IList<HVector> ptsFittingEq, Plane plnBase)
         {
-            var ptRef = ptsFittingEq.GetAverageHVector();
+            var ptRef = GetAverageHVector(ptsFittingEq);
             // The first and last fitted points define the x axis, so the order of ptsFittingEq
             // matters.
             MatrixFromOrgToEq = GetTransformationMatrix(ptRef, ptsFittingEq.First(), ptsFittingEq.Last());
@@ -169,7 +169,7 @@ namespace BrileDor.Geometry
             /// </summary>
             public double GetExtrema() => C - (Math.Pow(B, 2) / (4 * A));
 
-            public HVector GetPos(double x) => new HVector(x, GetVal_WithXInEqSpace(x));
+            public HVector GetPos(double x) => new HVector(x, GetVal_WithXInEqSpace(x), 0);
 
             public override string ToString() => $"{A:0.00000} * x^2 + {B:0.00000} * x + {C:0.00000} = y";
 
@@ -304,7 +304,7 @@ namespace BrileDor.Geometry
                 // polyline.
                 if (double.IsNaN(x))
                     return null;
-                ptsRes.Add(matEqToOrg * new HVector(x, eqOrg.GetVal_WithXInEqSpace(x)));
+                ptsRes.Add(matEqToOrg * new HVector(x, eqOrg.GetVal_WithXInEqSpace(x), 0));
             }
             return BuildPolylineFromPts(ptsRes);
         }
@@ -330,9 +330,9 @@ namespace BrileDor.Geometry
             var vecProjOnToXAxis = ((orgTarget - ptOnX_a).Dot(xAxisUnitVec) * xAxisUnitVec);
             var vecCascade = orgTarget - ptOnX_a - vecProjOnToXAxis;
 
-            var ptFix0 = new HVector(xAxisUnitVec.Dot(ptOnX_a - orgTarget), -vecCascade.Length);
-            var ptFix1 = new HVector(xAxisUnitVec.Dot(ptOnX_b - orgTarget), -vecCascade.Length);
-            var rotationInv = GetRotation(Tuple.Create(orgTarget, ptOnX_a, ptOnX_b), Tuple.Create(new HVector(0, 0), ptFix0, ptFix1));
+            var ptFix0 = new HVector(xAxisUnitVec.Dot(ptOnX_a - orgTarget), -vecCascade.Length, 0);
+            var ptFix1 = new HVector(xAxisUnitVec.Dot(ptOnX_b - orgTarget), -vecCascade.Length, 0);
+            var rotationInv = GetRotation(Tuple.Create(orgTarget, ptOnX_a, ptOnX_b), Tuple.Create(new HVector(0, 0, 0), ptFix0, ptFix1));
             return XForm.Rotate(rotationInv, rotationInv.W) * XForm.Translate(-orgTarget);
         }
 

@@ -23,7 +23,7 @@ namespace BrileDor.Geometry
             this.centresPolyToOrder = new List<HVector>();
             foreach (IPolyline2 p in polysGiven)
             {
-                this.centresPolyToOrder.Add(p.GetAverageHVector());
+                this.centresPolyToOrder.Add(OtherTools.GetAverageHVector(p));
             }
             this.indicesToOrder = new SortedSet<int>();
             for (int i = 0; i < this.centresPolyToOrder.Count; i++)
@@ -151,7 +151,7 @@ namespace BrileDor.Geometry
             //Build the dict of bounding box ind to polylines it contains (it may contain multiple)
             foreach (IPolyline2 poly in orderedPolys)
             {
-                HVector centrePoly = poly.GetAverageHVector();
+                HVector centrePoly = OtherTools.GetAverageHVector(poly);
                 // Null meshes are skipped. A tooth counts only if its ExtendBox contains the
                 // outline's centre.
                 IEnumerable<int> indsContain = indicesAndClosedTeeth.Keys.Where(ind => indicesAndClosedTeeth[ind] != null && indicesAndClosedTeeth[ind].ExtendBox.Contains(centrePoly));
@@ -192,7 +192,7 @@ namespace BrileDor.Geometry
         /// </summary>
         internal static double GetDistanceFromPolyToMeshCentre(IPolyline2 poly, IMesh mesh)
         {
-            return (poly.GetAverageHVector() - mesh.ExtendBox.Center).Length;
+            return (OtherTools.GetAverageHVector(poly) - mesh.ExtendBox.Center).Length;
         }
 
         /// <summary>
@@ -207,7 +207,7 @@ namespace BrileDor.Geometry
             {
                 // Keys are the positions in polysToPair, so a matched key indexes straight back
                 // into that list.
-                indToPolyCentre.Add(i, polysToPair[i].GetAverageHVector());
+                indToPolyCentre.Add(i, OtherTools.GetAverageHVector(polysToPair[i]));
             }
             Dictionary<int, IPolyline2> toSendIndsMatchedPolys = new Dictionary<int, IPolyline2>();
             //Go to each mesh and find which polyline is containted inside

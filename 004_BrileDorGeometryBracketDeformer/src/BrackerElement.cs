@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BrileDor.MathLib;
 using BrileDor.Geometry.MeshLib;
-using BrileDor.Geometry.MeshLib.BuildFactory;
 using BrileDor.Geometry.DataAccess;
 
 

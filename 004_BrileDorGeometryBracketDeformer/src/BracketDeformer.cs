@@ -1,5 +1,3 @@
-using MathLib;
-using MeshLib;
 using BrileDor.Geometry.MeshLib;
 namespace BrileDor.Geometry.BracketDeformer
 {

@@ -279,7 +279,7 @@ namespace BrileDor.Geometry.Dentition {
             // The quaters are reordered so that the quater whose outer tooth is farther from the
             // arch comes last. The first/last asymmetry used by later methods depends on this
             // order.
-            if (lstDist.First() > lstDist.Last()) { teethInQuaters = teethInQuaters.Reverse().ToArray(); }
+            if (lstDist.First() > lstDist.Last()) { teethInQuaters = teethInQuaters.AsEnumerable().Reverse().ToArray(); }
         }
 
         /// <summary>

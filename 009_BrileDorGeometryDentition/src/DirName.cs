@@ -1,6 +1,3 @@
-using MathLib;
-using MeshLib;
-
 namespace BrileDor.Geometry.Dentition {
     /// <summary>
     /// Names the reference directions used to align and orient teeth.

@@ -85,7 +85,7 @@ namespace BrileDor.Geometry.Dentition
 
         internal static Plane AssessDefaultConnectingPlane(IMesh meshTarget, HVector norGiven = default)
         {
-            HVector dirNormalConnecting = meshTarget.GetWeightedAvgNormal();
+            HVector dirNormalConnecting = MeshAndPolylineTool.GetWeightedAvgNormal(meshTarget);
             if (!norGiven.Equals(default(HVector)))
             {
                 // The given normal is flipped when needed so it points the same way as the mesh's
@@ -93,7 +93,7 @@ namespace BrileDor.Geometry.Dentition
                 dirNormalConnecting = dirNormalConnecting.Dot(norGiven) < 0 ? -norGiven.Normal : norGiven.Normal;
             }
 
-            LineSeg rangeInDirClosest = meshTarget.GetRangeAlongDirection(dirNormalConnecting);
+            LineSeg rangeInDirClosest = MeshAndPolylineTool.GetRangeAlongDirection(meshTarget, dirNormalConnecting);
             // The plane sits GapConnectingSurface (one grid size) behind the nearest extent of the
             // mesh along the normal, which leaves room for the stepped strips.
             return new Plane(dirNormalConnecting, rangeInDirClosest.Org - GapConnectingSurface * dirNormalConnecting);
@@ -201,7 +201,7 @@ namespace BrileDor.Geometry.Dentition
 
             // Rings are reversed so triangulation runs from the outermost ring inward to the
             // single centre point, which is ring 0.
-            MeshFactory.AddTriangleList(meshCap, listsOfPtsInLayers.Reverse().ApplyTriangleListFuncOnPolys(
+            MeshFactory.AddTriangleList(meshCap, MeshAndPolylineTool.ApplyTriangleListFuncOnPolys(listsOfPtsInLayers.AsEnumerable().Reverse(), 
                 MeshAndPolylineTool.GetListOfTrianglesByConnectingTheCloser));
 
             meshCap.Close();
@@ -211,7 +211,7 @@ namespace BrileDor.Geometry.Dentition
 
         internal static IPolyline2 GetHexagonContour(HVector centerGiven, HVector normalGiven, double lengthSide)
         {
-            var dirToSta = normalGiven.GetOrthoDirs().Item1.Normal;
+            var dirToSta = HVector.GetOrthoDirs(normalGiven).Item1.Normal;
             var pts = new List<HVector>();
 
             double angleBetStep = Math.PI / 3;
@@ -501,14 +501,14 @@ namespace BrileDor.Geometry.Dentition
                 dirColumn = DirectionConnecting;
             }
             dirColumn = dirColumn.Normal;
-            var orthoDirPair = dirColumn.GetOrthoDirs();
+            var orthoDirPair = HVector.GetOrthoDirs(dirColumn);
             Plane plnRef = AssessDefaultConnectingPlane(meshToConnect, dirColumn);
 
             // The seat extends one grid size beyond the model on each side in both directions
             // orthogonal to the column.
             HVector ptExtend = new HVector(
-                meshToConnect.GetRangeAlongDirection(orthoDirPair.Item1).Length + 2 * SizeGrid,
-                meshToConnect.GetRangeAlongDirection(orthoDirPair.Item2).Length + 2 * SizeGrid,
+                MeshAndPolylineTool.GetRangeAlongDirection(meshToConnect, orthoDirPair.Item1).Length + 2 * SizeGrid,
+                MeshAndPolylineTool.GetRangeAlongDirection(meshToConnect, orthoDirPair.Item2).Length + 2 * SizeGrid,
                 0,
                 1);
 

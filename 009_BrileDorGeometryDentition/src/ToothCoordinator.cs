@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrileDor.CriteriaAndTools.Interfaces;
 using BrileDor.MathLib;
 using BrileDor.Geometry.MeshLib;
 using BrileDor.Geometry.Registration;
@@ -487,7 +486,7 @@ namespace BrileDor.Geometry.Dentition
                 ptsOrdered.Insert(0, ptsLims[0]);
                 ptsOrdered.Add(ptsLims[1]);
 
-                PolylineFactory polyFact = new PolylineFactory(toothOrg.ExtendBox);
+                PolylineFactory polyFact = new PolylineFactory(toothOrg.ExtendBox, toothOrg.Epsilon);
                 IList<int> indices = MeshAndPolylineTool.GetTightestConvexPoly(ptsOrdered, dirDistalMesial);
                 ptsOrdered = indices.Select(ind => ptsOrdered[ind]).ToList();
                 ptsOrdered.Remove(ptsLims[0]);
@@ -680,7 +679,7 @@ namespace BrileDor.Geometry.Dentition
                 foreach (uint indChecked in indsToCheckCurr)
                 {
                     // Each accepted vertex pulls in its neighbours up to 3 rings away.
-                    IDictionary<uint/*vertex index*/, int/*level*/> ringVertices = VertexProcessor.PropagateVerticesOfInterest(toothOrg, indChecked, levelMax: 3);
+                    IDictionary<uint/*vertex index*/, int/*level*/> ringVertices = VertexProcessor.PropagateVerticesOfInterest(toothOrg, indChecked, depth: 3);
                     indsAdjacent.UnionWith(ringVertices.Keys);
                 }
                 indsAdjacent.ExceptWith(indsAccum);
@@ -1270,7 +1269,7 @@ namespace BrileDor.Geometry.Dentition
             ptsIntersection.RemoveAt(ptsIntersection.Count - 1);
 
 
-            PolylineFactory polyFactory = new PolylineFactory(toothOrg.ExtendBox);
+            PolylineFactory polyFactory = new PolylineFactory(toothOrg.ExtendBox, toothOrg.Epsilon);
             polyFactory.AddStrip(ptsIntersection);
             return polyFactory.Close()[0];
         }

@@ -503,7 +503,7 @@ namespace BrileDor.Geometry.Dentition
 			TrimToothRootMargin(depthGiven, 0);
 			TrimToothRootMargin(1, 0);
 			var indBorderNow = GetIndicesOfVertOnBorder();
-			var polyFactory = new PolylineFactory(ToothWithRootUntrimmed.ExtendBox);
+			var polyFactory = new PolylineFactory(ToothWithRootUntrimmed.ExtendBox, ToothWithRootUntrimmed.Epsilon);
 			if (indBorderNow.Count != 0)
 			{
 				polyFactory.AddLoop((from ind in indBorderNow
@@ -779,7 +779,7 @@ namespace BrileDor.Geometry.Dentition
 			var lstEnd = new HVector[2] { GetPositionOnPolyline(polyTarget, tStart), GetPositionOnPolyline(polyTarget, tEnd) };
 			if (tEnd < tStart)
 			{
-				lstEnd = lstEnd.Reverse().ToArray();
+				lstEnd = lstEnd.AsEnumerable().Reverse().ToArray();
 			}
 
 			lstPt.Insert(0, lstEnd[0]);

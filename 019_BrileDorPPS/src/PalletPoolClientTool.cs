@@ -26,7 +26,8 @@ namespace BrileDor.PPS
             Attachment,
             Aligner,
             Retainer,
-            Unrecognized
+            Unrecognized,
+            UpperZero
         }
 
         public enum ProductType
@@ -34,6 +35,8 @@ namespace BrileDor.PPS
             C1,
             C2,
             CA,
+            BreakAway,
+            choice,
             Unrecognized
         }
 
@@ -147,7 +150,7 @@ namespace BrileDor.PPS
                     Directory.CreateDirectory(pathDir);
                 // The XML file name is the batch name, and GenerateBatchCheckXML reads the batch
                 // number back from that file name.
-                GenerateBatchCheckXML (pathDir + string.Format("\\{0}.xml", BatchName), workpiecesInBatch);
+                GenerateBatchCheckXML (Path.Combine(pathDir, BatchName + ".xml"), workpiecesInBatch);
             }
 
             /// <summary>
@@ -175,7 +178,7 @@ namespace BrileDor.PPS
         /// GetAlignerStyleFromLotNumber both rely on that pairing, so reordering either list
         /// changes the styles read from existing lot numbers.
         /// </summary>
-        private static string[] AvailableThickness = new string[] { "04", "07", "10", "06" };
+        private static string[] AvailableThickness = new string[] { "04", "07", "10", "06", "00" };
         public static string[] NumberInChinese = new string[]
         {
             "0",
@@ -713,7 +716,7 @@ namespace BrileDor.PPS
 
                 // Staging copies every file and overwrites earlier copies. A file that fails to
                 // copy is only reported on the console, so the returned folder may be incomplete.
-                string destPath = dirPPSBase.FullName + "\\00_Data\\" + dirOriginal.Name;
+                string destPath = Path.Combine(dirPPSBase.FullName, "00_Data", dirOriginal.Name);
                 if (!Directory.Exists(destPath))
                     Directory.CreateDirectory(destPath);
                 foreach (FileInfo itemFile in dirOriginal.EnumerateFiles())

@@ -196,7 +196,7 @@ namespace BrileDor.Geometry
             // The thickening step pushes the back face one thickness against the normal, so this
             // shift brings the back face onto the original plane and the lettering stands out from
             // it.
-            return meshTemp.TransformMesh(XForm.Translate(thicknessMesh * normal));
+            return MeshAndPolylineTool.TransformMesh(meshTemp, XForm.Translate(thicknessMesh * normal));
         }
 
         public ICollection<IPolyline2> GetStandardLabelContours(float heightGiven = 0, float ratioWidthOverHeight = 1)

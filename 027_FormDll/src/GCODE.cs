@@ -1,9 +1,7 @@
 using devDept.Eyeshot;
 using devDept.Graphics;
 using devDept.Eyeshot.Entities;
-using devDept.Eyeshot.Nurbs;
 using devDept.Geometry;
-using devDept.Serialization;
 using System;
 using System.Windows.Forms;
 

@@ -31,7 +31,7 @@ namespace BrileDor.Geometry.Tracing
                 if ((int)type < Enum.GetNames(typeof(AxisDir)).Length)
                 {
                     HVector xyzc = this.XYZ_C;
-                    return xyzc[type];
+                    return xyzc[(AxisDir)type];
                 }
 
                 return (type == ComponentType.B) ? this.B : double.NaN;
@@ -46,7 +46,7 @@ namespace BrileDor.Geometry.Tracing
                     // XYZ_C is copied out, changed and assigned back, because changing the value
                     // returned by the property would not reach the stored vector.
                     HVector xyzc = this.XYZ_C;
-                    xyzc[type] = value;
+                    xyzc[(AxisDir)type] = value;
                     this.XYZ_C = xyzc;
                 }
                 else if (type == ComponentType.B)

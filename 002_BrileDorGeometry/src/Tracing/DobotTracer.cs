@@ -1,6 +1,7 @@
 namespace BrileDor.Geometry.Tracing
 {
     using DataAccess;
+    using Geometry.MeshLib;
     using MathLib;
     using System;
     using System.Collections.Generic;
@@ -249,7 +250,7 @@ namespace BrileDor.Geometry.Tracing
 
         internal override IList<Tuple<HVector, HVector>> GetCheckpointAndRefDir(IList<Tuple<HVector, HVector>> pairsGivenInModelCoord = null)
         {
-            Plane X5PlaneBuccal = new Plane(this.RotationAxisInModel, default);
+            Plane X5PlaneBuccal = new Plane(this.RotationAxisInModel, default(Point3D));
             Dictionary<int, double> processedJ4Angle = new Dictionary<int, double>();
 
             for (int i = 0; i < this.segsGingiva.Count; i++)

@@ -272,7 +272,7 @@ namespace BrileDor.Geometry.Tracing
     }
     private double ClampHeadAngle(double angToClamp)
     {
-      return Utilities.Clamp(angToClamp, AngleLimit_B[0], AngleLimit_B[1]);
+      return BrileDor.MathLib.Utilities.Clamp(angToClamp, AngleLimit_B[0], AngleLimit_B[1]);
     }
     /// <summary>
     /// When a lock angle is set, it wins over the angle derived from the direction. The tool tilt
@@ -589,7 +589,7 @@ namespace BrileDor.Geometry.Tracing
     internal override string GetCodeForCheckpoints()
     {
       return GetCodeForValidSections(
-        new List<List<Tuple<HVector, HVector>>>[] { new List<Tuple<HVector, HVector>>(CheckpointInfo) }.ToList());
+        new List<Tuple<HVector, HVector>>[] { new List<Tuple<HVector, HVector>>(CheckpointInfo) }.ToList());
     }
     #endregion // Emulation [Laser on]
 

@@ -8,7 +8,7 @@ using BrileDor.Tools;
 using BrileDor.Geometry.MeshLib;
 using BrileDor.Geometry.DataAccess;
 using BrileDor.Geometry.CollisionDetection;
-using BaseGenerator;
+using static BrileDor.Geometry.BaseGenerator;
 
 namespace BrileDor.Geometry.Tracing
 {    /// <summary>
@@ -71,12 +71,12 @@ namespace BrileDor.Geometry.Tracing
         /// <summary>
         /// Location of the laser on the model
         /// </summary>
-        public override Vector PositionLaser { get => new Vector(WorkCoordinate.X, WorkCoordinate.Y, WorkCoordinate.Z, 1); }
+        public override Vector PositionLaser { get => new Vector(WorkCoordinate.X, WorkCoordinate.Y, WorkCoordinate.Z, 1); internal set => WorkCoordinate = value; }
 
         /// <summary>
         /// J4 rotation axis is reset, aside from the rotation axis, the plane is also reset
         /// </summary>
-        public override HVector RotationAxisJ4 { protected set { base.RotationAxisJ4 = value; PlaneFeedRetreat = new Plane(RotationAxisJ4); } }
+        public override HVector RotationAxisJ4 { protected set { base.RotationAxisJ4 = value; PlaneFeedRetreat = new Plane(RotationAxisJ4, default(Point3D)); } }
 
         /// <summary>
         /// The plane on which the feeding or retraction move is conducted
@@ -630,7 +630,7 @@ namespace BrileDor.Geometry.Tracing
             for (int i = 0; i < sectionsAll.Count(); i++) {
                 // The previous section's final J4 angle seeds the next section, so consecutive
                 // sections join without a turn. The first section gets NaN, which falls back to π.
-                if(ret.Count()>0 && ret.Last().Count>0) cmdPrevFinal = ret.Last().Last().Value.Command.W;
+                if(ret.Count()>0 && ret.Last().Count>0) cmdPrevFinal = ret.Last().Last.Value.Command.W;
                 ret.Add(ConvertRouteIntoCommandsAndAdjust_New(sectionsAll.ElementAt(i), cmdPrevFinal));
             }
             return ret;

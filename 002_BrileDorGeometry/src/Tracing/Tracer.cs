@@ -122,7 +122,8 @@ namespace BrileDor.Geometry.Tracing
         public static readonly double PrecisionInTranslation = 0.01;
         internal static readonly double DefaultAnglePrecision = 1.0;
         internal static readonly double RadiusOfInterest = 45;
-        internal enum LaserStyle { ONOFF, CONTINUOUS };
+        // The linear styles keep the laser on along the whole route, as CONTINUOUS does.
+        internal enum LaserStyle { ONOFF, CONTINUOUS, ON_OFF = ONOFF, XYLinear = CONTINUOUS, YXLinear = CONTINUOUS };
         protected HVector axisRotationJ4;
         public virtual HVector RotationAxisJ4
         {

@@ -3,7 +3,6 @@ namespace BrileDor.Geometry.BooleanOps
     using BrileDor.MathLib;
     using System.Collections.Generic;
     using System;
-    using BrileDor.MathLib.Util;
     using System.Runtime.CompilerServices;
     using MeshLib;
     using BrileDor.Geometry;

@@ -157,6 +157,11 @@ namespace BrileDor.Geometry.SurfaceCurve
             }
         }
 
+        public IPolyline2 GetCurve(NurbsCurve curve, int segmentCount)
+        {
+            throw new NotSupportedException();
+        }
+
         public IPolyline2 GetCurve(HVector source, HVector destination)
         {
             GetDistance(source, destination);

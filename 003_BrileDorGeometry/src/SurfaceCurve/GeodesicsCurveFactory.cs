@@ -608,13 +608,13 @@ namespace BrileDor.Geometry.SurfaceCurve
             for (byte i = 0; i < 3; i++)
             {
                 distSource[i] = (start - Model[index, i]).Length;
-                distFarthest[i] = Model.EdgeLength((uint)Model.IndexArray[index * 3 + i], (uint)Model.IndexArray[index * 3 + (i + 1) % 3]);
+                distFarthest[i] = Model.EdgeLength((uint)Model.IndexArray[(int)(index * 3 + i)], (uint)Model.IndexArray[(int)(index * 3 + (i + 1) % 3)]);
             }
             for (byte i = 0; i < 3; i++)
             {
                 // Each seed window spans the whole edge (b from 0 to the edge length) with sigma
                 // 0, and its Tou is the seed triangle itself.
-                Window newWindow = new Window(new WindowBoundary(0), new WindowBoundary(distFarthest[i]), distSource[i], distSource[(i + 1) % 3], 0, Model.IndexArray[index * 3 + i], Model.IndexArray[index * 3 + (i + 1) % 3], (int)index, 0);
+                Window newWindow = new Window(new WindowBoundary(0), new WindowBoundary(distFarthest[i]), distSource[i], distSource[(i + 1) % 3], 0, Model.IndexArray[(int)(index * 3 + i)], Model.IndexArray[(int)(index * 3 + (i + 1) % 3)], (int)index, 0);
                 AddToQueue(newWindow, NullCheckExisting);
             }
         }
@@ -694,9 +694,9 @@ namespace BrileDor.Geometry.SurfaceCurve
         internal Point2D DevelopTriangleForPropagate(uint triIndex, byte edge)
         {
             double[] e = new double[3];
-            e[0] = Model.EdgeLength((uint)Model.IndexArray[triIndex * 3 + edge], (uint)Model.IndexArray[triIndex * 3 + (edge + 1) % 3]);
-            e[1] = Model.EdgeLength((uint)Model.IndexArray[triIndex * 3 + (edge + 1) % 3], (uint)Model.IndexArray[triIndex * 3 + (edge + 2) % 3]);
-            e[2] = Model.EdgeLength((uint)Model.IndexArray[triIndex * 3 + (edge + 2) % 3], (uint)Model.IndexArray[triIndex * 3 + edge]);
+            e[0] = Model.EdgeLength((uint)Model.IndexArray[(int)(triIndex * 3 + edge)], (uint)Model.IndexArray[(int)(triIndex * 3 + (edge + 1) % 3)]);
+            e[1] = Model.EdgeLength((uint)Model.IndexArray[(int)(triIndex * 3 + (edge + 1) % 3)], (uint)Model.IndexArray[(int)(triIndex * 3 + (edge + 2) % 3)]);
+            e[2] = Model.EdgeLength((uint)Model.IndexArray[(int)(triIndex * 3 + (edge + 2) % 3)], (uint)Model.IndexArray[(int)(triIndex * 3 + edge)]);
             double x2 = 0.5 * (e[0] + (e[1] * e[1] - e[2] * e[2]) / e[0]);
             double y2 = -Math.Sqrt(e[1] * e[1] - x2 * x2);
             return new Point2D(x2, y2);
@@ -709,7 +709,7 @@ namespace BrileDor.Geometry.SurfaceCurve
         public Point2D GetTriangleCoordinate(uint tri, byte edge, HVector surfacePt)
         {
             double[] e = new double[3];
-            e[0] = Model.EdgeLength((uint)Model.IndexArray[tri * 3 + edge], (uint)Model.IndexArray[tri * 3 + (edge + 1) % 3]);
+            e[0] = Model.EdgeLength((uint)Model.IndexArray[(int)(tri * 3 + edge)], (uint)Model.IndexArray[(int)(tri * 3 + (edge + 1) % 3)]);
             e[1] = (surfacePt - Model[tri, (byte)((edge + 1) % 3)]).Length;
             e[2] = (surfacePt - Model[tri, edge]).Length;
             return GetV2ForBT(e);
@@ -1259,7 +1259,7 @@ namespace BrileDor.Geometry.SurfaceCurve
 
         internal Window GetWindow(uint triIndex, byte edge, double b)
         {
-            int vertexIdx0 = Model.IndexArray[triIndex * 3 + edge], vertexIdx1 = Model.IndexArray[triIndex * 3 + (edge + 1) % 3];
+            int vertexIdx0 = Model.IndexArray[(int)(triIndex * 3 + edge)], vertexIdx1 = Model.IndexArray[(int)(triIndex * 3 + (edge + 1) % 3)];
             if (windowOnTriangle.ContainsKey((int)triIndex))
             {
                 foreach (Window win in windowOnTriangle[(int)triIndex])
@@ -1289,9 +1289,9 @@ namespace BrileDor.Geometry.SurfaceCurve
         {
             //the three edges, in the ascending order,
             double[] e = new double[3];
-            e[0] = Model.EdgeLength((uint)Model.IndexArray[triIndex * 3 + edge], (uint)Model.IndexArray[triIndex * 3 + (edge + 1) % 3]);
-            e[1] = Model.EdgeLength((uint)Model.IndexArray[triIndex * 3 + (edge + 1) % 3], (uint)Model.IndexArray[triIndex * 3 + (edge + 2) % 3]);
-            e[2] = Model.EdgeLength((uint)Model.IndexArray[triIndex * 3 + (edge + 2) % 3], (uint)Model.IndexArray[triIndex * 3 + edge]);
+            e[0] = Model.EdgeLength((uint)Model.IndexArray[(int)(triIndex * 3 + edge)], (uint)Model.IndexArray[(int)(triIndex * 3 + (edge + 1) % 3)]);
+            e[1] = Model.EdgeLength((uint)Model.IndexArray[(int)(triIndex * 3 + (edge + 1) % 3)], (uint)Model.IndexArray[(int)(triIndex * 3 + (edge + 2) % 3)]);
+            e[2] = Model.EdgeLength((uint)Model.IndexArray[(int)(triIndex * 3 + (edge + 2) % 3)], (uint)Model.IndexArray[(int)(triIndex * 3 + edge)]);
 
             return GetV2ForBT(e);
         }

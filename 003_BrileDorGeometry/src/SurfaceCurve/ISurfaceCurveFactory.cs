@@ -1,7 +1,6 @@
 namespace BrileDor.Geometry.SurfaceCurve
 {
     using MeshLib;
-    using MathLib.Util;
     using Geometry;
     using MathLib;
     using System.Collections.Generic;

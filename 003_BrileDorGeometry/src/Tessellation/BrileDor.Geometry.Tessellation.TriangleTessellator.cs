@@ -332,8 +332,8 @@ public class TriangleTessellator : ITessellator
                 parms[i - 1].OnSamePos(parms[i - 2]) &&
                 parms[i % parms.Count].OnSamePos(parms[(i + 1) % parms.Count]))
             {
-                Utilities.Swap(parms, i - 2, i - 1);
-                Utilities.Swap(parms, i % parms.Count, (i + 1) % parms.Count);
+                MathLib.Utilities.Swap(parms, i - 2, i - 1);
+                MathLib.Utilities.Swap(parms, i % parms.Count, (i + 1) % parms.Count);
             }
         }
 

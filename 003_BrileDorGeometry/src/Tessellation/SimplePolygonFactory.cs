@@ -154,7 +154,7 @@ namespace BrileDor.Geometry.Tessellation{
                 var v0 = (this[i - 1] - point).Normal;
                 var v1 = (this[i % Count] - point).Normal;
                 var cross = v0.Cross(v1);
-                var arcSin = Math.Asin(Utilities.Clamp(cross.Dot(Normal) > 0 ?
+                var arcSin = Math.Asin(MathLib.Utilities.Clamp(cross.Dot(Normal) > 0 ?
                     cross.Length : -cross.Length, -1.0, 1.0));
                 if (v0.IncludedAngle(v1) > Math.PI / 2) {
                     if (arcSin > 0) {

@@ -375,11 +375,11 @@ namespace BrileDor.Geometry.TreeStructure
                     ++i;
                 else
                 {
-                    Utilities.Swap<int>(ref this.obbIndexArray[i], ref this.obbIndexArray[j]);
+                    MathLib.Utilities.Swap<int>(ref this.obbIndexArray[i], ref this.obbIndexArray[j]);
                     --j;
                 }
             }
-            Utilities.Swap<int>(ref this.obbIndexArray[j], ref this.obbIndexArray[start]);
+            MathLib.Utilities.Swap<int>(ref this.obbIndexArray[j], ref this.obbIndexArray[start]);
 
             // Stops once the element at mid is in its sorted place. Only the order around mid is
             // guaranteed.

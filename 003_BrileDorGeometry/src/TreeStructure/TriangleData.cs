@@ -1,7 +1,6 @@
 namespace BrileDor.Geometry.TreeStructure
 {
     using MathLib;
-    using MathLib.Util;
 
     /// <summary>
     /// Structure to represent per mesh triangle data

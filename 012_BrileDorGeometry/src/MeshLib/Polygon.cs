@@ -90,7 +90,7 @@ namespace BrileDor.Geometry.MeshLib
                 var cross = line1.Cross(line2);
                 // Clamping keeps Asin in its domain when rounding pushes the unit-vector cross
                 // product just past ±1.
-                var todot = Utilities.Clamp(cross.Dot(Nor), -1, 1);
+                var todot = MathLib.Utilities.Clamp(cross.Dot(Nor), -1, 1);
                 value += Math.Asin(todot);
             }
 

@@ -33,7 +33,7 @@ namespace BrileDor.Geometry.MeshLib
         /// </summary>
         /// <param name="data">The IEnumerable of HVectors</param>
         /// <param name="tolerance">The float tolerance</param>
-        public Polyline(IEnumerable<HVector> data, float tolerance)
+        public Polyline(IEnumerable<HVector> data, float tolerance = 0)
         {
             // VectorList gets the tolerance, and Tolerance and IsLooped later read it back as
             // MinGap. The handlers are attached before the first calculation, so every later edit
@@ -259,7 +259,7 @@ namespace BrileDor.Geometry.MeshLib
                     case "base64":
                         // The Base64 text holds the bytes produced by the (byte[]) conversion in
                         // GeneratePolylineElement.
-                        verts.Add(new HVector(Utilities.GetDoubles(Convert.FromBase64String(pt.InnerText))));
+                        verts.Add(new HVector(MathLib.Utilities.GetDoubles(Convert.FromBase64String(pt.InnerText))));
                         break;
                     case "ascii":
                     default:

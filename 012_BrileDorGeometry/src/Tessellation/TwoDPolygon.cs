@@ -442,12 +442,12 @@ namespace BrileDor.Geometry.Tessellation
 
             return balance *
                    (Math.Abs((GetPoint(reflex - 1) - GetPoint(reflex)).IncludedAngle(GetPoint(diagonal) - GetPoint(reflex)) -
-                             Utilities.halfpi) + Math.Abs((GetPoint(reflex + 1) - GetPoint(reflex)).IncludedAngle(
-                             GetPoint(diagonal) - GetPoint(reflex)) - Utilities.halfpi) +
+                             MathLib.Utilities.halfpi) + Math.Abs((GetPoint(reflex + 1) - GetPoint(reflex)).IncludedAngle(
+                             GetPoint(diagonal) - GetPoint(reflex)) - MathLib.Utilities.halfpi) +
                     Math.Abs((GetPoint(diagonal - 1) - GetPoint(diagonal)).IncludedAngle(GetPoint(reflex) - GetPoint(diagonal)) -
-                             Utilities.halfpi) +
+                             MathLib.Utilities.halfpi) +
                     Math.Abs((GetPoint(diagonal + 1) - GetPoint(diagonal)).IncludedAngle(GetPoint(reflex) - GetPoint(diagonal)) -
-                             Utilities.halfpi));
+                             MathLib.Utilities.halfpi));
         }
 
         /// <summary>
@@ -760,26 +760,26 @@ namespace BrileDor.Geometry.Tessellation
                 var vs = (this[i - 1] - pointOnPlane).Normal;
                 var ve = (this[i % Count] - pointOnPlane).Normal;
                 var cross = vs.Cross(ve);
-                var angle = Math.Asin(Utilities.Clamp(
+                var angle = Math.Asin(MathLib.Utilities.Clamp(
                     cross.Dot(new HVector(0, 0, 1)) > 0
                         ? cross.Length
                         : -cross.Length, -1, 1));
-                if (vs.IncludedAngle(ve) > Utilities.halfpi)
+                if (vs.IncludedAngle(ve) > MathLib.Utilities.halfpi)
                 {
                     if (angle > 0)
                     {
-                        angle += Utilities.halfpi;
+                        angle += MathLib.Utilities.halfpi;
                     }
                     else
                     {
-                        angle -= Utilities.halfpi;
+                        angle -= MathLib.Utilities.halfpi;
                     }
                 }
 
                 angles += angle;
             }
 
-            return Math.Abs(angles) > Math.Abs(angles - Utilities.twopi);
+            return Math.Abs(angles) > Math.Abs(angles - MathLib.Utilities.twopi);
         }
 
         /// <summary>

@@ -262,10 +262,8 @@ namespace BrileDor.Geometry.Utilities
                         {
                             byte rhs = GeoModel.GetOrderInTriangle((uint)GeoModel.IndexArray[(int)initIdx * 3 + endIdx], commonKey[i]);
                             byte lhs = GeoModel.GetOrderInTriangle((uint)GeoModel.IndexArray[(int)initIdx * 3 + (endIdx + 1) % 3], commonKey[i]);
-                            // Treats position 0 as 3, so a wrap such as 2->0 compares as 2->3. A
-                            // triangle whose order is 0->1 still counts as running forward.
-                            if (rhs == 0) { rhs = 3; }
-                            if (rhs < lhs)
+                            // Forward means lhs follows rhs in the candidate, wrap 2->0 included.
+                            if ((rhs + 1) % 3 == lhs)
                             {
                                 commonKey.Remove(commonKey[i]);
                                 i = 0;

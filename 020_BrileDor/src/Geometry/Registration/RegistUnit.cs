@@ -354,7 +354,7 @@ namespace BrileDor.Geometry.Registration
             await Task.Run(() =>
             {
                 // 實際進行對點檢測
-                uint maxtarget = (uint)((indStart + numToProcess < VerSetOri.NumOfPoints) ? (indStart + numToProcess) : VerSetOri.NumOfPoints);
+                uint maxtarget = (uint)((indStart + numToProcess < VerSetOri.NumOfPoints) ? (indStart + numToProcess) : (uint)VerSetOri.NumOfPoints);
                 for (uint i = indStart; i < maxtarget; i++)
                 {
                     HVector point2MeasuteToTar = RegistRTMatrix * VerSetOri[i];
@@ -530,11 +530,19 @@ namespace BrileDor.Geometry.Registration
         /// <summary>
         /// Asynchronous IterativeClosestPt.
         /// </summary>
-        internal async Task<XForm> IterativeClosestPt_async(double precisionUserDef = -1, int numIterationMaxUserDef = -1, bool flagAccelertion = false)
+        internal async Task<XForm> IterativeClosestPt_async(double precisionUserDef = -1, int numIterationMaxUserDef = -1, bool flagAccelertion = false, bool flagClearUpData = false)
         {
             await Task.Run(() =>
             {
                 IterativeClosestPt(precisionUserDef, numIterationMaxUserDef, flagAccelertion);
+                if (flagClearUpData)
+                {
+                    // Frees the pairs and the iteration history once the matrix is found.
+                    VerSetPair = null;
+                    listValIndicator = null;
+                    listMatrixRT = null;
+                    rcrdRotTransObjFunc = null;
+                }
             }
             );
 

@@ -1,0 +1,31 @@
+using devDept.Geometry;
+
+namespace FormDll
+{
+    /// <summary>
+    /// A path point with its tool normal and its turn angle about Z (radians).
+    /// </summary>
+    public class PointVectorAngle
+    {
+        public Point3D Pxyz;
+        public Vector3D Nxyz;
+        public double F4RotXYAngle;
+    }
+
+    /// <summary>
+    /// A control point with its index on the path.
+    /// </summary>
+    public class Point3DNdx
+    {
+        public Point3D Pxyz;
+        public int Ndx;
+    }
+
+    /// <summary>
+    /// One NC file name written in this session.
+    /// </summary>
+    public class FileNameCollection
+    {
+        public string FileName;
+    }
+}
