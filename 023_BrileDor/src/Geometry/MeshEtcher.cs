@@ -60,7 +60,7 @@ namespace BrileDor.Geometry
 				{
 					// A seed also needs an open edge (no neighbour across it), so outline distance
 					// only counts for border triangles.
-					if (Model.GetCommonEdge(Model.IndexArray[i * 3 + b], Model.IndexArray[i * 3 + (b + 1) % 3], i) == -1 && num2 < num)
+					if (Model.GetCommonEdge((uint)Model.IndexArray[i * 3 + b], (uint)Model.IndexArray[i * 3 + (b + 1) % 3], i) == -1 && num2 < num)
 					{
 						_ = 0.5 * (Model[(uint)i, b] + Model[(uint)i, (byte)((b + 1) % 3)]);
 						num = (float)num2;
@@ -77,7 +77,7 @@ namespace BrileDor.Geometry
 				uint num3 = queue.Dequeue();
 				for (byte b2 = 0; b2 < 3; b2++)
 				{
-					int num4 = Model.GetCommonEdge(Model.IndexArray[(int)num3 * 3 + b2], Model.IndexArray[(int)num3 * 3 + (b2 + 1) % 3], (int)num3);
+					int num4 = Model.GetCommonEdge((uint)Model.IndexArray[(int)num3 * 3 + b2], (uint)Model.IndexArray[(int)num3 * 3 + (b2 + 1) % 3], (int)num3);
 					if (num4 != -1)
 					{
 						// Distance grows by center-to-center steps; e.g. seed 0.2 plus a 1.5 step
@@ -107,7 +107,7 @@ namespace BrileDor.Geometry
 				float num = float.MaxValue;
 				for (byte b = 0; b < 3; b++)
 				{
-					int commonEdge = Model.GetCommonEdge(Model.IndexArray[i * 3 + b], Model.IndexArray[i * 3 + (b + 1) % 3], i);
+					int commonEdge = Model.GetCommonEdge((uint)Model.IndexArray[i * 3 + b], (uint)Model.IndexArray[i * 3 + (b + 1) % 3], i);
 					double length = new LineSeg(Model[(uint)i, b], Model[(uint)i, (byte)((b + 1) % 3)]).GetClosestConnection(Model.GetTriCenter((uint)i)).Length;
 					if (commonEdge == -1 && length < (double)num)
 					{
@@ -126,7 +126,7 @@ namespace BrileDor.Geometry
 				uint num2 = queue.Dequeue();
 				for (byte b2 = 0; b2 < 3; b2++)
 				{
-					int num3 = Model.GetCommonEdge(Model.IndexArray[(int)num2 * 3 + b2], Model.IndexArray[(int)num2 * 3 + (b2 + 1) % 3], (int)num2);
+					int num3 = Model.GetCommonEdge((uint)Model.IndexArray[(int)num2 * 3 + b2], (uint)Model.IndexArray[(int)num2 * 3 + (b2 + 1) % 3], (int)num2);
 					if (num3 != -1)
 					{
 						float num4 = flags[(int)num2] + (float)(Model.GetTriCenter(num2) - Model.GetTriCenter((uint)num3)).Length;
@@ -174,7 +174,7 @@ namespace BrileDor.Geometry
 				{
 					for (byte b = 0; b < 3; b++)
 					{
-						int commonEdge = Model.GetCommonEdge(Model.IndexArray[i * 3 + b], Model.IndexArray[i * 3 + (b + 1) % 3], i);
+						int commonEdge = Model.GetCommonEdge((uint)Model.IndexArray[i * 3 + b], (uint)Model.IndexArray[i * 3 + (b + 1) % 3], i);
 						if (commonEdge != -1 && flags[commonEdge] != coreValue)
 						{
 							queue.Enqueue((uint)commonEdge);
@@ -188,7 +188,7 @@ namespace BrileDor.Geometry
 				uint num = queue.Dequeue();
 				for (byte b2 = 0; b2 < 3; b2++)
 				{
-					int num2 = Model.GetCommonEdge(Model.IndexArray[(int)num * 3 + b2], Model.IndexArray[(int)num * 3 + (b2 + 1) % 3], (int)num);
+					int num2 = Model.GetCommonEdge((uint)Model.IndexArray[(int)num * 3 + b2], (uint)Model.IndexArray[(int)num * 3 + (b2 + 1) % 3], (int)num);
 					if (num2 != -1 && flags[num2] != coreValue)
 					{
 						float num3 = flags[(int)num] - (float)(Model.GetTriCenter(num) - Model.GetTriCenter((uint)num2)).Length;

@@ -230,8 +230,8 @@ namespace BrileDor.Geometry.Segment
 
 			for (byte i = 0; i < 3; ++i)
 			{
-				var v0 = (uint)Model.IndexArray[triIndex * 3 + i];
-				var v1 = (uint)Model.IndexArray[triIndex * 3 + (i + 1) % 3];
+				var v0 = (uint)Model.IndexArray[(int)triIndex * 3 + i];
+				var v1 = (uint)Model.IndexArray[(int)triIndex * 3 + (i + 1) % 3];
 				// int need : to denote if there isn't any neightbour
 				int neighbour = Model.GetCommonEdge(v0, v1, (int)triIndex);
 

@@ -7,22 +7,25 @@ using BrileDor.Tools.Commands;
 namespace BrileDor.Segmentation.Command
 {
     /// <summary>
-    /// Only writes the seed's name to the log; the project passed in is not kept.
+    /// Rebuilds the root of the seed's tooth and writes the seed's name to the log.
     /// </summary>
     public class RestoreCrownCmd : IMetaCommand2
     {
         public RestoreCrownCmd(ISegmentProj proj,Seed seed, ILog logger)
         {
             Logger = logger;
+            Project = proj;
             this.Seed = seed;
         }
         public ILog Logger { get; private set; }
         public Seed Seed { get; }
+        private ISegmentProj Project { get; }
         public string Name { get { return "RestoreCrown"; } }
         public void Execute(object parameter)
         {
             if (parameter == null)
             {
+                Project.RestoreRoot(Seed as ToothSeed);
                 Log();
                 return;
             }

@@ -30,8 +30,8 @@ namespace BrileDor.Segmentation.Converter
             }
             else
             {
-                // Clearing a choice drops back to SetSeed rather than keeping the old mode.
-                return (int)SegOpMode.SetSeed;
+                // Clearing a choice drops back to PointsSelection rather than keeping the old mode.
+                return (int)SegOpMode.PointsSelection;
             }
         }
     }

@@ -100,6 +100,10 @@ namespace BrileDor.Segmentation.Model
     public NurbsCurve Arch { get; private set; }
     public Plane OcclusalPlane { get; private set; }
     public IMesh Teeth { get; set; }
+    /// <summary>
+    /// Positions of the placed seeds, gums first; raised when a seed moves.
+    /// </summary>
+    public IList<HVector> SeedPos => Seeds.SelectMany(g => g.Children.Cast<Seed>().Prepend(g)).Where(s => s.Valid).Select(s => s.Pos).ToList();
     public IMesh ExportModel { get; set; }
     public IMesh MorphedGum
     {
@@ -569,7 +573,7 @@ namespace BrileDor.Segmentation.Model
           boundaryItem.Add(new Int32Element(TagBoundaryCode, Int32Element.ViableVR.IS, key));
           foreach (HVector pt in nurbs.DataPts)
           {
-            boundaryItem.Add(new DoubleElement(TagVectorValue, DoubleElement.ViableVR.FL, (double[])pt));
+            boundaryItem.Add(new DoubleElement(TagVectorValue, DoubleElement.ViableVR.FD, (double[])pt));
           }
           boundaryElement.AddItem(boundaryItem);
         }
@@ -591,8 +595,8 @@ namespace BrileDor.Segmentation.Model
     {
       return new List<Element>()
       {
-        new ByteElement(TagSeedName, ByteElement.ViableVR.US, seed.Name),
-        new DoubleElement(TagVectorValue, DoubleElement.ViableVR.FL, (double[])seed.Pos)
+        new ByteElement(TagSeedName, ByteElement.ViableVR.OB, seed.Name),
+        new DoubleElement(TagVectorValue, DoubleElement.ViableVR.FD, (double[])seed.Pos)
       };
     }
     /// <summary>
@@ -829,9 +833,9 @@ namespace BrileDor.Segmentation.Model
 
        for (uint i = 0; i < Plaster.NumOfTriangles; i++)
        {
-          int idx0 = Plaster.IndexArray[i * 3];
-          int idx1 = Plaster.IndexArray[i * 3 + 1];
-          int idx2 = Plaster.IndexArray[i * 3 + 2];
+          int idx0 = Plaster.IndexArray[(int)i * 3];
+          int idx1 = Plaster.IndexArray[(int)i * 3 + 1];
+          int idx2 = Plaster.IndexArray[(int)i * 3 + 2];
           // A triangle is kept if any one of its vertices is still flagged, so the cut edge keeps
           // a ring of triangles touching the teeth.
           if (flags[idx0] || flags[idx1] || flags[idx2])

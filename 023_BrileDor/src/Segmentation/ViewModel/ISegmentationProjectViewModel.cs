@@ -9,12 +9,12 @@ using BrileDor.Segmentation.Model;
 namespace BrileDor.Segmentation.ViewModel
 {
     /// <summary>
-    /// The order matters because OpModeConverter compares against these as integers, and SetSeed =
-    /// 0 is the fallback.
+    /// The order matters because OpModeConverter compares against these as integers, and
+    /// PointsSelection = 0 is the fallback.
     /// </summary>
     public enum SegOpMode
     {
-        SetSeed, BoundaryEdit, TrimModel
+        PointsSelection, BoundaryEdit, TrimModel
     }
     public interface ISegmentationProjectViewModel : IMainVM
     {

@@ -22,6 +22,7 @@ using BrileDor.Graphics.Model;
 using BrileDor.Graphics.ViewModel;
 using BrileDor.MathLib;
 using BrileDor.MathLib.Collection;
+using BrileDor.Segmentation.Command;
 using BrileDor.Segmentation.Converter;
 using BrileDor.Segmentation.DataAccess;
 using BrileDor.Segmentation.Model;
@@ -269,11 +270,20 @@ namespace BrileDor.Segmentation.ViewModel
             }
         }
         /// <summary>
-        /// Script entries that name no property fall through to this command, which does nothing
-        /// here.
+        /// Builds a project command from its logged name and argument, e.g. "RestoreCrownCmd|16".
+        /// Other names give the null command.
         /// </summary>
         public override IMetaCommand2 GetCommand(params object[] parameter)
         {
+            switch (parameter[0] as string)
+            {
+                case "GetGumCmd": return new GetGumCmd(Project as SegmentProj, Logger);
+                case "LoadGumCmd": return new LoadGumCmd(Project as SegmentProj, Logger);
+                case "LoadToothCmd": return new LoadToothCmd(Project, Logger);
+                case "LoadPlasterCmd": return new LoadPlasterCmd(Project, Logger);
+                case "SealModelCmd": return new SealModelCmd(Project, Logger);
+                case "RestoreCrownCmd": return new RestoreCrownCmd(Project, Project.GetSeed(Convert.ToByte(parameter[1] as string, 16)), Logger);
+            }
             return NullCommand.Default;
         }
         public void MoveToNextSeed()
@@ -354,7 +364,12 @@ namespace BrileDor.Segmentation.ViewModel
                 {
                     parm[i] = entry[i];
                 }
-                GetCommand(parm).Execute(null);
+                // Entries of the 3D view, such as boundary moves, are replayed by it.
+                var cmd = GetCommand(parm);
+                if (cmd == NullCommand.Default)
+                    ChildViewModel.RunScript(subEntry);
+                else
+                    cmd.Execute(null);
             }
         }
         private void ReadXFormSet(System.IO.StreamReader reader)
@@ -558,7 +573,7 @@ namespace BrileDor.Segmentation.ViewModel
                     {
                         foreach (var b in Project.Boundaries[boundSet])
                         {
-                            totalDist += b.GetLength();
+                            totalDist += b.GetLength(0, 1);
                             totalPts += b.DataPts.Count;
                         }
                     }
@@ -575,7 +590,7 @@ namespace BrileDor.Segmentation.ViewModel
                     if (!Project.IsKeyRelated(SelectedSeed.Name, boundSet)) continue;
                     foreach (var b in Project.Boundaries[boundSet])
                     {
-                        double curveDist = b.GetLength();
+                        double curveDist = b.GetLength(0, 1);
 
                         // Each curve keeps at least 4 nodes however short it is. Example: a 10 mm
                         // curve at 0.8 mm spacing gets Math.Round(12.5) = 12 nodes, since rounding
