@@ -23,6 +23,8 @@ using BrileDor.MathLib;
 using Xceed.Wpf.Toolkit;
 using Orthodontic_Archiving.Methods;
 using Polygon = System.Windows.Shapes.Polygon;
+using Line = System.Windows.Shapes.Line;
+using Point3D = System.Windows.Media.Media3D.Point3D;
 
 namespace Orthodontic_Archiving
 {

@@ -14,6 +14,7 @@ using Orthodontic_Archiving.Dialogs;
 using Orthodontic_Archiving.Methods;
 using BrileDor.Geometry.MeshLib;
 using Xceed.Wpf.Toolkit;
+using ProjectControl = Orthodontic_Archiving.Controls.Control_Project;
 using MessageBox = Xceed.Wpf.Toolkit.MessageBox;
 
 namespace Orthodontic_Archiving
@@ -82,6 +83,7 @@ namespace Orthodontic_Archiving
         private void loadLanguage()
         {
             CultureInfo curCulture = myData.CurrentCultureInfo;
+            SetLanguage(curCulture);
         }
 
         public void SetLanguage(CultureInfo culture)
@@ -152,6 +154,7 @@ namespace Orthodontic_Archiving
             if (result == true)
             {
                 ImportModel(dlg.UpLocation, dlg.DownLocation);
+                modelManager.NewProject(myData.OutputPath + "\\SHANG.XING", myData.OutputPath + "\\XIA.XING");
             }
         }
 

@@ -1,4 +1,3 @@
-using DentitionAligner;
 using HelixToolkit.Wpf;
 using ModelReadWrite;
 using Orthodontic_Archiving.Methods;
@@ -14,6 +13,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
 using BrileDor.Geometry.MeshLib;
 using BrileDor.MathLib;
+using Point3D = System.Windows.Media.Media3D.Point3D;
 
 namespace Orthodontic_Archiving
 {

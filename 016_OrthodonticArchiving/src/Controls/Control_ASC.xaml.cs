@@ -1,6 +1,5 @@
 using HelixToolkit.Wpf;
 using ModelReadWrite;
-using Orthodontic_Archiving.Windows;
 using System.Windows.Controls;
 using System.Windows;
 using System.ComponentModel;

@@ -1,5 +1,4 @@
 using HelixToolkit.Wpf;
-using Orthodontic_Archiving.Controls.Interface;
 using Orthodontic_Archiving.Models;
 using System;
 using System.Collections.Generic;

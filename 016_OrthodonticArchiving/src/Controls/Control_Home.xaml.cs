@@ -1,4 +1,3 @@
-using DentitionAligner;
 using MyMath;
 using System.Windows;
 using System.Windows.Controls;

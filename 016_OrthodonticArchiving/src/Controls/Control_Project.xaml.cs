@@ -1,4 +1,3 @@
-using DentitionAligner;
 using HelixToolkit.Wpf;
 using MyMath;
 using System;
@@ -13,11 +12,11 @@ using System.Windows.Media;
 using BrileDor.Geometry;
 using System.Windows.Media.Media3D;
 using BrileDor.MathLib;
+using Point3D = System.Windows.Media.Media3D.Point3D;
 using System.IO;
 using System.Windows.Controls;
 using System.Windows;
 using System.ComponentModel;
-using NLog.Fluent;
 
 namespace Orthodontic_Archiving.Controls
 {

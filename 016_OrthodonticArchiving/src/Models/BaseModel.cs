@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using HelixToolkit.Wpf;
-using static Orthodontic_Archiving.ViewModels.RecordViewModel;
-using WpfApp1.Converters;
 using MyGeometry;
 using Sphere = MyMath.Sphere;
 using Circle = MyMath.Circle;
