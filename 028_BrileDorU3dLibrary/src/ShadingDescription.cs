@@ -52,4 +52,13 @@ namespace BrileDor.U3dLibrary
             bitwriter.WriteU32(this.OriginalShadingId);
         }
     }
+
+    /// <summary>
+    /// Bits of ShadingAttributes that add per-vertex diffuse or specular colours.
+    /// </summary>
+    public enum LightingEquationType : uint
+    {
+        DIFFUSE = 1,
+        SPECULAR = 2
+    }
 }

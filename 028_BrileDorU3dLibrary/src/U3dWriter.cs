@@ -184,13 +184,19 @@ namespace BrileDor.U3dLibrary
         public void AddPointSet(string name, ModifierChain ddd)
         {
             if (!_meshList.ContainsKey(name))
+            {
                 _meshList.Add(name, ddd);
+                list.Add(ddd);
+            }
         }
 
         public void AddLineSet(string name, ModifierChain ddd)
         {
             if (!_meshList.ContainsKey(name))
+            {
                 _meshList.Add(name, ddd);
+                list.Add(ddd);
+            }
         }
 
         public MotionResource AddAnimateGroup(string groupName, string motionName)

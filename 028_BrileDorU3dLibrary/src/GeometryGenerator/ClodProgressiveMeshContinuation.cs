@@ -437,6 +437,17 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             }
         }
 
+        /// <summary>
+        /// Writes the header with an empty resolution range: the decoded positions are the base.
+        /// </summary>
+        public override void WriteContent(IBitStreamWrite bitWriter, Encoding encoding)
+        {
+            bitWriter.WriteText(Name, encoding);
+            bitWriter.WriteU32(ChainIndex);
+            bitWriter.WriteU32((uint)PosArray.Count);
+            bitWriter.WriteU32((uint)PosArray.Count);
+        }
+
         public static void WriteNewPositionInfo(IBitStreamWrite bitWriter, HVector posDiff, float posInverseQuant)
         {
             QuantizedVal3 vec = U3dWriter.QuantizeVector(posDiff, posInverseQuant);

@@ -18,7 +18,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         /// Parameterless form serves the write path: Declaration stays null until GetModifierChain
         /// builds one from the collected arrays.
         /// </summary>
-        public LineSetContinuation() : base(BlockTypes._CLODContinuationLineSet) { }
+        public LineSetContinuation() : base(Constants.LineSetContinuation) { }
         /// <summary>
         /// Read needs the chains to find the declaration by name, so the field is set before Read
         /// runs.
@@ -121,21 +121,21 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         /// </summary>
         void ReadLineDescription(IBitStreamRead read, UInt32 curPos) {
             //read position info
-            var posIndex = read.ReadCompressedU32((uint)CodecBitCounts.ResolutionSteps + (uint)(PosArray.Count > 0 ? PosArray.Count : 1));
+            var posIndex = read.ReadCompressedU32((uint)Context.StaticFull + (uint)(PosArray.Count > 0 ? PosArray.Count : 1));
             // An out-of-range index falls back to the origin instead of failing, so the first
             // position is decoded against (0,0,0).
             var lastPos = PosArray.Count > posIndex ? PosArray[(int)posIndex] : new HVector(0, 0, 0);
             PosArray.Add(ClodProgressiveMeshContinuation.ReadNewPositionInfo(read, lastPos, InverseQuantization.PosInverseQuant));
 
             //read normal info
-            var newNormalCnt = read.ReadCompressedU32((uint)CodecBitCounts.NewNormalCount);
+            var newNormalCnt = read.ReadCompressedU32((uint)Context.cNormlCnt);
             for (int i = 0; i < newNormalCnt; i++)
             {
                 var s = new QuantizedVal3(
-                                        read.ReadCompressedU8((uint)CodecBitCounts.NormalSignChannelBits),
-                                        read.ReadCompressedU32((uint)CodecBitCounts.NormalXChannelBits),
-                                        read.ReadCompressedU32((uint)CodecBitCounts.NormalYChannelBits),
-                                        read.ReadCompressedU32((uint)CodecBitCounts.NormalZChannelBits)
+                                        read.ReadCompressedU8((uint)Context.cDiffNormalSign),
+                                        read.ReadCompressedU32((uint)Context.cDiffNormalX),
+                                        read.ReadCompressedU32((uint)Context.cDiffNormalY),
+                                        read.ReadCompressedU32((uint)Context.cDiffNormalZ)
                                         );
                 // Normals are decoded against the origin, not the previous normal, so each one is
                 // stored whole.
@@ -143,7 +143,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             }
 
             //read new line info
-            var newLineCnt = read.ReadCompressedU32((uint)CodecBitCounts.NewPolygonCount);
+            var newLineCnt = read.ReadCompressedU32((uint)Context.cLineCnt);
             for (int i = 0; i < newLineCnt; i++)
             {
                 // Every line read here ends at the current resolution, so curPos is the end index
@@ -155,30 +155,30 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         void ReadNewLineInfo(IBitStreamRead read, uint curPos)
         {
             //read shading info
-            var shadingID = read.ReadCompressedU32((uint)CodecBitCounts.LineShaderIDs);
+            var shadingID = read.ReadCompressedU32((uint)Context.cShading);
             // Bounds check before indexing, since the ID comes straight from the stream.
             if (shadingID >= (uint)Declaration.ShadingDescriptions.Count) throw new FileLoadException("Invalid shading ID");
             var shading = Declaration.ShadingDescriptions[(int)shadingID];
             //read Line data
 
-            var posIdx = read.ReadCompressedU32((uint)CodecBitCounts.ResolutionSteps + curPos);
+            var posIdx = read.ReadCompressedU32((uint)Context.StaticFull + curPos);
             LineIdxArray.Add(new Tuple<uint, uint>(posIdx, curPos));
 
             // One pass per line end point: start first, then end.
             for (int i = 0; i < 2; i++)
             {
-                var curNorIdx = read.ReadCompressedU32((uint)CodecBitCounts.NormalIndex);
+                var curNorIdx = read.ReadCompressedU32((uint)Context.cNormlIdx);
                 // Colour fields only exist in the stream when the shading declares diffuse;
                 // skipping this check misaligns every later read.
                 if ((shading.ShadingAttributes & (uint)LightingEquationType.DIFFUSE) == (uint)LightingEquationType.DIFFUSE)
-                    if (read.ReadCompressedU8((uint)CodecBitCounts.NewDiffuse) == 0x0)
+                    if (read.ReadCompressedU8((uint)Context.cDiffDup) == 0x0)
                     {
                         var newDifCInfo = new QuantizedVal4(
-                            read.ReadCompressedU8((uint)CodecBitCounts.DiffuseColorSignBits)
-                            , read.ReadCompressedU32((uint)CodecBitCounts.ColorRedChannelBits)
-                            , read.ReadCompressedU32((uint)CodecBitCounts.ColorGreenChannelBits)
-                            , read.ReadCompressedU32((uint)CodecBitCounts.ColorBlueChannelBits)
-                            , read.ReadCompressedU32((uint)CodecBitCounts.ColorAlphaChannelBits)
+                            read.ReadCompressedU8((uint)Context.cDiffuseColorSign)
+                            , read.ReadCompressedU32((uint)Context.cColorDiffR)
+                            , read.ReadCompressedU32((uint)Context.cColorDiffG)
+                            , read.ReadCompressedU32((uint)Context.cColorDiffB)
+                            , read.ReadCompressedU32((uint)Context.cColorDiffA)
                             );
 
                         // Colours are deltas from the last decoded colour, starting from
@@ -187,14 +187,14 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
                         diffuseColorArray.Add(U3dReader.InvQuantizeFColorA(newDifCInfo, last, InverseQuantization.DiffuseColorInverseQuant));
                     }
                 if ((shading.ShadingAttributes & (uint)LightingEquationType.SPECULAR) == (uint)LightingEquationType.SPECULAR)
-                    if (read.ReadCompressedU8((uint)CodecBitCounts.NewSpecular) == 0x0)
+                    if (read.ReadCompressedU8((uint)Context.cSpecDup) == 0x0)
                     {
                         var newSpecCInfo = new QuantizedVal4(
-                            read.ReadCompressedU8((uint)CodecBitCounts.SpecularColorSignBits)
-                            , read.ReadCompressedU32((uint)CodecBitCounts.ColorRedChannelBits)
-                            , read.ReadCompressedU32((uint)CodecBitCounts.ColorGreenChannelBits)
-                            , read.ReadCompressedU32((uint)CodecBitCounts.ColorBlueChannelBits)
-                            , read.ReadCompressedU32((uint)CodecBitCounts.ColorAlphaChannelBits)
+                            read.ReadCompressedU8((uint)Context.cSpecularColorSign)
+                            , read.ReadCompressedU32((uint)Context.cColorDiffR)
+                            , read.ReadCompressedU32((uint)Context.cColorDiffG)
+                            , read.ReadCompressedU32((uint)Context.cColorDiffB)
+                            , read.ReadCompressedU32((uint)Context.cColorDiffA)
                             );
                         var last = specColorArray.Count > 0 ? specColorArray.Last() : new FColorA(0, 0, 0, 0);
                         specColorArray.Add(U3dReader.InvQuantizeFColorA(newSpecCInfo, last, InverseQuantization.SpecularColorInverseQuant));
@@ -202,14 +202,14 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
                 //read texture coordinate
                 for (int m = 0; m < shading.TexLayerCount; m++)
-                    if (read.ReadCompressedU8((uint)CodecBitCounts.NewTextureCoord) == 0x00)
+                    if (read.ReadCompressedU8((uint)Context.cTexCDup) == 0x00)
                     {
                         var texCInfo = new QuantizedVal4(
-                            read.ReadCompressedU8((uint)CodecBitCounts.TextureCoordSPBits)
-                            , read.ReadCompressedU32((uint)CodecBitCounts.TextureCoordUBits)
-                            , read.ReadCompressedU32((uint)CodecBitCounts.TextureCoordVBits)
-                            , read.ReadCompressedU32((uint)CodecBitCounts.TextureCoordWBits)
-                            , read.ReadCompressedU32((uint)CodecBitCounts.TextureCoordQBits)
+                            read.ReadCompressedU8((uint)Context.cTexCoordSign)
+                            , read.ReadCompressedU32((uint)Context.cTexCDiffU)
+                            , read.ReadCompressedU32((uint)Context.cTexCDiffV)
+                            , read.ReadCompressedU32((uint)Context.cTexCDiffS)
+                            , read.ReadCompressedU32((uint)Context.cTexCDiffT)
                             );
                         // Texture coordinates chain across all layers and line ends, each relative
                         // to the previous one added.
@@ -256,15 +256,15 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             // two points.
             if (curPos == 0)
             {
-                bitWriter.WriteCompressedU32((uint)CodecBitCounts.ResolutionSteps + (uint)CodecHints.Create, 0);
+                bitWriter.WriteCompressedU32((uint)Context.StaticFull + 1u, 0);
                 //position info
                 ClodProgressiveMeshContinuation.WriteNewPositionInfo(bitWriter, PosArray[(int)curPos], InverseQuantization.PosInverseQuant);
 
                 //normal info
-                bitWriter.WriteCompressedU32((uint)CodecBitCounts.NewNormalCount, 0);
+                bitWriter.WriteCompressedU32((uint)Context.cNormlCnt, 0);
 
                 //write new line info
-                bitWriter.WriteCompressedU32((uint)CodecBitCounts.NewPolygonCount, 0);
+                bitWriter.WriteCompressedU32((uint)Context.cLineCnt, 0);
                 return;
             }
 
@@ -272,7 +272,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
             // The position is always coded relative to the previous one, e.g. step 3 codes index 2
             // with context 3.
-            bitWriter.WriteCompressedU32((uint)CodecBitCounts.ResolutionSteps + curPos, lastPos);
+            bitWriter.WriteCompressedU32((uint)Context.StaticFull + curPos, lastPos);
 
             //write position info
             var lastPosition = PosArray[(int)lastPos];
@@ -287,24 +287,24 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             var newNormalCnt = NorArray.Count > 0 ? newLineCnt : 0;
 
             //write normal info
-            bitWriter.WriteCompressedU32((uint)CodecBitCounts.NewNormalCount, 2 * newNormalCnt);
+            bitWriter.WriteCompressedU32((uint)Context.cNormlCnt, 2 * newNormalCnt);
             for (int i = 0; i < newNormalCnt; i++)
             {
                 var normQ = U3dWriter.QuantizeVector(NorArray[(int)curPos * 2], InverseQuantization.NorInverseQuant);
                 //write normal information
-                bitWriter.WriteCompressedU8((uint)CodecBitCounts.NormalSignChannelBits, normQ.Signs);
-                bitWriter.WriteCompressedU32((uint)CodecBitCounts.NormalXChannelBits, normQ.DiffVal1);
-                bitWriter.WriteCompressedU32((uint)CodecBitCounts.NormalYChannelBits, normQ.DiffVal2);
-                bitWriter.WriteCompressedU32((uint)CodecBitCounts.NormalZChannelBits, normQ.DiffVal3);
+                bitWriter.WriteCompressedU8((uint)Context.cDiffNormalSign, normQ.Signs);
+                bitWriter.WriteCompressedU32((uint)Context.cDiffNormalX, normQ.DiffVal1);
+                bitWriter.WriteCompressedU32((uint)Context.cDiffNormalY, normQ.DiffVal2);
+                bitWriter.WriteCompressedU32((uint)Context.cDiffNormalZ, normQ.DiffVal3);
                 normQ = U3dWriter.QuantizeVector(NorArray[(int)curPos * 2 + 1], InverseQuantization.NorInverseQuant);
                 //write normal information
-                bitWriter.WriteCompressedU8((uint)CodecBitCounts.NormalSignChannelBits, normQ.Signs);
-                bitWriter.WriteCompressedU32((uint)CodecBitCounts.NormalXChannelBits, normQ.DiffVal1);
-                bitWriter.WriteCompressedU32((uint)CodecBitCounts.NormalYChannelBits, normQ.DiffVal2);
-                bitWriter.WriteCompressedU32((uint)CodecBitCounts.NormalZChannelBits, normQ.DiffVal3);
+                bitWriter.WriteCompressedU8((uint)Context.cDiffNormalSign, normQ.Signs);
+                bitWriter.WriteCompressedU32((uint)Context.cDiffNormalX, normQ.DiffVal1);
+                bitWriter.WriteCompressedU32((uint)Context.cDiffNormalY, normQ.DiffVal2);
+                bitWriter.WriteCompressedU32((uint)Context.cDiffNormalZ, normQ.DiffVal3);
             }
 
-            bitWriter.WriteCompressedU32((uint)CodecBitCounts.NewPolygonCount, newLineCnt);
+            bitWriter.WriteCompressedU32((uint)Context.cLineCnt, newLineCnt);
             for (int i = 0; i < newLineCnt; i++)
                 WriteNewLineInfo(bitWriter, newLines, i, curPos, newNormalCnt);
         }
@@ -316,16 +316,16 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         void WriteNewLineInfo(IBitStreamWrite bitWriter, IList<Tuple<UInt32, UInt32>> newLines, int newLineInfoNumber, UInt32 curPos, UInt32 newNormalCnt)
         {
             //write shading info
-            bitWriter.WriteCompressedU32((uint)CodecBitCounts.LineShaderIDs, 0);
+            bitWriter.WriteCompressedU32((uint)Context.cShading, 0);
             // The end point is implied by curPos; only the start index is written.
-            bitWriter.WriteCompressedU32((uint)CodecBitCounts.ResolutionSteps + curPos, newLines[newLineInfoNumber].Item1);//i_0
+            bitWriter.WriteCompressedU32((uint)Context.StaticFull + curPos, newLines[newLineInfoNumber].Item1);//i_0
             //write _Line description
             for (int i = 0; i < 2; i++)
             {
                 // Normal indices count within this step, e.g. line 1 uses 2 and 3; without normals
                 // both are 0.
                 var curNorIdx = newNormalCnt > 0 ? 2 * (uint)newLineInfoNumber + (uint)i : 0;
-                bitWriter.WriteCompressedU32((uint)CodecBitCounts.NormalIndex, curNorIdx);
+                bitWriter.WriteCompressedU32((uint)Context.cNormlIdx, curNorIdx);
             }
         }
 
@@ -363,7 +363,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
     /// <see cref="Document.writing_the_line_set_declaration"/>
     public class LineSetDeclaration : GeometryDeclatation
     {
-        public LineSetDeclaration() : base(BlockTypes.LineSetDeclaration) { }
+        public LineSetDeclaration() : base(Constants.LineSetDeclaration) { }
         public LineSetDeclaration(BitStreamRead read, Encoding encoding) : this() {
             Read(read, encoding);
         }

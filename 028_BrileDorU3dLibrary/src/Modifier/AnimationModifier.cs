@@ -16,7 +16,7 @@ namespace BrileDor.U3dLibrary.Modifier
         /// </summary>
         /// <param name="reader">The reader.</param>
         /// <param name="encoding">The encoding.</param>
-        public AnimationModifier(IBitStreamRead reader, Encoding encoding) : base(Tags.AnimationModifierChainBlock)
+        public AnimationModifier(IBitStreamRead reader, Encoding encoding) : base(Constants.AnimationModifier)
         {
             // The block content is read in the constructor, so the reader must be at the start of
             // this block's content.
@@ -27,7 +27,7 @@ namespace BrileDor.U3dLibrary.Modifier
         /// Initializes a new instance of the <see cref="AnimationModifier"/> class.
         /// </summary>
         /// <param name="name">The name.</param>
-        public AnimationModifier(string name) : base(Tags.AnimationModifierChainBlock)
+        public AnimationModifier(string name) : base(Constants.AnimationModifier)
         {
             Name = name;
         }

@@ -31,6 +31,13 @@ namespace BrileDor.U3dLibrary.Modifier
                     QuantizedBoneWeight.Add(reader.ReadCompressedU32(258));
                 }
             }
+
+            internal void Write(IBitStreamWrite writer)
+            {
+                writer.WriteCompressedU32(Context.cBoneWeightCnt, BoneWeightCount);
+                foreach (var index in BoneIndex) writer.WriteCompressedU32(Context.cBoneIdx, index);
+                foreach (var weight in QuantizedBoneWeight) writer.WriteCompressedU32(Context.cQntBoneWeight, weight);
+            }
         }
 
         /// <summary>
@@ -66,6 +73,16 @@ namespace BrileDor.U3dLibrary.Modifier
                 positionBoneWeight.Read(reader);
                 PositionBoneWeightList.Add(positionBoneWeight);
             }
+        }
+
+        public override void WriteContent(IBitStreamWrite bitWriter, Encoding encoding)
+        {
+            bitWriter.WriteText(Name, encoding);
+            bitWriter.WriteU32(ChainIndex);
+            bitWriter.WriteU32(Attributes);
+            bitWriter.WriteF32(BoneWeightInvereQuant);
+            bitWriter.WriteU32((uint)PositionBoneWeightList.Count);
+            foreach (var weight in PositionBoneWeightList) weight.Write(bitWriter);
         }
     }
 }

@@ -206,5 +206,32 @@ namespace BrileDor.U3dLibrary.Modifier
         {
             GlyphCommandList.Add(command);
         }
+
+        static readonly System.Type[] CommandTypes =
+        {
+            typeof(StartGlyphStringCommand), typeof(StartGlyphCommand), typeof(StartPathCommand), typeof(MoveToCommand),
+            typeof(LineToCommand), typeof(CurveToCommand), typeof(EndPathCommand), typeof(EndGlyphCommand), typeof(EndGlyphStringCommand)
+        };
+
+        /// <summary>
+        /// Writes each command's type code and coordinates in the order Read takes them.
+        /// </summary>
+        public override void WriteContent(IBitStreamWrite bitWriter, Encoding encoding)
+        {
+            bitWriter.WriteText(Name, encoding);
+            bitWriter.WriteU32(ChainIndex);
+            bitWriter.WriteU32(Attributes);
+            bitWriter.WriteU32((uint)GlyphCommandList.Count);
+            foreach (var cmd in GlyphCommandList)
+            {
+                bitWriter.WriteU32((uint)System.Array.IndexOf(CommandTypes, cmd.GetType()));
+                var values = cmd is MoveToCommand m ? new[] { m.MoveToX, m.MoveToY }
+                    : cmd is LineToCommand l ? new[] { l.LineToX, l.LineToY }
+                    : cmd is CurveToCommand c ? new[] { c.Ctrl1X, c.Ctrl1Y, c.Ctrl2X, c.Ctrl2Y, c.EndPtX, c.EndPtY }
+                    : cmd is EndGlyphCommand e ? new[] { e.OffsetX, e.OffsetY } : new float[0];
+                foreach (var v in values) bitWriter.WriteF32(v);
+            }
+            for (uint i = 0; i < 16; ++i) bitWriter.WriteF32((float)Transform[i % 4, i / 4]);
+        }
     }
 }

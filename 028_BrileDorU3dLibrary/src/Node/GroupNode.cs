@@ -18,7 +18,7 @@ namespace BrileDor.U3dLibrary.Node
         /// Initializes a new instance of the <see cref="GroupNode"/> class.
         /// </summary>
         public GroupNode(IBitStreamRead reader, Encoding encoding)
-            : base(Tags.GroupNodeBlock)
+            : base(Constants.GroupNode)
         {
             // Name is set before Read, so it is empty rather than null if Read fails before it
             // assigns the name.
@@ -41,7 +41,7 @@ namespace BrileDor.U3dLibrary.Node
         /// </summary>
         /// <param name="name">The name.</param>
         public GroupNode(string name)
-            : base(Tags.GroupNodeBlock)
+            : base(Constants.GroupNode)
         {
             Name = name;
         }

@@ -14,7 +14,7 @@ namespace BrileDor.U3dLibrary.Node
         /// </summary>
         /// <param name="reader">The reader.</param>
         /// <param name="encoding">The encoding.</param>
-        public LightNode(IBitStreamRead reader, Encoding encoding) : base(Tags.LightNodeBlock)
+        public LightNode(IBitStreamRead reader, Encoding encoding) : base(Constants.LightNode)
         {
             // The GroupNode constructor used does not set Name; Read fills it from the stream.
             Read(reader, encoding);
@@ -24,7 +24,7 @@ namespace BrileDor.U3dLibrary.Node
         /// LightNode
         /// </summary>
         /// <param name="name">The name.</param>
-        public LightNode(string name) : base(Tags.LightNodeBlock)
+        public LightNode(string name) : base(Constants.LightNode)
         {
             Name = name;
             // One default parent with an empty name is added here, so AddAtLeastOneParent adds no

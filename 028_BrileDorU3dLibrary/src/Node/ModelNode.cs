@@ -12,7 +12,7 @@ namespace BrileDor.U3dLibrary.Node
         /// </summary>
         /// <param name="reader">The reader.</param>
         /// <param name="encoding">The encoding.</param>
-        public ModelNode(IBitStreamRead reader, Encoding encoding) : base(Tags.ModelNodeBlock)
+        public ModelNode(IBitStreamRead reader, Encoding encoding) : base(Constants.ModelNode)
         {
             Read(reader, encoding);
         }
@@ -23,7 +23,7 @@ namespace BrileDor.U3dLibrary.Node
         /// <param name="name">The name.</param>
         /// <param name="parentGroup">The parent group.</param>
         /// <param name="resourceName">Name of the resource.</param>
-        public ModelNode(string name, string parentGroup, string resourceName) : base(Tags.ModelNodeBlock)
+        public ModelNode(string name, string parentGroup, string resourceName) : base(Constants.ModelNode)
         {
             Name = name;
             // The parent is named by parentGroup and given a default transform.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using BrileDor.U3dLibrary.IO;
 using BrileDor.MathLib;
-using BrileDor.MeshLib.Base;
 
 namespace BrileDor.U3dLibrary.Node
 {
@@ -96,7 +95,7 @@ namespace BrileDor.U3dLibrary.Node
         /// </summary>
         /// <param name="reader">The reader.</param>
         /// <param name="encoding">The encoding.</param>
-        public ViewNode(IBitStreamRead reader, Encoding encoding) : base(Tags.ViewNodeBlock)
+        public ViewNode(IBitStreamRead reader, Encoding encoding) : base(Constants.ViewNode)
         {
             // The constructor that takes a tag only sets Name to empty, and Read then fills it.
             Read(reader, encoding);
@@ -106,7 +105,7 @@ namespace BrileDor.U3dLibrary.Node
         /// Initializes a new instance of the <see cref="ViewNode"/> class.
         /// </summary>
         /// <param name="name">The name.</param>
-        public ViewNode(string name) : base(Tags.ViewNodeBlock)
+        public ViewNode(string name) : base(Constants.ViewNode)
         {
             Name = name;
             // One default parent is added so the node has a parent when written.

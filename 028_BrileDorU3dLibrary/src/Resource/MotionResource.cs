@@ -16,7 +16,7 @@ namespace BrileDor.U3dLibrary.Resource
         /// <param name="reader">The reader.</param>
         /// <param name="encoding">The encoding.</param>
         public MotionResource(IBitStreamRead reader, Encoding encoding)
-            : base(Tags.MotionResourceBlock)
+            : base(Constants.MotionResource)
         {
             // Fields are read straight from the stream in the order the block stores them, so the
             // reader must be at the start of this block's content.
@@ -28,7 +28,7 @@ namespace BrileDor.U3dLibrary.Resource
         /// </summary>
         /// <param name="name">The name.</param>
         public MotionResource(string name)
-            : base(Tags.MotionResourceBlock)
+            : base(Constants.MotionResource)
         {
             Name = name;
         }

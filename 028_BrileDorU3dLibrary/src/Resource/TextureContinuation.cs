@@ -9,7 +9,7 @@ namespace BrileDor.U3dLibrary.Resource
         /// <summary>
         /// Initializes a new instance of the <see cref="TextureContinuation"/> class.
         /// </summary>
-        public TextureContinuation(IBitStreamRead reader, Encoding encoding) : base(Tags.TextureContinuationBlock)
+        public TextureContinuation(IBitStreamRead reader, Encoding encoding) : base(Constants.TextureContinuation)
         {
             // Only a read constructor exists, so this type is built from stream data only.
             Read(reader, encoding);

@@ -12,7 +12,7 @@ namespace BrileDor.U3dLibrary.Resource
         /// </summary>
         /// <param name="reader">The reader.</param>
         /// <param name="encoding">The encoding.</param>
-        public TextureDeclaration(IBitStreamRead reader, Encoding encoding) : base(Tags.TextureDeclarationBlock)
+        public TextureDeclaration(IBitStreamRead reader, Encoding encoding) : base(Constants.TextureDeclaration)
         {
             // The block content is parsed at once, so the reader must be at the start of this
             // block's content.

@@ -16,7 +16,7 @@ namespace BrileDor.U3dLibrary.Resource
         /// </summary>
         /// <param name="reader">The reader.</param>
         /// <param name="encoding">The encoding.</param>
-        public ViewResource(IBitStreamRead reader, Encoding encoding) :  base(Tags.ViewResourceBlock)
+        public ViewResource(IBitStreamRead reader, Encoding encoding) :  base(Constants.ViewResource)
         {
             // Passes are added to the existing list, so reading twice into one instance would
             // double them.
@@ -27,7 +27,7 @@ namespace BrileDor.U3dLibrary.Resource
         /// Initializes a new instance of the <see cref="ViewResource"/> class.
         /// </summary>
         /// <param name="name">The name.</param>
-        public ViewResource(string name) : base(Tags.ViewResourceBlock)
+        public ViewResource(string name) : base(Constants.ViewResource)
         {
             Name = name;
         }
