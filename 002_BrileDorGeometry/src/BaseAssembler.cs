@@ -100,7 +100,7 @@ namespace BrileDor.Geometry
 
 
         private void RetrieveStructureUnitInBatch( int seed, double ratioTrimmingOff ) {
-            System.Threading.Thread.CurrentThread.Name = string.Format( "Seed{0:00}", seed );
+            if( System.Threading.Thread.CurrentThread.Name == null ) System.Threading.Thread.CurrentThread.Name = string.Format( "Seed{0:00}", seed );
             int index  = 0,
                 offset = 0;
             // Each batch visits every RetrievalNumBatch-th key, starting at its seed. With 3
