@@ -4,7 +4,7 @@ using System.ComponentModel;
 namespace BrileDor.Tools
 {
     /// <summary>
-    /// Base of the model classes: raises property changes and is disposed by its owner.
+    /// Base of the model and view model classes: raises property changes and is disposed by its owner.
     /// </summary>
     public class CommonBase : INotifyPropertyChanged, IDisposable
     {

@@ -10,7 +10,7 @@ using System.Windows.Media.Media3D;
 namespace HelixToolkit.Wpf
 {
     [ContentProperty("Children")]
-    public partial class HelixViewport3D : Border
+    public class HelixViewport3D : Border
     {
         public static readonly RoutedEvent CameraChangedEvent = EventManager.RegisterRoutedEvent("CameraChanged", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(HelixViewport3D));
 

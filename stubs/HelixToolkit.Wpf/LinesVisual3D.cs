@@ -36,7 +36,7 @@ namespace HelixToolkit.Wpf
             {
                 var dir = points[i + 1] - points[i];
                 if (dir.Length > 0)
-                    builder.AddCone(points[i], dir, Thickness / 2, Thickness / 2, dir.Length, false, false, 4);
+                    builder.AddCone(points[i], dir, Thickness / 2, Thickness / 2, dir.Length, 4);
             }
             model.Geometry = builder.ToMesh(true);
             model.Material = model.BackMaterial = new EmissiveMaterial(new SolidColorBrush(Color));

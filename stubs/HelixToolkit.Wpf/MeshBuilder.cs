@@ -1,4 +1,4 @@
-// Stand-in for HelixToolkit.Wpf MeshBuilder: builds triangle meshes (sphere, frustum, arrow).
+// Stand-in for HelixToolkit.Wpf MeshBuilder: builds triangle meshes (sphere, frustum).
 using System;
 using System.Windows;
 using System.Windows.Media;
@@ -43,8 +43,8 @@ namespace HelixToolkit.Wpf
             AddGrid(start, phiDiv + 1, thetaDiv + 1);
         }
 
-        /// <summary>Frustum from origin along direction with the given radii, closed by caps.</summary>
-        public void AddCone(Point3D origin, Vector3D direction, double baseRadius, double topRadius, double height, bool baseCap, bool topCap, int thetaDiv)
+        /// <summary>Open frustum from origin along direction with the given radii.</summary>
+        public void AddCone(Point3D origin, Vector3D direction, double baseRadius, double topRadius, double height, int thetaDiv)
         {
             if (height <= 0) return;
             direction.Normalize();
@@ -64,37 +64,6 @@ namespace HelixToolkit.Wpf
                     AddVertex(i == 0 ? origin + baseRadius * r : top + topRadius * r, n, new Point((double)j / thetaDiv, i));
                 }
             AddGrid(start, 2, thetaDiv + 1);
-            if (baseCap) AddDisc(origin, -direction, u, v, baseRadius, thetaDiv);
-            if (topCap) AddDisc(top, direction, u, v, topRadius, thetaDiv);
-        }
-
-        /// <summary>Arrow from p1 to p2: a shaft of the given diameter and a head twice as wide.</summary>
-        public void AddArrow(Point3D p1, Point3D p2, double diameter, double headLength = 3, int thetaDiv = 18)
-        {
-            var dir = p2 - p1;
-            double length = dir.Length, head = Math.Min(diameter * headLength, length);
-            if (length <= 0) return;
-            AddCone(p1, dir, diameter / 2, diameter / 2, length - head, true, false, thetaDiv);
-            dir.Normalize();
-            AddCone(p1 + (length - head) * dir, dir, diameter, 0, head, true, false, thetaDiv);
-        }
-
-        private void AddDisc(Point3D center, Vector3D normal, Vector3D u, Vector3D v, double radius, int thetaDiv)
-        {
-            if (radius <= 0) return;
-            int c = Positions.Count;
-            AddVertex(center, normal, new Point(0.5, 0.5));
-            for (int j = 0; j < thetaDiv; j++)
-            {
-                double t = 2 * Math.PI * j / thetaDiv;
-                AddVertex(center + radius * (Math.Cos(t) * u + Math.Sin(t) * v), normal, new Point(0.5 + 0.5 * Math.Cos(t), 0.5 + 0.5 * Math.Sin(t)));
-            }
-            bool flip = Vector3D.DotProduct(Vector3D.CrossProduct(u, v), normal) < 0;
-            for (int j = 0; j < thetaDiv; j++)
-            {
-                int a = c + 1 + j, b = c + 1 + (j + 1) % thetaDiv;
-                AddTriangleIndices(c, flip ? b : a, flip ? a : b);
-            }
         }
 
         /// <summary>Two triangles for each cell of a rows x columns vertex grid starting at start.</summary>

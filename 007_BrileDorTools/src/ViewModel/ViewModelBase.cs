@@ -1,5 +1,3 @@
-using System;
-using System.ComponentModel;
 using System.Drawing;
 using System.Windows;
 using System.Windows.Media;
@@ -9,15 +7,8 @@ using BrileDor.Tools.Commands;
 
 namespace BrileDor.Tools.ViewModel
 {
-    public class ViewModelBase : IViewModel
+    public class ViewModelBase : CommonBase, IViewModel
     {
-        public event PropertyChangedEventHandler PropertyChanged;
-
-        protected void NotifyPropertyChanged(string propertyName)
-        {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-        }
-
         public virtual IMetaCommand2 GetCommand(params object[] parameter)
         {
             return NullCommand.Default;
@@ -39,16 +30,6 @@ namespace BrileDor.Tools.ViewModel
             var stream = new System.IO.MemoryStream();
             encoder.Save(stream);
             return new Bitmap(stream);
-        }
-
-        public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        protected virtual void Dispose(bool disposing)
-        {
         }
     }
 }

@@ -135,9 +135,6 @@ namespace BrileDor.U3dLibrary.FileStructure
 		/// Throws on an empty list because the first element is inspected; chain type becomes 1
 		/// only for mesh, line set or point set declarations.
 		/// </summary>
-		public static ModifierChain GenChain(string name, params U3dBlock[] declarations)
-			=> GenChain(name, (IList<U3dBlock>)declarations);
-
 		public static ModifierChain GenChain(string name, IList<U3dBlock> declarationList)
 		{
 			var chain = new ModifierChain(name);
@@ -156,6 +153,9 @@ namespace BrileDor.U3dLibrary.FileStructure
 
 			return chain;
 		}
+
+		public static ModifierChain GenChain(string name, params U3dBlock[] declarations)
+			=> GenChain(name, (IList<U3dBlock>)declarations);
 
 	}
 }

@@ -28,6 +28,7 @@ namespace BrileDor.Tests.MathLib
             Assert.Equal(0.5, u, 1);
             var loop = NurbsCurve.ApproximateLoop(12, Enumerable.Range(0, 36).Select(i => new Point3D(5 * Math.Cos(i * Math.PI / 18), 5 * Math.Sin(i * Math.PI / 18), 0)).ToList(), 0.001);
             Assert.Equal(10 * Math.PI, loop.GetLength(0, 1), 1);
+            Assert.True((loop.GetPoint(0) - loop.GetPoint(1)).Length < 1e-6);
 
             var through = new NurbsCurve(4, Arc(7));
             Assert.True((through.GetPoint(1) - (Point3D)Arc(7)[6]).Length < 1e-6);
@@ -134,7 +135,7 @@ namespace BrileDor.Tests.MathLib
             var box = new BoundingBox(pts);
             Assert.True(box.Contains(new HVector(2, 2, 2, 1)));
             Assert.False(box.Contains(new HVector(6, 2, 2, 1)));
-            Assert.True(box[7].LooselyEquals(new HVector(5, 5, 2, 1), 1e-12));
+            Assert.True(box.get_Corner(7).LooselyEquals(new HVector(5, 5, 2, 1), 1e-12));
             Assert.True(box.Union(new BoundingBox(new HVector(10, 10, 10, 1))).Contains(new HVector(8, 8, 8, 1)));
         }
 

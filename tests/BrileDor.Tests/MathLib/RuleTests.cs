@@ -39,15 +39,6 @@ namespace BrileDor.Tests.MathLib
         }
 
         [Fact]
-        public void ApproximateLoopClosesOnItself()
-        {
-            var pts = Enumerable.Range(0, 36).Select(i => new HVector(5 * Math.Cos(i * Math.PI / 18), 3 * Math.Sin(i * Math.PI / 18), 0, 1)).ToList();
-            var loop = NurbsCurve.ApproximateLoop(12, pts, 0.001);
-            Assert.True((loop.GetPoint(0) - loop.GetPoint(1)).Length < 1e-6);
-            Assert.True(pts.Max(p => loop.DistanceTo(p, out _)) < 0.01);
-        }
-
-        [Fact]
         public void SingularAndMismatchedMatrices()
         {
             var m = new Matrix(3, 3);

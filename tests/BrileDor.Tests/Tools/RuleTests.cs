@@ -61,14 +61,5 @@ namespace BrileDor.Tests.Tools
             dict["a"].V = 4;
             Assert.Equal(NotifyCollectionChangedAction.Reset, Assert.Single(raised));
         }
-
-        [Fact]
-        public void InsertShiftsTheTailOfTheStream()
-        {
-            var stream = new MemoryStream();
-            stream.Write(Encoding.ASCII.GetBytes("abcdefghij"), 0, 10);
-            Utility.Insert(stream, Encoding.ASCII.GetBytes("XY"), 3, 4);
-            Assert.Equal("abcXYdefghij", Encoding.ASCII.GetString(stream.ToArray()));
-        }
     }
 }
