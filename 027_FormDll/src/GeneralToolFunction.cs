@@ -44,10 +44,10 @@ namespace FormDll
             return i > Start ? double.Parse(S.Substring(Start, i - Start), CultureInfo.InvariantCulture) : 0;
         }
 
-        /// <summary>Formats one NC word, e.g. "A" and 370 give "A370.000"; Style 1 gives whole numbers.</summary>
+        /// <summary>Formats one NC word, e.g. "A" and 370 give "A370.000".</summary>
         public void PrNumToString(int Style, out string Result, string Word, double Value)
         {
-            Result = Word + Value.ToString(Style == 1 ? "0" : "0.000", CultureInfo.InvariantCulture);
+            Result = Word + Value.ToString("0.000", CultureInfo.InvariantCulture);
         }
     }
 }

@@ -17,8 +17,6 @@ namespace FormDll
     /// </summary>
     public class Point3DNdx
     {
-        public Point3D Pxyz;
-        public int Ndx;
     }
 
     /// <summary>
@@ -26,6 +24,5 @@ namespace FormDll
     /// </summary>
     public class FileNameCollection
     {
-        public string FileName;
     }
 }

@@ -23,7 +23,6 @@ namespace devDept.Eyeshot
 
     public class Model : Control, ISupportInitialize
     {
-        public bool Licensed { get; private set; }
         public ProgressBar ProgressBar { get; set; }
         public List<Viewport> Viewports { get; } = new List<Viewport>();
         public Viewport ActiveViewport => Viewports.Count > 0 ? Viewports[0] : null;
@@ -37,7 +36,7 @@ namespace devDept.Eyeshot
         int frame;
         public void BeginInit() { }
         public void EndInit() { }
-        public void Unlock(string serialNumber) { Licensed = false; }
+        public void Unlock(string serialNumber) { }
         public void DoWork(Translators.ReadSTL work) => work.DoWork();
         public void SetView(viewType view) { }
         public void SetView(viewType view, bool zoomFit, bool animate) { }

@@ -122,8 +122,8 @@ namespace BrileDor.Geometry.Tracing
         public static readonly double PrecisionInTranslation = 0.01;
         internal static readonly double DefaultAnglePrecision = 1.0;
         internal static readonly double RadiusOfInterest = 45;
-        // The linear styles keep the laser on along the whole route, as CONTINUOUS does.
-        internal enum LaserStyle { ONOFF, CONTINUOUS, ON_OFF = ONOFF, XYLinear = CONTINUOUS, YXLinear = CONTINUOUS };
+        // The linear style keeps the laser on along the whole route, as CONTINUOUS does.
+        internal enum LaserStyle { ONOFF, CONTINUOUS, ON_OFF = ONOFF, XYLinear = CONTINUOUS };
         protected HVector axisRotationJ4;
         public virtual HVector RotationAxisJ4
         {

@@ -202,7 +202,7 @@ namespace BrileDor.Geometry.SurfaceCurve
 
             // The estimate pass runs from the destination, so the lowerBoundLookup built
             // afterwards holds, for each triangle, the smallest window distance measured from the
-            // destination. The lookup of an earlier call must not steer this pass.
+            // destination.
             lowerBoundLookup.Clear();
             UpperBound = GetTighterUpperEst();
 

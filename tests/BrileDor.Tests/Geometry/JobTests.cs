@@ -22,6 +22,14 @@ namespace BrileDor.Tests.Geometry
 
         internal static string Temp(string ext) => Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ext);
 
+        /// <summary>An ellipsoid saved and loaded back, so that its vertices are welded.</summary>
+        internal static IMesh Ellipsoid(int res, double a, double b, double c)
+        {
+            var path = Temp(".stl");
+            MeshFactory.MakeSphere(res, a, b, c).Save(path, "e");
+            return MeshFactory.MakeMesh(path, 1e-4f);
+        }
+
         internal static void AssertClosed(IMesh m, double volume, int digits = 5)
         {
             Assert.Equal(0, new MeshDiagnosis(m).GetNumOfBadEdges());
@@ -188,10 +196,7 @@ namespace BrileDor.Tests.Geometry
             Assert.Equal(24, q.SurfaceArea(), 5);
             Assert.Equal(8, q.Volumn(), 5);
             Assert.InRange(q.GetAvgEdgeLength(), 2, 2 * Math.Sqrt(2));
-            var s = MeshFactory.MakeSphere(40, 5, 5, 5);
-            var path = Temp(".stl");
-            s.Save(path, "s");
-            s = MeshFactory.MakeMesh(path, 1e-4f);
+            var s = Ellipsoid(40, 5, 5, 5);
             var sq = new TriSetQuery(s);
             uint v = (uint)s.IndexArray[300];
             sq.GetCurvature(v, out double k1, out double k2);
@@ -241,9 +246,7 @@ namespace BrileDor.Tests.Geometry
         [Fact]
         public void SimplifiesSphereKeepingItClosed()
         {
-            var path = Temp(".stl");
-            MeshFactory.MakeSphere(30, 10, 10, 10).Save(path, "s");
-            var sphere = MeshFactory.MakeMesh(path, 1e-4f);
+            var sphere = Ellipsoid(30, 10, 10, 10);
             AssertClosed(sphere, new TriSetQuery(sphere).Volumn());
             var reduced = EdgeContraction.MeshReduction(sphere, 0.3, 0.5);
             Assert.InRange(reduced.NumOfTriangles, 0.25 * sphere.NumOfTriangles, 0.31 * sphere.NumOfTriangles);

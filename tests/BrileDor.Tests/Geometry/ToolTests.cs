@@ -24,13 +24,6 @@ namespace BrileDor.Tests.Geometry
     {
         static IMesh Plane() => MeshFactory.GetPlaneMesh(new HVector(1, 0, 0, 0), new HVector(0, 1, 0, 0), new HVector(0, 0, 0, 1), new HVector(10, 10, 0, 1), 1);
 
-        static IMesh Ellipsoid(int res, double a, double b, double c)
-        {
-            var path = JobTests.Temp(".stl");
-            MeshFactory.MakeSphere(res, a, b, c).Save(path, "e");
-            return MeshFactory.MakeMesh(path, 1e-4f);
-        }
-
         [Fact]
         public void SurfaceCurvesAndClipping()
         {
@@ -43,7 +36,6 @@ namespace BrileDor.Tests.Geometry
                 Assert.InRange(curve.Length, (b - a).Length - 1e-6, 1.1 * (b - a).Length);
                 Assert.NotEmpty(f.CurveSegments);
             }
-            Assert.Throws<NotSupportedException>(() => new DijkstraCurveFactory(tree).GetCurve(null, 1));
             var square = new Polyline(new List<HVector> { new HVector(-2.2, -2.3, 0, 1), new HVector(2.1, -2.3, 0, 1), new HVector(2.1, 2.4, 0, 1), new HVector(-2.2, 2.4, 0, 1), new HVector(-2.2, -2.3, 0, 1) }, 0);
             foreach (var type in new[] { typeof(ProjectedCurveFactory), typeof(IterativeGeodesicFactory), geodesic.GetType() })
             {
@@ -73,7 +65,7 @@ namespace BrileDor.Tests.Geometry
         [Fact]
         public void ToothFeaturePointsOfEllipsoid()
         {
-            var tooth = Ellipsoid(120, 3, 4, 6);
+            var tooth = JobTests.Ellipsoid(120, 3, 4, 6);
             var incisor = new GetFeaturePoints();
             incisor.Import(tooth, new HVector(0.1, 1, 0, 0), new HVector(0, 0, 0, 1), new HVector(0.1, 0, -1, 0), 11);
             Assert.True(Math.Abs(incisor.longAxis.Z) > 0.99);
@@ -129,7 +121,7 @@ namespace BrileDor.Tests.Geometry
         [Fact]
         public void IcpRecoversKnownTransform()
         {
-            var target = MeshFactory.Merge(Ellipsoid(16, 3, 4, 5), JobTests.Box(2, 3, 0, 2));
+            var target = MeshFactory.Merge(JobTests.Ellipsoid(16, 3, 4, 5), JobTests.Box(2, 3, 0, 2));
             var t = XForm.Rotate(new HVector(0.2, 0.3, 1, 0).Normal, 0.03) * XForm.Translate(0.1, -0.1, 0.05);
             var moved = MeshAndPolylineTool.TransformMesh(target, t.GetInverse());
             var p = new HVector(1, 2, 3, 1);

@@ -33,8 +33,6 @@ namespace BrileDor.Tests.Geometry
             return m;
         }
 
-        static IMesh Box(double x) => MeshAndPolylineTool.TransformMesh(MeshFactory.MakeBox(new HVector(6, 6, 6, 1)), XForm.Translate(x, 0, 0));
-
         static DentitionAligner Aligner()
         {
             var arch = Enumerable.Range(0, 21).Select(i => new HVector(20 * Math.Cos(Math.PI * i / 20), 20 * Math.Sin(Math.PI * i / 20), 0, 1)).ToList();
@@ -83,7 +81,7 @@ namespace BrileDor.Tests.Geometry
         [Fact]
         public void OverlappingTeethGiveIprRangeAndAreClippedApart()
         {
-            var ipr = new IPRTool(Tuple.Create(1, Box(0), new HVector(1, 0, 0, 0)), Tuple.Create(2, Box(5), new HVector(1, 0, 0, 0)));
+            var ipr = new IPRTool(Tuple.Create(1, JobTests.Box(6), new HVector(1, 0, 0, 0)), Tuple.Create(2, JobTests.Box(6, 5), new HVector(1, 0, 0, 0)));
             var range = ipr.UpdatePositionAndGetIPRRange(new XForm(), new XForm());
             Assert.Equal(2, range.Org.X, 6);
             Assert.Equal(3, range.Dest.X, 6);
