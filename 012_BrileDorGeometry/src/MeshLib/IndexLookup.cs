@@ -57,6 +57,7 @@ namespace BrileDor.Geometry.MeshLib
         public void BuildVertexTriMap(uint nTris, uint nVerts)
         {
             map.Clear();
+            reverse = new ICollection<uint>[0];
             for (int i = 0; i < nVerts; i++)
                 map.Add(new HashSet<uint>());
             for (uint t = 0; t < nTris; t++)
