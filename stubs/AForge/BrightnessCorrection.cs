@@ -3,8 +3,8 @@ namespace AForge.Imaging.Filters
 {
     public class BrightnessCorrection : PixelFilter
     {
-        public int AdjustValue { get; set; }
-        public BrightnessCorrection(int adjustValue) { AdjustValue = adjustValue; }
-        protected override byte Map(byte v) => Clamp(v + AdjustValue);
+        private readonly int adjustValue;
+        public BrightnessCorrection(int adjustValue) { this.adjustValue = adjustValue; }
+        protected override byte Map(byte v) => Clamp(v + adjustValue);
     }
 }

@@ -3,11 +3,11 @@ namespace AForge.Imaging.Filters
 {
     public class ContrastCorrection : PixelFilter
     {
-        public int Factor { get; set; }
-        public ContrastCorrection(int factor) { Factor = factor; }
+        private readonly int factor;
+        public ContrastCorrection(int factor) { this.factor = factor; }
         protected override byte Map(byte v)
         {
-            double f = Factor < 0 ? (127.0 + Factor) / 127.0 : 127.0 / System.Math.Max(1, 127 - Factor);
+            double f = factor < 0 ? (127.0 + factor) / 127.0 : 127.0 / System.Math.Max(1, 127 - factor);
             return Clamp(127.5 + (v - 127.5) * f);
         }
     }

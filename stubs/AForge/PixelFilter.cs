@@ -27,13 +27,6 @@ namespace AForge.Imaging.Filters
             image.UnlockBits(data);
         }
 
-        public Bitmap Apply(Bitmap image)
-        {
-            var copy = new Bitmap(image);
-            ApplyInPlace(copy);
-            return copy;
-        }
-
         protected static byte Clamp(double v) => (byte)(v < 0 ? 0 : v > 255 ? 255 : v + 0.5);
     }
 }

@@ -10,7 +10,7 @@ using P = DocumentFormat.OpenXml.Presentation;
 
 namespace Microsoft.Office.Interop.PowerPoint
 {
-    public enum PpSaveAsFileType { ppSaveAsDefault = 11, ppSaveAsOpenXMLPresentation = 24 }
+    public enum PpSaveAsFileType { ppSaveAsDefault = 11 }
 
     /// <summary>An Office tri-state as returned by the properties; compares with the caller's own MsoTriState enum.</summary>
     public struct TriStateValue
@@ -60,7 +60,6 @@ namespace Microsoft.Office.Interop.PowerPoint
             list = part.Presentation.SlideIdList.Elements<P.SlideId>()
                 .Select(id => new Slide((SlidePart)part.GetPartById(id.RelationshipId))).ToList();
         }
-        public int Count => list.Count;
         /// <summary>One-based.</summary>
         public Slide this[int index] => list[index - 1];
         public IEnumerator GetEnumerator() => list.GetEnumerator();

@@ -6,7 +6,7 @@ namespace System.Windows.Media.Imaging
 {
     public static class WriteableBitmapExtensions
     {
-        public enum Interpolation { NearestNeighbor, Bilinear }
+        public enum Interpolation { Bilinear }
 
         /// <summary>The rectangle is clipped to the bitmap.</summary>
         public static WriteableBitmap Crop(this WriteableBitmap bmp, int x, int y, int width, int height)
@@ -51,9 +51,7 @@ namespace System.Windows.Media.Imaging
                 for (int i = 0; i < width; i++)
                 {
                     double x = (i + 0.5) * sx - 0.5, y = (j + 0.5) * sy - 0.5;
-                    dst[j * width + i] = interpolation == Interpolation.Bilinear
-                        ? Sample(src, w0, h0, Math.Max(0, Math.Min(w0 - 1, x)), Math.Max(0, Math.Min(h0 - 1, y)))
-                        : src[Math.Min(h0 - 1, (int)(j * sy)) * w0 + Math.Min(w0 - 1, (int)(i * sx))];
+                    dst[j * width + i] = Sample(src, w0, h0, Math.Max(0, Math.Min(w0 - 1, x)), Math.Max(0, Math.Min(h0 - 1, y)));
                 }
             return Create(dst, width, height, bmp);
         }

@@ -5,9 +5,6 @@ namespace Xceed.Wpf.Toolkit
 {
     public static class MessageBox
     {
-        public static MessageBoxResult Show(string messageText) => System.Windows.MessageBox.Show(messageText);
-        public static MessageBoxResult Show(string messageText, string caption) => System.Windows.MessageBox.Show(messageText, caption);
-        public static MessageBoxResult Show(string messageText, string caption, MessageBoxButton button) => System.Windows.MessageBox.Show(messageText, caption, button);
         public static MessageBoxResult Show(string messageText, string caption, MessageBoxButton button, MessageBoxImage icon) => System.Windows.MessageBox.Show(messageText, caption, button, icon);
     }
 }

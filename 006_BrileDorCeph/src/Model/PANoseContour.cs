@@ -6,7 +6,7 @@ namespace BrileDor.Ceph.Model
 {
     /// <summary>
     /// One side of the nasal cavity from Cg down to ANS: the points bulge sideways by up to a
-    /// quarter of the Cg-ANS length, to the right for "R" and to the left otherwise.
+    /// quarter of the Cg-ANS length, to the patient's right for "R" and left otherwise.
     /// </summary>
     public class PANoseContour : ICurve
     {
@@ -18,7 +18,7 @@ namespace BrileDor.Ceph.Model
             v /= d;
             // Image right is the patient's left on a PA film, so "R" bulges toward smaller X.
             Vector n = new Vector(v.Y, -v.X);
-            if (side != "R") n = -n;
+            if (side == "R") n = -n;
             Point[] pts = MathFunctions.interpolationPtsInLine(Cg.Pos, ANS.Pos, 3);
             ControlPoints.Add(new Landmark("Nose" + side + "01", pts[0] + n * 0.1 * d));
             ControlPoints.Add(new Landmark("Nose" + side + "02", pts[1] + n * 0.2 * d));

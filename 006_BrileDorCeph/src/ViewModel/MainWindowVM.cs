@@ -56,7 +56,7 @@ namespace BrileDor.Ceph.ViewModel
         /// curves up in CurveTemplate. Patient data loads before PASelectionVM is built because
         /// that view model receives PatientInformation.
         /// </summary>
-        public MainWindowVM(string workingPath, IDependencyFactory factory, string pName, CultureInfo cInfo = null)
+        public MainWindowVM(string workingPath, IDependencyFactory factory, string pName, CultureInfo cInfo)
         {
             AddCephImageCmd = new RelayCommand(AddCephImageCmdExecute);
             SuperpositionCmd = new RelayCommand(SuperpositionCmdExecute, SuperpositionCmdCanExecute);
@@ -81,7 +81,7 @@ namespace BrileDor.Ceph.ViewModel
             // loaded, it falls back to en-US.
             try
             {
-                StringResources = Application.LoadComponent(new System.Uri("/CephLib2;component/Resources/StringResources." + (cInfo ?? CultureInfo.CurrentUICulture).Name + ".xaml", System.UriKind.Relative)) as ResourceDictionary;
+                StringResources = Application.LoadComponent(new System.Uri("/CephLib2;component/Resources/StringResources." + cInfo.Name + ".xaml", System.UriKind.Relative)) as ResourceDictionary;
             }
             catch (Exception)
             {

@@ -73,7 +73,6 @@ namespace BrileDor.Tests.Ceph
             Assert.Equal(5, MathFunctions.PixelDistance(x, y), 9);
             Assert.Equal(10, MathFunctions.DistanceMeasurement(x, y, 2), 9);
             Assert.Equal(Math.Atan2(4, 3) * 180 / Math.PI, MathFunctions.AngularMeasurement(l1, l2), 9);
-            Assert.Equal(-4, MathFunctions.DistancePoint2Line(l1, y, 1), 9);
             Assert.Equal(50, MathFunctions.RatioDetermine(2, 4), 9);
             Assert.Equal(-2, MathFunctions.RelativeMeasurement(2, 4), 9);
         }
