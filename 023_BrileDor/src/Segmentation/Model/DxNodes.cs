@@ -12,8 +12,8 @@ using Point3D = System.Windows.Media.Media3D.Point3D;
 namespace BrileDor.Segmentation.Model
 {
     /// <summary>
-    /// A scene node drawn by WPF 3D: its content and its children's contents sit in one group
-    /// that carries the node's transform.
+    /// A scene node drawn by WPF 3D: its own model and its children's groups sit in one group.
+    /// The own model carries the node's world transform, as hit tests read ModelHit.Transform.
     /// </summary>
     public class DxNode : BasicNode
     {
@@ -32,10 +32,31 @@ namespace BrileDor.Segmentation.Model
         /// </summary>
         public Model3D Content => group;
 
+        /// <summary>
+        /// The model this node draws itself, if any.
+        /// </summary>
+        protected virtual Model3D Own => null;
+
+        public XForm GetAccumulatedXForm()
+        {
+            var xForm = Transform;
+            for (var node = Parent; node != null; node = node.Parent)
+                xForm = node.Transform * xForm;
+            return xForm;
+        }
+
+        private void UpdateXForm()
+        {
+            if (Own != null)
+                Own.Transform = (Transform3D)xformConverter.Convert(GetAccumulatedXForm(), typeof(Transform3D), null, null);
+            foreach (var child in Children.OfType<DxNode>())
+                child.UpdateXForm();
+        }
+
         protected virtual void OnChanged(string property)
         {
             if (property == nameof(Transform))
-                group.Transform = (Transform3D)xformConverter.Convert(Transform, typeof(Transform3D), null, null);
+                UpdateXForm();
         }
 
         public override void DrawContent() { }
@@ -47,6 +68,7 @@ namespace BrileDor.Segmentation.Model
             child.Parent = this;
             Children.Add(child);
             group.Children.Add((child as DxNode)?.Content ?? child.Model3D);
+            (child as DxNode)?.UpdateXForm();
             child.PropertyChanged += OnChildChanged;
             NotifyPropertyChanged("Children");
             return true;
@@ -83,6 +105,8 @@ namespace BrileDor.Segmentation.Model
         }
 
         public override Model3D Model3D => geo;
+
+        protected override Model3D Own => geo;
 
         public IMesh IMesh
         {
@@ -127,14 +151,6 @@ namespace BrileDor.Segmentation.Model
 
         public int NumOfPoints => mesh.NumOfPoints;
 
-        public XForm GetAccumulatedXForm()
-        {
-            var xForm = Transform;
-            for (var node = Parent; node != null; node = node.Parent)
-                xForm = node.Transform * xForm;
-            return xForm;
-        }
-
         protected override void OnChanged(string property)
         {
             base.OnChanged(property);
@@ -174,6 +190,8 @@ namespace BrileDor.Segmentation.Model
             this.light = light;
             group.Children.Add(light);
         }
+
+        protected override Model3D Own => light;
 
         protected override void OnChanged(string property)
         {
