@@ -114,6 +114,7 @@ namespace BrileDor.Ceph.ViewModel
             // The structure categories come only from the reference film's structure lines. A
             // structure traced only on a later film is never offered.
             SetStructurecatagory(CephImages.First().Ceph.StructureLineDic);
+            NotifyPropertyChanged("RbMode");
         }
 
         public MainWindowVM Parent { get; }
