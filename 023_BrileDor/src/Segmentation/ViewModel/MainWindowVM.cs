@@ -369,7 +369,7 @@ namespace BrileDor.Segmentation.ViewModel
                 if (cmd == NullCommand.Default)
                     ChildViewModel.RunScript(subEntry);
                 else
-                    cmd.Execute(null);
+                    cmd.Execute(entry[0].StartsWith("Load") ? new FileInfo(entry[1]) : entry[0] == "SealModelCmd" ? entry[1] : null);
             }
         }
         private void ReadXFormSet(System.IO.StreamReader reader)
