@@ -398,20 +398,20 @@ namespace BrileDor.Segmentation.ViewModel
             {
                 case "RingLMouseDown":
                 {
-                    // Element names are split on '_' and '^'. Examples: "S_0a" is a seed with hex
-                    // label 0a, "AS_0a_2" is aux position 2 of that seed,
+                    // Element names are split on '_' and '^'. Examples: "0A" is a seed with hex
+                    // label 0a, "S_0a^02" is aux position 2 of that seed,
                     // "B_<hexkey>_<curve>_<point>" is a boundary point, and "E_3" is a trim
                     // marker.
                     var parameters = (parameter[1] as string).Split('_', '^');
                     switch (parameters[0])
                     {
-                        case "S":
+                        case var code when Markers.Any(m => m is Seed && m.ToString() == code):
                         {
-                            var label = Convert.ToByte(parameters[1], 16);
+                            var label = Convert.ToByte(code, 16);
                             var cmd = new MoveLandmarkCmd(SegProject.GetSeed(label), Logger);
                             return cmd;
                         }
-                        case "AS":
+                        case "S":
                         {
                             var label = Convert.ToByte(parameters[1], 16);
                             var cmd = new MoveLandmarkCmd(SegProject.GetSeed(label ).AuxPosition[byte.Parse(parameters[2])], Logger);
