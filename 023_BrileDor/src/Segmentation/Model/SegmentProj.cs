@@ -533,12 +533,12 @@ namespace BrileDor.Segmentation.Model
 
         writer.WriteFileMetaInformation(sSignature, sVersion, sMediaSOPClassUID, sMediaSOPInstanceUID, sTransferSyntaxUID, sImplentationUID, sImplentationName, sPrepVersionName, null, null);
         writer.WriteElement(new StringElement(Settings.Default.TagSpecificCharSet, StringElement.ViableVR.CS, "ISO_IR 192"));
-        // The plaster file is copied into the current directory and only its file name is stored.
-        // Load resolves that name relative to the current directory.
+        // The plaster file is copied beside the project file and only its file name is stored.
+        // Load resolves that name relative to the current directory, the project's folder on Open.
         if (File.Exists(PlasterPath))
         {
           FileInfo file = new FileInfo(PlasterPath);
-          string expPath = Path.Combine(Directory.GetCurrentDirectory(), file.Name);
+          string expPath = Path.Combine(Path.GetDirectoryName((stream as FileStream).Name), file.Name);
           if (!File.Exists(expPath))
           {
             File.Copy(PlasterPath, expPath);
