@@ -47,14 +47,7 @@ namespace BrileDor.Geometry.MeshLib
 
         public void AddTriangle(int triIndex, HVector v0, HVector v1, HVector v2)
         {
-            if (triIndex >= NumOfTriangles)
-            {
-                AddTriangle(v0, v1, v2);
-                return;
-            }
-            for (int k = 0; k < 3; k++)
-                ReverseLookup[lookup.Indices[triIndex * 3 + k]].Remove((uint)triIndex);
-            SetTriangle(triIndex, points.Add(v0), points.Add(v1), points.Add(v2));
+            AddTriangle(v0, v1, v2);
         }
 
         private void SetTriangle(int tri, int a, int b, int c)

@@ -182,7 +182,7 @@ namespace BrileDor.Tests.Geometry
             repeated.AddTriangle(box[2, 0], box[2, 2], box[2, 1]);
             Assert.Equal(12, new MeshDiagnosis(repeated).RemoveRepeatTriangles().NumOfTriangles);
             var two = new MeshDiagnosis(MeshFactory.Merge(Box(), Box(1, 5)));
-            Assert.Equal(2, two.SplitMesh().Count);
+            Assert.Equal(new[] { 12, 12 }, two.SplitMesh().Select(m => m.NumOfTriangles));
             var holed = MeshFactory.MakeMesh(new BoundingBox(), 0);
             for (uint t = 2; t < 12; t++) holed.AddTriangle(box[t, 0], box[t, 1], box[t, 2]);
             Assert.Equal(4, new MeshDiagnosis(holed).GetNumOfBadEdges());
