@@ -253,5 +253,12 @@ namespace BrileDor.Tests.Geometry
             Assert.Equal(0, new MeshDiagnosis(reduced).GetNumOfBadEdges());
             Assert.InRange(new TriSetQuery(reduced).Volumn(), 0.97 * 4188.8, 4188.8);
         }
+
+        [Fact]
+        public void SimplifiedMeshKeepsVerticesOnItsBoxFacesWelded()
+        {
+            var cylinder = MeshAndPolylineTool.TransformMesh(MeshFactory.MakeCylinder(24, 5, 5, 8), XForm.Translate(1.1, 0.3, 0.1));
+            Assert.Equal(0, new MeshDiagnosis(EdgeContraction.MeshReduction(cylinder, 0.5, 0.5)).GetNumOfBadEdges());
+        }
     }
 }

@@ -443,6 +443,7 @@ namespace BrileDor.Geometry.Simplification
             {
                 box.AddPoint(pt);
             }
+            box.Expand(0.25 * box.Dimension.Length);
             // Only valid triangles are emitted, with the updated positions. Vertices left
             // unreferenced after a collapse are not written out.
             var outMesh = MeshFactory.MakeMesh(box, 0);
