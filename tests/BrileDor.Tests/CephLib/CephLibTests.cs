@@ -60,6 +60,13 @@ namespace BrileDor.Tests.CephLib
             lm[LandmarkName.Me].Pos = new Point(100, 110);
             Assert.Equal(60, project.Growth_VERTICAL["LAFH"].Value, 6);
             Assert.Equal(100.0 * 50 / 60, project.Growth_VERTICAL["UAFH/LAFH ratio"].Value, 6);
+
+            // The face looks from Po to Or; a chin 7 mm behind N-perp reads on its norm's side.
+            lm[LandmarkName.Po].Pos = new Point(0, 20);
+            lm[LandmarkName.Or].Pos = new Point(80, 20);
+            lm[LandmarkName.Pog].Pos = new Point(93, 150);
+            var pog = project.MAX_MAND["Pog-NVert.(mm)"];
+            Assert.InRange(pog.Value, pog.Mean - pog.SD, pog.Mean + pog.SD);
         }
 
         [Fact]
@@ -94,7 +101,7 @@ namespace BrileDor.Tests.CephLib
             Assert.Equal("15M", Loader.GetStandard(30f, "M").Name);
             Assert.True(Loader.GetStandard(15f, "M").Groups["MAX_MAND"]["Md. Length(Ar-B)(mm)"].Mean >
                         Loader.GetStandard(10f, "M").Groups["MAX_MAND"]["Md. Length(Ar-B)(mm)"].Mean);
-            Assert.Throws<KeyNotFoundException>(() => Loader.GetStandard(12f, "Other"));
+            Assert.Equal("12O", Loader.GetStandard(12f, "Other").Name);
         }
 
         [Fact]
