@@ -95,12 +95,18 @@ namespace Microsoft.Office.Interop.PowerPoint
     public class TextRange
     {
         readonly OpenXmlElement body;
-        internal TextRange(OpenXmlElement body) { this.body = body; }
+        readonly int start, length;
+        /// <summary>The characters start to start + length of the body's text; a negative length takes all of it.</summary>
+        internal TextRange(OpenXmlElement body, int start = 0, int length = -1) { this.body = body; this.start = start; this.length = length; }
 
         /// <summary>Paragraphs are joined by '\r'; setting puts the whole text in the first run of the first paragraph.</summary>
         public string Text
         {
-            get => string.Join("\r", body.Elements<A.Paragraph>().Select(GetText));
+            get
+            {
+                var all = string.Join("\r", body.Elements<A.Paragraph>().Select(GetText));
+                return length < 0 ? all : all.Substring(start, length);
+            }
             set
             {
                 var paras = body.Elements<A.Paragraph>().ToList();
@@ -110,19 +116,29 @@ namespace Microsoft.Office.Interop.PowerPoint
             }
         }
 
-        /// <summary>Replaces in each paragraph; the replaced paragraph keeps its first run's format.</summary>
+        /// <summary>
+        /// Replaces the first match after the first After characters and returns the range of the new text, or null
+        /// when there is none; the replaced paragraph keeps its first run's format.
+        /// </summary>
         public TextRange Replace(string FindWhat, string ReplaceWhat, int After, Enum MatchCase, Enum WholeWords)
         {
             var pattern = Regex.Escape(FindWhat);
             if (TriStateValue.IsTrue(WholeWords)) pattern = @"\b" + pattern + @"\b";
             var options = TriStateValue.IsTrue(MatchCase) ? RegexOptions.None : RegexOptions.IgnoreCase;
+            var found = new Regex(pattern, options).Match(Text, After);
+            if (!found.Success) return null;
+            int offset = 0;
             foreach (var p in body.Elements<A.Paragraph>())
             {
                 var t = GetText(p);
-                if (Regex.IsMatch(t, pattern, options))
-                    SetText(p, Regex.Replace(t, pattern, ReplaceWhat.Replace("$", "$$"), options));
+                if (found.Index <= offset + t.Length)
+                {
+                    SetText(p, t.Remove(found.Index - offset, found.Length).Insert(found.Index - offset, ReplaceWhat));
+                    break;
+                }
+                offset += t.Length + 1;
             }
-            return this;
+            return new TextRange(body, found.Index, ReplaceWhat.Length);
         }
 
         static string GetText(A.Paragraph p) => string.Concat(p.Descendants<A.Text>().Select(t => t.Text));

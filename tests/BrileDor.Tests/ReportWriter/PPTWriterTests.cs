@@ -20,6 +20,7 @@ namespace BrileDor.Tests.ReportWriter
 
             var w = new PPTWriter(tpl);
             Assert.True(w.ReplaceStringByKey("{NAME}", "Chen"));
+            Assert.True(w.ReplaceStringByKey("en", "EN"));
             Assert.False(w.ReplaceStringByKey("{NONE}", "x"));
             Assert.True(w.AddImageByKey("{PHOTO}", png));
             Assert.False(w.AddImageByKey("PHOTO", png));
@@ -31,7 +32,7 @@ namespace BrileDor.Tests.ReportWriter
             {
                 var slide = doc.PresentationPart.SlideParts.Single();
                 var texts = slide.Slide.Descendants<A.Text>().Select(t => t.Text).ToList();
-                Assert.Contains("Patient: Chen", texts);
+                Assert.Contains("PatiENt: Chen", texts);
                 var off = slide.Slide.Descendants<P.Picture>().Single().ShapeProperties.Transform2D.Offset;
                 Assert.Equal((PptxTemplate.PhotoX, PptxTemplate.PhotoY), (off.X.Value, off.Y.Value));
                 Assert.Equal(PptxTemplate.Png, ReadAll(slide.ImageParts.Single().GetStream()));

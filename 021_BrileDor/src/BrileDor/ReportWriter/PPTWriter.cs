@@ -51,7 +51,7 @@ namespace BrileDor.ReportWriter
                         if (shape.TextFrame.TextRange.Text.Contains(key))
                         {
                             isFind = true;
-                            // Replaces every occurrence in the shape, case-sensitive and not
+                            // Replaces the first occurrence in the shape, ignoring case and not
                             // limited to whole words.
                             shape.TextFrame.TextRange.Replace(key, replaceStr, 0, Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoFalse);
                         }
