@@ -1,4 +1,3 @@
-using System.IO;
 using System.Windows;
 using BrileDor.Segmentation.Command;
 using BrileDor.Segmentation.ViewModel;
@@ -24,7 +23,7 @@ namespace BrileDor.Segmentation
         {
             var name = (string)((FrameworkElement)sender).Tag;
             var cmd = VM.GetCommand(name, VM.SelectedSeed?.ToString());
-            cmd.Execute(name.StartsWith("Load") ? new FileInfo(arg.Text) : name == "SealModelCmd" ? arg.Text : null);
+            cmd.Execute(MainWindowVM.CommandArgument(name, arg.Text));
             if (cmd is GetGumCmd)
                 cmd.Log();
         }

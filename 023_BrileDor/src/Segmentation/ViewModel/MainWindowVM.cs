@@ -369,9 +369,14 @@ namespace BrileDor.Segmentation.ViewModel
                 if (cmd == NullCommand.Default)
                     ChildViewModel.RunScript(subEntry);
                 else
-                    cmd.Execute(entry[0].StartsWith("Load") ? new FileInfo(entry[1]) : entry[0] == "SealModelCmd" ? entry[1] : null);
+                    cmd.Execute(CommandArgument(entry));
             }
         }
+        /// <summary>
+        /// The argument a project command takes from its log fields (name, text): the load commands
+        /// a file, sealing the side, the others none.
+        /// </summary>
+        public static object CommandArgument(params string[] fields) => fields[0].StartsWith("Load") ? new FileInfo(fields[1]) : fields[0] == "SealModelCmd" ? fields[1] : (object)null;
         private void ReadXFormSet(System.IO.StreamReader reader)
         {
             while(!reader.EndOfStream)
