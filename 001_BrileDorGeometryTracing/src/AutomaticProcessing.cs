@@ -68,12 +68,13 @@ namespace BrileDor.Geometry.Tracing
                 }
 
             /// <summary>
-            /// This compares the raw double against the short range, before the division by
-            /// Multiplier.
+            /// This compares the value, after the division by Multiplier and rounding, against the
+            /// short range.
             /// </summary>
             public static bool IsValidForShort2D(double target)
                 {
-                return target >= short.MinValue && target <= short.MaxValue;
+                var scaled = Math.Round(target / Multiplier);
+                return scaled >= short.MinValue && scaled <= short.MaxValue;
                 }
 
             #endregion Methods
