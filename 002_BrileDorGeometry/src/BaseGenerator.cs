@@ -1513,6 +1513,7 @@ namespace BrileDor.Geometry
                     IList<IPolyline2> polys = eitherMeshOrPolyList as IList<IPolyline2>;
                     thingsNew = Tuple.Create<IList<IPolyline2>, IMesh, XForm>(polys, MeshAndPolylineTool.CreateEmptyMesh(), matDest);
                 }
+                else return false;
             }
             else thingsNew = Tuple.Create(indicesAndThingsOnBase[indTooth].Item1, indicesAndThingsOnBase[indTooth].Item2, matDest);
 
