@@ -165,8 +165,9 @@ namespace BrileDor.Geometry
         public T GetPreviousPos(int indItem)
         {
             if (routesPlanned.Last()[indItem] != null) return routesPlanned.Last()[indItem];
-            // Falls back to the previous route, so with only the starting route stored and an
-            // empty pocket the index becomes -1 and the list access throws.
+            // Falls back to the previous route; with only the starting route stored and an
+            // empty pocket there is none, so the empty value is returned.
+            if (routesPlanned.Count < 2) return default(T);
             return routesPlanned[routesPlanned.Count - 2][indItem];
        }
         private T[] GenerateNullMatrixArray()
