@@ -149,7 +149,12 @@ namespace BrileDor.Geometry
                 // again at once. This reassigns the meshes through the indexer, which clears their
                 // cached detectors.
                 for (int ii = 0; ii < listMeshesAndMats.Count; ii++)
+                {
                     methodToTrimCurr(ii);
+                    axesAtDest[ii][(int)AxisType.DistalMesialAdjustedToTrimmed] = ExtendAxialTips(
+                        AdjustSegmentToBoundMesh(meshesDestined[ii], axesAtDest[ii][(int)AxisType.DistalMesial]),
+                        multiplierAxialAdjustOverEdgeLength * lengthEdgeAvg);
+                }
             }
         }
         double playTrimmingPlane;
@@ -1310,11 +1315,13 @@ namespace BrileDor.Geometry
         private void ClearInitialCollision()
         {
             var collisionByGroup = CheckStepCollision();
-            // This loop ends only once CheckStepCollision finds nothing. If trimming the open
-            // edges stops removing triangles while meshes still collide, it never ends. It also
+            // This loop ends once CheckStepCollision finds nothing, or once trimming the open
+            // edges stops removing triangles. It also
             // runs at least once even when nothing collided at the start.
+            bool trimmedAny;
             do
             {
+                trimmedAny = false;
                 foreach (var group in collisionByGroup)
                 {
                     foreach (var item in group)
@@ -1323,10 +1330,12 @@ namespace BrileDor.Geometry
                         meshInput = listMeshesAndMats[item].Item1;
                         meshTrimmed = TrimMeshOpenEdges( meshInput);
                         this[item] = meshTrimmed;
+                        if (meshTrimmed.NumOfTriangles != meshInput.NumOfTriangles)
+                            trimmedAny = true;
                     }
                 }
                 collisionByGroup = CheckStepCollision();
-            } while (collisionByGroup.Length != 0);
+            } while (collisionByGroup.Length != 0 && trimmedAny);
         }
 
         internal static MeshLibIMesh TrimMeshOpenEdges(MeshLibIMesh meshGiven)
@@ -2247,7 +2256,10 @@ namespace BrileDor.Geometry
                         DisplacementOrganizer disp = new DisplacementOrganizer(posToTuck.angRot + scalesFwd[3] * compTransDiff[3], posToTuck.trans + deltaTrans);
                         if (CheckCollisionWithinStep(mats, mappers[indItem].GetMatrixForm(disp), indItem).Count != 0 ||
                             mappers[indItem].GetMaximalDisplacement(disp, posOrg) > DistanceMaxInStep)
+                        {
+                            scalesFwd[ii] = scalesCurr[ii];
                             ii++;
+                        }
                         else scalesCurr[ii] = scalesFwd[ii];
                     }
                 }
@@ -2262,7 +2274,7 @@ namespace BrileDor.Geometry
                 increment * compTransDiff[3] > RatioTraceOverIncrementLimit * AngleMaxInStep);
 
             return keeperActive.TuckIn(indItem,
-                posToTuck + new DisplacementOrganizer(0, new MathLibHVector(scalesCurr[0] * transDiff.X, scalesCurr[1] * transDiff.Y, scalesCurr[2] * transDiff.Z, 1.0)));
+                new DisplacementOrganizer(posToTuck.angRot + scalesCurr[3] * compTransDiff[3], posToTuck.trans + new MathLibHVector(scalesCurr[0] * transDiff.X, scalesCurr[1] * transDiff.Y, scalesCurr[2] * transDiff.Z, 1.0)));
         }
         [Obsolete]
         internal DisplacementOrganizer GetNextIncrement_WithTransformationMapper(int indItem, Keeper<MathLibXForm> keeperActive,
