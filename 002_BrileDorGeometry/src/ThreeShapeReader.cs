@@ -41,12 +41,14 @@ namespace BrileDor.Geometry
         {
             HVector ptTarget = centresPolyToOrder[indTarget];
             // The target's own index sorts first at distance zero, so elements 1 and 2 are its two
-            // nearest other outlines. This needs at least three outlines, or ElementAt throws.
+            // nearest other outlines. With fewer than three outlines, only those that exist are taken.
             IOrderedEnumerable<int> orderedInds = indicesToOrder.OrderBy(ind => (ptTarget - centresPolyToOrder[ind]).Length);
             List<int> indicesBilateral = new List<int>();
-            indicesBilateral.Add(orderedInds.ElementAt(1));
-            indicesBilateral.Add(orderedInds.ElementAt(2));
-            CheckBilateralIndices(ptTarget, ref indicesBilateral);
+            indicesBilateral.AddRange(orderedInds.Skip(1).Take(2));
+            if (indicesBilateral.Count == 2)
+            {
+                CheckBilateralIndices(ptTarget, ref indicesBilateral);
+            }
             return indicesBilateral;    //Final indices will be a list, in order based on location on jaw
         }
 
@@ -83,7 +85,7 @@ namespace BrileDor.Geometry
             ordered.Add(0);
             // Seeds the chain with outline 0 and its nearest neighbour. The chain is then grown
             // outwards from both ends.
-            ordered.Add(GetClosestIndicesOnBothSides(ordered.First()).First());
+            ordered.AddRange(GetClosestIndicesOnBothSides(ordered.First()).Take(1));
             while (ordered.Count < centresPolyToOrder.Count)
             {
                 int firstInd = ordered.First();
