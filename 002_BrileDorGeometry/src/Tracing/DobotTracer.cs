@@ -340,7 +340,7 @@ namespace BrileDor.Geometry.Tracing
             retVal += GetCodeForGettingPos();
             // Pose element 7 is overwritten with the calibrated J4 angle in degrees before the
             // pose is saved.
-            retVal += string.Format("{0}[7] = {1}({2:0.000})", NameCurrentPose, NameJ4CalibrationFunc, cmdRetrieved.W * Criteria.RadianToDegree);
+            retVal += string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}[7] = {1}({2:0.000})", NameCurrentPose, NameJ4CalibrationFunc, cmdRetrieved.W * Criteria.RadianToDegree);
             retVal += System.Environment.NewLine;
             retVal += GetCodeForSavingCurrentPose();
 
@@ -407,7 +407,7 @@ namespace BrileDor.Geometry.Tracing
         private static string GetCodeForJ4CalibrationFunction()
         {
             return $"def {NameJ4CalibrationFunc}(angOrg):" + Environment.NewLine
-                + $"\treturn {J4CalibrationFunctionCoefficients[0]:0.000} + {J4CalibrationFunctionCoefficients[1]:0.000} * angOrg" + Environment.NewLine;
+                + FormattableString.Invariant($"\treturn {J4CalibrationFunctionCoefficients[0]:0.000} + {J4CalibrationFunctionCoefficients[1]:0.000} * angOrg") + Environment.NewLine;
         }
 
         private static string GetCodeForGettingPos()
@@ -425,7 +425,7 @@ namespace BrileDor.Geometry.Tracing
         private static string GetCodeForSettingArmPos(HVector posArmTip)
         {
             return DobotTracer.GetCodeForGettingPos() +
-                $"dType.SetPTPCmdEx(api, 2, {posArmTip.X:0.00000},  {posArmTip.Y:0.00000},  {posArmTip.Z:0.00000}, current_pose[3], 1)" + Environment.NewLine;
+                FormattableString.Invariant($"dType.SetPTPCmdEx(api, 2, {posArmTip.X:0.00000},  {posArmTip.Y:0.00000},  {posArmTip.Z:0.00000}, current_pose[3], 1)") + Environment.NewLine;
         }
 
         private static string GetCodeForLaser(int laserToControl, bool isOn)
