@@ -501,7 +501,7 @@ namespace BrileDor.Geometry.Tracing
           secValid.Add(retRedistribution.Last().First()); // Previous end, merge for redistribution
 
         var redistributed = RedistributeRouteWithCollisionAvoidance(secValid).ToList();
-        retRedistribution.Add(redistributed.ToList());
+        if (redistributed.Count != 0) retRedistribution.Add(redistributed.ToList());
 
         var sectionCollidedAll = from tpl in sectionsToTrace[i] where tpl.Item2.W != 0 select tpl;
         var sectionCollided = sectionCollidedAll.ToList();
