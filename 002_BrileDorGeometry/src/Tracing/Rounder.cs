@@ -152,7 +152,9 @@ namespace BrileDor.Geometry.Tracing
             for(int i=0; i<segments.Length; i++)
             {
                 if(segments[i].Length > lengthToAdjust)
-                    segments[i] = AdjustSegmentLength(segments[i], lengthToAdjust); 
+                    segments[i] = i == 0
+                        ? new LineSeg(original[ind].Item1 - lengthToAdjust * segments[i].Direction, original[ind].Item1)
+                        : AdjustSegmentLength(segments[i], lengthToAdjust); 
             }
             var centre = GetCircumscribedCircleCentre(segments[0], segments[1]); 
             // Signed distance of the point from the circle centre along the workpiece direction.
