@@ -494,9 +494,10 @@ namespace BrileDor.Geometry.Tracing
             strBuilder.AppendLine(codes.First());
             strBuilder.AppendLine(EnablePass);
             for (int i = 1; i < codes.Count; i++) {
-                // In CONTINUOUS style the laser turns on only before the first real move (i == 1).
-                // ON_OFF toggles it around every move. Comment lines never toggle it.
-                if ((styleLaser == LaserStyle.ON_OFF || i == 1) && !CodeIsAComment(codes[i])) strBuilder.AppendLine(LaserOn);
+                // In CONTINUOUS style the laser turns on only before the first real move, which
+                // follows the step comment at i == 1. ON_OFF toggles it around every move.
+                // Comment lines never toggle it.
+                if ((styleLaser == LaserStyle.ON_OFF || i == 1 || i == 2 && CodeIsAComment(codes[1])) && !CodeIsAComment(codes[i])) strBuilder.AppendLine(LaserOn);
                 // PASS is disabled before the last move of a section, so the section ends at its
                 // exact final point.
                 if (i == codes.Count - 1) strBuilder.AppendLine(DisablePass);
