@@ -59,10 +59,10 @@ namespace BrileDor.Geometry.Tracing
         private SortedList<double, double> AngleInDegAndSpeedRatio;
         private static double J4TrendLineFunction(double angDeltaInDeg)
         {
-            // Shifting the angle by one keeps Log defined at zero; at 0 degrees the result is
-            // -0.5878, not the ratio of 1 that the table gives.
+            // Shifting the angle by one keeps Log defined at zero; the result is held at no less
+            // than the ratio of 1 that the table gives at 0 degrees.
             double ang = angDeltaInDeg + 1d;
-            return 2.0164 * Math.Log(ang) - 0.5878;
+            return Math.Max(1d, 2.0164 * Math.Log(ang) - 0.5878);
         }
         internal static VersionJ4Adjustment VerJ4 = VersionJ4Adjustment.Interpolation;
         internal double ActualTargetSpeed { get; private set; }
