@@ -209,7 +209,7 @@ namespace BrileDor.Geometry
                 // collinear pair gives 0/0 and a NaN factor, which falls into the plain angle
                 // branch.
                 dirFactor /= Math.Abs(dirFactor);
-                angAllowable.Add( dirFactor < 0 ? vecFrom.IncludedAngle(vecToCentered) + Math.PI : vecFrom.IncludedAngle(vecToCentered) );
+                angAllowable.Add( dirFactor < 0 ? 2 * Math.PI - vecFrom.IncludedAngle(vecToCentered) : vecFrom.IncludedAngle(vecToCentered) );
             }
             // No intersection means this point puts no limit on the angle, shown as NaN.
             if (angAllowable.Count == 0) return double.NaN;
@@ -317,9 +317,10 @@ namespace BrileDor.Geometry
 
             double angDiff = dispToDest.angRot - posStart.angRot;
             double angRot = GetAllowedAngle(posStart.angRot, transPreexist, processorLimit);
-            // The target is never overshot; the angle is not compared by absolute value, so a
-            // negative angDiff always wins.
-            if (angRot > angDiff) angRot = angDiff;
+            // The target is never overshot; the angle is compared by absolute value and then
+            // takes the sign of angDiff.
+            if (angRot > Math.Abs(angDiff)) angRot = Math.Abs(angDiff);
+            if (angDiff < 0) angRot = -angRot;
 
             DisplacementOrganizer dispNext = new DisplacementOrganizer(angRot, transPreexist) + posStart;
             XForm matNext = GetMatrixForm(dispNext);
