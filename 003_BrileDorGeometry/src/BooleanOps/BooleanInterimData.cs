@@ -60,10 +60,12 @@ namespace BrileDor.Geometry.BooleanOps {
 
         public int SplitMeshByPropagation(IMesh insidePart, IMesh outsidePart) {
             prop = new MeshPropagator(GeoModel);
+            var failed = new List<uint>();
             for (uint i = 0; i < GeoModel.NumOfTriangles; i++) {
                 if (sectionlineFactories.ContainsKey(i)) {
-                    // The triangle is marked as sectioned before tessellation, so it keeps that
-                    // mark even if tessellation throws.
+                    // The triangle is marked as sectioned before tessellation, so propagation does
+                    // not cross it; if tessellation throws, the mark is cleared after propagation,
+                    // so the triangle is classified whole.
                     prop.Category[(int)i] = SectionedCategory;
                     try {
                         TriangleTessellator tr =
@@ -98,25 +100,32 @@ namespace BrileDor.Geometry.BooleanOps {
                         }
 
                     } catch (ArgumentException) {
-
+                        failed.Add(i);
                     } catch (InvalidOperationException) {
+                        failed.Add(i);
                     }
                 }
             }
             prop.MeshPropagate(new MarchingOrder(MarchOrder));
+            foreach (uint i in failed) {
+                prop.Category[(int)i] = UndefinedCategory;
+            }
 
             return 0;
         }
 
         private static void ExportTessellateTriangles(IMesh insidePart, IMesh outsidePart, ITessellator tessellator) {
+            // Both lists are built before either part is changed, so a throw adds nothing.
+            IList<HVector> ccwList = outsidePart != null ? tessellator.GetCcwTriangleList() : null;
+            IList<HVector> cwList = insidePart != null ? tessellator.GetCwTriangleList() : null;
             if (outsidePart != null) {
-                IList<HVector> trList = tessellator.GetCcwTriangleList();
+                IList<HVector> trList = ccwList;
                 for (int i = 0; i < trList.Count; i += 3) {
                     outsidePart.AddTriangle(trList[i], trList[i + 1], trList[i + 2]);
                 }
             }
             if (insidePart != null) {
-                IList<HVector> trList = tessellator.GetCwTriangleList();
+                IList<HVector> trList = cwList;
                 for (int i = 0; i < trList.Count; i += 3) {
                     // The second and third vertices are swapped to reverse the clockwise list's
                     // winding.
