@@ -291,9 +291,13 @@ namespace BrileDor.Geometry.BooleanOps
                 type = TriSurfacePtType.SurfacePt_Face;
                 return proj;
             }
-            // The checks run in the order a, b, c. When the projection is outside two edges, the
-            // first failing edge decides which edge is clamped to.
-            if (a < 0)
+            // When the projection is outside two edges, the failing edge with the nearer clamped
+            // point decides which edge is clamped to.
+            double
+                da = a < 0 ? EdgeClampDistance(pos, p0, p1) : double.MaxValue,
+                db = b < 0 ? EdgeClampDistance(pos, p1, p2) : double.MaxValue,
+                dc = c < 0 ? EdgeClampDistance(pos, p2, p0) : double.MaxValue;
+            if (a < 0 && da <= db && da <= dc)
             {
                 type = TriSurfacePtType.SurfacePt_Edge0;
                 LineSeg line = new LineSeg(p0, p1).GetClosestConnection(pos);
@@ -309,7 +313,7 @@ namespace BrileDor.Geometry.BooleanOps
                 }
                 return line.Dest;
             }
-            if (b < 0)
+            if (b < 0 && db <= dc)
             {
                 type = TriSurfacePtType.SurfacePt_Edge1;
                 LineSeg line2 = new LineSeg(p1, p2).GetClosestConnection(pos);
@@ -323,7 +327,7 @@ namespace BrileDor.Geometry.BooleanOps
                 }
                 return line2.Dest;
             }
-            // Reached only when a and b are non-negative, so c must be negative.
+            // Reached only when edge 2 fails and its clamped point is the nearest.
             type = TriSurfacePtType.SurfacePt_Edge2;
             LineSeg line3 = new LineSeg(p2, p0).GetClosestConnection(pos);
             if ((line3.Dest - p2).Length <= Constants.SingleEpsilon)
@@ -335,6 +339,14 @@ namespace BrileDor.Geometry.BooleanOps
                 type = TriSurfacePtType.SurfacePt_Vertex0;
             }
             return line3.Dest;
+        }
+
+        /// <summary>
+        /// Distance from the position to its closest point on the edge from s to e.
+        /// </summary>
+        private static double EdgeClampDistance(HVector pos, HVector s, HVector e)
+        {
+            return (new LineSeg(s, e).GetClosestConnection(pos).Dest - pos).Length;
         }
 
         /// <summary>
