@@ -95,7 +95,7 @@ public class TwoDOps
     IList<HVector> points = null;
     if (intersectData.Count > 0)
     {
-      var keys = intersectData.Keys.ToArray();
+      var keys = intersectData.Keys.OrderBy(k => k).ToArray();
       for (var ii = 0; ii <= keys.Length; ii++)
       {
         if (ii == keys.Length)
@@ -285,9 +285,9 @@ public class TwoDOps
         var v0 = t12 * poly[ii];
         // The Z value is taken from the first outline so that the segments of both outlines meet
         // in one plane.
-        v0.Z = Poly0Outside[0].First().Z;
+        v0.Z = Polygon0.First().Z;
         var v1 = t12 * poly[ii + 1];
-        v1.Z = Poly0Outside[0].First().Z;
+        v1.Z = Polygon0.First().Z;
         polyFactory.Add(new LineSeg(v0, v1));
       }
     }
