@@ -388,9 +388,9 @@ namespace BrileDor.Geometry.CollisionDetection
                     pt.Insert(0, (PtType.In, pt[0].Pt - 1e10 * line.Direction));
                 for (int w = 0; w < pt.Count; w += 2)
                     if (w + 1 < pt.Count)
-                        ans.Add(new LineSeg(pt[w].Pt, pt[w + 1].Pt));
+                        ans.Add(new LineSeg(ToPoint(pt[w].Pt), ToPoint(pt[w + 1].Pt)));
                     else
-                        ans.Add(new LineSeg(pt[w].Pt, pt[w].Pt + 1e10 * line.Direction));
+                        ans.Add(new LineSeg(ToPoint(pt[w].Pt), ToPoint(pt[w].Pt) + 1e10 * line.Direction));
             }
             return ans;
         }
@@ -398,6 +398,11 @@ namespace BrileDor.Geometry.CollisionDetection
         enum PtType
         {
             In = 0, Out = 1
+        }
+
+        private static HVector ToPoint(HVector v)
+        {
+            return new HVector(v.X, v.Y, v.Z) { W = 1 };
         }
 
         private void LineIntersect_DoWork(object sender, DoWorkEventArgs e)
