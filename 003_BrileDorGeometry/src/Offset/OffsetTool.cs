@@ -123,7 +123,7 @@ namespace BrileDor.Geometry.Offset
                 bool convex = false;
                 for (byte vi = 0; vi < 3; vi++)
                 {
-                    Query.GetCurvature((uint)Patches.IndexArray[ti * 3 + vi], out double k1, out double k2);
+                    Query.GetCurvature((uint)((IMeshLite)Mesh).IndexArray[ti * 3 + vi], out double k1, out double k2);
                     // A vertex counts as convex when, for any non-zero principal curvature,
                     // radius·(radius − amount) ≤ 0. That means the offset reaches or passes the
                     // centre of curvature, and the face itself is then left out.
@@ -180,7 +180,7 @@ namespace BrileDor.Geometry.Offset
                     {
                         // The strip gets ceil(angle/threshold)+2 segments. For example, an angle
                         // 2.5 times the threshold gives 5 strips.
-                        double numOfNewTri = Math.Ceiling(anglethFirst / angleThreshold) + 2;
+                        double numOfNewTri = Math.Ceiling(Math.Abs(anglethFirst) / angleThreshold) + 2;
                         int ovi = Mesh.GetOrderInTriangle((uint)((IMeshLite)Mesh).IndexArray[ti * 3 + (vi + 1) % 3], (uint) cei);
                         int evi = Mesh.GetOrderInTriangle((uint)((IMeshLite)Mesh).IndexArray[ti * 3 + vi], (uint)cei);
 
