@@ -302,11 +302,12 @@ namespace BrileDor.Geometry.Register
             IList<HVector> sourcePts = new List<HVector>();
             IList<HVector> targetPts = new List<HVector>();
             var i = 0;
+            var k = 0;
             do
             {
                 // Small submodels use each triangle in order; over 1000 triangles, up to 1000 are
                 // picked at random, possibly repeated.
-                var si = (uint)(SubSample.NumOfTriangles > 1000 ? rand.Next(0, SubSample.NumOfTriangles) : i);
+                var si = (uint)(SubSample.NumOfTriangles > 1000 ? rand.Next(0, SubSample.NumOfTriangles) : k++);
                 var original = Result * SubSample.GetTriCenter(si);
                 var closestPoint = ruler.GetClosestSurfacePt(original);
                 // Pairs farther apart than twice the edge length plus twice the current error are
@@ -318,7 +319,7 @@ namespace BrileDor.Geometry.Register
                     i++;
                 }
 
-            } while (i < 1000 && i < SubSample.NumOfTriangles);
+            } while (i < 1000 && k < SubSample.NumOfTriangles);
 
             var trafo = BrileDor.MathLib.Utilities.PointRegister(sourcePts, targetPts);
             // compute the error of the sample points transformed with initTrafo and trafo
