@@ -126,7 +126,10 @@ namespace BrileDor.Geometry.SurfaceCurve
             // Destination, and dropping the middle vertex leaves the straight segment.
             if (Source.W == Destination.W)
             {
-                Pts.Remove(Pts.First.Next);
+                if (Pts.Count > 2)
+                {
+                    Pts.Remove(Pts.First.Next);
+                }
             }
             else
             {
@@ -549,7 +552,7 @@ namespace BrileDor.Geometry.SurfaceCurve
         /// <summary>
         /// Eikonal-style update for the vertex at cIdx from the two other vertices' distances. For
         /// a non-obtuse triangle it solves the quadratic for T = d(C) - du, the
-        /// larger-known-distance side; otherwise, or when the solution falls outside the triangle's
+        /// smaller-known-distance side; otherwise, or when the solution falls outside the triangle's
         /// wedge, it falls back to the smaller of edge length plus neighbour distance.
         /// </summary>
         internal float CalculateTValue(uint tIdx, int[] v, byte cIdx)
@@ -563,7 +566,7 @@ namespace BrileDor.Geometry.SurfaceCurve
                 // Ordering so that du <= dv keeps dvu non-negative, which the quadratic and its
                 // range checks below assume; the points are swapped together with their distances
                 // so L and W stay paired.
-                if (dv > du)
+                if (du > dv)
                 {
                     global::BrileDor.MathLib.Utilities.Swap(ref pL, ref pR);
                     global::BrileDor.MathLib.Utilities.Swap(ref du, ref dv);
