@@ -64,8 +64,8 @@ public class VertexData : IComparable
 
     public bool OnSamePos(VertexData rhs)
     {
-        // Tolerance is relative to Pos. At Pos 0 (corner 0) only exactly equal positions match.
-        return Math.Abs(Pos - rhs.Pos) <= Pos * Constants.DoubleEpsilon;
+        // Tolerance is relative to the larger magnitude of both positions, and never smaller than at 1.
+        return Math.Abs(Pos - rhs.Pos) <= Math.Max(1.0, Math.Max(Math.Abs(Pos), Math.Abs(rhs.Pos))) * Constants.DoubleEpsilon;
     }
 
     public bool SameSeg(VertexData l2)
