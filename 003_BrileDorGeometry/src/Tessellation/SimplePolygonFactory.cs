@@ -67,7 +67,7 @@ namespace BrileDor.Geometry.Tessellation{
         internal bool IsDiagonalViable(int reflexIndex, int candidate) {
             // Checks every edge not adjacent to the reflex vertex; edges ending at the candidate
             // are skipped so the diagonal's own endpoint is not counted as a crossing.
-            for (var i = reflexIndex + 2; i <= Count + reflexIndex - 2; i++) {
+            for (var i = reflexIndex + 1; i <= Count + reflexIndex - 2; i++) {
                 if (candidate % Count == i % Count ||
                     candidate % Count == (i + 1) % Count) {
                     continue;
