@@ -502,7 +502,7 @@ namespace BrileDor.Geometry.TreeStructure
                 double r2 = Math.Abs(t_axis.X * box2.radius[0]) + Math.Abs(t_axis.Y * box2.radius[1]) + Math.Abs(t_axis.Z * box2.radius[2]);
                 // A positive value means the projections are disjoint along this axis, so the
                 // boxes are separated.
-                return R.Translation.Dot(axis) - (r1 + r2);
+                return Math.Abs(R.Translation.Dot(axis)) - (r1 + r2);
             }
 
             /// <summary>
