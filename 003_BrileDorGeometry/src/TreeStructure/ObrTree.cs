@@ -159,9 +159,9 @@ namespace BrileDor.Geometry.TreeStructure
             orientation[2, 2] = eigen_system.EigenVectors[2].Z;
 
             BoundingBox bBox = new BoundingBox();
-            // The inner j loop adds the same vertex three times. Only the start vertex of each
-            // segment is projected, and the wrap range makes that cover every endpoint.
-            for (int i = start; i < idxEnd; i++)
+            // The inner j loop adds the same vertex three times. The loop runs through idxEnd, so
+            // the end vertex of the last segment is projected as well.
+            for (int i = start; i <= idxEnd; i++)
             {
                 for (byte j = 0; j < 3; ++j)
                 {
