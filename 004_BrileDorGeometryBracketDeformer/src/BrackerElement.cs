@@ -216,6 +216,7 @@ namespace BrileDor.Geometry.BracketDeformer
             segPentagonTriangle(basePoints[8], basePoints[9], basePoints[5], threshold);
             segPentagonTriangle(basePoints[8], basePoints[5], basePoints[7], threshold);
             segPentagonTriangle(basePoints[7], basePoints[5], basePoints[6], threshold);
+            buildPentagonCurve();
 
             // This must run after the pad is subdivided and before mirroring. It matches pad
             // vertices against basePoints 5-9 in the same unmirrored frame.
