@@ -227,9 +227,8 @@ namespace BrileDor.CephLib.Model
             // places.
             OnPalatalMandibularIntersectChanged(null, null);
 
-            // Listening to the intersection point chains the two handlers, so moving ANS, PNS, Go
-            // or Gn also refreshes the BS projections, as long as the intersection point raises
-            // PropertyChanged when it moves.
+            // OnPalatalMandibularIntersectChanged refreshes the BS projections once the bisector
+            // point is placed, so moving ANS, PNS, Go or Gn keeps them current.
             SupplementLandmarks["PalatalMandibularIntersect"].PropertyChanged += OnBsIndexChanged;
             Landmarks[LandmarkName.A].PropertyChanged += OnBsIndexChanged;
             Landmarks[LandmarkName.B].PropertyChanged += OnBsIndexChanged;
@@ -319,6 +318,7 @@ namespace BrileDor.CephLib.Model
             l = (SupplementLandmarks["PalatalMandibularIntersect"].Pos - Landmarks[LandmarkName.U1].Pos).Length + 15.0;
             SupplementLandmarks["PalatalMandibularBisectPt"].Pos = SupplementLandmarks["PalatalMandibularIntersect"].Pos + bisect * l;
             NotifyPropertyChanged("PalatalBisect");
+            OnBsIndexChanged(null, null);
         }
 
         /// <summary>
