@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Windows;
@@ -161,12 +162,11 @@ namespace  BrileDor.CephLib.Model
                                 // AddLandmarks throw KeyNotFoundException from the indexer.
                                 LandmarkName name = (LandmarkName)Enum.Parse(typeof(LandmarkName), reader.GetAttribute("Name"));
                                 // Splitting on ',' relies on the coordinates holding no comma,
-                                // which fails in cultures where Save wrote a comma as the decimal
-                                // mark.
+                                // which holds because Save writes them in the invariant culture.
                                 string[] pos = reader.GetAttribute("Value").Split(',');
                                 // Updates the existing Landmark2D in place, so projects already
                                 // bound to it stay connected.
-                                this.Landmarks[name].Pos = new System.Windows.Point(double.Parse(pos[0]), double.Parse(pos[1]));
+                                this.Landmarks[name].Pos = new System.Windows.Point(double.Parse(pos[0], CultureInfo.InvariantCulture), double.Parse(pos[1], CultureInfo.InvariantCulture));
                                 break;
                             default: break;
                         }
@@ -269,9 +269,8 @@ namespace  BrileDor.CephLib.Model
                     {
                         writer.WriteStartElement("Landmark");
                         writer.WriteAttributeString("Name", pair.Key.ToString());
-                        // Written in the current culture, matching the double.Parse in Load on the
-                        // same culture.
-                        writer.WriteAttributeString("Value", string.Format("{0},{1}", pair.Value.Pos.X, pair.Value.Pos.Y));
+                        // Written in the invariant culture, matching the double.Parse in Load.
+                        writer.WriteAttributeString("Value", string.Format(CultureInfo.InvariantCulture, "{0},{1}", pair.Value.Pos.X, pair.Value.Pos.Y));
                         writer.WriteEndElement();// Landmark
                     }
                 }
