@@ -233,9 +233,9 @@ namespace BrileDor.CephLib.Model
 			Landmarks[LandmarkName.Gn].PropertyChanged += OnPalatalMandibularIntersectChanged;
 			OnPalatalMandibularIntersectChanged(null, null);
 
-			// Listening to the derived intersect point chains the BS index to any change of ANS,
+			// Listening to the derived bisector point chains the BS index to any change of ANS,
 			// PNS, Go or Gn. A and B are listened to directly.
-			SupplementLandmarks["PalatalMandibularIntersect"].PropertyChanged += OnBsIndexChanged;
+			SupplementLandmarks["PalatalMandibularBisectPt"].PropertyChanged += OnBsIndexChanged;
 			Landmarks[LandmarkName.A].PropertyChanged += OnBsIndexChanged;
 			Landmarks[LandmarkName.B].PropertyChanged += OnBsIndexChanged;
 			OnBsIndexChanged(null, null);
@@ -356,7 +356,7 @@ namespace BrileDor.CephLib.Model
 		/// <summary>
 		/// Projects A and B onto the palatal-mandibular bisector. This must run after
 		/// OnPalatalMandibularIntersectChanged, which is why the handler is also attached to the
-		/// intersect landmark itself. Coincident intersect and bisector points give a zero vector
+		/// bisector point, set last there. Coincident intersect and bisector points give a zero vector
 		/// and NaN positions.
 		/// </summary>
 		private void OnBsIndexChanged(object sender, PropertyChangedEventArgs e)
