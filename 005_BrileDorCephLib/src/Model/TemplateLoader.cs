@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -49,10 +50,10 @@ namespace BrileDor.CephLib.Model
                             // Mean or SD, a duplicate name, or no enclosing group.
                             try
                             {
-                                // float.Parse follows the current culture, so the decimal
-                                // separator written in the template must match it.
-                                var mean = float.Parse(reader.GetAttribute("Mean"));
-                                var sd = float.Parse(reader.GetAttribute("SD"));
+                                // Values are parsed with the invariant culture, independent
+                                // of the current culture's decimal separator.
+                                var mean = float.Parse(reader.GetAttribute("Mean"), CultureInfo.InvariantCulture);
+                                var sd = float.Parse(reader.GetAttribute("SD"), CultureInfo.InvariantCulture);
                                 StandardTemplates[tempName].Groups[groupName].Add(reader.GetAttribute("Name"),
                                     new Standard(reader.GetAttribute("Name"), mean, sd));
                             }
