@@ -83,6 +83,13 @@ namespace BrileDor.CephLib.ViewModel
 			{
 				selectedPatient = value;
 				NotifyPropertyChanged("Selected");
+				if (selectedPatient != null)
+				{
+					NotifyPropertyChanged("IdCard");
+					NotifyPropertyChanged("PatientId");
+					NotifyPropertyChanged("ThumbnailPath");
+					NotifyPropertyChanged("Thumbnail");
+				}
 			}
 		}
 
