@@ -92,6 +92,7 @@ public class CephImage : CommonBase
                 // Any assignment, even of the same object, counts as a phase being chosen for the
                 // add flag.
                 phaseset = true;
+                AddImageBool = (filename.Length != 0) && phaseset;
             }
         }
 
