@@ -20,6 +20,8 @@ namespace BrileDor.Ceph.Model
 
         private PointCollection samplePts;
 
+        private bool renewing;
+
         public StructureLine(string name, bool isLoop = false, bool isForceRenew = false)
         {
             this.Name = name;
@@ -137,14 +139,19 @@ namespace BrileDor.Ceph.Model
         private void OnDataPtChanged(object sender, PropertyChangedEventArgs e)
         {
             // With forced renewal, points 1 and 2 are put at 0.33 and 0.66 of the way from point 0
-            // to point 3; e.g. ends at (0,0) and (100,0) give (33,0) and (66,0).
-            if (this.IsForceRenew && this.dataPts.Count >= 4)
+            // to point 3; e.g. ends at (0,0) and (100,0) give (33,0) and (66,0). The change events
+            // raised by placing them come back here and only rebuild the curve.
+            if (this.IsForceRenew && this.dataPts.Count >= 4 && !this.renewing)
             {
+                this.renewing = true;
                 Point left = this.DataPts[0].Pos;
                 Point right = this.DataPts[3].Pos;
 
                 Vector normal = this.DataPts[3].Pos - this.DataPts[0].Pos;
-                normal.Normalize();
+                if (normal.Length > 0)
+                {
+                    normal.Normalize();
+                }
 
                 double distance = (right - left).Length;
 
@@ -152,6 +159,7 @@ namespace BrileDor.Ceph.Model
                 // this handler.
                 this.DataPts[1].Pos = left + normal * distance * 0.33;
                 this.DataPts[2].Pos = left + normal * distance * 0.66;
+                this.renewing = false;
             }
 
             // Only position changes rebuild the curve; other property changes are ignored.
