@@ -14,6 +14,7 @@ namespace BrileDor.Ceph.ViewModel
     public class DigitizeSetUpVM : CommonBase
     {
         private string _SelectedMethod = null;
+        private string _Type = null;
 
         public string SelectedMethod
         {
@@ -81,6 +82,7 @@ namespace BrileDor.Ceph.ViewModel
             DeleteMethod = new RelayCommand(DeleteMethodExecute);
 
 
+            _Type = type;
             AddStructureNames(type);
 
             SetSelectedItem(StrInitial);
@@ -190,9 +192,10 @@ namespace BrileDor.Ceph.ViewModel
         private void DeleteMethodExecute(object obj)
         {
             XmlDocument xmlDoc = new XmlDocument();
-            // This always reads and saves the non-PA criteria file, even when the screen was
-            // opened with type "PA".
-            xmlDoc.Load(Properties.Settings.Default.CriteriaPath);
+            // This reads and saves the criteria file that matches the type the screen was
+            // opened with.
+            string criteriaPath = _Type == "PA" ? Properties.Settings.Default.CriteriaPathPA : Properties.Settings.Default.CriteriaPath;
+            xmlDoc.Load(criteriaPath);
             XmlNodeList nodeList = xmlDoc.SelectNodes("MethodList/Method");
             // Removing a node while looping is allowed here because SelectNodes returns a list
             // that keeps the nodes matched at query time. Every Method whose Name matches is
@@ -202,7 +205,7 @@ namespace BrileDor.Ceph.ViewModel
                 if (node.GetAttribute("Name") == SelectedMethod)
                     node.ParentNode.RemoveChild(node);
             }
-            xmlDoc.Save(Properties.Settings.Default.CriteriaPath);
+            xmlDoc.Save(criteriaPath);
 
             // The path is relative, so it resolves against the process's current directory.
             // File.Delete does not throw when the file is missing.
