@@ -877,7 +877,7 @@ namespace BrileDor.Ceph.ViewModel
                         }
                         foreach (var item in vm.StructureDic.Keys)
                         {
-                            foreach (var val in vm.StructureDic)
+                            foreach (var val in vm.StructureDic.Where(o => o.Key == item))
                             {
                                 foreach (var pt in val.Value.DataPts)
                                 {
