@@ -30,8 +30,8 @@ namespace BrileDor.Ceph.ViewModel {
             {
 
                 _seletedmeasurement = value;
-                // Setting null throws here; the name must exist in MeasurementResult.
-                OutputMeasurement = (Measurement2)SelectedMethodAch.MeasurementResult[_seletedmeasurement.Name];
+                // Setting null clears the output; otherwise the name must exist in MeasurementResult.
+                OutputMeasurement = _seletedmeasurement == null ? null : (Measurement2)SelectedMethodAch.MeasurementResult[_seletedmeasurement.Name];
 
             }
         }
