@@ -75,9 +75,9 @@ namespace BrileDor.Ceph.ViewModel
         {
             // Removes the selected row and then rewrites the XML; writePAXML(null) deletes the
             // ImagePath entry whose ScanDate no longer matches any model.
-            if (new FileDialogService().ShowMessageBox("Confirm delete?", "PA", System.Windows.Forms.MessageBoxButtons.YesNo) == System.Windows.Forms.DialogResult.Yes)
+            if (SelectedIndex >= 0 && new FileDialogService().ShowMessageBox("Confirm delete?", "PA", System.Windows.Forms.MessageBoxButtons.YesNo) == System.Windows.Forms.DialogResult.Yes)
             {
-                // SelectedIndex starts at -1, so with no selection RemoveAt throws.
+                // SelectedIndex starts at -1, so the delete runs only when a row is selected.
                 PAModels.RemoveAt(SelectedIndex);
                 NotifyPropertyChanged("PAModels");
 
@@ -98,6 +98,10 @@ namespace BrileDor.Ceph.ViewModel
         private void onDigitizeCommandExecute(Object obj)
         {
             var swp = System.Diagnostics.Stopwatch.StartNew();
+            if (SelectedIndex < 0)
+            {
+                return;
+            }
 
             FileInfo file = new FileInfo(Path.Combine(casePADir, PA_XML));
             XmlDocument doc = new XmlDocument();
@@ -157,10 +161,15 @@ namespace BrileDor.Ceph.ViewModel
 
                         foreach (String st in pickupVM.StructureDic.Keys)
                         {
-                            // The outer loop does not use st, so this inner pass runs once per
-                            // StructureDic key.
+                            // Only the entry for st is handled, and its curve is rebuilt from
+                            // empty so loaded points are not kept alongside the new ones.
                             foreach (var item in pickupVM.StructureDic)
                             {
+                                if (item.Key != st)
+                                {
+                                    continue;
+                                }
+                                img.StructureLineDic[item.Key] = new StructureLine(item.Key, curveTemplates[item.Key].IsLoop, curveTemplates[item.Key].IsForceRenew);
                                 foreach (Landmark lmk in item.Value.DataPts)
                                 {
                                     // Curve points that name an existing landmark reuse that
@@ -200,6 +209,10 @@ namespace BrileDor.Ceph.ViewModel
         /// </summary>
         private void onShowMeasurementCommandExecute(Object obj)
         {
+            if (SelectedIndex < 0)
+            {
+                return;
+            }
             FileInfo file = new FileInfo(Path.Combine(casePADir, PA_XML));
             XmlDocument doc = new XmlDocument();
             doc.Load(file.FullName);
