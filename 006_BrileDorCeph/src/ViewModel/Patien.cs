@@ -142,11 +142,12 @@ namespace BrileDor.Ceph.ViewModel
                     // with no separator added, so the attribute must carry its own leading
                     // separator. A patient with no match yields an empty name, leaving the working
                     // path itself as the file name.
-                    string fn = WorkingPath + GetHeadshotFromXML(XMLFilename, selectedPatien.MedicalNo);
+                    string hs = GetHeadshotFromXML(WorkingPath + XMLFilename, selectedPatien.MedicalNo);
+                    string fn = WorkingPath + hs;
                     Patient.HeadShotFileName = fn;
                     // Loads the image before any change notification is raised; if this
                     // constructor throws, selectedPatien and Patient already hold the new record.
-                    Headshot = new System.Drawing.Bitmap(fn);
+                    Headshot = string.IsNullOrEmpty(hs) ? null : new System.Drawing.Bitmap(fn);
                 }
                 NotifyPropertyChanged("SelectedPatien");
             }
