@@ -813,12 +813,14 @@ namespace BrileDor.Ceph.ViewModel
             foreach (var line in StructureDic.Values)
             {
                 line.ClearDataPts();
+                line.Initialized = false;
             }
             // InitialXForm adds another zero scale to each tooth transform group. The groups keep
             // any earlier children, so every clear adds one more child.
             InitialXForm();
             CalibrationDic["Point 1"].Pos = ZeroPoint;
             CalibrationDic["Point 2"].Pos = ZeroPoint;
+            SelectedCBIndex = 0;
             SelectedLMIndex = 0;
             CephImageData.clearLandmark();
         }
