@@ -46,8 +46,8 @@ namespace BrileDor.Tools.Behaviour {
         }
 
         /// <summary>
-        /// Runs on every value change, including a reset to null, so each change adds another
-        /// handler and one mouse-down then runs the command once per subscription.
+        /// Runs on every value change, including a reset to null; the handler is removed before it
+        /// is added again, so the element keeps one subscription however often the value changes.
         /// </summary>
         private static void MouseDownCommandChanged(DependencyObject d,
             DependencyPropertyChangedEventArgs e) {
@@ -55,16 +55,17 @@ namespace BrileDor.Tools.Behaviour {
             // The cast throws InvalidCastException if the property is attached to something that
             // is not a FrameworkElement.
             FrameworkElement element = (FrameworkElement)d;
+            element.MouseDown -= element_MouseDown;
             element.MouseDown += element_MouseDown;
         }
 
         /// <summary>
         /// The command is read at event time, so the current value is used; if it was cleared to
-        /// null after subscribing, Execute throws NullReferenceException.
+        /// null after subscribing, the event is ignored.
         /// </summary>
         private static void element_MouseDown(object sender, MouseButtonEventArgs e) {
             ICommand command = GetMouseDownCommand((FrameworkElement)sender);
-            command.Execute(e);
+            command?.Execute(e);
         }
 
         public static void SetMouseDownCommand(UIElement element, ICommand value) {
@@ -79,12 +80,13 @@ namespace BrileDor.Tools.Behaviour {
             DependencyPropertyChangedEventArgs e) {
 
             FrameworkElement element = (FrameworkElement)d;
+            element.MouseUp -= element_MouseUp;
             element.MouseUp += element_MouseUp;
         }
 
         private static void element_MouseUp(object sender, MouseButtonEventArgs e) {
             ICommand command = GetMouseUpCommand((FrameworkElement)sender);
-            command.Execute(e);
+            command?.Execute(e);
         }
 
         public static void SetMouseUpCommand(UIElement element, ICommand value) {
@@ -103,13 +105,14 @@ namespace BrileDor.Tools.Behaviour {
             DependencyPropertyChangedEventArgs e) {
             if (d is Control control)
             {
+                control.MouseDoubleClick -= element_MouseDoubleClick;
                 control.MouseDoubleClick += element_MouseDoubleClick;
             }
         }
 
         private static void element_MouseDoubleClick(object sender, MouseButtonEventArgs e) {
             ICommand command = GetMouseDoubleClickCommand((Control)sender);
-            command.Execute(e);
+            command?.Execute(e);
         }
 
         /// <summary>
@@ -132,12 +135,13 @@ namespace BrileDor.Tools.Behaviour {
             DependencyPropertyChangedEventArgs e) {
 
             FrameworkElement element = (FrameworkElement)d;
+            element.MouseMove -= element_MouseMove;
             element.MouseMove += element_MouseMove;
         }
 
         private static void element_MouseMove(object sender, MouseEventArgs e) {
             ICommand command = GetMouseMoveCommand((FrameworkElement)sender);
-            command.Execute(e);
+            command?.Execute(e);
         }
 
         public static void SetMouseMoveCommand(UIElement element, ICommand value) {
@@ -153,12 +157,13 @@ namespace BrileDor.Tools.Behaviour {
             DependencyPropertyChangedEventArgs e) {
 
             FrameworkElement element = (FrameworkElement)d;
+            element.MouseWheel -= element_MouseWheel;
             element.MouseWheel += element_MouseWheel;
         }
 
         private static void element_MouseWheel(object sender, MouseWheelEventArgs e) {
             ICommand command = GetMouseWheelCommand((FrameworkElement)sender);
-            command.Execute(e);
+            command?.Execute(e);
         }
 
         public static void SetMouseWheelCommand(UIElement element, ICommand value) {
@@ -177,12 +182,13 @@ namespace BrileDor.Tools.Behaviour {
             DependencyPropertyChangedEventArgs e) {
 
             FrameworkElement element = (FrameworkElement)d;
+            element.MouseLeftButtonDown -= element_MouseLeftDown;
             element.MouseLeftButtonDown += element_MouseLeftDown;
         }
 
         private static void element_MouseLeftDown(object sender, MouseButtonEventArgs e) {
             ICommand command = GetMouseLeftDownCommand((FrameworkElement)sender);
-            command.Execute(e);
+            command?.Execute(e);
         }
 
         public static void SetMouseLeftDownCommand(UIElement element, ICommand value) {
@@ -197,12 +203,13 @@ namespace BrileDor.Tools.Behaviour {
             DependencyPropertyChangedEventArgs e) {
 
             FrameworkElement element = (FrameworkElement)d;
+            element.MouseRightButtonDown -= element_MouseRightDown;
             element.MouseRightButtonDown += element_MouseRightDown;
         }
 
         private static void element_MouseRightDown(object sender, MouseButtonEventArgs e) {
             ICommand command = GetMouseRightDownCommand((FrameworkElement)sender);
-            command.Execute(e);
+            command?.Execute(e);
         }
 
         public static void SetMouseRightDownCommand(UIElement element, ICommand value) {
@@ -217,12 +224,13 @@ namespace BrileDor.Tools.Behaviour {
             DependencyPropertyChangedEventArgs e) {
 
             FrameworkElement element = (FrameworkElement)d;
+            element.MouseLeftButtonUp -= element_MouseLeftUp;
             element.MouseLeftButtonUp += element_MouseLeftUp;
         }
 
         private static void element_MouseLeftUp(object sender, MouseButtonEventArgs e) {
             ICommand command = GetMouseLeftUpCommand((FrameworkElement)sender);
-            command.Execute(e);
+            command?.Execute(e);
         }
 
         public static void SetMouseLeftUpCommand(UIElement element, ICommand value) {
@@ -237,12 +245,13 @@ namespace BrileDor.Tools.Behaviour {
             DependencyPropertyChangedEventArgs e) {
 
             FrameworkElement element = (FrameworkElement)d;
+            element.MouseRightButtonUp -= element_MouseRightUp;
             element.MouseRightButtonUp += element_MouseRightUp;
         }
 
         private static void element_MouseRightUp(object sender, MouseButtonEventArgs e) {
             ICommand command = GetMouseRightUpCommand((FrameworkElement)sender);
-            command.Execute(e);
+            command?.Execute(e);
         }
 
         public static void SetMouseRightUpCommand(UIElement element, ICommand value) {
