@@ -19,11 +19,11 @@ namespace BrileDor.Tools.DataPipe
 		                                new FrameworkPropertyMetadata(null, OnSourceYChanged));
 		
 		/// <summary>
-		/// Target is a Size, but its metadata passes null as the default.
+		/// Target is a Size whose default is 0 by 0.
 		/// </summary>
 		public static readonly DependencyProperty TargetProperty =
 		    DependencyProperty.Register("Target", typeof(Size), typeof(SizeDataPipe),
-		                                new FrameworkPropertyMetadata(null));
+		                                new FrameworkPropertyMetadata(new Size()));
 		
 		public object SourceX
 		{
