@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using BrileDor.Tools.IO;
 
@@ -41,9 +42,9 @@ namespace BrileDor.Tools.Elements
                 if( !strVal.Contains( @"\" ) )
                 {
                     value = new double[ 1 ];
-                    // Parsing uses the current culture, so the decimal separator depends on the
-                    // machine's settings.
-                    double.TryParse( strVal, out value[ 0 ] );
+                    // Parsing uses the invariant culture, so the decimal separator does not depend
+                    // on the machine's settings.
+                    double.TryParse( strVal, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value[ 0 ] );
                 }
                 else
                 {
@@ -51,7 +52,7 @@ namespace BrileDor.Tools.Elements
                     value = new double[ arrVal.Length ];
                     for( int idx = 0; idx < arrVal.Length; idx++ )
                     {
-                        value[ idx ] = double.Parse( arrVal[ idx ] );
+                        value[ idx ] = double.Parse( arrVal[ idx ], CultureInfo.InvariantCulture );
                     }
                 }
             }
@@ -146,7 +147,7 @@ namespace BrileDor.Tools.Elements
         #region Public Methods
 
         /// <summary>
-        /// DS values are written as backslash-joined text in the current culture's format. FD and
+        /// DS values are written as backslash-joined text in the invariant culture's format. FD and
         /// OD values are written one double at a time in the writer's own order.
         /// </summary>
         public override bool WriteValue( IElementWriter writer )
@@ -157,7 +158,7 @@ namespace BrileDor.Tools.Elements
                 int strCount = 0;
                 foreach( double dVal in value )
                 {
-                    strValue += dVal.ToString( );
+                    strValue += dVal.ToString( CultureInfo.InvariantCulture );
                     // The counter stops the loop before a trailing backslash is added: {1.5, 2}
                     // becomes "1.5\2".
                     if( value.Length == ++strCount )
