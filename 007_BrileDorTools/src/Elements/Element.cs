@@ -120,6 +120,7 @@ namespace BrileDor.Tools.Elements
             switch( vr )
             {
                 case "OB":
+                case "OD":
                 case "OF":
                 case "OW":
                 case "SQ":
