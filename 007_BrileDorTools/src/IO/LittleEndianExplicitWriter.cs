@@ -282,7 +282,7 @@ namespace BrileDor.Tools.IO
             // Write element value and get length
             if (element.WriteValue(this))
             {
-                this.WriteElementLen(element, valueLenPos, element.VR);
+                this.WriteElementLen(valueLenPos);
             }
         }
 
