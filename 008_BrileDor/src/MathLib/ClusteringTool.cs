@@ -126,6 +126,7 @@ namespace BrileDor.MathLib
                 areCentersClose = true;
                 SortedSet<double> prevCenterClus = centersClus;
                 centersClus = UpdateClusterCenters(valsAll, prevCenterClus);
+                if (centersClus.Count != numOfClusters) break;
                 for (int i = 0; i < numOfClusters; i++)
                 {
                     // Centers are compared by sorted position, so a center that changes order is
