@@ -741,7 +741,7 @@ namespace BrileDor.MathLib
             var angBetDirTransAndDispDueToRot = displaceDueToRot.IncludedAngle(dirTrans);
 
             // dirTrans is normalised here, so its length given by the caller does not matter; a
-            // zero-length direction gives NaN.
+            // zero-length direction stays zero.
             dirTrans /= dirTrans.Length;
             double nonPerpendicularLength = displaceDueToRot.Dot(dirTrans);
             // This is the component of the rotational displacement perpendicular to the
@@ -973,7 +973,8 @@ namespace BrileDor.MathLib
             GetIndependentRotationTranslation(matToInterpolate, out Quaternion rotMatToIntQn, out HVector transMatToInt_Vec, ptRotCenter);
             double time_transMatToInt = transMatToInt_Vec.Length;
             // The translation is split into a length, used as the parameter, and a unit direction.
-            // A zero translation gives NaN for the direction.
+            // A zero translation gives a zero direction, since dividing by zero returns the
+            // vector unscaled.
             HVector dir_transMatToInt = transMatToInt_Vec / time_transMatToInt;
             HVector angAxRotMatToInt = Quaternion2AngleAxis(rotMatToIntQn);
             // The vector part of the rotation quaternion gives the axis direction, with W set to
