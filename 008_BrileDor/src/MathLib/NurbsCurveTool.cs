@@ -47,11 +47,11 @@ namespace BrileDor.MathLib
                             indPrime = i;
                         }
                     }
-                    // Returns the current tEvaluated when the previous try is already the best of
+                    // Returns the best probe when the previous try is already the best of
                     // the three probes, or when the projection did not move.
-                    if (ptProjectedOnPlane.Equals(plnGiven.Project(ptOfCurve)) || indPrime == 0) //escape the loop if stuck in certain iteration
+                    if (arrPt[indPrime].Equals(ptProjectedOnPlane) || indPrime == 0) //escape the loop if stuck in certain iteration
                     {
-                        return tEvaluated;
+                        return arrI[indPrime];
                     }
                     tEvaluated = arrI[indPrime];
                     ptProjectedOnPlane = arrPt[indPrime];
