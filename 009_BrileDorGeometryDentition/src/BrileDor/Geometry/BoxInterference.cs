@@ -34,10 +34,10 @@ namespace BrileDor.Geometry
             // other.
             HVector mostProtB = GetMostProtrudingPoint(boxB, -dir.Direction);
 
-            // Compares the centre distance with the centre-to-corner lengths, not their
-            // projections onto the centre line, so diagonal corners overstate reach and the test
-            // can report overlap when the boxes are apart.
-            return dir.Length <= (mostProtA - boxA.Center).Length + (mostProtB - boxB.Center).Length;
+            // Compares the centre distance with the projections of the centre-to-corner offsets
+            // onto the centre line.
+            HVector unitDir = dir.Direction.Normal;
+            return dir.Length <= unitDir.Dot(mostProtA - boxA.Center) + (-unitDir).Dot(mostProtB - boxB.Center);
         }
     }
 }
