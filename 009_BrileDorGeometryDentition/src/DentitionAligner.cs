@@ -735,8 +735,8 @@ namespace BrileDor.Geometry.Dentition {
 			if (dirBracketNormal.Equals(new MathLib.HVector())) { dirBracketNormal = new MathLib.HVector(1, 0, 0, 1); }
 			if (dirCrown.Equals(new MathLib.HVector())) { dirCrown = new MathLib.HVector(0, 0, 1, 1); }
 			// The crown direction is made orthogonal to the bracket normal by removing its normal
-			// component. This runs only when their dot product is positive beyond 1e-5.
-			if (dirBracketNormal.Dot(dirCrown) > 1e-5) { dirCrown -= (dirCrown.Dot(dirBracketNormal) * dirBracketNormal); dirCrown = dirCrown.Normal; }
+			// component. This runs only when their dot product exceeds 1e-5 in magnitude.
+			if (Math.Abs(dirBracketNormal.Dot(dirCrown)) > 1e-5) { dirCrown -= (dirCrown.Dot(dirBracketNormal) * dirBracketNormal); dirCrown = dirCrown.Normal; }
 			bracketNor = dirBracketNormal; bracketCrown = dirCrown;
 		}
 		/// <summary>
