@@ -107,7 +107,7 @@ namespace BrileDor.Geometry.Dentition
         {
             SetPositions(matA, matB);
             var range = GetIPRRange();
-            if (range.Count == 0) return new LineSeg(new HVector(), new HVector());
+            if (range.Count < 2) return new LineSeg(new HVector(), new HVector());
             return new LineSeg(range.Values.ElementAt(0), range.Values.ElementAt(1));
         }
         internal void SetPositions(XForm matA = null, XForm matB = null)
@@ -213,7 +213,7 @@ namespace BrileDor.Geometry.Dentition
         {
             var dicRanges = GetIPRRange();
             var results = new Dictionary<int, IMesh>();
-            if (dicRanges.Count == 0) return results;
+            if (dicRanges.Count < 2) return results;
             var seg = new LineSeg(dicRanges.Values.ElementAt(0), dicRanges.Values.ElementAt(1));
             Plane plnIPR = GetIPRPlane(indAndLength);
             foreach (var indTooth in pairIPR.Keys)
