@@ -188,6 +188,7 @@ namespace BrileDor.MathLib.Collection
                 if ((collection[index - 1].Point - value.Point).Length < MinGap)
                 {
                     RemoveAt(index - 1);
+                    index--;
                 }
             }
             if (index < collection.Count - 1)
@@ -229,13 +230,14 @@ namespace BrileDor.MathLib.Collection
             if (collection == null)
                 throw new ArgumentNullException("collection is null");
             // The parameter shadows the field, hence this.collection. The sequence is enumerated
-            // three times here (add, subscribe, ToList).
-            this.collection.AddRange(collection);
-            foreach (var item in collection)
+            // once, into a list that is used for add, subscribe and the event.
+            var items = collection.ToList();
+            this.collection.AddRange(items);
+            foreach (var item in items)
             {
                 Subscribe(item);
             }
-            CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, collection.ToList()));
+            CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, items));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Size"));
         }
 
@@ -319,7 +321,7 @@ namespace BrileDor.MathLib.Collection
 
             collection.Insert(index, item);
             Subscribe(item);
-            CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item));
+            CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item, index));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Size"));
         }
 
@@ -472,12 +474,15 @@ namespace BrileDor.MathLib.Collection
 
         public void Reverse()
         {
+            if (IsReadOnly)
+                return;
             for (int i = 0; i < collection.Count / 2; i++)
             {
                 var temp = collection[i];
                 collection[i] = collection[collection.Count - 1 - i];
                 collection[collection.Count - 1 - i] = temp;
             }
+            CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
 
         public void Dispose()
