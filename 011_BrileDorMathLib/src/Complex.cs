@@ -38,9 +38,15 @@ namespace BrileDor.MathLib
             // Equality is exact on both parts, with no tolerance.
             if (Real == cRhs.Real && Img == cRhs.Img) return 0;
             // Values are ordered by squared magnitude, which avoids a square root. Different
-            // values with equal magnitude return 1 in either order: 3+4i against 5+0i compares as
-            // 25 to 25.
-            if (Real * Real + Img * Img >= cRhs.Real * cRhs.Real + cRhs.Img * cRhs.Img)
+            // values with equal magnitude are ordered by real part, then imaginary part: 3+4i
+            // against 5+0i compares as 25 to 25, then 3 to 5.
+            double lhsMag = Real * Real + Img * Img;
+            double rhsMag = cRhs.Real * cRhs.Real + cRhs.Img * cRhs.Img;
+            if (lhsMag != rhsMag)
+                return (lhsMag > rhsMag) ? 1 : -1;
+            if (Real != cRhs.Real)
+                return (Real > cRhs.Real) ? 1 : -1;
+            if (Img > cRhs.Img)
                 return 1;
             else
                 return -1;
