@@ -154,7 +154,7 @@ namespace BrileDor.MathLib
 			this.delta0_Tol *= 10.0 * Constants.SingleEpsilon;
 			// f is a squared or cubed quantity, so it gets a much smaller relative factor than
 			// delta0_Tol.
-			f *= 1e-27;
+			f *= 10.0 * Constants.SingleEpsilon * Constants.SingleEpsilon;
 
 			this.delta_Tol = f;
 		}
