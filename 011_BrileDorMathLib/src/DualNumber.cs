@@ -36,9 +36,9 @@ namespace BrileDor.MathLib
             // instead of returning false.
             var dN = (DualNumber)obj;
 
-            // Equal only when both parts match; otherwise ordered by A alone. When A matches but B
-            // differs, the result is 1 in both directions, and a NaN A also gives 1.
-            return A == dN.A && B == dN.B ? 0 : A < dN.A ? -1 : 1;
+            // Equal only when both parts match; otherwise ordered by A, then by B when A matches.
+            // A NaN A gives 1.
+            return A == dN.A && B == dN.B ? 0 : A < dN.A || (A == dN.A && B < dN.B) ? -1 : 1;
         }
 
         public static bool operator >(DualNumber leftOperand, DualNumber rightOperand)
