@@ -224,10 +224,9 @@ namespace BrileDor.MathLib
 		{
 			get
 			{
-				// This divides by the squared norm, not the norm. For example a real part with
-				// norm 2 ends up with norm 1/2, so the result is of unit length only when the
-				// input is already of unit length.
-				double op = real.Dot(real);
+				// This divides both parts by the norm of the real part, so the result has a
+				// real part of unit length.
+				double op = Math.Sqrt(real.Dot(real));
 				return new DualQuaternion(real / op, dual / op);
 			}
 		}
