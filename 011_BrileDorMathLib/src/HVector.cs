@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -186,18 +187,22 @@ namespace BrileDor.MathLib
             }
             HVector dst = (HVector)(obj);
             // Exact equality needs all four components to match, including W. Otherwise the order
-            // is by squared length, which avoids a square root.
+            // is by squared length, which avoids a square root, with ties broken by component.
             if(X == dst.X && Y == dst.Y && Z == dst.Z && W == dst.W)
             {
                 return 0;
             }
-            else if(X * X + Y * Y + Z * Z >= dst.X * dst.X + dst.Y*dst.Y + dst.Z * dst.Z)
+            else if(X * X + Y * Y + Z * Z != dst.X * dst.X + dst.Y*dst.Y + dst.Z * dst.Z)
             {
-                return 1;
+                return X * X + Y * Y + Z * Z > dst.X * dst.X + dst.Y*dst.Y + dst.Z * dst.Z ? 1 : -1;
             }
             else
             {
-                return -1;
+                int c = X.CompareTo(dst.X);
+                if (c == 0) c = Y.CompareTo(dst.Y);
+                if (c == 0) c = Z.CompareTo(dst.Z);
+                if (c == 0) c = W.CompareTo(dst.W);
+                return c;
             }
         }
         /// <summary>
@@ -658,7 +663,7 @@ namespace BrileDor.MathLib
                 foreach (var v in data)
                 {
                     // Each line holds X, Y, Z only. W is not written.
-                    writer.WriteLine(string.Format("{0}, {1}, {2}", v.X, v.Y, v.Z));
+                    writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0}, {1}, {2}", v.X, v.Y, v.Z));
                 }
             }
         }
