@@ -45,7 +45,7 @@ namespace BrileDor.MathLib.ImplicitFunc
 			    }
             }
             // If the inverse throws, the exception is swallowed, coefficients keep the last
-            // point's monomials, and GoodQuality stays true.
+            // point's monomials, and GoodQuality is set to false.
             try 
             { 
                 vec = mat.GetInverse() * vec;
@@ -58,7 +58,7 @@ namespace BrileDor.MathLib.ImplicitFunc
 					coefficients[i] = vec[i, 0];
 				}
 		    }
-            catch (Exception ) { }
+            catch (Exception ) { GoodQuality = false; }
             AvgError = 0;
             foreach (var pt in constraints)
             {
