@@ -66,7 +66,7 @@ namespace BrileDor.MathLib.ImplicitFunc
                 }
             }
             // If inversion throws, the exception is swallowed and coefficients keep the last
-            // point's monomials while GoodQuality stays true.
+            // point's monomials while GoodQuality is set to false.
             try
             {
                 b = A.GetInverse() * b;
@@ -79,7 +79,7 @@ namespace BrileDor.MathLib.ImplicitFunc
                     coefficients[i] = b[i, 0];
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { this.GoodQuality = false; }
         }
 
         /// <summary>
