@@ -211,8 +211,9 @@ namespace BrileDor.MathLib.ImplicitFunc
                 R[0, 3] = B[0, 0];
                 R[1, 3] = B[1, 0];
                 // The third translation component is chosen so the offset is perpendicular to the
-                // axis. This divides by Axis.Z, which is infinite for an axis in the XY plane.
-                R[2, 3] = -(Axis.X * B[0, 0] + Axis.Y * B[1, 0]) / Axis.Z;
+                // axis. It divides by Axis.Z. For an axis in the XY plane any value gives the same
+                // axis line, so 0 is used.
+                R[2, 3] = Axis.Z != 0 ? -(Axis.X * B[0, 0] + Axis.Y * B[1, 0]) / Axis.Z : 0.0;
 
                 R = R.GetInverse();
                 // Moves the frame origin onto a point of the axis line.
