@@ -52,8 +52,8 @@ namespace BrileDor.MathLib.ImplicitFunc
                     b[i, 0] = b[i, 0] + coefficients[i] * point.Z;
                 }
             }
-            // An inversion failure is swallowed, leaving the last point's monomials as
-            // coefficients and GoodQuality true.
+            // An inversion failure leaves the last point's monomials as coefficients and
+            // sets GoodQuality to false.
             try
             {
                 b = A.GetInverse() * b;
@@ -64,7 +64,7 @@ namespace BrileDor.MathLib.ImplicitFunc
                     coefficients[i] = b[i, 0];
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { this.GoodQuality = false; }
 
             // The mean absolute vertical residual over the input points is used by
             // HeightFuncFactory to rank the fits.
