@@ -23,6 +23,7 @@ namespace BrileDor.MathLib.ImplicitFunc
             int start = 0;
             for (int i = 0; i < n; i++)
             {
+                int first = start;
                 result[i] = new SphereicalFunc();
                 for (int j = start; j < surfacePts.Count; j++)
                 {
@@ -59,6 +60,11 @@ namespace BrileDor.MathLib.ImplicitFunc
                     {
                         oerr = er;
                     }
+                }
+                if (start == first)
+                {
+                    Array.Resize(ref result, i + 1);
+                    break;
                 }
             }
             return result;
@@ -121,6 +127,11 @@ namespace BrileDor.MathLib.ImplicitFunc
                 {
                     right.Add(hVector);
                 }
+            }
+            if (left.Count == 0 || right.Count == 0)
+            {
+                _result.Add(curr);
+                return;
             }
             Split(left);
             Split(right);
