@@ -50,6 +50,7 @@ namespace BrileDor.MathLib.ImplicitFunc
             }
             catch (Exception)
             {
+                GoodQuality = false;
             }
         }
 
