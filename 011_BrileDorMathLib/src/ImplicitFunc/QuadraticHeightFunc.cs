@@ -52,6 +52,7 @@ namespace BrileDor.MathLib.ImplicitFunc
             }
             catch (Exception)
             {
+                GoodQuality = false;
             }
 
             AvgError = 0;
