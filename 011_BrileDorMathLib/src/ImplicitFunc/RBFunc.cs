@@ -57,6 +57,7 @@ namespace BrileDor.MathLib.ImplicitFunc
             }
             catch (Exception)
             {
+                GoodQuality = false;
             }
         }
 
