@@ -112,7 +112,7 @@ namespace BrileDor.MathLib
                 distance = (this.dir.Dot(l2.moment) + l2.dir.Dot(this.moment)) / Math.Sin(angle);
             }
             else
-                distance = 0;
+                distance = this.DistanceTo(l2.PointOnLine);
 
             return Math.Abs(distance);
         }
