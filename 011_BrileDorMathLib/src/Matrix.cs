@@ -507,11 +507,12 @@ namespace BrileDor.MathLib
                 double maxVal = 0;
                 do
                 {
-                    if (pivotCol < temp.Col)
+                    if (pivotCol + 1 >= temp.Col)
                     {
-                        pivotCol++;
+                        break;
                     }
-                    int j = pivotCol;
+                    pivotCol++;
+                    int j = (int)i;
                     for (; j < temp.Row; j++)
                     {
                         if (Math.Abs(temp.data[j, pivotCol]) > maxVal)
@@ -519,12 +520,18 @@ namespace BrileDor.MathLib
                             maxVal = Math.Abs(temp.data[j, pivotCol]);
                         }
                     }
-                    if (j == temp.Row && maxVal == 0)
-                    {
-                        break;
-                    }
                 } while (maxVal < eps);
-                pivotRow = temp.FindPivot(i);
+                if (maxVal < eps)
+                {
+                    break;
+                }
+                for (uint j = i + 1; j < temp.Row; j++)
+                {
+                    if (Math.Abs(temp.data[j, pivotCol]) > Math.Abs(temp.data[pivotRow, pivotCol]))
+                    {
+                        pivotRow = j;
+                    }
+                }
                 temp.RowSwitch(i, pivotRow);
                 for (uint j = i + 1; j < temp.Row; j++)
                 {
@@ -594,11 +601,11 @@ namespace BrileDor.MathLib
                 var iteration = this * initial;
                 var ratio = (initial.GetTranspose() * iteration)[0, 0];
                 dilution = 0;
-                for (byte i = 0; i < iteration.Row; i++)
+                for (uint i = 0; i < iteration.Row; i++)
                 {
                     dilution += iteration[i, 0] * iteration[i, 0];
                 }
-                for (byte i = 0; i < iteration.Row; i++)
+                for (uint i = 0; i < iteration.Row; i++)
                 {
                     iteration[i, 0] /= Math.Sqrt(dilution);
                 }
@@ -790,7 +797,7 @@ namespace BrileDor.MathLib
         }
         /// <summary>
         /// Solves (A - eigenValue*I)v = 0 through the minor with the largest absolute determinant,
-        /// sets component r to 1, and normalises the result to unit length.
+        /// sets component c to 1, and normalises the result to unit length.
         /// </summary>
         public Matrix GetEigenVector(double eigenValue)
         {
@@ -831,7 +838,7 @@ namespace BrileDor.MathLib
             b = reduced.GetInverse() * b;
             for (uint i = 0; i < this.Row; i++)
             {
-                eigenVector[i, 0] = i < r ? b[i, 0] : i == r ? 1.0 : b[i - 1, 0];
+                eigenVector[i, 0] = i < c ? b[i, 0] : i == c ? 1.0 : b[i - 1, 0];
             }
             double sum = 0;
             for (uint i = 0; i < this.Row; i++)
