@@ -1071,10 +1071,10 @@ namespace BrileDor.MathLib
             for (int i = 0; i < BasisFunc.Knots.Count; i++)
                 BasisFunc.Knots[i] = 0;
 
-            // All chord parameters except the first become interior knots, and Knots[3] stays 0.
-            // The offsets 3 and 4 assume order 4.
-            for (int i = 1; i < CtrlPts.Length - 4 + 1; ++i)
-                BasisFunc.Knots[i + 3] = chordLength[i];
+            // All chord parameters except the first become interior knots, and Knots[Order - 1]
+            // stays 0. The offsets follow the order.
+            for (int i = 1; i < CtrlPts.Length - BasisFunc.Order + 1; ++i)
+                BasisFunc.Knots[i + BasisFunc.Order - 1] = chordLength[i];
 
             // The domain end is 1, which is the return to the first point on the closing chord.
             BasisFunc.Knots[BasisFunc.Knots.Count - BasisFunc.Order] = 1;
@@ -1108,8 +1108,8 @@ namespace BrileDor.MathLib
                     switch (j)
                     {
                         case 0: A[(uint)(i % PosValues.Count), j] += N[j] + N[PosValues.Count]; break;
-                        case 1: A[(uint)(i % PosValues.Count), j] += N[j] + N[PosValues.Count + 1]; break;
-                        case 2: A[(uint)(i % PosValues.Count), j] += N[j] + N[PosValues.Count + 2]; break;
+                        case 1: A[(uint)(i % PosValues.Count), j] += N[j] + (BasisFunc.Order > 2 ? N[PosValues.Count + 1] : 0); break;
+                        case 2: A[(uint)(i % PosValues.Count), j] += N[j] + (BasisFunc.Order > 3 ? N[PosValues.Count + 2] : 0); break;
                         default: A[(uint)(i % PosValues.Count), j] += N[j]; break;
                     }
                 }
@@ -1176,22 +1176,22 @@ namespace BrileDor.MathLib
 
         /// <summary>
         /// This builds a clamped knot vector: Order zeros, Order ones, and interior knots that
-        /// average three consecutive parameters. The parameters 0, 0.2, 0.5, 0.7, 1 give 0,0,0,0,
-        /// 0.4667, 1,1,1,1. The literal 3 and 4 assume order 4.
+        /// average Order - 1 consecutive parameters. The parameters 0, 0.2, 0.5, 0.7, 1 give 0,0,0,0,
+        /// 0.4667, 1,1,1,1. For order 4, each interior knot averages three parameters.
         /// </summary>
         private void SetKnotVectors(IList<double> chordLength)
         {
             for (int i = 0; i < BasisFunc.Order; i++)
             {
                 BasisFunc.Knots[i] = 0;
-                BasisFunc.Knots[BasisFunc.Knots.Count - 4 + i] = 1;
+                BasisFunc.Knots[BasisFunc.Knots.Count - BasisFunc.Order + i] = 1;
             }
 
-            for (int i = 1; i < chordLength.Count - 4 + 1; ++i)
+            for (int i = 1; i < chordLength.Count - BasisFunc.Order + 1; ++i)
             {
-                BasisFunc.Knots[i + 3] = 0;
-                for (int j = i; j <= i + 3 - 1; ++j)
-                    BasisFunc.Knots[i + 3] += chordLength[j] / 3;
+                BasisFunc.Knots[i + BasisFunc.Order - 1] = 0;
+                for (int j = i; j <= i + BasisFunc.Order - 2; ++j)
+                    BasisFunc.Knots[i + BasisFunc.Order - 1] += chordLength[j] / (BasisFunc.Order - 1);
             }
         }
 
@@ -1228,7 +1228,8 @@ namespace BrileDor.MathLib
             HVector pos, der, acc;
             d2Position(param, out pos, out der, out acc);
 
-            double kappa = acc.Length / der.Dot(der);
+            double dd = der.Dot(der), aa = acc.Dot(acc), da = der.Dot(acc);
+            double kappa = Math.Sqrt(Math.Max(0.0, dd * aa - da * da)) / (dd * Math.Sqrt(dd));
             return kappa;
         }
 
@@ -1296,6 +1297,7 @@ namespace BrileDor.MathLib
 
             double u = parameter, df;
             HVector point = new HVector(0, 0, 0, 1), tangent = new HVector(0, 0, 0, 1), curvature = new HVector(0, 0, 0, 1);
+            int iteration = 0;
 
             do
             {
@@ -1337,7 +1339,7 @@ namespace BrileDor.MathLib
                     u += tmpu;
                 }
 
-            } while (Math.Abs(df) > Constants.SingleEpsilon);
+            } while (Math.Abs(df) > Constants.SingleEpsilon && ++iteration < segments);
 
             parameter = u;
             return dist;
@@ -1385,6 +1387,7 @@ namespace BrileDor.MathLib
             double u = parameter, df;
             HVector tangent = new HVector(0, 0, 0, 1), curvature = new HVector(0, 0, 0, 1);
             Point3D point;
+            int iteration = 0;
 
             do
             {
@@ -1422,7 +1425,7 @@ namespace BrileDor.MathLib
                     u += tmpu;
                 }
 
-            } while (Math.Abs(df) > Constants.SingleEpsilon);
+            } while (Math.Abs(df) > Constants.SingleEpsilon && ++iteration < segments);
 
             parameter = u;
             return dist;
