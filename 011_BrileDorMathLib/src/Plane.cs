@@ -222,6 +222,8 @@ namespace BrileDor.MathLib
 		{
 			HVector dir = Normal;
 			dir = dir.Cross(plane2.Normal);
+			if (dir.X == 0.0 && dir.Y == 0.0 && dir.Z == 0.0)
+				return null;
 			// The third row pins the solution to the plane through the origin perpendicular to the
 			// line, giving one definite point on the intersection line.
 			var tempVector = dir.Normal;
@@ -241,8 +243,8 @@ namespace BrileDor.MathLib
 			temp[2,1] = tempVector.Y;
 			temp[2,2] = tempVector.Z;
 			XVect[2,0] = 0;
-			// Parallel planes give a zero cross product and a singular matrix; nothing here checks
-			// for that before inverting.
+			// Parallel planes give a zero cross product and a singular matrix; they return null
+			// above, before inverting.
 			XVect = temp.GetInverse()*XVect;
 
 			return new Line(new Point3D(XVect[0,0],XVect[1,0],XVect[2,0]), tempVector);
