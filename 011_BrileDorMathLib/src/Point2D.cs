@@ -83,18 +83,28 @@ namespace BrileDor.MathLib
         /// <returns></returns>
         public int CompareTo(Object obj)
         {
-            // A null or non-Point2D argument throws at this unboxing cast. Equals passes its
-            // argument straight here, so it throws too rather than returning false.
+            // A null or non-Point2D argument throws at this unboxing cast. Equals checks the
+            // type first and returns false for such arguments.
             var opr = (Point2D)obj;
-            // Equality is exact coordinate equality. A point holding NaN never equals itself,
-            // because NaN == NaN is false.
+            // Equality is exact coordinate equality. A point holding NaN falls through to the
+            // ordering below, where double.CompareTo treats NaN as equal to NaN.
             if (this.X == opr.X && this.Y == opr.Y)
             {
                 return 0;
             }           
             // Unequal points are ordered by squared distance from the origin. Distinct points at
-            // the same distance return 1 from either side: (3,4) and (5,0) both give 25.
-            return (this.X * this.X + this.Y * this.Y >= opr.X * opr.X + opr.Y * opr.Y) ? 1 : -1;
+            // the same distance, such as (3,4) and (5,0), are then ordered by X and then by Y.
+            int cmp = (this.X * this.X + this.Y * this.Y).CompareTo(opr.X * opr.X + opr.Y * opr.Y);
+            if (cmp != 0)
+            {
+                return cmp;
+            }
+            cmp = this.X.CompareTo(opr.X);
+            if (cmp != 0)
+            {
+                return cmp;
+            }
+            return this.Y.CompareTo(opr.Y);
         }
 
         public override int GetHashCode()
@@ -166,7 +176,7 @@ namespace BrileDor.MathLib
         /// <returns></returns>
         public override bool Equals(object obj)
         {
-            return this.CompareTo(obj) == 0;
+            return obj is Point2D && this.CompareTo(obj) == 0;
         }
 
         #endregion
