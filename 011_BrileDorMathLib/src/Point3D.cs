@@ -125,7 +125,7 @@ namespace BrileDor.MathLib
         /// <returns></returns>
         public int CompareTo(Object obj)
         {
-            // A null or non-Point3D argument throws at this cast, and Equals inherits that.
+            // A null or non-Point3D argument throws at this cast.
             // Equality is exact, so a NaN coordinate makes a point unequal to itself.
             var another = (Point3D)obj;
             if (this.X == another.X && this.Y == another.Y && this.Z == another.Z)
@@ -133,8 +133,16 @@ namespace BrileDor.MathLib
                 return 0;
             }
             // Points are ordered by squared distance from the origin. (1,2,2) and (3,0,0) both
-            // give 9, so each compares as 1 against the other.
-            return (this.X * this.X + this.Y * this.Y + this.Z * this.Z >= another.X * another.X + another.Y * another.Y + another.Z * another.Z) ? 1 : -1;
+            // give 9, so ties are broken by X, then Y, then Z.
+            double d1 = this.X * this.X + this.Y * this.Y + this.Z * this.Z;
+            double d2 = another.X * another.X + another.Y * another.Y + another.Z * another.Z;
+            if (d1 != d2)
+                return d1 > d2 ? 1 : -1;
+            if (this.X != another.X)
+                return this.X > another.X ? 1 : -1;
+            if (this.Y != another.Y)
+                return this.Y > another.Y ? 1 : -1;
+            return this.Z > another.Z ? 1 : -1;
         }
 
         public override int GetHashCode()
@@ -194,6 +202,8 @@ namespace BrileDor.MathLib
         /// <returns></returns>
         public override bool Equals(object obj)
         {
+            if (!(obj is Point3D))
+                return false;
             return this.CompareTo(obj) == 0;
         }
         #endregion
@@ -364,9 +374,12 @@ namespace BrileDor.MathLib
         /// <returns></returns>
         public static bool TryParse(string text, out Point3D result)
         {
-            // Null or empty text throws here instead of returning false.
+            // Null or empty text returns false.
             if (string.IsNullOrEmpty(text))
-                throw new ArgumentException(text + " is empty or null");
+            {
+                result = new Point3D();
+                return false;
+            }
 
             text = text.Replace('(', ' ');
             text = text.Replace(')', ' ');
