@@ -61,14 +61,29 @@ namespace BrileDor.MathLib
             Complex l_1, l1, l2;
 
             l_1 = new Complex(2.0 * y - p, 0.0).Sqrt();
-            // If 2y - p is zero, dividing by l_1 would fail. All four roots are then returned as
-            // -b/4, which holds for a quadruple root but not for every such case.
-            if (l_1 == new Complex(0, 0)) // quartic freak case
+            // If 2y - p is zero, dividing by l_1 would fail, and if it is only rounding noise the
+            // division loses the roots. q is then zero, so when q is zero to single precision for
+            // the size of p and r, the depressed quartic t^4 + p t^2 + r is solved as a quadratic
+            // in t^2.
+            double scale = Math.Abs(p) + Math.Sqrt(Math.Abs(r));
+            if (Math.Abs(q) <= Doubles.SingleEpsilon * scale * Math.Sqrt(scale) || l_1 == new Complex(0, 0)) // quartic freak case
             {
-                Root0 = new Complex(-b / 4.0, 0.0);
-                Root1 = new Complex(-b / 4.0, 0.0);
-                Root2 = new Complex(-b / 4.0, 0.0);
-                Root3 = new Complex(-b / 4.0, 0.0);
+                double disc = p * p - 4.0 * r;
+                Complex s = new Complex(disc, 0.0).Sqrt();
+                Complex t1 = (-0.5 * p + 0.5 * s).Sqrt();
+                Complex t2 = (-0.5 * p - 0.5 * s).Sqrt();
+                Root0 = t1 - b / 4.0;
+                Root3 = -b / 4.0 - t2;
+                if (disc < 0)
+                {
+                    Root1 = t2 - b / 4.0;
+                    Root2 = -b / 4.0 - t1;
+                }
+                else
+                {
+                    Root1 = -b / 4.0 - t1;
+                    Root2 = t2 - b / 4.0;
+                }
                 return;
             }
             // Each quadratic factor yields two roots. The result is shifted back by -b/4.
@@ -84,12 +99,12 @@ namespace BrileDor.MathLib
         private void SortRoot()
         {
             Complex[] r = new Complex[] { Root0, Root1, Root2, Root3 };
-            // A root counts as real when its imaginary part is below 1e-4 of its real part. A root
-            // with real part 0 is therefore never real. Roots are assumed to come in pairs (0,1)
-            // and (2,3).
-            if (Math.Abs(Root0.Img) < realRatioThreshold * Math.Abs(Root0.Real))
+            // A root counts as real when its imaginary part is at most 1e-4 of its real part. A root
+            // with real part 0 is therefore real only when its imaginary part is 0. Roots are assumed
+            // to come in pairs (0,1) and (2,3).
+            if (Math.Abs(Root0.Img) <= realRatioThreshold * Math.Abs(Root0.Real))
             {
-                if (Math.Abs(Root2.Img) < realRatioThreshold * Math.Abs(Root2.Real))
+                if (Math.Abs(Root2.Img) <= realRatioThreshold * Math.Abs(Root2.Real))
                 {
                     // Four real roots.
                     double[] real = new double[] { Root0.Real, Root1.Real, Root2.Real, Root3.Real };
@@ -105,7 +120,7 @@ namespace BrileDor.MathLib
 
             }
 
-            if (Math.Abs(Root0.Img) < realRatioThreshold * Math.Abs(Root0.Real))
+            if (Math.Abs(Root0.Img) <= realRatioThreshold * Math.Abs(Root0.Real))
             {
                 // Root0, root1 real, root2, root3 imaginary
                 if (Root0.Real < Root1.Real)
@@ -125,7 +140,7 @@ namespace BrileDor.MathLib
 
             // The real pair moves to the front, larger first. The complex pair follows with the
             // larger imaginary part first.
-            if (Math.Abs(Root2.Img) < realRatioThreshold * Math.Abs(Root2.Real))
+            if (Math.Abs(Root2.Img) <= realRatioThreshold * Math.Abs(Root2.Real))
             {
                 // Root2, root3 real, root0, root1 imaginary
                 if (Root2.Real > Root3.Real)
