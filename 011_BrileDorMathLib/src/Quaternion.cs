@@ -60,9 +60,9 @@ namespace BrileDor.MathLib
             double dj = m[0, 2] - m[2, 0];
             double dk = m[1, 0] - m[0, 1];
             
-            // At W == 0 (a half turn, where the trace is -1) the differences are all zero and
-            // carry no axis. The angle and axis then come from ScrewMotion instead.
-            if (W != 0)
+            // At or near W == 0 (a half turn, where the trace is -1) the differences are zero or
+            // rounding noise and carry no axis. The angle and axis then come from ScrewMotion instead.
+            if (W > Constants.SingleEpsilon)
             {
                 _v = new HVector(0.25 * di / W, 0.25 * dj / W, 0.25 * dk / W, 1);
             }
