@@ -43,6 +43,11 @@ namespace BrileDor.MathLib
                     {
                         axis.Z = -axis.Z;
                     }
+                    if (Math.Abs(t[0, 1]) <= Dt.DoubleEpsilon && Math.Abs(t[0, 2]) <= Dt.DoubleEpsilon &&
+                        Math.Abs(t[1, 2]) > Dt.DoubleEpsilon && t[1, 2] < 0.0)
+                    {
+                        axis.Z = -axis.Z;
+                    }
                 }
                 // The skew part has length 2 sin(theta), so the axis has to be normalized before
                 // it is used as a direction or in the solve.
