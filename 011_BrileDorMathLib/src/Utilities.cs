@@ -115,6 +115,10 @@ namespace BrileDor.MathLib
             // 0.
             int factor = (int)Math.Round(1.0 / step, 0);
 
+            // With factor 0 the value is rounded to a multiple of step itself.
+            if (factor == 0)
+                return Math.Round(value / step, 0) * step;
+
             // Math.Round rounds midpoints to even: with step 0.5, 1.25 scales to 2.5 and becomes
             // 1.0.
             return Math.Round(value * factor, 0) / factor;
