@@ -516,7 +516,8 @@ namespace BrileDor.MathLib
         #region IComparable Members
         /// <summary>
         /// Any object that is not a LineSeg orders below this one. Segments compare equal only when
-        /// both endpoints match. Otherwise they order by length, and equal lengths give -1.
+        /// both endpoints match. Otherwise they order by length, and equal lengths order by origin,
+        /// then by destination.
         /// </summary>
         public int CompareTo(object obj)
         {
@@ -529,7 +530,9 @@ namespace BrileDor.MathLib
                 }
             }
 
-            return this.Length > s2.Length ? 1 : -1;
+            if (this.Length != s2.Length) { return this.Length > s2.Length ? 1 : -1; }
+            int c = this.Org.CompareTo((object)s2.Org);
+            return c is not 0 ? c : this.Dest.CompareTo((object)s2.Dest);
         }
 
         public override bool Equals(object obj)
@@ -539,7 +542,7 @@ namespace BrileDor.MathLib
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return unchecked(OrgPt.GetHashCode() * 23 + DestPt.GetHashCode());
         }
 
         #endregion
@@ -667,7 +670,7 @@ namespace BrileDor.MathLib
                     stop = this.Direction.Dot(this.Dest) - start,
                     s1q1 = this.Direction.Dot(q.Org) - start,
                     s1q2 = this.Direction.Dot(q.Dest) - start,
-                    low = Math.Max(0, s1q1), high = Math.Min(stop, s1q2);
+                    low = Math.Max(0, Math.Min(s1q1, s1q2)), high = Math.Min(stop, Math.Max(s1q1, s1q2));
                 if (high >= low)
                 {
                     ip1 = this.OrgPt + (((high + low) * 0.5f) * this.Direction);
@@ -678,10 +681,10 @@ namespace BrileDor.MathLib
                     if (low is 0)
                     { ip1 = this.OrgPt; }
                     else
-                    { ip2 = q.OrgPt; }
+                    { ip2 = s1q1 <= s1q2 ? q.OrgPt : q.DestPt; }
 
                     if (high == stop) { ip1 = this.DestPt; }
-                    else { ip2 = q.DestPt; }
+                    else { ip2 = s1q1 <= s1q2 ? q.DestPt : q.OrgPt; }
                 }
             }
             return new LineSeg(ip1, ip2);
