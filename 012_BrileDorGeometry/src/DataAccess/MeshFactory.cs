@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using System.Xml;
+using System.Globalization;
 using BrileDor.MathLib;
 using BrileDor.Geometry.MeshLib;
 using BrileDor.Geometry.Tessellation;
@@ -191,7 +192,7 @@ namespace BrileDor.Geometry.DataAccess
                             temp.Add(prior[j]);
                         AddTop(result, temp);
                     }
-                    else if (i == polyline.Count - 1)
+                    if (i == polyline.Count - 1)
                     {
                         AddTop(result, loop);
                     }
@@ -665,10 +666,10 @@ namespace BrileDor.Geometry.DataAccess
             text = text.Substring(text.IndexOf("vertex", 0) + 6);
             text = text.TrimStart();
             int num = text.IndexOf(" ");
-            float.TryParse(text.Substring(0, num), out float x);
+            float.TryParse(text.Substring(0, num), NumberStyles.Float, CultureInfo.InvariantCulture, out float x);
             int num2 = text.LastIndexOf(" ");
-            float.TryParse(text.Substring(num, num2 - num), out float y);
-            float.TryParse(text.Substring(num2), out float z);
+            float.TryParse(text.Substring(num, num2 - num), NumberStyles.Float, CultureInfo.InvariantCulture, out float y);
+            float.TryParse(text.Substring(num2), NumberStyles.Float, CultureInfo.InvariantCulture, out float z);
             return new HVector(x, y, z, 1);
         }
 
@@ -1069,7 +1070,8 @@ namespace BrileDor.Geometry.DataAccess
                                     }
                                 if (point_indices.Count < 3)
                                     throw new InvalidDataException("LoadPly: face has fewer than 3 vertices");
-                                result.AddTriangle(VertexAt(vertexBuffer, point_indices[0]), VertexAt(vertexBuffer, point_indices[1]), VertexAt(vertexBuffer, point_indices[2]));
+                                for (int t = 1; t < point_indices.Count - 1; t++)
+                                    result.AddTriangle(VertexAt(vertexBuffer, point_indices[0]), VertexAt(vertexBuffer, point_indices[t]), VertexAt(vertexBuffer, point_indices[t + 1]));
                             }
                             else if (e == "vertex")
                             {
@@ -1199,7 +1201,8 @@ namespace BrileDor.Geometry.DataAccess
                         }
                         if (point_indices.Count < 3)
                             throw new InvalidDataException("ReadBinaryPlyBody: face has fewer than 3 vertices");
-                        result.AddTriangle(VertexAt(vertexBuffer, point_indices[0]), VertexAt(vertexBuffer, point_indices[1]), VertexAt(vertexBuffer, point_indices[2]));
+                        for (int t = 1; t < point_indices.Count - 1; t++)
+                            result.AddTriangle(VertexAt(vertexBuffer, point_indices[0]), VertexAt(vertexBuffer, point_indices[t]), VertexAt(vertexBuffer, point_indices[t + 1]));
                     }
                     else if (e == "vertex")
                     {
@@ -1683,8 +1686,8 @@ namespace BrileDor.Geometry.DataAccess
                 {
                     double theta0 = j * 2 * Math.PI / resolution;
                     double theta1 = ((j + 1) % resolution) * Math.PI * 2 / resolution;
-                    double phi0 = (i - (resolution / 2)) * Math.PI / resolution;
-                    double phi1 = ((i - (resolution / 2)) + 1) * Math.PI / resolution;
+                    double phi0 = (i - (resolution / 2.0)) * Math.PI / resolution;
+                    double phi1 = ((i - (resolution / 2.0)) + 1) * Math.PI / resolution;
 
                     HVector pt1 = new(radiusX * Math.Cos(theta0) * Math.Cos(phi0), radiusY * Math.Sin(theta0) * Math.Cos(phi0), radiusZ * Math.Sin(phi0), 1);
                     HVector pt2 = new(radiusX * Math.Cos(theta1) * Math.Cos(phi0), radiusY * Math.Sin(theta1) * Math.Cos(phi0), radiusZ * Math.Sin(phi0), 1);
