@@ -241,7 +241,7 @@ namespace BrileDor.Geometry.DataAccess
             locked = true;
             foreach (var data in vertexArray)
                  
-                data.repeats = (data.repeats % 2 == 1) ? (data.repeats / 2 + 1) : (data.repeats / 2); 
+                data.repeats = Math.Max(data.edges.Where((e, i) => i % 2 == 0 && e != -1).Count(), data.edges.Where((e, i) => i % 2 == 1 && e != -1).Count());
 
             List<int> pool = new List<int>();
             for (int i = 0; i < vertices.Count; i++)
