@@ -116,7 +116,7 @@ namespace BrileDor.Geometry.MeshLib
 			// 96 slots.
 			if (posArr.Length <= pointCount * 3)
 			{
-				Array.Resize<double>(ref posArr, posArr.Length * 2);
+				Array.Resize<double>(ref posArr, Math.Max(posArr.Length * 2, OctTree.INIT_SIZE * OctTree.DIMENSION));
 			}
 
 			actualExtend.AddPoint(pt);
@@ -194,13 +194,13 @@ namespace BrileDor.Geometry.MeshLib
 			var v = box.Center;
 			var w = new HVector(posArr[0], posArr[1], posArr[2], 1);
 			var Upper = (v - w).Length;
-			box.Dimension = new HVector(Upper * 0.5, Upper * 0.5, Upper * 0.5, 1);
+			box.Dimension = new HVector(Upper * 2, Upper * 2, Upper * 2, 1);
 			uint minIndex = 0;
 			return FindClosestIndexToPt(box, ref minIndex, ref Upper, root);
 		}
 
 		/// <summary>
-		/// Depth-first search that shrinks the box to half the best distance so far and skips
+		/// Depth-first search that shrinks the box to the best distance so far and skips
 		/// children whose boxes no longer meet it.
 		/// </summary>
 		uint FindClosestIndexToPt(BoundingBox box, ref uint minIndex, ref double Upper, Node node)
@@ -215,7 +215,7 @@ namespace BrileDor.Geometry.MeshLib
 					{
 						Upper = (box.Center - w).Length;
 						minIndex = i;
-						box.Dimension = new HVector(Upper * 0.5, Upper * 0.5, Upper * 0.5, 1);
+						box.Dimension = new HVector(Upper * 2, Upper * 2, Upper * 2, 1);
 					}
 				}
 			}
