@@ -126,7 +126,7 @@ namespace BrileDor.Geometry.MeshLib
 			actualExtend.AddPoint(newPos);
 			if (posArr.Length <= pointCount * DIMENSION)
 			{
-				Array.Resize(ref posArr, posArr.Length * 2);
+				Array.Resize(ref posArr, Math.Max(posArr.Length * 2, (pointCount + 1) * DIMENSION));
 			}
 			posArr[pointCount * DIMENSION + 0] = (float)x;
 			posArr[pointCount * DIMENSION + 1] = (float)y;
@@ -204,13 +204,13 @@ namespace BrileDor.Geometry.MeshLib
 			var v = box.Center;
 			var w = new HVector(posArr[0 * DIMENSION], posArr[0 * DIMENSION + 1], posArr[0 * DIMENSION + 2], 1);
 			var Upper = (v - w).Length;
-			box.Dimension = new HVector(Upper * 0.5, Upper * 0.5, Upper * 0.5, 1);
+			box.Dimension = new HVector(Upper * 2, Upper * 2, Upper * 2, 1);
 			uint minIndex = 0;
 			return FindClosestIndexToPt(box, ref minIndex, ref Upper, root);
 		}
 
 		/// <summary>
-		/// Each closer point halves the search box size, so later branches outside it are pruned.
+		/// Each closer point shrinks the search box to the new distance, so later branches outside it are pruned.
 		/// </summary>
 		uint FindClosestIndexToPt(BoundingBox box, ref uint minIndex, ref double Upper, Node node)
 		{
@@ -224,7 +224,7 @@ namespace BrileDor.Geometry.MeshLib
 					{
 						Upper = (box.Center - w).Length;
 						minIndex = i;
-						box.Dimension = new HVector(Upper * 0.5, Upper * 0.5, Upper * 0.5, 1);
+						box.Dimension = new HVector(Upper * 2, Upper * 2, Upper * 2, 1);
 					}
 				}
 			}
