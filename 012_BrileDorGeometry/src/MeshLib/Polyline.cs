@@ -543,7 +543,7 @@ namespace BrileDor.Geometry.MeshLib
             List<LineSeg> data = new List<LineSeg>();
 
             // Determines number of iterations within the for loop for checking
-            int curr = IsLooped ? Count - 1 : Count;
+            int curr = Count - 1;
 
             // stores the angle threshold value to determine if two values are of the same type
             double angleThreshold = Math.PI - GetAngleThreshold();
