@@ -75,7 +75,7 @@ namespace BrileDor.Geometry.Tessellation
             double square = 0;
             for (int i = 1; i < _2dSamples.Count; ++i)
             {
-                square += (_2dSamples[i - 1] - new Point2D(0, 0)).Cross(_2dSamples[i] - new Point2D(0, 0)).Length;
+                square += (_2dSamples[i - 1] - _2dSamples[0]).Cross(_2dSamples[i] - _2dSamples[0]).Length;
             }
             // Degenerate check: the projected area is compared with the squared perimeter
             // estimate, so a projection that collapses to a near line gives an empty mesh built
