@@ -36,9 +36,8 @@ namespace BrileDor.Geometry.Utilities
         {
             if (upper - lower <= 1)
             {
-                // Only a CompareTo result of exactly -1 counts as smaller. A CompareTo that
-                // returns another negative value makes the item be placed after.
-                if (item.CompareTo(data[lower]) == -1)
+                // Any negative CompareTo result counts as smaller.
+                if (item.CompareTo(data[lower]) < 0)
                 {
                     return lower;
                 }
@@ -48,7 +47,7 @@ namespace BrileDor.Geometry.Utilities
                 }
             }
             int middle = (lower + upper) / 2;
-            if (item.CompareTo (data[middle]) == -1) 
+            if (item.CompareTo (data[middle]) < 0) 
             {
 				return GetSortedIndex (item, lower, middle);
 			}
