@@ -288,7 +288,8 @@ namespace BrileDor.Geometry.Utilities
 
         public HVector VertexNormal(uint triIndex, byte index) => NormalArray[IndexArray[(int)triIndex * 3 + index]];
 
-        public HVector TriNormal(uint triIndex) => model.TriNormal(triIndex);
+        public HVector TriNormal(uint triIndex) => model != null ? model.TriNormal(triIndex)
+            : (this[triIndex, 0].Cross(this[triIndex, 1]) + this[triIndex, 1].Cross(this[triIndex, 2]) + this[triIndex, 2].Cross(this[triIndex, 0])).Normal;
 
         public void Save(Stream stream)
         {
