@@ -1,5 +1,6 @@
 using MyGeometry;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Windows.Media.Media3D;
 
@@ -108,9 +109,9 @@ namespace ModelReadWrite
             {
                 foreach (Facet facet1 in facet)
                 {
-                    string p1 = facet1.P1.X.ToString("0.00000") + "\t" + facet1.P1.Y.ToString("0.00000") + "\t" + facet1.P1.Z.ToString("0.00000");
-                    string p2 = facet1.P2.X.ToString("0.00000") + "\t" + facet1.P2.Y.ToString("0.00000") + "\t" + facet1.P2.Z.ToString("0.00000");
-                    string p3 = facet1.P3.X.ToString("0.00000") + "\t" + facet1.P3.Y.ToString("0.00000") + "\t" + facet1.P3.Z.ToString("0.00000");
+                    string p1 = facet1.P1.X.ToString("0.00000", CultureInfo.InvariantCulture) + "\t" + facet1.P1.Y.ToString("0.00000", CultureInfo.InvariantCulture) + "\t" + facet1.P1.Z.ToString("0.00000", CultureInfo.InvariantCulture);
+                    string p2 = facet1.P2.X.ToString("0.00000", CultureInfo.InvariantCulture) + "\t" + facet1.P2.Y.ToString("0.00000", CultureInfo.InvariantCulture) + "\t" + facet1.P2.Z.ToString("0.00000", CultureInfo.InvariantCulture);
+                    string p3 = facet1.P3.X.ToString("0.00000", CultureInfo.InvariantCulture) + "\t" + facet1.P3.Y.ToString("0.00000", CultureInfo.InvariantCulture) + "\t" + facet1.P3.Z.ToString("0.00000", CultureInfo.InvariantCulture);
                     sw.WriteLine(p1);
                     sw.WriteLine(p2);
                     sw.WriteLine(p3);
@@ -158,20 +159,20 @@ namespace ModelReadWrite
                     string[] str = line.Split(new char[] { ' ', ',', '\t' });
                     // The normal is the last three fields of the facet line, so any trailing space
                     // leaves an empty field and Convert throws.
-                    Vector3D vector = new Vector3D(System.Convert.ToDouble(str[str.Length - 3]), System.Convert.ToDouble(str[str.Length - 2]), System.Convert.ToDouble(str[str.Length - 1]));
+                    Vector3D vector = new Vector3D(System.Convert.ToDouble(str[str.Length - 3], CultureInfo.InvariantCulture), System.Convert.ToDouble(str[str.Length - 2], CultureInfo.InvariantCulture), System.Convert.ToDouble(str[str.Length - 1], CultureInfo.InvariantCulture));
 
                     line = sr.ReadLine(); //\t\touter loop
                     line = sr.ReadLine(); //\t\t\tvertex 3.0 0.0 10.0
                     string[] str1 = line.Split(new char[] { ' ', ',', '\t' });
-                    Point3D point1 = new Point3D(System.Convert.ToDouble(str1[str1.Length - 3]), System.Convert.ToDouble(str1[str1.Length - 2]), System.Convert.ToDouble(str1[str1.Length - 1]));
+                    Point3D point1 = new Point3D(System.Convert.ToDouble(str1[str1.Length - 3], CultureInfo.InvariantCulture), System.Convert.ToDouble(str1[str1.Length - 2], CultureInfo.InvariantCulture), System.Convert.ToDouble(str1[str1.Length - 1], CultureInfo.InvariantCulture));
 
                     line = sr.ReadLine();
                     string[] str2 = line.Split(new char[] { ' ', ',', '\t' });
-                    Point3D point2 = new Point3D(System.Convert.ToDouble(str2[str2.Length - 3]), System.Convert.ToDouble(str2[str2.Length - 2]), System.Convert.ToDouble(str2[str2.Length - 1]));
+                    Point3D point2 = new Point3D(System.Convert.ToDouble(str2[str2.Length - 3], CultureInfo.InvariantCulture), System.Convert.ToDouble(str2[str2.Length - 2], CultureInfo.InvariantCulture), System.Convert.ToDouble(str2[str2.Length - 1], CultureInfo.InvariantCulture));
 
                     line = sr.ReadLine();
                     string[] str3 = line.Split(new char[] { ' ', ',', '\t' });
-                    Point3D point3 = new Point3D(System.Convert.ToDouble(str3[str3.Length - 3]), System.Convert.ToDouble(str3[str3.Length - 2]), System.Convert.ToDouble(str3[str3.Length - 1]));
+                    Point3D point3 = new Point3D(System.Convert.ToDouble(str3[str3.Length - 3], CultureInfo.InvariantCulture), System.Convert.ToDouble(str3[str3.Length - 2], CultureInfo.InvariantCulture), System.Convert.ToDouble(str3[str3.Length - 1], CultureInfo.InvariantCulture));
 
                     line = sr.ReadLine(); //\t\tendloop
                     line = sr.ReadLine(); //\tendfacet
@@ -249,17 +250,16 @@ namespace ModelReadWrite
             {
                 return false;
             }
-            // Normals and vertices are written with three decimals in the current culture, so the
-            // text loses precision and may not read back where the separator is a comma.
+            // Normals and vertices are written with three decimals, so the text loses precision.
             StreamWriter sw = new StreamWriter(filename);
             sw.WriteLine("solid " + Path.GetFileName(filename));
             foreach (Facet facet in head)
             {
-                sw.WriteLine("\tfacet normal " + facet.N.X.ToString("0.000") + " " + facet.N.Y.ToString("0.000") + " " + facet.N.Z.ToString("0.000"));
+                sw.WriteLine("\tfacet normal " + facet.N.X.ToString("0.000", CultureInfo.InvariantCulture) + " " + facet.N.Y.ToString("0.000", CultureInfo.InvariantCulture) + " " + facet.N.Z.ToString("0.000", CultureInfo.InvariantCulture));
                 sw.WriteLine("\t\touter loop");
-                sw.WriteLine("\t\t\tvertex " + facet.P1.X.ToString("0.000") + " " + facet.P1.Y.ToString("0.000") + " " + facet.P1.Z.ToString("0.000"));
-                sw.WriteLine("\t\t\tvertex " + facet.P2.X.ToString("0.000") + " " + facet.P2.Y.ToString("0.000") + " " + facet.P2.Z.ToString("0.000"));
-                sw.WriteLine("\t\t\tvertex " + facet.P3.X.ToString("0.000") + " " + facet.P3.Y.ToString("0.000") + " " + facet.P3.Z.ToString("0.000"));
+                sw.WriteLine("\t\t\tvertex " + facet.P1.X.ToString("0.000", CultureInfo.InvariantCulture) + " " + facet.P1.Y.ToString("0.000", CultureInfo.InvariantCulture) + " " + facet.P1.Z.ToString("0.000", CultureInfo.InvariantCulture));
+                sw.WriteLine("\t\t\tvertex " + facet.P2.X.ToString("0.000", CultureInfo.InvariantCulture) + " " + facet.P2.Y.ToString("0.000", CultureInfo.InvariantCulture) + " " + facet.P2.Z.ToString("0.000", CultureInfo.InvariantCulture));
+                sw.WriteLine("\t\t\tvertex " + facet.P3.X.ToString("0.000", CultureInfo.InvariantCulture) + " " + facet.P3.Y.ToString("0.000", CultureInfo.InvariantCulture) + " " + facet.P3.Z.ToString("0.000", CultureInfo.InvariantCulture));
                 sw.WriteLine("\t\tendloop");
                 sw.WriteLine("\tendfacet");
             }
