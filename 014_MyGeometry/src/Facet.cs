@@ -238,7 +238,7 @@ namespace MyGeometry
             double D = ((Plane)this).D;
             // The denominator is zero when the line is parallel to the plane.
             double t = -(A * line.Begin.X + B * line.Begin.Y + C * line.Begin.Z + D) / (A * line.Direction().X + B * line.Direction().Y + C * line.Direction().Z);
-            if (t < 0 || t > 1)
+            if (double.IsNaN(t) || t < 0 || t > 1)
             {
                 return false;
             }
@@ -262,6 +262,8 @@ namespace MyGeometry
             double C = ((Plane)this).C;
             double D = ((Plane)this).D;
             double t = -(A * line.Begin.X + B * line.Begin.Y + C * line.Begin.Z + D) / (A * line.Direction().X + B * line.Direction().Y + C * line.Direction().Z);
+            if (double.IsNaN(t) || double.IsInfinity(t))
+                return false;
             intersect = new Point3D(line.Begin.X + t * line.Direction().X,
                 line.Begin.Y + t * line.Direction().Y,
                 line.Begin.Z + t * line.Direction().Z);
@@ -279,6 +281,8 @@ namespace MyGeometry
             double C = ((Plane)this).C;
             double D = ((Plane)this).D;
             double t = -(A * p.X + B * p.Y + C * p.Z + D) / (A * v.X + B * v.Y + C * v.Z);
+            if (double.IsNaN(t) || double.IsInfinity(t))
+                return false;
             intersect = new Point3D(p.X + t * v.X, p.Y + t * v.Y, p.Z + t * v.Z);
             if (this.IsPtInFacet(intersect))
                 return true;
