@@ -26,7 +26,7 @@ namespace MyGeometry
             Array.Sort(lengths);
 
             //海伦公式计算面积
-            double area = Math.Sqrt(0.25 * (lengths[2] * lengths[2] * lengths[0] * lengths[0] - Math.Pow(0.5 * (lengths[2] * lengths[2] + lengths[0] * lengths[0] - lengths[1] * lengths[1]), 2)));
+            double area = Math.Sqrt(Math.Max(0, 0.25 * (lengths[2] * lengths[2] * lengths[0] * lengths[0] - Math.Pow(0.5 * (lengths[2] * lengths[2] + lengths[0] * lengths[0] - lengths[1] * lengths[1]), 2))));
             // Areas below 0.0001 are returned as exactly 0, so degenerate or near-collinear
             // triangles compare equal to zero.
             if (Math.Abs(area) < 0.0001)
