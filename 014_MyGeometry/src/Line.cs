@@ -44,19 +44,16 @@ namespace MyGeometry
             return new Point3D(Begin.X + x * k, Begin.Y + y * k, Begin.Z + z * k);
         }
         /// <summary>
-        /// Divides by the unit direction, so the result is the distance from Begin, not the 0..1
-        /// fraction GetPosition takes. For Begin (0,0,0), End (2,2,2) and pt (1,1,1), each ratio is
-        /// √3. Returns double.MaxValue when pt is not on the segment.
+        /// Projects onto the unit direction, so the result is the distance from Begin, not the 0..1
+        /// fraction GetPosition takes. For Begin (0,0,0), End (2,2,2) and pt (1,1,1), it is √3.
+        /// Returns double.MaxValue when pt is not on the segment.
         /// </summary>
         public double GetK(Point3D pt)
         {
             if(!IsPtInLine(pt))
                 return double.MaxValue;
             Vector3D direct = this.Direction();
-            double fx = (pt.X - Begin.X) / direct.X;
-            double fy = (pt.Y - Begin.Y) / direct.Y;
-            double fz = (pt.Z - Begin.Z) / direct.Z;
-            return (fx + fy + fz) / 3;
+            return Vector3D.DotProduct(new Vector3D(pt.X - Begin.X, pt.Y - Begin.Y, pt.Z - Begin.Z), direct);
         }
         /// <summary>
         /// 判断点是否在直线上
@@ -66,6 +63,8 @@ namespace MyGeometry
         public bool IsPtInLine(Point3D p)
         {
             Vector3D v = new Vector3D(p.X - Begin.X, p.Y - Begin.Y, p.Z - Begin.Z);
+            if (v.Length == 0)
+                return true;
             v.Normalize();
             if (System.Math.Abs(Vector3D.AngleBetween(v, Direction())) < 0.001)
             {
