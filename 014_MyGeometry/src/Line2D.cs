@@ -48,13 +48,13 @@ namespace MyGeometry
             double fy = (pt.Y - Begin.Y) / y;
             if (Math.Abs(fx - fy) > 0.001)
                 return double.MaxValue;
-            return fx;
+            return double.IsNaN(fx) ? fy : fx;
         }
 
         public double GetX(double y)
         {
             double x = End.Y - Begin.Y;
-            double fy = y / x;
+            double fy = (y - Begin.Y) / x;
             Point pt = GetPosition(fy);
             return pt.X;
         }
@@ -62,7 +62,7 @@ namespace MyGeometry
         public double GetY(double x)
         {
             double y = End.X - Begin.X;
-            double fx = x / y;
+            double fx = (x - Begin.X) / y;
             Point pt = GetPosition(fx);
             return pt.Y;
         }
@@ -109,13 +109,13 @@ namespace MyGeometry
                 double s22 = r_p2_pt3.Y / r_pt3_pt4.Y;
                 // The endpoint checks run in a fixed order, pt3, pt4, p1, p2, so when several
                 // endpoints qualify the first one wins.
-                if ((t11 >= 0 && t11 <= 1) && t11 == s11)
+                if (onSegment(t11, s11))
                     return pt3;
-                else if ((t12 >= 0 && t12 <= 1) && t12 == s12)
+                else if (onSegment(t12, s12))
                     return pt4;
-                else if ((t21 >= 0 && t21 <= 1) && t21 == s21)
+                else if (onSegment(t21, s21))
                     return p1;
-                else if ((t22 >= 0 && t22 <= 1) && t22 == s22)
+                else if (onSegment(t22, s22))
                     return p2;
                 else
                     return new Point(double.MaxValue, double.MaxValue);
@@ -177,6 +177,15 @@ namespace MyGeometry
         private double cross(Point o, Point a, Point b)
         {
             return (a.X - o.X) * (b.Y - o.Y) - (a.Y - o.Y) * (b.X - o.X);
+        }
+        /// <summary>
+        /// True when the x ratio t and y ratio s agree and lie in [0,1]. A NaN ratio (zero extent on that axis) takes the other.
+        /// </summary>
+        private static bool onSegment(double t, double s)
+        {
+            if (double.IsNaN(t)) t = s;
+            if (double.IsNaN(s)) s = t;
+            return t >= 0 && t <= 1 && Math.Abs(t - s) < 0.00001;
         }
     }
 }
