@@ -135,7 +135,7 @@ namespace MyGeometry
             Vector3D v = p2-p1;
             t = 0.0;
             t = -(A * p1.X + B * p1.Y + C * p1.Z + D) / (A * v.X + B * v.Y + C * v.Z);
-            if (t > 1 || t < 0)
+            if (t > 1 || t < 0 || double.IsNaN(t))
             {
                 intersect = new Point3D(double.MaxValue, double.MaxValue, double.MaxValue);
                 return false;
@@ -192,13 +192,13 @@ namespace MyGeometry
             //交线方向与两平面法向量垂直
             Vector3D v = Vector3D.CrossProduct(Normal(), plane.Normal());
             v.Normalize();
-            double A1 = 0; double B1 = 0; double D1 = 0;
-            A1 = plane.C * A - C * plane.A;
-            B1 = plane.C * B - C * plane.B;
-            D1 = plane.C * D - C * plane.D;
-            double x = 20.0;
-            double y = (-D1 - A1 * x) / B1;
-            double z = (-D - A * x - B * y) / C;
+            Vector3D n1 = new Vector3D(A, B, C);
+            Vector3D n2 = new Vector3D(plane.A, plane.B, plane.C);
+            Vector3D u = Vector3D.CrossProduct(n1, n2);
+            Vector3D q = (-D * Vector3D.CrossProduct(n2, u) - plane.D * Vector3D.CrossProduct(u, n1)) / u.LengthSquared;
+            double x = q.X;
+            double y = q.Y;
+            double z = q.Z;
             Point3D begin = new Point3D(x, y, z);
             Point3D end = new Point3D(begin.X + v.X * 10, begin.Y + v.Y * 10, begin.Z + v.Z * 10);
             return new Line(begin, end);
