@@ -215,8 +215,11 @@ namespace Orthodontic_Archiving
         {
             // Classification uses the camera as it is now; rotation and zoom are locked while
             // editing, so it matches what the user outlined.
-            determineInsideOrNot();
-            ClearPolygon();
+            if (noisePolygon != null)
+            {
+                determineInsideOrNot();
+                ClearPolygon();
+            }
             tgbtn_Edit.IsChecked = false;
             btn_ShowInside_Click(null, null);
         }
@@ -382,8 +385,7 @@ namespace Orthodontic_Archiving
                 // Split into connected pieces and keep the one with the most points, so stray
                 // islands are dropped.
                 var meshes = diag.SplitMesh();
-                // If no piece has more than zero points, max_count stays -1 and the array index
-                // throws.
+                // If no piece has more than zero points, max_count stays -1 and nothing is saved.
                 var max_count = -1;
                 int max_points = 0;
                 int j = 0;
@@ -397,6 +399,8 @@ namespace Orthodontic_Archiving
                     j++;
                 }
 
+                if (max_count < 0)
+                    return;
                 surface = meshes.ToArray()[max_count];
 
                 var builder = new MeshBuilder();
