@@ -404,7 +404,10 @@ namespace Orthodontic_Archiving.Controls
 
             // The plane is always rebuilt from the given corners. When this method is called, arr
             // must hold the corner loop, because the outline below reads its length.
+            Transform3D sagittalTransform = SagittalDisplayModel != null ? SagittalDisplayModel.Transform : null;
             SagittalDisplayModel = new SagittalModel(arr);
+            if (sagittalTransform != null)
+                SagittalDisplayModel.Transform = sagittalTransform;
             v3d.Children.Add(SagittalDisplayModel);
 
 
