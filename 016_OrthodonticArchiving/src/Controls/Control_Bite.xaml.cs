@@ -56,6 +56,7 @@ namespace Orthodontic_Archiving.Controls
         private DoubleAnimation rotateAnimation;
         public ModelVisual3D DisplayModel { get; private set; }
         private double move_speed = 1;
+        private RotateTransform3D autoRotateTransform;
         #endregion
 
         #region Method
@@ -110,6 +111,7 @@ namespace Orthodontic_Archiving.Controls
             tGroup.Children.Add(DisplayModel.Transform);
             tGroup.Children.Add(rx);
             DisplayModel.Transform = tGroup;
+            autoRotateTransform = rx;
         }
         #endregion
 
@@ -391,10 +393,15 @@ namespace Orthodontic_Archiving.Controls
         {
             if (isStart)
             {
-                // Assumes the transform is still the group built by setModel with the Z-axis
-                // rotation at index 1; after a move, rotate or reset the transform is a combined
-                // or identity transform and this cast throws.
-                RotateTransform3D rt = (RotateTransform3D)(DisplayModel.Transform as Transform3DGroup).Children[1];
+                // Uses the group built by setModel with the Z-axis rotation at index 1; after a
+                // move, rotate, reset or restore the current transform is wrapped again first.
+                Transform3DGroup g = DisplayModel.Transform as Transform3DGroup;
+                if (g == null || g.Children.Count < 2 || g.Children[1] != autoRotateTransform)
+                {
+                    ((AxisAngleRotation3D)autoRotateTransform.Rotation).BeginAnimation(AxisAngleRotation3D.AngleProperty, null);
+                    setModel();
+                }
+                RotateTransform3D rt = autoRotateTransform;
                 // The spin centre is the bounding-box centre of the bite in its own space, so the
                 // jaws turn about their middle rather than the origin.
                 Rect3D r = DisplayModel.FindBounds(Transform3D.Identity);
@@ -412,7 +419,7 @@ namespace Orthodontic_Archiving.Controls
             {
                 // Passing null to BeginAnimation drops the animation, so the angle goes back to
                 // its base value instead of holding the last animated angle.
-                RotateTransform3D rt = (RotateTransform3D)(DisplayModel.Transform as Transform3DGroup).Children[1];
+                RotateTransform3D rt = autoRotateTransform;
                 AxisAngleRotation3D a = (AxisAngleRotation3D)rt.Rotation;
                 a.BeginAnimation(AxisAngleRotation3D.AngleProperty, null);
             }
