@@ -144,9 +144,11 @@ namespace Orthodontic_Archiving.Controls
         {
             // Builds both study casts: the jaw meshes come from the bite control and the cover
             // outlines from the base control. Then demo1 (upper) and demo2 (lower) are written
-            // into OutputPath. The method returns false only when GetStudyModels fails, and ratio
+            // into OutputPath. The method returns false when the bite or base control is missing,
+            // or when StudyModelFormer or GetStudyModels fails, and ratio
             // becomes RatioSeatThickness.
             Control_Bite ucb = GetBiteControl();
+            if (ucb == null) return false;
             #region STL Input UpperModel, Down Model
 
             MeshGeometryVisual3D up = ucb.GetUpperModel();
@@ -194,10 +196,12 @@ namespace Orthodontic_Archiving.Controls
             {
                 MessageBox.Show(e.ToString());
                 MyData.Log.Error(e.ToString());
+                return false;
             }
             #endregion
             #region STL Input Capitalcover , Base Cover
             Control_Base cntBase = GetBaseControl();
+            if (cntBase == null) return false;
 
             #region 取得並轉換圖資
             // Both cover outlines are moved by the same base transform, so the capital and base
@@ -254,7 +258,7 @@ namespace Orthodontic_Archiving.Controls
 
             try
             {
-                // Only a failure here ends the method with false, and the user is asked to reshape
+                // A failure here ends the method with false, and the user is asked to reshape
                 // the cast outline.
                 ResultStudyModel = sMdoel.GetStudyModels();
                 MyData.Log.Info("GetStudyModels");
