@@ -76,13 +76,13 @@ namespace Orthodontic_Archiving.Controls
         }
 
         /// <summary>
-        /// DisplayModel is null until LoadFromFile runs, so the colour must not change before the
+        /// DisplayModel is null until LoadFromFile runs, so the material is not set before the
         /// model is loaded.
         /// </summary>
         private static void modelColorChanged(DependencyObject obj, DependencyPropertyChangedEventArgs args)
         {
             Control_Teeth stl = obj as Control_Teeth;
-            if (stl == null)
+            if (stl == null || stl.DisplayModel == null)
                 return;
 
             stl.DisplayModel.Material = MaterialHelper.CreateMaterial(stl.ModelColor);
