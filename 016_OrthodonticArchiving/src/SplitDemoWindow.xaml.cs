@@ -175,9 +175,10 @@ namespace Orthodontic_Archiving
 
             Transform3DGroup ts1 = new Transform3DGroup();
             // The existing transform stays at index 0 and the spin is appended at index 1, which
-            // AutoRotation relies on. Each load wraps the previous group once more, so repeated
-            // loads nest groups and leave the spin of an earlier load at index 0.
-            ts1.Children.Add(mv_main.Transform);
+            // AutoRotation relies on. A later load replaces the spin of the earlier load instead
+            // of nesting it, so only the new spin is shown and stopped.
+            Transform3DGroup oldTs = mv_main.Transform as Transform3DGroup;
+            ts1.Children.Add(modelGroup.Children.Count > 2 && oldTs != null && oldTs.Children.Count == 2 ? oldTs.Children[0] : mv_main.Transform);
             ts1.Children.Add(transRotate);
 
             mv_main.Transform = ts1;
@@ -209,8 +210,9 @@ namespace Orthodontic_Archiving
                 var directory = Path.GetDirectoryName(upfilename);
 
                 //取消stl中的文件名的约束
-                File.Copy(upfilename, Path.Combine(directory, "1.stl"));
-                foreach (Model3D model3d in importer.Load(Path.Combine(directory, "1.stl"), null, false).Children)
+                string upTempName = Path.Combine(directory, Guid.NewGuid().ToString("N") + ".stl");
+                File.Copy(upfilename, upTempName);
+                foreach (Model3D model3d in importer.Load(upTempName, null, false).Children)
                 {
                     if (model3d is GeometryModel3D && ((model3d as GeometryModel3D).Geometry as MeshGeometry3D).Positions.Count >= 3)
                     {
@@ -219,15 +221,16 @@ namespace Orthodontic_Archiving
                     }
                 }
 
-                File.Delete(Path.Combine(directory, "1.stl"));
+                File.Delete(upTempName);
 
 
                 upGeometry.Material = MaterialHelper.CreateMaterial(Colors.White);
                 upGeometry.BackMaterial = MaterialHelper.CreateMaterial(Colors.DarkCyan);
 
                 //STL文件名访问
-                File.Copy(downfilename, Path.Combine(directory, "2.stl"));
-                foreach (Model3D model3d in importer.Load(Path.Combine(directory, "2.stl"), null, false).Children)
+                string downTempName = Path.Combine(directory, Guid.NewGuid().ToString("N") + ".stl");
+                File.Copy(downfilename, downTempName);
+                foreach (Model3D model3d in importer.Load(downTempName, null, false).Children)
                 {
                     if (model3d is GeometryModel3D && ((model3d as GeometryModel3D).Geometry as MeshGeometry3D).Positions.Count >= 3)
                     {
@@ -235,7 +238,7 @@ namespace Orthodontic_Archiving
                         break;
                     }
                 }
-                File.Delete(Path.Combine(directory, "2.stl"));
+                File.Delete(downTempName);
                 downGeometry.Material = MaterialHelper.CreateMaterial(Colors.White);
                 downGeometry.BackMaterial = MaterialHelper.CreateMaterial(Colors.DarkCyan);
 
@@ -256,7 +259,8 @@ namespace Orthodontic_Archiving
                 });
 
                 Transform3DGroup ts1 = new Transform3DGroup();
-                ts1.Children.Add(mv_main.Transform);
+                Transform3DGroup oldTs = mv_main.Transform as Transform3DGroup;
+                ts1.Children.Add(modelGroup.Children.Count > 2 && oldTs != null && oldTs.Children.Count == 2 ? oldTs.Children[0] : mv_main.Transform);
                 ts1.Children.Add(transRotate);
 
                 mv_main.Transform = ts1;
