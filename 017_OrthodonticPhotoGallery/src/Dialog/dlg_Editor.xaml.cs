@@ -231,6 +231,7 @@ namespace OrthodonticPhotoGallery.Dialog
                 BitmapImage bitmap = new BitmapImage(new Uri(openFileDialog.FileName));
                 DisplayedImage = new WriteableBitmap(bitmap);
                 OriginalImage = new WriteableBitmap(bitmap);
+                prev_brightness = 0;
             }
         }
 
@@ -248,22 +249,18 @@ namespace OrthodonticPhotoGallery.Dialog
 
                 // Dragging left or up moves the box's left or top edge to the pointer, so the box
                 // stays positive-sized in any direction from the anchor.
-                if (p.X < temp.X)
-                {
-                    Canvas.SetLeft(rect, p.X);
-                    Canvas.SetLeft(rect_vc, p.X);
-                    Canvas.SetLeft(rect_hc, p.X);
-                    Canvas.SetLeft(rect_hu, p.X);
-                    Canvas.SetLeft(rect_hb, p.X);
-                }
-                if (p.Y < temp.Y)
-                {
-                    Canvas.SetTop(rect, p.Y);
-                    Canvas.SetTop(rect_vc, p.Y);
-                    Canvas.SetTop(rect_hc, p.Y);
-                    Canvas.SetTop(rect_hu, p.Y);
-                    Canvas.SetTop(rect_hb, p.Y);
-                }
+                var left = Math.Min(p.X, temp.X);
+                Canvas.SetLeft(rect, left);
+                Canvas.SetLeft(rect_vc, left);
+                Canvas.SetLeft(rect_hc, left);
+                Canvas.SetLeft(rect_hu, left);
+                Canvas.SetLeft(rect_hb, left);
+                var top = Math.Min(p.Y, temp.Y);
+                Canvas.SetTop(rect, top);
+                Canvas.SetTop(rect_vc, top);
+                Canvas.SetTop(rect_hc, top);
+                Canvas.SetTop(rect_hu, top);
+                Canvas.SetTop(rect_hb, top);
 
                 var w = Math.Abs(p.X - temp.X);
                 var h = Math.Abs(p.Y - temp.Y);
@@ -355,6 +352,9 @@ namespace OrthodonticPhotoGallery.Dialog
             double heightRatio;
             double widthRatio;
 
+            if (!canvas_Editor.Children.Contains(rect) || !(rect.Width > 0) || !(rect.Height > 0))
+                return;
+
             // Canvas coordinates are scaled to pixels; e.g. a 2000-pixel image shown 500 wide
             // gives 4, so a box left edge at 50 crops from pixel 200.
             heightRatio = DisplayedImage.PixelHeight / img_source.ActualHeight;
@@ -438,6 +438,7 @@ namespace OrthodonticPhotoGallery.Dialog
         {
             // This shares the original bitmap, so later edits start from it again.
             DisplayedImage = OriginalImage;
+            prev_brightness = 0;
         }
 
         private void btn_ContrastStretch_Click(object sender, RoutedEventArgs e)
