@@ -187,7 +187,10 @@ namespace BrileDor.OrthoPhotoGalleryBELLAZA.ViewModel
 					Directory.CreateDirectory(dest);
 					copyFilesRecursively(new DirectoryInfo(SourceRAWDataFolder), new DirectoryInfo(dest));
 				}
-				catch (Exception) { }
+				catch (Exception ex)
+				{
+					MessageBox.Show("Can not copy raw data to the case folder, plz check: " + ex.Message);
+				}
 			}
 			// If neither gender box is checked, "Not Set" is passed to the gallery.
 			string sex = "Not Set";
