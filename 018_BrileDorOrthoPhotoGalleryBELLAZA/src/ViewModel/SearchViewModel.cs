@@ -226,7 +226,8 @@ namespace BrileDor.OrthoPhotoGalleryBELLAZA.ViewModel
 				// For "113-007ChenAmy" this takes the text after the dash and skips three
 				// characters, giving "ChenAmy". This text is passed as the gallery's name
 				// argument.
-				string caseIndex = selectedItem.ToString().Split('-')[1].Substring(3);
+				string[] caseParts = selectedItem.ToString().Split('-');
+				string caseIndex = caseParts.Length > 1 && caseParts[1].Length >= 3 ? caseParts[1].Substring(3) : selectedItem.ToString();
 				OrthodonticPhotoGallery.PhotoGalleryDialog pgd = new OrthodonticPhotoGallery.PhotoGalleryDialog("BELLAZA", "DR", caseIndex,
 					Path.Combine(Settings.Default.BaseDirectory, selectedItem.ToString()), cxml.Patient.Gender,
 					cxml.Patient.Birthday, cxml.Description, cxml.ID);
@@ -261,8 +262,9 @@ namespace BrileDor.OrthoPhotoGalleryBELLAZA.ViewModel
 				}
 			}
 			// For "113-007ChenAmy" this gives "ChenAmy". Names shorter than seven characters
-			// throw.
-			string ceph_id = selectedItem.ToString().Substring(7);
+			// are used whole.
+			string caseName = selectedItem.ToString();
+			string ceph_id = caseName.Length >= 7 ? caseName.Substring(7) : caseName;
 			MainWindowVM vm = new MainWindowVM(path2Open, new DependencyFactory(), ceph_id, System.Globalization.CultureInfo.CurrentCulture);
 			BrileDor.Ceph.MainWindow cw = new BrileDor.Ceph.MainWindow();
 			cw.DataContext = vm;
