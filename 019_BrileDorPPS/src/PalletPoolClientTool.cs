@@ -240,7 +240,7 @@ namespace BrileDor.PPS
             if (typeProduct == ProductType.C1 || typeProduct == ProductType.C2)
             {
                 string stepPart = parts.Last();
-                if (stepPart.First() != 'U' && stepPart.First() != 'L')
+                if (stepPart.Length == 0 || (stepPart.First() != 'U' && stepPart.First() != 'L'))
                     return false;
                 if (IsProductAligner(parts.First()))
                 {
@@ -754,7 +754,7 @@ namespace BrileDor.PPS
             if (numSerial.Length != convertedToTag.Length)
                 convertedToTag = numSerial;
 
-            IEnumerable<string> searchResult = from key in ERPData.Keys where key.Contains(convertedToTag) select key;
+            IEnumerable<string> searchResult = from key in (ERPData?.Keys ?? Enumerable.Empty<string>()) where key.Contains(convertedToTag) select key;
             return searchResult.ToList();
         }
 
