@@ -226,10 +226,11 @@ namespace BrileDor.Geometry.Registration
         }
         public bool IfDirectionAlignmentGood()
         {
-            // Uses only the first three points, not the most recent ones.
-            if ((pairsPtsVals[2].Item1 -
-                pairsPtsVals[1].Item1).IncludedAngle(pairsPtsVals[1].Item1 -
-                    pairsPtsVals[0].Item1) <= this.angMaxAllowedExtrapolation)
+            // Uses only the last three points, the most recent steps.
+            int n = pairsPtsVals.Count;
+            if ((pairsPtsVals[n - 1].Item1 -
+                pairsPtsVals[n - 2].Item1).IncludedAngle(pairsPtsVals[n - 2].Item1 -
+                    pairsPtsVals[n - 3].Item1) <= this.angMaxAllowedExtrapolation)
                 return true;
             return false;
         }
