@@ -87,8 +87,8 @@ namespace BrileDor.Geometry.Registration
             }
         }
         /// <summary>
-        /// The value returned is the variance (mean squared deviation), not its square root; the
-        /// threshold code adds it as if it were an SD.
+        /// The value returned is the standard deviation (square root of the mean squared
+        /// deviation); the threshold code adds multiples of it.
         /// </summary>
         public double PairDistSDWhole
         {
@@ -105,7 +105,7 @@ namespace BrileDor.Geometry.Registration
                 }
                 // With no points the sum is 0 and the count is 0, so the result is NaN; Average
                 // above throws on an empty array.
-                return val / VertexBuffDistWithOutlier.Count();
+                return Math.Sqrt(val / VertexBuffDistWithOutlier.Count());
             }
         }
         #endregion
@@ -338,10 +338,13 @@ namespace BrileDor.Geometry.Registration
             for (uint indThread = 0; indThread < numThread; indThread++)
             {
                 Task<string> task = GetClosestSurfacePtInRange(indThread * segSize, segSize);
-                // Reading task.Result blocks until each segment finishes, so the segments run one
-                // after another, not in parallel.
-                taskAndMsg.Add(task, task.Result);
+                // The task is stored without waiting on it, so the segments run in parallel.
+                taskAndMsg.Add(task, string.Empty);
             }
+            // Every segment is waited for before the pairs are read; the segments do not resume on
+            // the caller's context, so the wait cannot hang a UI thread.
+            foreach (Task<string> task in taskAndMsg.Keys.ToList())
+                taskAndMsg[task] = task.Result;
             return taskAndMsg;
         }
         /// <summary>
@@ -366,7 +369,7 @@ namespace BrileDor.Geometry.Registration
                 // 回報此執行緒執行狀態
                 msg = string.Format("From {0, 8} to {1, 8} on thread {2}", indStart, maxtarget, Thread.CurrentThread.ManagedThreadId);
             }
-            );
+            ).ConfigureAwait(false);
             return msg;
         }
         async Task<string> GetClosestSurfacePtFrom(uint indVer)
@@ -512,12 +515,12 @@ namespace BrileDor.Geometry.Registration
                 #endregion
             }
             // The loop continues while fewer than the maximum indicators are recorded and the last
-            // step is not the identity, and either the error has not grown too much or the
+            // step is not the identity, and the error has not grown too much and the
             // residual step is still large. Extrapolation can add two results in one round, so the
             // count may pass the maximum by one.
             while (listValIndicator.Count < numIterationMaxUserDef && // 未到達最大容許迭代次數 and
                    (!matUpdatedQuaternion.Equals(new XForm()) &&    // 且 更新矩陣不為單位矩陣 and
-                    (!IfObjFuncIncreaseTooMuch(precisionUserDef) ||         // 且 非「導致誤差變大的收斂」或
+                    (!IfObjFuncIncreaseTooMuch(precisionUserDef) &&         // 且 非「導致誤差變大的收斂」且
                     !IfLittleResidualMovement(matUpdatedQuaternion, VerSetOri.ExtendBox.Center)))    // 殘留變動量 未達到 precision 要求
                   );        // 若測試條件中途轉為 false，則跳出 do while 迴圈
 
