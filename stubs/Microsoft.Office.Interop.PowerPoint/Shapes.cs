@@ -99,6 +99,10 @@ namespace Microsoft.Office.Interop.PowerPoint
         /// <summary>The characters start to start + length of the body's text; a negative length takes all of it.</summary>
         internal TextRange(OpenXmlElement body, int start = 0, int length = -1) { this.body = body; this.start = start; this.length = length; }
 
+        /// <summary>The position of the range's first character, counted from 1.</summary>
+        public int Start => start + 1;
+        public int Length => Text.Length;
+
         /// <summary>Paragraphs are joined by '\r'; setting puts the whole text in the first run of the first paragraph.</summary>
         public string Text
         {

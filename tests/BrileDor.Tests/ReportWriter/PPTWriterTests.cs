@@ -32,7 +32,7 @@ namespace BrileDor.Tests.ReportWriter
             {
                 var slide = doc.PresentationPart.SlideParts.Single();
                 var texts = slide.Slide.Descendants<A.Text>().Select(t => t.Text).ToList();
-                Assert.Contains("PatiENt: Chen", texts);
+                Assert.Contains("PatiENt: ChEN", texts);
                 var off = slide.Slide.Descendants<P.Picture>().Single().ShapeProperties.Transform2D.Offset;
                 Assert.Equal((PptxTemplate.PhotoX, PptxTemplate.PhotoY), (off.X.Value, off.Y.Value));
                 Assert.Equal(PptxTemplate.Png, ReadAll(slide.ImageParts.Single().GetStream()));

@@ -51,9 +51,11 @@ namespace BrileDor.ReportWriter
                         if (shape.TextFrame.TextRange.Text.Contains(key))
                         {
                             isFind = true;
-                            // Replaces the first occurrence in the shape, ignoring case and not
+                            // Replaces every occurrence in the shape, ignoring case and not
                             // limited to whole words.
-                            shape.TextFrame.TextRange.Replace(key, replaceStr, 0, Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoFalse);
+                            var found = shape.TextFrame.TextRange.Replace(key, replaceStr, 0, Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoFalse);
+                            while (found != null)
+                                found = shape.TextFrame.TextRange.Replace(key, replaceStr, found.Start + found.Length - 1, Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoFalse);
                         }
                     }
                 }
