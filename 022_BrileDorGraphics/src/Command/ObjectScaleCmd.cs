@@ -104,8 +104,11 @@ namespace BrileDor.Graphics.Command
       // Projects the drag onto ScreenDirection by dividing the dot product by the squared length.
       // With screenDir (100,0) and a drag of (50,0), the result is 0.5 × TranslateDir.
       var transDirN = TranslateDir * (diff.X * ScreenDirection.X + diff.Y * ScreenDirection.Y) / (ScreenDirection.Length * ScreenDirection.Length);
-      var transDirN2 = TranslateDir2 * (diff.X * ScreenDirection2.X + diff.Y * ScreenDirection2.Y) / (ScreenDirection2.Length * ScreenDirection2.Length);
-      transDirN += transDirN2;
+      if (ScreenDirection2.LengthSquared > 0)
+      {
+        var transDirN2 = TranslateDir2 * (diff.X * ScreenDirection2.X + diff.Y * ScreenDirection2.Y) / (ScreenDirection2.Length * ScreenDirection2.Length);
+        transDirN += transDirN2;
+      }
 
       // Adding 1 to each axis makes a zero drag give the identity scale. A projection of 0.5 along
       // X gives an X factor of 1.5. W is left as it is.
