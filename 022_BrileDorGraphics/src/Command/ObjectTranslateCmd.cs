@@ -116,7 +116,8 @@ namespace BrileDor.Graphics.Command
       // The drag is projected onto each screen direction by dot product over squared length. With
       // screenDir (0,80) and a drag of (0,40), the move is 0.5 × TranslateDir.
       var transDirN = TranslateDir * (diff.X * ScreenDirection.X + diff.Y * ScreenDirection.Y) / (ScreenDirection.Length * ScreenDirection.Length);
-      transDirN += TranslateDir2 * (diff.X * ScreenDirection2.X + diff.Y * ScreenDirection2.Y) / (ScreenDirection2.Length * ScreenDirection2.Length);
+      if (ScreenDirection2.LengthSquared != 0)
+        transDirN += TranslateDir2 * (diff.X * ScreenDirection2.X + diff.Y * ScreenDirection2.Y) / (ScreenDirection2.Length * ScreenDirection2.Length);
       XForm transform = XForm.Translate(transDirN);
 
       if (AncestorXForm == null)
