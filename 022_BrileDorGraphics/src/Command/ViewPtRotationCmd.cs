@@ -18,7 +18,8 @@ namespace BrileDor.Graphics.Command
     {
       this.vm = vm;
 
-      original = vm.ReverseCamXForm;
+      // A separate copy of the start pose, since the first Execute changes the live transform.
+      original = (XForm)vm.ReverseCamXForm.Clone();
       cmdPos = vm.ReverseCamXForm;
     }
     #endregion
