@@ -19,6 +19,8 @@ namespace BrileDor.Graphics.Command
     private Point oldPt = new Point(float.MinValue, float.MinValue);
     XForm original;
     XForm cmdPos;
+    HVector originalTranslation;
+    HVector cmdTranslation;
     IVolumeViewModel vm;
     #endregion
     public ViewPtTranslateCmd(IVolumeViewModel vm)
@@ -26,10 +28,13 @@ namespace BrileDor.Graphics.Command
       this.vm = vm;
       original = vm.ReverseCamXForm;
       cmdPos = vm.ReverseCamXForm;
+      originalTranslation = original.Translation;
+      cmdTranslation = cmdPos.Translation;
     }
 
     public void Undo()
     {
+      original.Translation = originalTranslation;
       vm.ReverseCamXForm = original;
 
 
@@ -37,6 +42,7 @@ namespace BrileDor.Graphics.Command
 
     public void Redo()
     {
+      cmdPos.Translation = cmdTranslation;
       vm.ReverseCamXForm = cmdPos;
     }
 
@@ -56,6 +62,7 @@ namespace BrileDor.Graphics.Command
       // Converts pixels to scene units. With FOV 1, a width of 500 and a 250-pixel drag, the
       // camera moves 1 unit.
       cmdPos.Translation += horizontalDirection * vm.FOV * 2 / vm.CellSize.Width;
+      cmdTranslation = cmdPos.Translation;
 
       vm.ReverseCamXForm = this.cmdPos;
       oldPt = pt;
