@@ -466,8 +466,8 @@ namespace BrileDor.Graphics.ViewModel
                 {
                     // The box corners are brought into camera space, so the field of view fits the
                     // box's horizontal extent as seen on screen.
-                    var v0 = ReverseCamXForm * bb.LowerLeft;
-                    var v1 = ReverseCamXForm * bb.UpperRight;
+                    var v0 = ReverseCamXForm.GetInverse() * bb.LowerLeft;
+                    var v1 = ReverseCamXForm.GetInverse() * bb.UpperRight;
 
                     // FOV is the half-width of the view, since Fov2 is the full width. Setting it
                     // to the full X extent therefore leaves a margin on each side.
@@ -619,7 +619,7 @@ namespace BrileDor.Graphics.ViewModel
                 // If the new target is within 0.001 of the current camera position, the camera is
                 // moved back along Z by FocalLength. Otherwise the camera keeps its place and the
                 // focal length is recomputed below.
-                if ((value - camPos).Length > 0.001)
+                if ((value - camPos).Length <= 0.001)
                 {
                     camPos = value + FocalLength * ReverseCamXForm.Z;
                 }
