@@ -610,7 +610,7 @@ namespace BrileDor.Segmentation.Model
       if (new string(reader.ReadTag(4)) != "SEGT") throw new NotSupportedException("Not supported file");
       do
       {
-        Element el = reader.ReadElement(Encoding.ASCII);
+        Element el = reader.ReadElement(Encoding.UTF8);
         switch (el.GnEn)
         {
           case TagPlasterPath:
