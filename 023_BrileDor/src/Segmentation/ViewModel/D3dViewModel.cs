@@ -230,9 +230,11 @@ namespace BrileDor.Segmentation.ViewModel
                     {
                         var base_triangles = new MeshDiagnosis(SegProject.Plaster);
                         var groups = base_triangles.GetBadContour();
-                        // Only the largest bad contour group is used. First() throws when
+                        // Only the largest bad contour group is used. No markers are added when
                         // GetBadContour returns no groups.
-                        var max_group = groups.OrderByDescending(cust => cust.Count()).First();
+                        var max_group = groups.OrderByDescending(cust => cust.Count()).FirstOrDefault();
+                        if (max_group == null)
+                            break;
                         var nurbs = NurbsCurve.ApproximateCurve(4, max_group, 0.5);
                         // The loop bound already stops before the last data point, which is
                         // skipped, most likely because a closed curve repeats its first point at
@@ -295,9 +297,8 @@ namespace BrileDor.Segmentation.ViewModel
                         for (var index = 0; index < boundaryPoints.Count; index++)
                         {
                             var landmark = vecList.getPosVal(index) as NotifyLandmark;
-                            // The key is written as eight hex digits here, but OnLandmarkChanged
-                            // rebuilds the name with {0:x}, which drops leading zeros. Both names
-                            // match only when the key's top hex digit is non-zero.
+                            // The key is written as eight hex digits here, and OnLandmarkChanged
+                            // rebuilds the name in the same format.
                             landmark.Name = string.Format("B_{0:x8}_{1}_{2}", bKey, ind, index);
 
                             // The first and last points of a curve are joints shared with other
@@ -362,8 +363,8 @@ namespace BrileDor.Segmentation.ViewModel
                         // Each event appends the boundary point lists to ValidSeeds again, so that
                         // list grows with every landmark change.
                         ValidSeeds.Add(boundaryPoints);
-                        var s_beginMarker = string.Format("B_{0:x}_{1}_0", bKey, ind);
-                        var s_endMarker = string.Format("B_{0:x}_{1}_{2}", bKey, ind, boundaryPoints.Count - 1);
+                        var s_beginMarker = string.Format("B_{0:x8}_{1}_0", bKey, ind);
+                        var s_endMarker = string.Format("B_{0:x8}_{1}_{2}", bKey, ind, boundaryPoints.Count - 1);
                         foreach (var marker in ends)
                         {
                             if (marker.ToString() == s_beginMarker)
@@ -519,19 +520,18 @@ namespace BrileDor.Segmentation.ViewModel
             else if(MainVM.OpMode==SegOpMode.BoundaryEdit)
             {
                 // The plaster is hidden during the pick so that the hit lands on a segmented part
-                // beneath it. The early return on a miss leaves the plaster hidden and also skips
-                // the base handler.
+                // beneath it. A miss selects nothing.
                 MainVM.plasterNode.Visibility = false;
 
                 IBasicNode node= Pick(pos);
-                if(node==null)
-                    return;
-
-                // A node name that converts to 0 selects nothing.
-                var part = (byte)codeConverter.ConvertBack(node.Name,typeof(byte),null,null);
-                if(part!=0)
+                if(node!=null)
                 {
-                    MainVM.SelectedSeed = SegProject.GetSeed(part);
+                    // A node name that converts to 0 selects nothing.
+                    var part = (byte)codeConverter.ConvertBack(node.Name,typeof(byte),null,null);
+                    if(part!=0)
+                    {
+                        MainVM.SelectedSeed = SegProject.GetSeed(part);
+                    }
                 }
 
                 MainVM.plasterNode.Visibility = true;
