@@ -113,7 +113,22 @@ namespace BrileDor.Segmentation.ViewModel
         /// </summary>
         public MainWindowVM(string graphicMode, ISegmentProj proj) : this(graphicMode)
         {
+            var childVM = ChildViewModel as D3dViewModel;
+            Project.PropertyChanged -= childVM.OnProjectChanged;
+            Project.Group.PropertyChanged -= childVM.OnBoundaryGroupChanged;
+            Project.PropertyChanged -= OnProjectChanged;
+            foreach (var gumSeed in Project.Seeds)
+            {
+                gumSeed.PropertyChanged -= OnSeedChanged;
+                foreach (var toothSeed in gumSeed.Children)
+                {
+                    toothSeed.PropertyChanged -= OnSeedChanged;
+                }
+            }
             Project = proj;
+            Project.PropertyChanged += OnProjectChanged;
+            Project.PropertyChanged += childVM.OnProjectChanged;
+            Project.Group.PropertyChanged += childVM.OnBoundaryGroupChanged;
             if (Project.Plaster != null)
             {
                 // Property-changed events raised before this constructor ran went to handlers of
@@ -125,12 +140,14 @@ namespace BrileDor.Segmentation.ViewModel
 
             foreach (var gumSeed in Project.Seeds)
             {
+                gumSeed.PropertyChanged += OnSeedChanged;
                 if (gumSeed.Model != null)
                 {
                     OnSeedChanged(gumSeed, new PropertyChangedEventArgs("Model"));
                 }
                 foreach (var toothSeed in gumSeed.Children)
                 {
+                    toothSeed.PropertyChanged += OnSeedChanged;
                     if (toothSeed.Model != null)
                     {
                         OnSeedChanged(toothSeed, new PropertyChangedEventArgs("Model"));
@@ -422,10 +439,10 @@ namespace BrileDor.Segmentation.ViewModel
         }
         private void OnMorphCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // The worker is released once the morph completes. A new morph started before that
-            // replaces the field, and this handler then disposes the newer worker.
-            workerThread.Dispose();
-            workerThread = null;
+            // The worker is released once the morph completes. The field is cleared only if it
+            // still holds the worker that completed.
+            (sender as BackgroundWorker)?.Dispose();
+            if (workerThread == sender) workerThread = null;
         }
         private void CreateMorphAsync(object sender, DoWorkEventArgs e)
         {
