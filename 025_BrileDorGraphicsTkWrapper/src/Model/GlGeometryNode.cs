@@ -20,7 +20,6 @@ namespace BrileDor.Graphics.TkWrapper.Model
         #region Private Members
 
         private Color backDiffuse;
-        private XForm transform = new XForm();
         private RenderMode renderMode = RenderMode.Solid;
         private IMesh mesh;
 
@@ -232,6 +231,12 @@ namespace BrileDor.Graphics.TkWrapper.Model
                 if (mesh != value && value != null)
                 {
                     mesh = value;
+                    if (vboIndexID != 0)
+                    {
+                        GL.DeleteBuffer(vboVertexID);
+                        GL.DeleteBuffer(vboNormalID);
+                        GL.DeleteBuffer(vboIndexID);
+                    }
                     vboVertexID = 0;
                     vboNormalID = 0;
                     vboIndexID = 0;
@@ -265,7 +270,7 @@ namespace BrileDor.Graphics.TkWrapper.Model
         /// <summary>
         /// Throws when no mesh is set, because the mesh is dereferenced without a check.
         /// </summary>
-        public HVector Center => transform * mesh.ExtendBox.Center;
+        public HVector Center => Transform * mesh.ExtendBox.Center;
 
         [Browsable(false)]
         public Geometry3D Geometry3D { get => null; set { } }
