@@ -81,7 +81,7 @@ namespace BrileDor.Graphics.TkWrapper.Model
 
         private PixelFormat pf;
         /// <summary>
-        /// Whole bytes per voxel for the intensity part, rounded up; Gray8 gives (8 + 7) / 8 = 1.
+        /// Whole bytes per voxel for the intensity part, rounded up, plus one alpha byte; Gray8 gives (8 + 7) / 8 + 1 = 2.
         /// </summary>
         private int bytePerVoxel = 2;
         private int sliceStride;
@@ -123,7 +123,7 @@ namespace BrileDor.Graphics.TkWrapper.Model
                 // Changing the format reallocates LA, discarding any voxel values already set.
                 if (pf != value) {
                     pf = value;
-                    this.bytePerVoxel = (pf.BitsPerPixel + 7) / 8;
+                    this.bytePerVoxel = (pf.BitsPerPixel + 7) / 8 + 1;
                     AllocateBuffer();
                 }
             }
@@ -221,8 +221,8 @@ namespace BrileDor.Graphics.TkWrapper.Model
                 switch (tag) {
 
                     case DepthTag:
-                        // Dimensions are set directly, without AllocateBuffer, so strides stay
-                        // from the previous layout; the voxel record supplies LA instead.
+                        // Dimensions are set directly, without AllocateBuffer, and strides are
+                        // recomputed after the loop; the voxel record supplies LA instead.
                         this.Depth = br.ReadInt32();
                         break;
                     case HeightTag:
@@ -265,6 +265,8 @@ namespace BrileDor.Graphics.TkWrapper.Model
                 }
 
             }
+            this.sliceStride = this.Height * this.Width * this.bytePerVoxel;
+            this.rowStride = this.Width * this.bytePerVoxel;
             // Sets Reset and raises the change so listeners reload the whole volume.
             NotifyReset();
         }
