@@ -98,12 +98,12 @@ namespace BrileDor.Graphics.TkWrapper.View
         #region Protected Methods
 
         /// <summary>
-        /// Returns this instance rather than a new one, so Freezable cloning hands back the same
-        /// camera.
+        /// Returns a new instance of the concrete camera type, so Freezable cloning hands back a
+        /// separate camera.
         /// </summary>
         protected override Freezable CreateInstanceCore()
         {
-            return this;
+            return (Freezable)System.Activator.CreateInstance(GetType());
         }
 
         #endregion
