@@ -23,6 +23,6 @@ namespace BrileDor.Graphics.TkWrapper.View
         public new bool Visibility { get => (bool)GetValue(VisibilityProperty); set => SetValue(VisibilityProperty, value); }
         public float CubeSize { get => (float)GetValue(CubeSizeProperty); set => SetValue(CubeSizeProperty, value); }
 
-        protected override Freezable CreateInstanceCore() => this;
+        protected override Freezable CreateInstanceCore() => new VisualCube();
     }
 }
