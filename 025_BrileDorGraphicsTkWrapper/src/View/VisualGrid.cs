@@ -27,6 +27,6 @@ namespace BrileDor.Graphics.TkWrapper.View
         public new Color Colour { get => (Color)GetValue(ColourProperty); set => SetValue(ColourProperty, value); }
         public float LineWidth { get => (float)GetValue(LineWidthProperty); set => SetValue(LineWidthProperty, value); }
 
-        protected override Freezable CreateInstanceCore() => this;
+        protected override Freezable CreateInstanceCore() => new VisualGrid();
     }
 }
