@@ -115,7 +115,7 @@ namespace BrileDor.Graphics.TkWrapper.View
 
         public override void Draw()
         {
-            if (Visibility != Visibility.Visible)
+            if (Visibility != Visibility.Visible || Content == null)
             {
                 return;
             }
