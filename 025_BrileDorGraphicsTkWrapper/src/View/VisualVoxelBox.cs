@@ -192,12 +192,12 @@ namespace BrileDor.Graphics.TkWrapper.View
 
                     foreach (var pt in ptDic.Values)
                     {
-                        // Maps the box into texture coordinates from 0 to 0.5 on each axis. A
-                        // point halfway along x gets 0.25.
+                        // Maps the box into texture coordinates from 0 to 1 on each axis. A
+                        // point halfway along x gets 0.5.
                         var ptTex = invXf * pt - ExtendBox.LowerLeft;
-                        GL.TexCoord3(ptTex.X * 0.5 / ExtendBox.Dimension.X,
-                                     ptTex.Y * 0.5 / ExtendBox.Dimension.Y,
-                                     ptTex.Z * 0.5 / ExtendBox.Dimension.Z);
+                        GL.TexCoord3(ptTex.X / ExtendBox.Dimension.X,
+                                     ptTex.Y / ExtendBox.Dimension.Y,
+                                     ptTex.Z / ExtendBox.Dimension.Z);
                         GL.Vertex3(pt.X, pt.Y, pt.Z);
                     }
                     GL.End();
