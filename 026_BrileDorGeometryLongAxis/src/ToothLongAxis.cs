@@ -289,6 +289,10 @@ namespace BrileDor.Geometry.LongAxis
             // The front direction is projected into the XY plane so the second rotation only turns
             // about Z and leaves the up alignment from the first rotation intact.
             frontDir.Z = 0;
+            temp_val = Math.Sqrt(
+                frontDir.X * frontDir.X +
+                frontDir.Y * frontDir.Y);
+            frontDir /= temp_val;
 
             for (int i = 0; i < Vbo.VertexArray.Count(); i++)
             {
@@ -433,7 +437,7 @@ namespace BrileDor.Geometry.LongAxis
         }
 
         /// <summary>
-        /// The X component is doubled, not removed, since t = X and each point gets X added again.
+        /// The X component is removed, since t = X and each point gets X subtracted.
         /// The axis is the normalized sum of unit steps between consecutive centers, so it comes
         /// out as NaN if fewer than two centers exist or any two coincide.
         /// </summary>
@@ -444,8 +448,8 @@ namespace BrileDor.Geometry.LongAxis
             for (int i = 0; i < points.Count(); i++)
             {
                 var t = dir.Dot(points[i]) / dir.Dot(dir);
-                vecs.Add(new HVector(points[i].X + dir.X * t, points[i].Y + dir.Y * t,
-                       points[i].Z + dir.Z * t));
+                vecs.Add(new HVector(points[i].X - dir.X * t, points[i].Y - dir.Y * t,
+                       points[i].Z - dir.Z * t));
             }
 
             var sum = new HVector(0, 0, 0);
