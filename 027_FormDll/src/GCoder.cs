@@ -936,6 +936,20 @@ namespace FormDll {
             bool CanDoFlag;
             FormMainPassWord.CheckKeyProPassWord(out CanDoFlag); if (!CanDoFlag) return;
 
+            if(WorkPar != null) {
+                TextBoxRotationAxis_X.Text = WorkPar.RotationAxis_X.ToString();
+                TextBoxRotationAxis_Y.Text = WorkPar.RotationAxis_Y.ToString();
+                TextBoxRotationAxis_Z.Text = WorkPar.RotationAxis_Z.ToString();
+                GlobalRotZZCPx = WorkPar.RotationAxis_X;
+                GlobalRotZZCPy = WorkPar.RotationAxis_Y;
+                GlobalRotZZCPz = WorkPar.RotationAxis_Z;
+                TextBoxMoveSafeHeight_Z.Text = WorkPar.MoveSafeHeight_Z.ToString();
+                TextBoxClearenceHeight.Text = WorkPar.ClearenceHeight.ToString();
+                TextBoxEntryInOutDistance.Text = WorkPar.EntryInOutDistance.ToString();
+                TextBoxWorkSpindle.Text = Convert.ToInt32(WorkPar.WorkSpindle).ToString();
+                TextBoxWorkFeedRate.Text = Convert.ToInt32(WorkPar.WorkFeedRate).ToString();
+            }
+
             Model_Tooth.Entities.Clear();
             ReadSTL Mystlfile1 = new ReadSTL(STLFileName);
             Model_Tooth.DoWork(Mystlfile1);
@@ -1944,11 +1958,15 @@ namespace FormDll {
         }
 
         /// <summary>
-        /// A 2 ms timer checks step mode. Its handler runs on a thread-pool thread, not the UI
-        /// thread.
+        /// A 2 ms timer checks step mode. Its handler is marshalled to the form's UI thread.
         /// </summary>
         public void SetNCSimilateTimer() {
+            if(NCSimulateTimer != null) {
+                NCSimulateTimer.Stop();
+                NCSimulateTimer.Dispose();
+            }
             NCSimulateTimer = new System.Timers.Timer(2);
+            NCSimulateTimer.SynchronizingObject = this;
             NCSimulateTimer.Elapsed += OnTimedEvent;
             NCSimulateTimer.AutoReset = true;
             NCSimulateTimer.Enabled = true;
@@ -1969,6 +1987,15 @@ namespace FormDll {
                 StepSimulationProcessFlag = false;
                 StartAnimateFlag = false;
             }
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e) {
+            if(NCSimulateTimer != null && NCSimulateTimer.SynchronizingObject == this) {
+                NCSimulateTimer.Stop();
+                NCSimulateTimer.Dispose();
+                NCSimulateTimer = null;
+            }
+            base.OnFormClosed(e);
         }
 
 
@@ -2212,8 +2239,9 @@ namespace FormDll {
 
 
 
+            HasResultOutputNCFileNameFlag = false;
             TootlPathNCProcedure(NCAngXYZ);
-            HasNCOutputFlag = true;
+            HasNCOutputFlag = HasResultOutputNCFileNameFlag;
 
         }
         /// <summary>
@@ -2374,10 +2402,13 @@ namespace FormDll {
 
             I3 = 0;
             A0 = 0;
+            int SA0 = -1, EA0 = -1;
             ts = tplist[1];
             KTool.GetSubStringNdxIfHappen(ts, "A", out S0, out E0);
             if(S0 >= 0) {
                 A0 = KTool.Ch_NumValue(ts, S0 + 1, out E0);
+                SA0 = S0;
+                EA0 = E0;
             }
 
             for(int i1 = 2; i1 <= tplist.Count - 1; i1++) {
@@ -2391,9 +2422,9 @@ namespace FormDll {
                             A0 = 360;
                             string tempr;
                             KTool.PrNumToString(0, out tempr, "A", A0);
-                            ts = ts.Remove(S0, E0 - S0 + 1);
-                            ts = ts.Insert(S0, tempr);
-                            tplist[I3] = (string)ts.Clone();
+                            ts = ts.Remove(SA0, EA0 - SA0 + 1);
+                            ts = ts.Insert(SA0, tempr);
+                            tplist[1] = (string)ts.Clone();
                         }
                     } else {
                         if((A1 - A0) < -180) {
