@@ -97,9 +97,9 @@ namespace BrileDor.U3dLibrary.FileStructure
 				case 0b01:
 					// Chain has set bounding box with center and dimension
 					bitwriter.WriteVector(box.Center);
-					// Writes half the length of the dimension vector, for example a dimension of
-					// (2,2,2) gives about 1.732.
-					var dim = (float)(0.5 * box.Dimension.Length);
+					// Writes the length of the dimension vector divided by sqrt(3), for example a
+					// dimension of (2,2,2) gives 2.
+					var dim = (float)(box.Dimension.Length / System.Math.Sqrt(3.0));
 					bitwriter.WriteF32(dim);
 					break;
 				case 0b10:
