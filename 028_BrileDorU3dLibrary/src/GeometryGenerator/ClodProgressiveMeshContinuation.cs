@@ -86,7 +86,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         void ReadResolutionUpdate(IBitStreamRead reader, uint curPos)
         {
             Console.WriteLine($"ResolutionUpdate\nrCurrentPosCount = {curPos}");
-            uint splitPositionIndex = reader.ReadCompressedU32((uint)(PosArray.Count > 0 ? 1024 + PosArray.Count : 1023));
+            uint splitPositionIndex = reader.ReadCompressedU32((uint)(curPos > 0 ? 1024 + curPos : 1023));
             Console.WriteLine($"SplitPositionIndex = {splitPositionIndex}");
 
             ReadNewDiffuseColorInfo(reader);
