@@ -290,13 +290,15 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             bitWriter.WriteCompressedU32((uint)Context.cNormlCnt, 2 * newNormalCnt);
             for (int i = 0; i < newNormalCnt; i++)
             {
-                var normQ = U3dWriter.QuantizeVector(NorArray[(int)curPos * 2], InverseQuantization.NorInverseQuant);
+                // Normals are stored as one pair per line, in the order of LineIdxArray.
+                var lineIdx = LineIdxArray.IndexOf(newLines[i]);
+                var normQ = U3dWriter.QuantizeVector(NorArray[lineIdx * 2], InverseQuantization.NorInverseQuant);
                 //write normal information
                 bitWriter.WriteCompressedU8((uint)Context.cDiffNormalSign, normQ.Signs);
                 bitWriter.WriteCompressedU32((uint)Context.cDiffNormalX, normQ.DiffVal1);
                 bitWriter.WriteCompressedU32((uint)Context.cDiffNormalY, normQ.DiffVal2);
                 bitWriter.WriteCompressedU32((uint)Context.cDiffNormalZ, normQ.DiffVal3);
-                normQ = U3dWriter.QuantizeVector(NorArray[(int)curPos * 2 + 1], InverseQuantization.NorInverseQuant);
+                normQ = U3dWriter.QuantizeVector(NorArray[lineIdx * 2 + 1], InverseQuantization.NorInverseQuant);
                 //write normal information
                 bitWriter.WriteCompressedU8((uint)Context.cDiffNormalSign, normQ.Signs);
                 bitWriter.WriteCompressedU32((uint)Context.cDiffNormalX, normQ.DiffVal1);
