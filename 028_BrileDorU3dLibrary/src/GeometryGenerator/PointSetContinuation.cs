@@ -191,7 +191,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             for (int i = 0; i < newNormalCnt; i++)
             {
                 //write only 1 normal per vertex
-                bitWriter.WriteCompressedNormal(NorArray[(int)curPos + i] - (curPos > 0 ?  NorArray[(int)lastPos] : new HVector(0,0,0)), InverseQuantization.NorInverseQuant);
+                bitWriter.WriteCompressedNormal(NorArray[(int)curPos + i], InverseQuantization.NorInverseQuant);
             }
 
             //write new shading information
