@@ -235,9 +235,9 @@ namespace BrileDor.U3dLibrary.Node
             NearPlane = read.ReadF32();
             FarPlane = read.ReadF32();
 
-            // Only attribute values 0, 2, 4 and 6 read a projection field; any other value reads
-            // none, and WriteContent must follow the same rule.
-            switch (Attributes)
+            // The projection mode bits (0x6) select which projection field is read; the screen
+            // position units bit is ignored here, and WriteContent must follow the same rule.
+            switch (Attributes & 0x6)
             {
                 case 0:
                     // Value 0 reads one float, which is stored in ViewProjection.
@@ -319,7 +319,7 @@ namespace BrileDor.U3dLibrary.Node
 
             // This must match the switch in Read exactly; a value missing from one switch would
             // break round trips.
-            switch (Attributes)
+            switch (Attributes & 0x6)
             {
                 case 0:
                     bitWriter.WriteF32(ViewProjection);
