@@ -84,7 +84,7 @@ namespace BrileDor.U3dLibrary.Resource
                 WrapTransform = new XForm();
             }
 
-            public TextureInfo(IBitStreamRead reader, System.Text.Encoding encoding)
+            public TextureInfo(IBitStreamRead reader, System.Text.Encoding encoding) : this()
             {
                 Read(reader, encoding);
             }
