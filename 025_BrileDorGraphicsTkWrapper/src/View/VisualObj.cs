@@ -42,6 +42,6 @@ namespace BrileDor.Graphics.TkWrapper.View
         {
         }
 
-        protected override Freezable CreateInstanceCore() => this;
+        protected override Freezable CreateInstanceCore() => (Freezable)System.Activator.CreateInstance(GetType());
     }
 }
