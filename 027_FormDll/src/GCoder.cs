@@ -1118,6 +1118,11 @@ namespace FormDll {
             ViewportLayoutSimulation.BoundingBox.Min = new Point3D(-100, -100, -100);
             ViewportLayoutSimulation.BoundingBox.Max = new Point3D(100, 100, 100);
             ViewportLayoutSimulation.Entities.UpdateBoundingBox();
+            if(WorkPar != null) {
+                TextBoxRotationAxis_X.Text = WorkPar.RotationAxis_X.ToString();
+                TextBoxRotationAxis_Y.Text = WorkPar.RotationAxis_Y.ToString();
+                TextBoxRotationAxis_Z.Text = WorkPar.RotationAxis_Z.ToString();
+            }
             MakeAndDrawRotationArrow();
 
 
