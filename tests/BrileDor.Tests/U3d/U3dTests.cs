@@ -120,6 +120,61 @@ namespace BrileDor.Tests.U3d
         }
 
         [Fact]
+        public void PointSetAndLineSetNormalsRoundTrip()
+        {
+            var points = new PointSetContinuation("dots");
+            for (int i = 0; i < 4; i++)
+            {
+                points.PosArray.Add(new HVector(i, 2 * i, 0));
+                points.NorArray.Add(new HVector(Math.Cos(i), Math.Sin(i), 0));
+            }
+            var lines = new LineSetContinuation("wire");
+            lines.AddLine(new HVector(0, 0, 0), new HVector(1, 0, 0));
+            lines.AddLine(0u, new HVector(0, 1, 0));
+            lines.AddLine(new uint[] { 1, 2 }, new HVector(1, 1, 1));
+            for (int i = 0; i < 2 * lines.LineIdxArray.Count; i++)
+                lines.NorArray.Add(new HVector(Math.Cos(i), 0, Math.Sin(i)));
+            var read = WriteAndRead(w =>
+            {
+                w.AddPointSet("dots", points.GetModifierChain());
+                w.AddLineSet("wire", lines.GetModifierChain());
+            }).ModifierChains.SelectMany(c => c.ModifierDeclarationList).ToList();
+            var readPoints = read.OfType<PointSetContinuation>().Single();
+            var readLines = read.OfType<LineSetContinuation>().Single();
+            Assert.Equal(points.NorArray.Count, readPoints.NorArray.Count);
+            for (int i = 0; i < points.NorArray.Count; i++)
+                Assert.True((readPoints.NorArray[i] - points.NorArray[i]).Length < 1e-3, "point normal " + i);
+            Assert.Equal(lines.NorArray.Count, readLines.NorArray.Count);
+            for (int i = 0; i < lines.NorArray.Count; i++)
+                Assert.True((readLines.NorArray[i] - lines.NorArray[i]).Length < 1e-3, "line normal " + i);
+        }
+
+        [Fact]
+        public void ChainBoundingSphereKeepsItsRadius()
+        {
+            var points = new PointSetContinuation("dots");
+            points.PosArray.Add(new HVector(1, 2, 3));
+            var chain = points.GetModifierChain();
+            chain.Attributes = 1;
+            chain.box.Center = new HVector(1, 2, 3);
+            chain.box.Dimension = new HVector(2, 2, 2);
+            var read = WriteAndRead(w => w.AddPointSet("dots", chain)).ModifierChains.Single(c => c.Name == chain.Name);
+            Assert.True((read.box.Dimension - chain.box.Dimension).Length < 1e-5);
+        }
+
+        [Fact]
+        public void LitTextureShaderWithTextureReadsBack()
+        {
+            var shader = new LitTextureShader("tooth", new MaterialResource("mat")) { ShaderChannels = 1 };
+            var texture = new LitTextureShader.TextureInfo { Name = "enamel", Intensity = 0.5f };
+            texture.Transform[0, 3] = 7;
+            shader.TextureInfoList.Add(texture);
+            var read = WriteAndRead(w => w.list.Add(shader)).BlockList.OfType<LitTextureShader>().Single();
+            Assert.Equal("enamel", read.TextureInfoList.Single().Name);
+            Assert.Equal(7.0, read.TextureInfoList.Single().Transform[0, 3]);
+        }
+
+        [Fact]
         public void UnknownBlockTypeIsReported()
         {
             var block = new DataBlock { BlockType = 0xFFFFFF99, DataSize = 4 };
