@@ -32,6 +32,17 @@ namespace BrileDor.Tests.FormDll
         }
 
         [Fact]
+        public void TurnOverTheSeamRewritesTheStartLineNotTheSpindleLine()
+        {
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gcoder-a360.NC");
+            File.WriteAllLines(file, new[] { " S2000", "G00 X1.000 Y2.000 Z50.000 A10.000", "G00 X1.000 Y2.000 Z12.000", "G01 X1.000 Y2.000 Z10.000 A270.000 F200" });
+            using (var g = new GCoder())
+                g.ModifyNCExceed360(file);
+            Assert.Equal(new[] { " S2000", "G00 X1.000 Y2.000 Z50.000 A360.000", "G00 X1.000 Y2.000 Z12.000", "G01 X1.000 Y2.000 Z10.000 A270.000 F200" },
+                File.ReadAllLines(file));
+        }
+
+        [Fact]
         public void SimulationAndBraceChartAreRefusedAtLicenceCheck()
         {
             using (var g = new GCoder())
