@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
@@ -28,7 +29,7 @@ namespace BrileDor.Geometry.Tracing
       IList<List<Tuple<HVector, HVector>>> sectionsToTrace = null)
     {
       // Prepare code to be used from OuLiPuter, not retrieved by FiveAxisTracer
-      string msgLowestZToRound = string.Format(
+      string msgLowestZToRound = string.Format(CultureInfo.InvariantCulture,
         "{0:0.00}", GetLowestZInSectionsToTrace(sectionsToTrace) + .499 * PrecisionInTranslation);
       // When the formatted value is exactly 0.51, 0.01 is added to the written value so that it
       // prints as 0.52.
@@ -40,7 +41,7 @@ namespace BrileDor.Geometry.Tracing
       // The Z offset from GetLowestZInSectionsToTrace is raised by 0.499 of PrecisionInTranslation
       // and then written with two decimals. M89 saves the macro so later lines can read it through
       // GCode_CompensationZ.
-      return string.Format("#{0} = {1:0.00} ;Z COMPENSATION",
+      return string.Format(CultureInfo.InvariantCulture, "#{0} = {1:0.00} ;Z COMPENSATION",
           MACRO_CompensationZ, GetLowestZInSectionsToTrace(sectionsToTrace)
             + .499 * PrecisionInTranslation + difToPreventRoundingErr)
         + Environment.NewLine
@@ -64,7 +65,7 @@ namespace BrileDor.Geometry.Tracing
       string strRetrieved = iEnd < 0
         ? code.Substring(iStart) : code.Substring(iStart, iEnd - iStart);
 
-      return Convert.ToDouble(strRetrieved);
+      return Convert.ToDouble(strRetrieved, CultureInfo.InvariantCulture);
     }
 
     // Returns Z-offset, where a negative offset = (Min(Base z)-limit_z)
@@ -111,8 +112,8 @@ namespace BrileDor.Geometry.Tracing
       // Every word ends with a space. GCode_ConvertCodeToCommand relies on these spaces to split a
       // line back into words.
       return string.Format("{0}{1} ", type.ToString(), type == ComponentType.Z
-              ? string.Format("({0:0.00}{1})", value, GCode_CompensationZ())
-              : string.Format("{0:0.00}", value));
+              ? string.Format(CultureInfo.InvariantCulture, "({0:0.00}{1})", value, GCode_CompensationZ())
+              : string.Format(CultureInfo.InvariantCulture, "{0:0.00}", value));
     }
 
     #endregion // Data
@@ -729,18 +730,18 @@ namespace BrileDor.Geometry.Tracing
     string GCode_StartPosition(Tuple<HVector, HVector> ptAndDirStart)
     {
       var commandsApproaching = GCode_GetApproachingCommands(ptAndDirStart);
-      return string.Format("X{0:0.00} Y{1:0.00} (GOTO START LOCATION)",
+      return string.Format(CultureInfo.InvariantCulture, "X{0:0.00} Y{1:0.00} (GOTO START LOCATION)",
         commandsApproaching[0].X, commandsApproaching[0].Y) + Environment.NewLine
         + "G168 (RTCP)" + Environment.NewLine
         + "M07 (AIR)" + Environment.NewLine
-        + string.Format("B{0:0.00} C{1:0.00}",
+        + string.Format(CultureInfo.InvariantCulture, "B{0:0.00} C{1:0.00}",
         commandsApproaching[0].B * Criteria.RadianToDegree,
         commandsApproaching[0].W * Criteria.RadianToDegree) + Environment.NewLine
         + string.Format("Z{0} (GOTO START POINT)", StandbyZ) + Environment.NewLine
-        + string.Format("X{0:0.00} Y{1:0.00} Z({2:0.00}{3})",
+        + string.Format(CultureInfo.InvariantCulture, "X{0:0.00} Y{1:0.00} Z({2:0.00}{3})",
         commandsApproaching[1].X, commandsApproaching[1].Y, commandsApproaching[1].Z,
         GCode_CompensationZ()) + Environment.NewLine
-      + string.Format("G01 X{0:0.00} Y{1:0.00} Z({2:0.00}{3}) F{4}",
+      + string.Format(CultureInfo.InvariantCulture, "G01 X{0:0.00} Y{1:0.00} Z({2:0.00}{3}) F{4}",
         commandsApproaching[2].X, commandsApproaching[2].Y,
         commandsApproaching[2].Z, GCode_CompensationZ(), SpeedFeed) + Environment.NewLine;
     }
@@ -750,7 +751,7 @@ namespace BrileDor.Geometry.Tracing
       // Count - 2 is the approach point one LengthApproaching back from the final target, used as
       // the retract point.
       var commandEnd = commandsApproaching[commandsApproaching.Count - 2];
-      return string.Format("G00 X{0:0.00} Y{1:0.00} Z({2:0.00}{3})",
+      return string.Format(CultureInfo.InvariantCulture, "G00 X{0:0.00} Y{1:0.00} Z({2:0.00}{3})",
         commandEnd.X, commandEnd.Y, commandEnd.Z, GCode_CompensationZ()) + Environment.NewLine;
     }
     static int StandbyZ = 50;
@@ -814,7 +815,7 @@ namespace BrileDor.Geometry.Tracing
           strValue = strValue.Replace("(", "");
           strValue = strValue.Replace(GCode_CompensationZ() + ")", "");
         }
-        double d = Convert.ToDouble(strValue);
+        double d = Convert.ToDouble(strValue, CultureInfo.InvariantCulture);
         if (type == ComponentType.B
         || type == ComponentType.C)
           d /= Criteria.RadianToDegree; // Convert back to rad
@@ -866,7 +867,7 @@ namespace BrileDor.Geometry.Tracing
     }
     public static string GCode_GetDwellCode(double secToDwell = 1)
     {
-      return string.Format("G04X{0:0.0} (Dwell)", secToDwell);
+      return string.Format(CultureInfo.InvariantCulture, "G04X{0:0.0} (Dwell)", secToDwell);
     }
     #endregion // Laser off
 
