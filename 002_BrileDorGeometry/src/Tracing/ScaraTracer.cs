@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Vector = BrileDor.MathLib.HVector;
@@ -320,10 +321,10 @@ namespace BrileDor.Geometry.Tracing
         /// <summary>
         /// A zero or negative speed emits nothing, leaving the program SPEED in force.
         /// </summary>
-        private static string RobotLanguage_Speed(double speedGiven) => speedGiven <= 0 ? "" : string.Format(" SPEED = {0:0.000},", speedGiven);
+        private static string RobotLanguage_Speed(double speedGiven) => speedGiven <= 0 ? "" : string.Format(CultureInfo.InvariantCulture, " SPEED = {0:0.000},", speedGiven);
         private static string RobotLanguage_SpeedWithRatio(double ratioOverPrgSetting) {
             return ratioOverPrgSetting <= 0 ? "" : 
-                string.Format(" SPEED = {0:0.000} * {1},", ratioOverPrgSetting < SpeedMultiplierLimit.Item1 ? SpeedMultiplierLimit.Item1 : ratioOverPrgSetting > SpeedMultiplierLimit.Item2 ? SpeedMultiplierLimit.Item2 : ratioOverPrgSetting, GlobalVariables.VALSPEED);
+                string.Format(CultureInfo.InvariantCulture, " SPEED = {0:0.000} * {1},", ratioOverPrgSetting < SpeedMultiplierLimit.Item1 ? SpeedMultiplierLimit.Item1 : ratioOverPrgSetting > SpeedMultiplierLimit.Item2 ? SpeedMultiplierLimit.Item2 : ratioOverPrgSetting, GlobalVariables.VALSPEED);
         }
 
 
@@ -826,7 +827,7 @@ namespace BrileDor.Geometry.Tracing
             var htpl = new List<double>();
             foreach (var w in tpl) {
                 try {
-                    var x = Convert.ToDouble(w);
+                    var x = Convert.ToDouble(w, CultureInfo.InvariantCulture);
                     htpl.Add(x);
                 } catch (Exception) { }
             }
@@ -893,19 +894,19 @@ namespace BrileDor.Geometry.Tracing
         }
 
         private static string RobotLanguage_PointAssignment(Vector cmdCurr, int ind = -1) {
-            return string.Format("{0,10:0.000}, {1,10:0.000}, {2,10:0.000}, {3,10:0.000} / {4}{5}", cmdCurr.X, cmdCurr.Y, cmdCurr.Z, cmdCurr.W * Criteria.RadianToDegree, Posture, ind >= 0 ? string.Format("'{0}", ind) : "");
+            return string.Format(CultureInfo.InvariantCulture, "{0,10:0.000}, {1,10:0.000}, {2,10:0.000}, {3,10:0.000} / {4}{5}", cmdCurr.X, cmdCurr.Y, cmdCurr.Z, cmdCurr.W * Criteria.RadianToDegree, Posture, ind >= 0 ? string.Format("'{0}", ind) : "");
         }
 
         private static string RobotLanguage_TransAssignment(Vector cmdCurr) {
-            return string.Format("{0,10:0.000}, {1,10:0.000}, {2,10:0.000}, {3,10:0.000}", cmdCurr.X, cmdCurr.Y, cmdCurr.Z, cmdCurr.W * Criteria.RadianToDegree);
+            return string.Format(CultureInfo.InvariantCulture, "{0,10:0.000}, {1,10:0.000}, {2,10:0.000}, {3,10:0.000}", cmdCurr.X, cmdCurr.Y, cmdCurr.Z, cmdCurr.W * Criteria.RadianToDegree);
         }
 
         internal static string RobotLanguage_Point(Vector cmdCurr, int ind = -1) {
-            return string.Format("POINT({0:0.000}, {1:0.000}, {2:0.000}, {3:0.000}, {4}){5}", cmdCurr.X, cmdCurr.Y, cmdCurr.Z, cmdCurr.W * Criteria.RadianToDegree, Posture, ind >= 0 ? string.Format("'{0}", ind) : "");
+            return string.Format(CultureInfo.InvariantCulture, "POINT({0:0.000}, {1:0.000}, {2:0.000}, {3:0.000}, {4}){5}", cmdCurr.X, cmdCurr.Y, cmdCurr.Z, cmdCurr.W * Criteria.RadianToDegree, Posture, ind >= 0 ? string.Format("'{0}", ind) : "");
         }
 
         private static string RobotLanguage_Trans(Vector transCurr) {
-            return string.Format("TRANS({0:0.000}, {1:0.000}, {2:0.000}, {3:0.000})", transCurr.X, transCurr.Y, transCurr.Z, transCurr.W);
+            return string.Format(CultureInfo.InvariantCulture, "TRANS({0:0.000}, {1:0.000}, {2:0.000}, {3:0.000})", transCurr.X, transCurr.Y, transCurr.Z, transCurr.W);
         }
 
         private static string RobotLanguage_Print (string strToPrint) { 
