@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BrileDor.Geometry;
 using BrileDor.Geometry.MeshLib;
 using BrileDor.Geometry.Tracing;
@@ -164,6 +166,16 @@ namespace BrileDor.Tests.Geometry
             Assert.NotEmpty(tracers[0].CheckpointInfo);
             Assert.Null(generator.GetTracers(new[] { typeof(FiveAxisTracer) }, out marked));
         }
+
+        [Fact]
+        public void ScaraProgramTurnsTheLaserOnInEachSection()
+        {
+            var tracer = new BaseGenerator(BatchExportFixture.Arch(6, 3.5)).GetTracers(new[] { typeof(ScaraTracer) }, out IMesh marked).Single();
+            string code = tracer.GetCodeForRoute(out var sections);
+            string[] main = code.Substring(0, code.IndexOf("PROGRAM CHCKPT")).Split('\n').Select(l => l.Trim()).ToArray();
+            Assert.NotEmpty(sections);
+            Assert.Equal(main.Count(l => l.StartsWith("' section ")), main.Count(l => l == ScaraTracer.LaserOn));
+        }
     }
 
     public class StagingTests
@@ -194,6 +206,33 @@ namespace BrileDor.Tests.Geometry
             planner.GetFullRoute(out var routes, out string log);
             Assert.Contains(routes.Last(), m => m == null);
             Assert.NotEmpty(planner.CheckIPRSuggestion(routes));
+        }
+    }
+
+    public class MachineDataTests
+    {
+        [Fact]
+        public void ProgramNumbersKeepTheDecimalPointUnderACommaCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("G04X1.5 (Dwell)", FiveAxisTracer.GCode_GetDwellCode(1.5));
+                Assert.Equal(1.5, FiveAxisTracer.GCode_ConvertCodeToCommand("X1.5 Y-2 ").XYZ_C.X);
+                string point = ScaraTracer.RobotLanguage_Point(new HVector(1.5, -2, 3, Math.PI / 4));
+                Assert.StartsWith("POINT(1.500, -2.000, 3.000, 45.000,", point);
+                Assert.Equal(1.5, ScaraTracer.ExtractCommandFromCode(point).X);
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
+        [Fact]
+        public void HeaderPointOutsideTheShortRangeIsNotStored()
+        {
+            Assert.True(double.IsNaN(new AutomaticProcessing.Short2D(400.0, 0.0).X));
+            Assert.True(double.IsNaN(new AutomaticProcessing.Short2D(new HVector(0, -330, 0, 1)).Y));
+            Assert.Equal(-3.27, new AutomaticProcessing.Short2D(1.0, -3.27).Y, 9);
         }
     }
 }
