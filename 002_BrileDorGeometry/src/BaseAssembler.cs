@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using MathNetTools = BrileDor.Geometry.Utilities.MeshAndPolylineTool;
+using BrileDor.Geometry.Utilities;
 using BrileDor.Geometry.DataAccess;
 using BrileDor.MathLib;
 using BrileDor.Tools;
@@ -395,7 +395,7 @@ namespace BrileDor.Geometry
             // relies on the caps having roughly equal point counts.
             if( depthSlit == 0 ) //No structure unit analysis, and connect contour if number is larger enough.
                 vertices.AddRange(
-                    MathNetTools.ApplyTriangleListFuncOnPolys(
+                    MeshAndPolylineTool.ApplyTriangleListFuncOnPolys(
                         from unit in CompleteStructureUnits select unit.Value.CapUpper.ToList(),
                         BaseGenerator.GetTriangleListOfRoughlySameNumPolys
                     )
@@ -409,7 +409,7 @@ namespace BrileDor.Geometry
                 // stays open between the parts.
                 for( int nPart = 0; nPart < 5; nPart++ )
                     vertices.AddRange(
-                        MathNetTools.ApplyTriangleListFuncOnPolys(
+                        MeshAndPolylineTool.ApplyTriangleListFuncOnPolys(
                             from part in results select part[nPart], //In Shape[n] arrays, the indices specify the parts, topMost, footOuter, footInner, leftBranch, and rightBranch, respectively.
                             BaseGenerator.GetTriangleListOfRoughlySameNumPolys //The arg is interpreted as a list of n-sided polygons, for some fixed positive integer n.
                         )
@@ -424,9 +424,9 @@ namespace BrileDor.Geometry
 
 
         private void FormCapLower( ref BrileDor.Geometry.MeshLib.IMesh meshTarget ) {
-            var vertices = MathNetTools.ApplyTriangleListFuncOnPolys(
+            var vertices = MeshAndPolylineTool.ApplyTriangleListFuncOnPolys(
                  from unit in CompleteStructureUnits select unit.Value.CapLower.ToList(),
-                 MathNetTools.GetListOfTrianglesByConnectingTheCloser ); //func required to process polygons with arbitrary number of sides.
+                 MeshAndPolylineTool.GetListOfTrianglesByConnectingTheCloser ); //func required to process polygons with arbitrary number of sides.
             MeshFactory.AddTriangleList( meshTarget, vertices );
         } //End of method
 
