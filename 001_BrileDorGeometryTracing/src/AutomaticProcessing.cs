@@ -45,7 +45,7 @@ namespace BrileDor.Geometry.Tracing
                         }
                     return result;
                     }
-                catch (Exception tryFailure)
+                catch (Exception)
                     {
                     return result;
                     }
@@ -59,7 +59,7 @@ namespace BrileDor.Geometry.Tracing
             #endregion Operators
             #region Methods
 
-            private static short CovertDoubleToShort2DComponent(double target)
+            private static short ConvertDoubleToShort2DComponent(double target)
                 {
                 // Divides by Multiplier to store hundredths, e.g. 1.234 becomes 123 and reads back
                 // as 1.23. Convert.ToInt16 rounds half to even and throws OverflowException when
@@ -113,8 +113,8 @@ namespace BrileDor.Geometry.Tracing
                 if (IsValidForShort2D(xGiven) && IsValidForShort2D(yGiven))
                     this.components = new short[]
                     {
-                            CovertDoubleToShort2DComponent(xGiven),
-                            CovertDoubleToShort2DComponent(yGiven)
+                            ConvertDoubleToShort2DComponent(xGiven),
+                            ConvertDoubleToShort2DComponent(yGiven)
                     };
                 else this.components = null;
                 }
@@ -122,7 +122,7 @@ namespace BrileDor.Geometry.Tracing
             public Short2D(HVector vecGiven)
                 {
                 if (IsValidForShort2D(vecGiven.X) && IsValidForShort2D(vecGiven.Y))
-                    this.components = new[] { CovertDoubleToShort2DComponent(vecGiven.X), CovertDoubleToShort2DComponent(vecGiven.Y) };
+                    this.components = new[] { ConvertDoubleToShort2DComponent(vecGiven.X), ConvertDoubleToShort2DComponent(vecGiven.Y) };
                 else this.components = null;
                 }
 
