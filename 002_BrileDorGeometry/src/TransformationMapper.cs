@@ -293,7 +293,7 @@ namespace BrileDor.Geometry
             if( Math.Abs(rotationGiven.W) > Criteria.Precision && Math.Abs( Math.Abs(rotationGiven.Dot(plnAxis.Normal)) - 1) > Criteria.Precision)
             {
                 Utility.DebugWriteLine(String.Format("Rotation axis dihedral angle {0:0.000} deg found, {1} expected but {2} present",
-                    rotationGiven.IncludedAngle(plnAxis.Normal) / Math.PI * 180, plnAxis.Normal, rotationGiven));
+                    rotationGiven.IncludedAngle(plnAxis.Normal) * Criteria.RadianToDegree, plnAxis.Normal, rotationGiven));
                 // A NaN angle marks the mismatch instead of null, so callers get an object and
                 // must check the angle.
                 return new DisplacementOrganizer(double.NaN);
