@@ -140,12 +140,12 @@ namespace BrileDor.Graphics.ViewModel
          }
          set
          {
-            // When the new target is more than 1e-3 away from the current camera, the camera is
-            // moved so that it keeps its direction at the old FocalLength. FocalLength is then
-            // recomputed from that spacing.
+            // When the new target is within 1e-3 of the current camera, the camera is moved back
+            // along Z by the old FocalLength. Otherwise the camera keeps its place, and
+            // FocalLength is recomputed from that spacing.
             HVector camPos = CamPosition;
 
-            if ((value - camPos).Length > 1e-3)
+            if ((value - camPos).Length <= 1e-3)
                camPos = value + FocalLength * ReverseCamXForm.Z;
 
             FocalLength = (value - camPos).Length;
@@ -1017,13 +1017,13 @@ namespace BrileDor.Graphics.ViewModel
       {
          if (Scene.Root != null)
          {
-            // The extent is measured in world coordinates and then mapped through the camera
-            // transform, so FOV is fitted to the box's width in camera X.
+            // The extent is measured in world coordinates and then mapped into camera space, so
+            // FOV is fitted to the box's width in camera X.
             var bbx = Scene.Root.GetExtendBox(new XForm());
             if (bbx.IsValid())
             {
-               HVector lb = ReverseCamXForm * bbx.LowerLeft;
-               HVector ur = ReverseCamXForm * bbx.UpperRight;
+               HVector lb = ReverseCamXForm.GetInverse() * bbx.LowerLeft;
+               HVector ur = ReverseCamXForm.GetInverse() * bbx.UpperRight;
 
                //---- Fit the FOV to the size of the 3D object overriding the mimimal 
                FOV = Math.Abs(ur.X - lb.X);
