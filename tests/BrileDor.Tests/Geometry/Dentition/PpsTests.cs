@@ -37,6 +37,7 @@ namespace BrileDor.Tests.Geometry
         [InlineData("C120YA507-U5")] // C1 steps are letters
         [InlineData("ZZ20YA507-U05")]
         [InlineData("C220YA50-U05")]
+        [InlineData(Lot + "-")]      // no step after the dash
         public void InvalidAlignerNumbersAreRefusedAndPassThrough(string number)
         {
             Assert.False(IsValidAlignerNumber(number));
@@ -119,6 +120,15 @@ namespace BrileDor.Tests.Geometry
             cell.ProcessLog(cell.GetAllLogsInChronologicalOrder().Single());
             Assert.False(File.Exists(logFile));
             Assert.True(File.Exists(Path.Combine(root, "_Logs", "_UpdatedToERP", "B1.xml")));
+        }
+
+        [Fact]
+        public void SearchWithoutErpFolderFindsNothing()
+        {
+            string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            var cell = new PalletPoolClientTool(root);
+            Assert.False(cell.DirectoryIsValid);
+            Assert.Empty(cell.SearchThroughSerialNumberOrText("234"));
         }
     }
 }
