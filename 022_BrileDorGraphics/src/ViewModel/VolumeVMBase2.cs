@@ -803,7 +803,7 @@ namespace BrileDor.Graphics.ViewModel
 
          // Minor ticks at half the interval are added only when log10 of the interval rounds to
          // itself at one decimal place, for example 10 or 100.
-         double digit = Math.Log10((double)GridInterval);
+         double digit = Math.Log10(GridInterval);
          float gridWidth = GridInterval;
          if (digit == Math.Round(digit, 1)) // digit is an exact power of 10
          {

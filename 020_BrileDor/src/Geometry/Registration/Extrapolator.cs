@@ -132,7 +132,7 @@ namespace BrileDor.Geometry.Registration
 
         public static double ParabolicExtrapolation(IEnumerable<double> vs, IEnumerable<double> ts)
         {
-            int cnt = (int)vs.Count();
+            int cnt = vs.Count();
             // Three points are the fewest that fix a parabola.
             if (cnt < 3)
                 return double.NaN;
@@ -164,12 +164,12 @@ namespace BrileDor.Geometry.Registration
             double dbl_12 = vs.Sum();
             double dbl_32 = ts.Sum();
 
-            Matrix mtx1 = new Matrix((uint)3, (uint)3);
+            Matrix mtx1 = new Matrix(3, 3);
             mtx1[0, 0] = dbl_00;
             mtx1[0, 1] = mtx1[1, 0] = dbl_01;
             mtx1[0, 2] = mtx1[2, 0] = mtx1[1, 1] = dbl_22;
             mtx1[1, 2] = mtx1[2, 1] = dbl_12;
-            mtx1[2, 2] = (double)cnt;
+            mtx1[2, 2] = cnt;
 
             Matrix mtx2 = new Matrix(3, 1);
             mtx2[0, 0] = dbl_30;

@@ -175,12 +175,12 @@ namespace BrileDor.Geometry.Registration
             double dbl_12 = lengthsArc.Sum();
             double dbl_32 = pairsPtsVals.Select<Tuple<HVector, double>, double>(pair => pair.Item2).Sum();
 
-            Matrix mtx1 = new Matrix((uint)3, (uint)3);
+            Matrix mtx1 = new Matrix(3, 3);
             mtx1[0, 0] = dbl_00;
             mtx1[0, 1] = mtx1[1, 0] = dbl_01;
             mtx1[0, 2] = mtx1[2, 0] = mtx1[1, 1] = dbl_22;
             mtx1[1, 2] = mtx1[2, 1] = dbl_12;
-            mtx1[2, 2] = (double)lengthsArc.Count;
+            mtx1[2, 2] = lengthsArc.Count;
 
             Matrix mtx2 = new Matrix(3, 1);
             mtx2[0, 0] = dbl_30;
