@@ -1,5 +1,6 @@
 using MyGeometry;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Windows.Media.Media3D;
@@ -33,9 +34,9 @@ namespace ModelReadWrite
                 foreach (XmlNode node in node_vertex)
                 {
                     XmlNode coordinates = node.SelectSingleNode("coordinates");
-                    double x = System.Convert.ToDouble(coordinates["x"].InnerText);
-                    double y = System.Convert.ToDouble(coordinates["y"].InnerText);
-                    double z = System.Convert.ToDouble(coordinates["z"].InnerText);
+                    double x = System.Convert.ToDouble(coordinates["x"].InnerText, CultureInfo.InvariantCulture);
+                    double y = System.Convert.ToDouble(coordinates["y"].InnerText, CultureInfo.InvariantCulture);
+                    double z = System.Convert.ToDouble(coordinates["z"].InnerText, CultureInfo.InvariantCulture);
                     Point3D new_vertex = new Point3D(x, y, z);
                     vertex.Add(new_vertex);
                 }
@@ -111,13 +112,13 @@ namespace ModelReadWrite
                     writer.WriteStartElement("x");
                     // Eight fixed decimals, formatted with the current culture, so ReadAMF on a
                     // machine with another separator may not read the value back.
-                    writer.WriteString(facet[i].P1.X.ToString("0.00000000"));
+                    writer.WriteString(facet[i].P1.X.ToString("0.00000000", CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
                     writer.WriteStartElement("y");
-                    writer.WriteString(facet[i].P1.Y.ToString("0.00000000"));
+                    writer.WriteString(facet[i].P1.Y.ToString("0.00000000", CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
                     writer.WriteStartElement("z");
-                    writer.WriteString(facet[i].P1.Z.ToString("0.00000000"));
+                    writer.WriteString(facet[i].P1.Z.ToString("0.00000000", CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
                     writer.WriteEndElement();
                     writer.WriteEndElement();
@@ -125,13 +126,13 @@ namespace ModelReadWrite
                     writer.WriteStartElement("vertex");
                     writer.WriteStartElement("coordinates");
                     writer.WriteStartElement("x");
-                    writer.WriteString(facet[i].P2.X.ToString("0.00000000"));
+                    writer.WriteString(facet[i].P2.X.ToString("0.00000000", CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
                     writer.WriteStartElement("y");
-                    writer.WriteString(facet[i].P2.Y.ToString("0.00000000"));
+                    writer.WriteString(facet[i].P2.Y.ToString("0.00000000", CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
                     writer.WriteStartElement("z");
-                    writer.WriteString(facet[i].P2.Z.ToString("0.00000000"));
+                    writer.WriteString(facet[i].P2.Z.ToString("0.00000000", CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
                     writer.WriteEndElement();
                     writer.WriteEndElement();
@@ -139,13 +140,13 @@ namespace ModelReadWrite
                     writer.WriteStartElement("vertex");
                     writer.WriteStartElement("coordinates");
                     writer.WriteStartElement("x");
-                    writer.WriteString(facet[i].P3.X.ToString("0.00000000"));
+                    writer.WriteString(facet[i].P3.X.ToString("0.00000000", CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
                     writer.WriteStartElement("y");
-                    writer.WriteString(facet[i].P3.Y.ToString("0.00000000"));
+                    writer.WriteString(facet[i].P3.Y.ToString("0.00000000", CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
                     writer.WriteStartElement("z");
-                    writer.WriteString(facet[i].P3.Z.ToString("0.00000000"));
+                    writer.WriteString(facet[i].P3.Z.ToString("0.00000000", CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
                     writer.WriteEndElement();
                     writer.WriteEndElement();
