@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Media.Media3D;
@@ -36,9 +37,9 @@ namespace ModelReadWrite
                             // The last three fields are taken as x, y and z, so leading columns
                             // such as an index are ignored, but a trailing separator leaves an
                             // empty last field and Convert throws.
-                            double x = System.Convert.ToDouble(coord[coord.Length - 3]);
-                            double y = System.Convert.ToDouble(coord[coord.Length - 2]);
-                            double z = System.Convert.ToDouble(coord[coord.Length - 1]);
+                            double x = System.Convert.ToDouble(coord[coord.Length - 3], CultureInfo.InvariantCulture);
+                            double y = System.Convert.ToDouble(coord[coord.Length - 2], CultureInfo.InvariantCulture);
+                            double z = System.Convert.ToDouble(coord[coord.Length - 1], CultureInfo.InvariantCulture);
                             points.Add(new Point3D(x, y, z));
                         }
                     }
@@ -74,9 +75,9 @@ namespace ModelReadWrite
                         {
                             var coord = line.Split(new char[] { ',', ' ', '\t' });
 
-                            double x = System.Convert.ToDouble(coord[coord.Length - 3]);
-                            double y = System.Convert.ToDouble(coord[coord.Length - 2]);
-                            double z = System.Convert.ToDouble(coord[coord.Length - 1]);
+                            double x = System.Convert.ToDouble(coord[coord.Length - 3], CultureInfo.InvariantCulture);
+                            double y = System.Convert.ToDouble(coord[coord.Length - 2], CultureInfo.InvariantCulture);
+                            double z = System.Convert.ToDouble(coord[coord.Length - 1], CultureInfo.InvariantCulture);
                             list.Add(new Point3D(x, y, z));
                         }
                         else
@@ -123,8 +124,8 @@ namespace ModelReadWrite
             StreamWriter writer = new StreamWriter(filename);
             foreach (var item in output)
             {
-                writer.WriteLine(item.X.ToString("0.000") + "\t" + item.Y.ToString("0.000") + "\t"
-                    + item.Z.ToString("0.000"));
+                writer.WriteLine(item.X.ToString("0.000", CultureInfo.InvariantCulture) + "\t" + item.Y.ToString("0.000", CultureInfo.InvariantCulture) + "\t"
+                    + item.Z.ToString("0.000", CultureInfo.InvariantCulture));
             }
             writer.Close();
         }
