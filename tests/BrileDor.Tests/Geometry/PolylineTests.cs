@@ -100,5 +100,18 @@ namespace BrileDor.Tests.Geometry
             Assert.False(ops.Boolean(XForm.Translate(5, 0, 0)));
             Assert.Equal(3, ops.GetInsideLines(new XForm(), XForm.Translate(-0.5, -0.5, 0)).Sum(p => p.Length), 6);
         }
+
+        [Fact]
+        public void OpenOffsetSharedStartsAndEnclosedUnion()
+        {
+            var open = new Polyline(new List<HVector> { new HVector(0, 0, 0, 1), new HVector(4, 0, 0, 1), new HVector(4, 4, 0, 1) }, 0);
+            Assert.NotEmpty(open.Offset(0.5));
+
+            var fork = new List<LineSeg> { new LineSeg(new HVector(0, 0, 0, 1), new HVector(1, 0, 0, 1)), new LineSeg(new HVector(0, 0, 0, 1), new HVector(0, 2, 0, 1)) };
+            Assert.Equal(3, PolylineFactory.ConnectLineSegs(fork, 1e-6f).Sum(l => l.Length), 6);
+
+            var inner = new TwoDOps(new Polygon(Square(1, 1, 1)), new Polygon(Square(4)));
+            Assert.Equal(16, Math.Abs(inner.Union(new XForm(), new XForm()).Single().Area), 6);
+        }
     }
 }
