@@ -90,6 +90,24 @@ namespace BrileDor.Tests.Geometry
         }
 
         [Fact]
+        public void PlyPolygonsTwoPointTubesAndOddSpheresAreWhole()
+        {
+            var ply = Temp(".ply");
+            File.WriteAllText(ply, "ply\nformat ascii 1.0\nelement vertex 8\nproperty float x\nproperty float y\nproperty float z\nelement face 6\nproperty list uchar int vertex_indices\nend_header\n"
+                + "0 0 0\n1 0 0\n1 1 0\n0 1 0\n0 0 1\n1 0 1\n1 1 1\n0 1 1\n"
+                + "4 0 3 2 1\n4 4 5 6 7\n4 0 1 5 4\n4 1 2 6 5\n4 2 3 7 6\n4 3 0 4 7\n");
+            AssertClosed(MeshFactory.MakeMesh(ply, 0), 1);
+
+            var tube = MeshFactory.MakeMesh(new Polyline(new List<HVector> { new HVector(0, 0, 0, 1), new HVector(0, 0, 5, 1) }, 0), 0.5, 16);
+            Assert.Equal(0, new MeshDiagnosis(tube).GetNumOfBadEdges());
+
+            var odd = MeshFactory.MakeSphere(21, 1, 1, 1);
+            var z = Enumerable.Range(0, odd.NumOfPoints).Select(i => odd[(uint)i].Z).ToList();
+            Assert.Equal(-1, z.Min(), 6);
+            Assert.Equal(1, z.Max(), 6);
+        }
+
+        [Fact]
         public void MeshContainersStoreAndFindMeshes()
         {
             var meshes = new List<IMesh> { Box(), Box(2) };
