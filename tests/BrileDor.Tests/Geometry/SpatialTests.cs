@@ -41,6 +41,37 @@ namespace BrileDor.Tests.Geometry
         }
 
         [Fact]
+        public void PointSetsFindTheNearestPoint()
+        {
+            var rand = new Random(7);
+            var box = new BoundingBox(new HVector(0, 0, 0, 1), new HVector(10, 10, 10, 1));
+            var setD = new PointSetD(1e-6f, box);
+            var setF = new PointSetF(1e-6f, box);
+            var pts = new List<HVector>();
+            for (int i = 0; i < 300; i++)
+            {
+                var p = new HVector(10 * rand.NextDouble() - 5, 10 * rand.NextDouble() - 5, 10 * rand.NextDouble() - 5, 1);
+                pts.Add(p);
+                setD.Add(p);
+                setF.Add(p);
+            }
+            for (int q = 0; q < 100; q++)
+            {
+                var p = new HVector(10 * rand.NextDouble() - 5, 10 * rand.NextDouble() - 5, 10 * rand.NextDouble() - 5, 1);
+                double nearest = pts.Min(o => (o - p).Length);
+                Assert.Equal(nearest, (pts[(int)setD.FindClosestIndexToPt(p)] - p).Length, 6);
+                Assert.Equal(nearest, (pts[(int)setF.FindClosestIndexToPt((float)p.X, (float)p.Y, (float)p.Z)] - p).Length, 4);
+            }
+
+            var empty = new PointSetD(1e-6f, box);
+            empty.Close();
+            Assert.Equal(0, empty.Add(new HVector(1, 1, 1, 1)));
+            var emptyF = new PointSetF(1e-6f, box);
+            emptyF.Close();
+            Assert.Equal(0, emptyF.Add(new HVector(1, 1, 1, 1)));
+        }
+
+        [Fact]
         public void BooleansOfOverlappingBoxes()
         {
             var op = new BooleanOp(JobTests.Box(), JobTests.Box());
