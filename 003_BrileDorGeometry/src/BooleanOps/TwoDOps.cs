@@ -76,8 +76,8 @@ public class TwoDOps
     var ret = RecursiveGetIntersectionLines(ObrTree0.Root, ObrTree1.Root, data0, data1, t01);
     // The crossings in data0 lie in the first outline's own space. The inverse carries the sample
     // points into the second outline's space before the enclosure test.
-    NewMethod(t01.GetInverse(), data0, Polygon0, Polygon1, Poly0Inside, Poly0Outside);
-    NewMethod(t01, data1, Polygon1, Polygon0, Poly1Inside, Poly1Outside);
+    SplitAtCrossings(t01.GetInverse(), data0, Polygon0, Polygon1, Poly0Inside, Poly0Outside);
+    SplitAtCrossings(t01, data1, Polygon1, Polygon0, Poly1Inside, Poly1Outside);
     return ret;
   }
 
@@ -85,7 +85,7 @@ public class TwoDOps
   /// Cuts this outline at its crossing points, walking from each crossed edge to the next. Each
   /// piece is then sorted by whether it lies inside the other outline.
   /// </summary>
-  private void NewMethod(XForm t01, Dictionary<int, SortedDictionary<double, HVector>> intersectData,
+  private void SplitAtCrossings(XForm t01, Dictionary<int, SortedDictionary<double, HVector>> intersectData,
     Polygon thisPolygon, Polygon otherPolygon,
     IList<IPolyline2> insides, IList<IPolyline2> outsides)
   {
