@@ -100,8 +100,8 @@ namespace BrileDor.Geometry.Tessellation
                     if (-1 == cover.GetCommonEdge((uint)cover.IndexArray[i*3+j], (uint)cover.IndexArray[i*3+(j+1)%3], i))
                     {
 
-                        NewMethod(i, j);
-                        NewMethod(i, (byte)((j + 1) % 3));
+                        SnapBorderVertex(i, j);
+                        SnapBorderVertex(i, (byte)((j + 1) % 3));
                     }
 
                 }
@@ -158,7 +158,7 @@ namespace BrileDor.Geometry.Tessellation
                 cover[i] = edgeVertexIndex.ContainsKey((int)i) ? Original[edgeVertexIndex[(int)i]] : Unproject(cover[i].X, cover[i].Y, cover[i].Z);
             }
 
-            void NewMethod(int i, byte j)
+            void SnapBorderVertex(int i, byte j)
             {
                 if (!edgeVertexIndex.ContainsKey(cover.IndexArray[i * 3 + j]))
                 {
