@@ -350,7 +350,7 @@ namespace BrileDor.Geometry.Tessellation
                 diag = GetDiagonalIndex(i);
                 if (diag != -1)
                 {
-                    var optResult = SpitQuality(i, diag);
+                    var optResult = SplitQuality(i, diag);
                     if (fitness > optResult)
                     {
                         spitPair = Tuple.Create(i, diag);
@@ -393,7 +393,7 @@ namespace BrileDor.Geometry.Tessellation
             {
                 if (IsDiagonalViable(cutIndex, i))
                 {
-                    var qual= SpitQuality(cutIndex, i);
+                    var qual= SplitQuality(cutIndex, i);
                     if (minQual > qual)
                     {
                         minQual = qual;
@@ -433,7 +433,7 @@ namespace BrileDor.Geometry.Tessellation
         /// of how far each of the four angles between the diagonal and the adjacent edges is from
         /// 90 degrees. This favours even cuts that meet the boundary close to perpendicular.
         /// </summary>
-        private double SpitQuality(int reflex, int diagonal)
+        private double SplitQuality(int reflex, int diagonal)
         {
             var area0 = HalfArea(reflex, diagonal);
             var area1 = totalArea - area0;
