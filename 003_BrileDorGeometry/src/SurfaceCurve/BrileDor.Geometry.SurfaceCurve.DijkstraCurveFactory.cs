@@ -38,7 +38,7 @@ namespace BrileDor.Geometry.SurfaceCurve
         private int midPoint = -1;
 
         private ObbTree Obbtree { get; }
-        private Mesh2PointDistance mea { get; }
+        private Mesh2PointDistance ruler { get; }
         
         private readonly IDictionary<uint, PolylineFactory> segmentFactory = new Dictionary<uint, PolylineFactory>();
 
@@ -46,7 +46,7 @@ namespace BrileDor.Geometry.SurfaceCurve
         {
             Model = obbTree.MeshModel;
             Obbtree = obbTree;
-            mea = new Mesh2PointDistance(Obbtree);
+            ruler = new Mesh2PointDistance(Obbtree);
 
             // NaN means the distance is not computed; setting Source or Destination resets it, and
             // GetDistance then returns the cached value until then.
@@ -322,7 +322,7 @@ namespace BrileDor.Geometry.SurfaceCurve
             {
                 // Snaps the input onto the surface, then to the nearest corner of that triangle,
                 // and clears the cached result.
-                source = mea.GetClosestSurfacePt(value);
+                source = ruler.GetClosestSurfacePt(value);
                 beginIndex = GetClosestVertex(source);
                 totalDist = float.NaN;
                 CurveSegments.Clear();
@@ -336,7 +336,7 @@ namespace BrileDor.Geometry.SurfaceCurve
             }
             private set
             {
-                destination = mea.GetClosestSurfacePt(value);
+                destination = ruler.GetClosestSurfacePt(value);
                 endIndex = GetClosestVertex(destination);
                 totalDist = float.NaN;
                 CurveSegments.Clear();

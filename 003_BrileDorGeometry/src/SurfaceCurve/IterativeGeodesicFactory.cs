@@ -58,7 +58,7 @@ namespace BrileDor.Geometry.SurfaceCurve
             get => source;
             internal set
             {
-                source = mea.GetClosestSurfacePt(value);
+                source = ruler.GetClosestSurfacePt(value);
                 CurveSegments.Clear();
             }
         }
@@ -72,7 +72,7 @@ namespace BrileDor.Geometry.SurfaceCurve
             get => destination;
             internal set
             {
-                destination = mea.GetClosestSurfacePt(value);
+                destination = ruler.GetClosestSurfacePt(value);
                 CurveSegments.Clear();
             }
         }
@@ -88,7 +88,7 @@ namespace BrileDor.Geometry.SurfaceCurve
         /// </summary>
         public IDictionary<uint, IList<IPolyline2>> CurveSegments { get; } = new Dictionary<uint, IList<IPolyline2>>();
 
-        private readonly Mesh2PointDistance mea;
+        private readonly Mesh2PointDistance ruler;
 
         internal readonly float[] gridDist;
 
@@ -102,7 +102,7 @@ namespace BrileDor.Geometry.SurfaceCurve
             Model = obbtree.MeshModel;
             Query = new TriSetQuery(Model);
 
-            mea = new Mesh2PointDistance(ObbTree);
+            ruler = new Mesh2PointDistance(ObbTree);
 
             gridDist = new float[Model.NumOfPoints];
             CollapseThreshold = 0.05f * (float)Query.GetAvgEdgeLength();
