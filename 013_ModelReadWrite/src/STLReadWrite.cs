@@ -213,21 +213,21 @@ namespace ModelReadWrite
                     head[i] = new Facet();
                     // Values are stored as 32-bit floats and widened to double, so precision
                     // beyond single precision is never present.
-                    head[i].N.X = System.Convert.ToDouble(br.ReadSingle());
-                    head[i].N.Y = System.Convert.ToDouble(br.ReadSingle());
-                    head[i].N.Z = System.Convert.ToDouble(br.ReadSingle());
+                    head[i].N.X = br.ReadSingle();
+                    head[i].N.Y = br.ReadSingle();
+                    head[i].N.Z = br.ReadSingle();
 
-                    head[i].P1.X = System.Convert.ToDouble(br.ReadSingle());
-                    head[i].P1.Y = System.Convert.ToDouble(br.ReadSingle());
-                    head[i].P1.Z = System.Convert.ToDouble(br.ReadSingle());
+                    head[i].P1.X = br.ReadSingle();
+                    head[i].P1.Y = br.ReadSingle();
+                    head[i].P1.Z = br.ReadSingle();
 
-                    head[i].P2.X = System.Convert.ToDouble(br.ReadSingle());
-                    head[i].P2.Y = System.Convert.ToDouble(br.ReadSingle());
-                    head[i].P2.Z = System.Convert.ToDouble(br.ReadSingle());
+                    head[i].P2.X = br.ReadSingle();
+                    head[i].P2.Y = br.ReadSingle();
+                    head[i].P2.Z = br.ReadSingle();
 
-                    head[i].P3.X = System.Convert.ToDouble(br.ReadSingle());
-                    head[i].P3.Y = System.Convert.ToDouble(br.ReadSingle());
-                    head[i].P3.Z = System.Convert.ToDouble(br.ReadSingle());
+                    head[i].P3.X = br.ReadSingle();
+                    head[i].P3.Y = br.ReadSingle();
+                    head[i].P3.Z = br.ReadSingle();
 
                     // Skips the 2-byte attribute field at the end of each 50-byte record without
                     // reading it.

@@ -48,9 +48,9 @@ namespace MyGeometry
         {
             // All points are lifted to z=1; with a constant z the 3D area equals the 2D area.
             return Area(
-                new Point3D(Convert.ToDouble(p1.X), Convert.ToDouble(p1.Y), 1),
-                new Point3D(Convert.ToDouble(p2.X), Convert.ToDouble(p2.Y), 1),
-                new Point3D(Convert.ToDouble(p3.X), Convert.ToDouble(p3.Y), 1));
+                new Point3D(p1.X, p1.Y, 1),
+                new Point3D(p2.X, p2.Y, 1),
+                new Point3D(p3.X, p3.Y, 1));
         }
     }
 }
