@@ -112,8 +112,8 @@ namespace BrileDor.Geometry.MeshLib
 				}
 			}
 
-			// Doubling keeps appends amortised constant; with INIT_SIZE 8 the array grows 24, 48,
-			// 96 slots.
+			// Doubling keeps appends amortised constant; with INIT_SIZE 1 the array grows 3, 6,
+			// 12 slots.
 			if (posArr.Length <= pointCount * 3)
 			{
 				Array.Resize<double>(ref posArr, Math.Max(posArr.Length * 2, OctTree.INIT_SIZE * OctTree.DIMENSION));
