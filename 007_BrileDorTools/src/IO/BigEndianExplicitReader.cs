@@ -45,6 +45,10 @@ namespace BrileDor.Tools.IO
 
         protected virtual void Dispose(bool disposing)
         {
+            if (disposing && reader != null)
+            {
+                ((IDisposable)reader).Dispose();
+            }
         }
 
         public byte[] ReadBytes(int length)
