@@ -146,7 +146,11 @@ namespace BrileDor.Tools.IO
 
             if (element.WriteValue(this))
             {
-                this.WriteElementLen(element, valueLenPos, element.VR);
+                // The item length field is 4 bytes whatever the element's VR.
+                long bookmark = writer.BaseStream.Position;
+                writer.BaseStream.Position = valueLenPos;
+                this.Write((int)(bookmark - valueLenPos) - sizeof(uint));
+                writer.BaseStream.Position = bookmark;
             }
         }
 
