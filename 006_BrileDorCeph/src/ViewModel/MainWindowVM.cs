@@ -879,6 +879,9 @@ namespace BrileDor.Ceph.ViewModel
                         {
                             foreach (var val in vm.StructureDic.Where(o => o.Key == item))
                             {
+                                // The curve is rebuilt from empty so loaded points are not kept
+                                // alongside the new ones.
+                                ci.StructureLineDic[val.Key] = new StructureLine(val.Key, ci.StructureLineDic[val.Key].IsLoop, ci.StructureLineDic[val.Key].IsForceRenew);
                                 foreach (var pt in val.Value.DataPts)
                                 {
                                     // Curve points that name a landmark are linked to the landmark
