@@ -213,7 +213,7 @@ namespace BrileDor.Ceph.ViewModel
                 {
                     var grandchild = patienxml.CreateElement("CtrlPoint");
                     grandchild.SetAttribute("Name", pt.Name);
-                    grandchild.SetAttribute("Pos", pt.Pos.ToString());
+                    grandchild.SetAttribute("Pos", pt.Pos.ToString(CultureInfo.InvariantCulture));
                     child.AppendChild(grandchild);
                 }
                 path.AppendChild(child);
@@ -231,14 +231,14 @@ namespace BrileDor.Ceph.ViewModel
             {
                 lmElement = PatienXML.CreateElement("Landmarks");
                 lmElement.SetAttribute("Name", item.Value.Name);
-                lmElement.SetAttribute("Pos", item.Value.Pos.ToString());
+                lmElement.SetAttribute("Pos", item.Value.Pos.ToString(CultureInfo.InvariantCulture));
                 path.AppendChild(lmElement);
             }
             foreach (var item in calibration)
             {
                 lmElement = PatienXML.CreateElement("CalibrationPoints");
                 lmElement.SetAttribute("Name", item.Value.Name);
-                lmElement.SetAttribute("Pos", item.Value.Pos.ToString());
+                lmElement.SetAttribute("Pos", item.Value.Pos.ToString(CultureInfo.InvariantCulture));
                 path.AppendChild(lmElement);
             }
 
@@ -534,7 +534,7 @@ namespace BrileDor.Ceph.ViewModel
             //座標正規化
             var attName = xmlNode.GetAttribute("Name");
             var original = xmlNode.GetAttribute("Pos").Replace('(', ' ').Replace(')', ' ').Split(',');//原始資料
-            var attPos = new System.Windows.Point(scaleFactor * double.Parse(original[0]), scaleFactor * double.Parse(original[1]));
+            var attPos = new System.Windows.Point(scaleFactor * double.Parse(original[0], CultureInfo.InvariantCulture), scaleFactor * double.Parse(original[1], CultureInfo.InvariantCulture));
             return new Landmark(attName, attPos);
         }
 
