@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;
@@ -636,16 +637,16 @@ namespace BrileDor.Ceph.ViewModel
             {
                 XmlElement landmarkNode = doc.CreateElement("Landmarks");
                 landmarkNode.SetAttribute("Name", item.Value.Name);
-                // Point.ToString gives "x,y", which readLandmark parses back, stripping any
-                // parentheses.
-                landmarkNode.SetAttribute("Pos", item.Value.Pos.ToString());
+                // Point.ToString in the invariant culture gives "x,y", which readLandmark parses
+                // back, stripping any parentheses.
+                landmarkNode.SetAttribute("Pos", item.Value.Pos.ToString(CultureInfo.InvariantCulture));
                 imgNode.AppendChild(landmarkNode);
             }
             foreach (KeyValuePair<String, Landmark> item in img.CalibrationPosition)
             {
                 XmlElement landmarkNode = doc.CreateElement("CalibrationPoints");
                 landmarkNode.SetAttribute("Name", item.Value.Name);
-                landmarkNode.SetAttribute("Pos", item.Value.Pos.ToString());
+                landmarkNode.SetAttribute("Pos", item.Value.Pos.ToString(CultureInfo.InvariantCulture));
                 imgNode.AppendChild(landmarkNode);
             }
             var twoPointsDis = doc.CreateElement("CalibrationParameter");
@@ -662,7 +663,7 @@ namespace BrileDor.Ceph.ViewModel
                 {
                     XmlElement el2 = doc.CreateElement("CtrlPoint");
                     el2.SetAttribute("Name", landmark.Name);
-                    el2.SetAttribute("Pos", landmark.Pos.ToString());
+                    el2.SetAttribute("Pos", landmark.Pos.ToString(CultureInfo.InvariantCulture));
                     el2.SetAttribute("Visible", landmark.Visible.ToString());
                     curveNode.AppendChild(el2);
                 }
@@ -678,7 +679,7 @@ namespace BrileDor.Ceph.ViewModel
         {
             var lmName = xmlNode.GetAttribute("Name");
             var lmPos = xmlNode.GetAttribute("Pos").Replace('(', ' ').Replace(')', ' ').Split(',');
-            var lmPoint = new Point(scaleFactor * Double.Parse(lmPos[0]), scaleFactor * Double.Parse(lmPos[1]));
+            var lmPoint = new Point(scaleFactor * Double.Parse(lmPos[0], CultureInfo.InvariantCulture), scaleFactor * Double.Parse(lmPos[1], CultureInfo.InvariantCulture));
             var visibility = Visibility.Visible;
             if (!String.IsNullOrEmpty(xmlNode.GetAttribute("Visible")))
             {
