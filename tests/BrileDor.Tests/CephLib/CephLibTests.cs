@@ -94,6 +94,46 @@ namespace BrileDor.Tests.CephLib
         }
 
         [Fact]
+        public void BsProjectionsFollowMovedPalatalAndMandibularPlanes()
+        {
+            var patient = Patient();
+            var projects = new IBasicCephProject[] { new BasicCephProject(patient, Loader.GetStandard(12, "M")), new CephProject(patient, Loader.GetStandard(12, "M")) };
+            var lm = patient.SelectedData.Landmarks;
+            lm[LandmarkName.Gn].Pos += new Vector(-20, 35);
+            lm[LandmarkName.ANS].Pos += new Vector(10, -15);
+            // A project built now projects A and B onto the bisector of the moved planes.
+            var fresh = new IBasicCephProject[] { new BasicCephProject(patient, Loader.GetStandard(12, "M")), new CephProject(patient, Loader.GetStandard(12, "M")) };
+            for (int i = 0; i < projects.Length; i++)
+                foreach (var key in new[] { "ProjectedAOnBisect", "ProjectedBOnBisect" })
+                    Assert.True((projects[i].SupplementLandmarks[key].Pos - fresh[i].SupplementLandmarks[key].Pos).Length < 1e-9, projects[i].GetType().Name + " " + key);
+        }
+
+        [Fact]
+        public void SavedLandmarksAndTemplateNormsReadBackUnderACommaCulture()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                var loader = new TemplateLoader();
+                Assert.Equal(-1.5f, loader.GetStandard(10, "M").Groups["SoftTissueProfile"]["Lower lip -Eline(mm)"].Mean);
+
+                var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+                var patient = Patient();
+                patient.SelectedData.Landmarks[LandmarkName.sn].Pos = new Point(119.5, 122.25);
+                patient.SelectedData.Save(Path.Combine(dir, "scan.xml"), Path.Combine(dir, "scan.png"));
+                var loaded = new CephData(patient);
+                loaded.Load(Path.Combine(dir, "scan.xml"));
+                Assert.Equal(new Point(119.5, 122.25), loaded.Landmarks[LandmarkName.sn].Pos);
+                Directory.Delete(dir, true);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void TemplateLoaderPicksStandardByAgeAndSex()
         {
             Assert.Equal("12F", Loader.GetStandard(12.7f, "f").Name);

@@ -48,6 +48,32 @@ namespace BrileDor.Tests.Tools
         }
 
         [Fact]
+        public void DecimalStringsAndOdLengthsFollowTheFileFormat()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(new[] { 0.5 }, new DoubleElement(0x0028, 0x0030, DoubleElement.ViableVR.DS, Encoding.ASCII.GetBytes("0.5 "), Endian.Little).DoubleVal);
+                Assert.Equal(new[] { 1.5, -2.25 }, new DoubleElement(0x0028, 0x0030, DoubleElement.ViableVR.DS, Encoding.ASCII.GetBytes("1.5\\-2.25"), Endian.Little).DoubleVal);
+                var ds = new MemoryStream();
+                new LittleEndianExplicitWriter(new BinaryWriter(ds), Encoding.ASCII).WriteElement(new DoubleElement(0x0028, 0x0030, DoubleElement.ViableVR.DS, new[] { 1.5, -2.25 }));
+                Assert.Equal("1.5\\-2.25", Encoding.ASCII.GetString(ds.ToArray(), 8, (int)ds.Length - 8));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            // Like OB and OF, OD has two reserved bytes after its VR and then a 4-byte length.
+            var od = new MemoryStream();
+            new LittleEndianExplicitWriter(new BinaryWriter(od), Encoding.ASCII).WriteElement(new DoubleElement(0x7FE0, 0x0009, DoubleElement.ViableVR.OD, new[] { 1.0, 2.0 }));
+            var bytes = od.ToArray();
+            Assert.Equal(12 + 16, bytes.Length);
+            Assert.Equal(16, BitConverter.ToInt32(bytes, 8));
+        }
+
+        [Fact]
         public void OldBlocksDumpBitStreamAndBigEndianHelper()
         {
             var stream = new MemoryStream();
