@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -815,7 +814,6 @@ namespace BrileDor.Ceph.ViewModel
         /// </summary>
         private void DigitizeCmdExecute(object obj)
         {
-            Stopwatch timer = Stopwatch.StartNew();
             var filepath = new FileInfo(System.IO.Path.Combine(this.workingDir.FullName, "Patient.xml"));
             var CephXML = new XmlDocument();
             CephXML.Load(filepath.FullName);
@@ -836,7 +834,6 @@ namespace BrileDor.Ceph.ViewModel
             var setVM = new DigitizeSetUpVM(ci.Analysis.Name, ci.StructureNames, null);
             var setWeW = Factory.Resolve<IDigitizeSetupWnd>();
             setWeW.DataContext = setVM;
-            timer.Stop();
             var querry = setWeW.ShowDialog();
             if (querry == true)
             {

@@ -98,7 +98,6 @@ namespace BrileDor.Ceph.ViewModel
         /// </summary>
         private void onDigitizeCommandExecute(Object obj)
         {
-            var swp = System.Diagnostics.Stopwatch.StartNew();
             if (SelectedIndex < 0)
             {
                 return;
@@ -127,7 +126,6 @@ namespace BrileDor.Ceph.ViewModel
             IDigitizeSetupWnd subWnd = Factory.Resolve<IDigitizeSetupWnd>();
 
             subWnd.DataContext = setUpVM;
-            swp.Stop();
             if (subWnd.ShowDialog() == true)
             {
                 if (setUpVM.SelectedMethod != null)

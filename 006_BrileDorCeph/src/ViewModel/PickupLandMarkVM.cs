@@ -17,7 +17,6 @@ using BrileDor.Ceph.Model.Model;
 using BrileDor.Tools.Commands;
 using BrileDor.MathLib;
 using Vector = System.Windows.Vector;
-using System.Diagnostics;
 using System.ComponentModel;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
@@ -716,9 +715,7 @@ namespace BrileDor.Ceph.ViewModel
                 }
             }
 
-            var sw = Stopwatch.StartNew();
             DrawStructures(CephImageData.Analysis.Structures);
-            sw.Stop();
         }
         private void AddLandmarkToLine(StructureLine line, Landmark pt, Visibility v = Visibility.Visible)
         {
