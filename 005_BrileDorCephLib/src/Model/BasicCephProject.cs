@@ -99,8 +99,6 @@ namespace BrileDor.CephLib.Model
             snVert = new Line(SupplementLandmarks["snVertExt"], Landmarks[LandmarkName.sn]);
 
             fhLine = new Line(Landmarks[LandmarkName.Po], Landmarks[LandmarkName.Or]);
-            // This line is built and dropped straight away; nothing keeps a reference to it.
-            new Line(new Landmark2D("Vert0") { Pos = new System.Windows.Point(0, 100) }, new Landmark2D("Vert1") { Pos = new System.Windows.Point(0, 0) });
 
             this.Reference = new Dictionary<string, IMeasurement>();
             this.MAX_MAND = new Dictionary<string, IMeasurement>();
