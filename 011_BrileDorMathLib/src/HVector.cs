@@ -600,7 +600,7 @@ namespace BrileDor.MathLib
         /// <returns>true if parsing succeeds</returns>
         public static bool TryParse(string text, out HVector result)
         {
-            text = text.Replace('(', ' ');
+            text = (text ?? string.Empty).Replace('(', ' ');
             text = text.Replace(')', ' ');
             // Only commas separate elements here, unlike Parse.
             var elements = text.Split(new char[] { ',' });
