@@ -265,9 +265,9 @@ namespace BrileDor.MathLib
         /// <returns></returns>
         public static bool TryParse(string text, out Point2D result)
         {
-            // Null text throws here. Result is always assigned. Each coordinate is tried on its
+            // Null text counts as empty. Result is always assigned. Each coordinate is tried on its
             // own and a failed one becomes 0, so "(1,x)" gives (1, 0) and returns false.
-            text = text.Replace('(', ' ');
+            text = (text ?? string.Empty).Replace('(', ' ');
             text = text.Replace(')', ' ');
 
             var items = text.Split(',');
