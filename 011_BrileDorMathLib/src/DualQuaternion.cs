@@ -31,11 +31,11 @@ namespace BrileDor.MathLib
 			if (other == null)
 				return 1;
 
-			// Ordering looks only at the real parts. Two values with equal real parts but
-			// different dual parts therefore compare as 1 in both directions.
+			// Ordering looks at the real parts, and at the dual parts when the real parts compare
+			// equal.
 			if (real.Equals(other.real) && dual.Equals(other.dual))
 				return 0; // Equal
-			else if (real.CompareTo(other.real) < 0)
+			else if (real.CompareTo(other.real) < 0 || (real.CompareTo(other.real) == 0 && dual.CompareTo(other.dual) < 0))
 				return -1;
 			else
 				return 1;
