@@ -87,8 +87,8 @@ namespace BrileDor.MathLib
         public int CompareTo(Object obj)
         {
             // Two quaternions are equal when every component differs by less than
-            // Constants.SingleEpsilon. Otherwise only W decides the order. q and -q give the same
-            // rotation but compare unequal.
+            // Constants.SingleEpsilon. Otherwise W decides the order, then X, Y and Z. q and -q
+            // give the same rotation but compare unequal.
             var opr = (Quaternion)obj;
 
             double dif = 0.0;
@@ -108,7 +108,13 @@ namespace BrileDor.MathLib
             if (dif < Constants.SingleEpsilon)
                 return 0;
 
-            return (this.W < opr.W) ? -1 : 1;
+            if (this.W != opr.W)
+                return (this.W < opr.W) ? -1 : 1;
+            if (this.X != opr.X)
+                return (this.X < opr.X) ? -1 : 1;
+            if (this.Y != opr.Y)
+                return (this.Y < opr.Y) ? -1 : 1;
+            return (this.Z < opr.Z) ? -1 : 1;
         }
 
         /// <summary>
