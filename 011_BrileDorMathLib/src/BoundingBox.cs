@@ -107,13 +107,15 @@ namespace BrileDor.MathLib
             if (rhs == null)
                 return 1;
             // Boxes with identical corners are equal. Any others are ordered by the Length of
-            // Dimension, and equal lengths give 1.
+            // Dimension, and equal lengths by the lower corner, then the upper corner.
             if (lowerLeft.CompareTo(rhs.lowerLeft) == 0 && upperRight.CompareTo(rhs.upperRight) == 0)
                 return 0;
             else if (!(this.Dimension.Length >= rhs.Dimension.Length))
                 return -1;
-            else
+            else if (this.Dimension.Length > rhs.Dimension.Length)
                 return 1;
+            int c = lowerLeft.CompareTo(rhs.lowerLeft);
+            return c != 0 ? c : upperRight.CompareTo(rhs.upperRight);
         }
 
         public object Clone()
