@@ -194,5 +194,45 @@ namespace BrileDor.Tests.MathLib
             Assert.Equal(new[] { 0.0, 19, 30 }, list.Select(p => p.X));
             Assert.Contains("Content", changes);
         }
+
+        [Fact]
+        public void BiquadraticQuarticsRankAndEigenVectorsOfDegenerateMatrices()
+        {
+            var unitRoots = new QuarticSolver(1, 0, 0, 0, -1);
+            Assert.Equal(new[] { -1.0, 1.0 }, new[] { unitRoots.Root0.Real, unitRoots.Root1.Real }.OrderBy(x => x).Select(x => Math.Round(x, 9)));
+            Assert.Equal(new[] { -1.0, 1.0 }, new[] { unitRoots.Root2.Img, unitRoots.Root3.Img }.OrderBy(x => x).Select(x => Math.Round(x, 9)));
+            var imaginary = new QuarticSolver(1, 0, 3, 0, 2);
+            Assert.Equal(new[] { -Math.Sqrt(2), -1, 1, Math.Sqrt(2) }.Select(x => Math.Round(x, 9)),
+                new[] { imaginary.Root0, imaginary.Root1, imaginary.Root2, imaginary.Root3 }.Select(r => Math.Round(r.Img, 9)).OrderBy(x => x));
+
+            Matrix M(params double[] v) { var m = new Matrix(3, 3); for (uint i = 0; i < 9; i++) m[i / 3, i % 3] = v[i]; return m; }
+            Assert.Equal(1u, M(0, 0, 0, 1, 2, 3, 1, 2, 3).Rank());
+            var lower = M(2, 0, 0, 1, 3, 0, 4, 5, 6);
+            foreach (var lambda in new[] { 2.0, 3.0, 6.0 })
+            {
+                var v = lower.GetEigenVector(lambda);
+                var image = lower * v;
+                for (uint i = 0; i < 3; i++) Assert.Equal(lambda * v[i, 0], image[i, 0], 9);
+            }
+        }
+
+        [Fact]
+        public void ClosedOrderThreeCurvePassesThroughItsPoints()
+        {
+            var pts = Enumerable.Range(0, 7).Select(i => new HVector(10 * Math.Cos(i * Math.PI / 3.5), 8 * Math.Sin(i * Math.PI / 3.5), 0, 1)).ToList();
+            var loop = new NurbsCurve(3, new VectorList(pts), true);
+            Assert.All(pts, p => Assert.True(loop.DistanceTo(p, out _) < 1e-6));
+        }
+
+        [Fact]
+        public void ParallelLinesAndOppositeSegmentsKeepTheirGap()
+        {
+            var x = new Line(new HVector(0, 0, 0, 1), new HVector(1, 0, 0, 0));
+            Assert.Equal(3, x.DistanceTo(new Line(new HVector(0, 3, 0, 1), new HVector(1, 0, 0, 0))), 9);
+            var seg = new LineSeg(new HVector(0, 0, 0, 1), new HVector(10, 0, 0, 1));
+            var c = seg.GetClosestConnection(new LineSeg(new HVector(8, 1, 0, 1), new HVector(2, 1, 0, 1)));
+            Assert.Equal(1, c.Length, 9);
+            Assert.Equal(15, Utilities.Round(17, 5), 9);
+        }
     }
 }

@@ -85,5 +85,24 @@ namespace BrileDor.Tests.MathLib
             Assert.Equal(3, list.Count);
             Assert.Equal(10, list[0].X);
         }
+
+        [Fact]
+        public void DifferentValuesOfEqualSizeOrderOneWayOnly()
+        {
+            void Antisymmetric(IComparable a, IComparable b)
+            {
+                Assert.NotEqual(0, a.CompareTo(b));
+                Assert.Equal(-a.CompareTo(b), b.CompareTo(a));
+            }
+            Antisymmetric(new Point3D(1, 2, 2), new Point3D(3, 0, 0));
+            Antisymmetric(new HVector(1, 0, 0, 1), new HVector(0, 1, 0, 1));
+            Antisymmetric(new Point2D(3, 4), new Point2D(5, 0));
+            Antisymmetric(new Complex(3, 4), new Complex(5, 0));
+            Antisymmetric(new DualNumber(1, 2), new DualNumber(1, 3));
+            Antisymmetric(new LineSeg(new HVector(0, 0, 0, 1), new HVector(1, 0, 0, 1)), new LineSeg(new HVector(0, 0, 0, 1), new HVector(0, 1, 0, 1)));
+            Assert.False(new Point3D(1, 2, 3).Equals(null));
+            Assert.False(new Point2D(1, 2).Equals("(1, 2)"));
+            Assert.False(Point3D.TryParse("", out _));
+        }
     }
 }
