@@ -138,6 +138,14 @@ namespace BrileDor.Tests.Geometry
         }
 
         [Fact]
+        public void DiagonallySeparatedBoxesDoNotInterfere()
+        {
+            var a = new BoundingBox(new HVector(0, 0, 0, 1), new HVector(2, 2, 2, 0));
+            Assert.False(BoxInterference.IfBoxesInterfere(a, new BoundingBox(new HVector(2.2, 2.2, 0, 1), new HVector(2, 2, 2, 0))));
+            Assert.True(BoxInterference.IfBoxesInterfere(a, new BoundingBox(new HVector(1.8, 1.8, 0, 1), new HVector(2, 2, 2, 0))));
+        }
+
+        [Fact]
         public void BracketIsBuiltAndMirroredByPosition()
         {
             var deformer = new BracketDeformer();
