@@ -1,6 +1,4 @@
 using System;
-using Complex = BrileDor.MathLib.Complex;
-using Doubles = BrileDor.MathLib.Constants;
 namespace BrileDor.MathLib
 {
     /// <summary> 
@@ -66,7 +64,7 @@ namespace BrileDor.MathLib
             // the size of p and r, the depressed quartic t^4 + p t^2 + r is solved as a quadratic
             // in t^2.
             double scale = Math.Abs(p) + Math.Sqrt(Math.Abs(r));
-            if (Math.Abs(q) <= Doubles.SingleEpsilon * scale * Math.Sqrt(scale) || l_1 == new Complex(0, 0)) // quartic freak case
+            if (Math.Abs(q) <= Constants.SingleEpsilon * scale * Math.Sqrt(scale) || l_1 == new Complex(0, 0)) // quartic freak case
             {
                 double disc = p * p - 4.0 * r;
                 Complex s = new Complex(disc, 0.0).Sqrt();
