@@ -1,5 +1,4 @@
 using System;
-using Dt = BrileDor.MathLib.Constants;
 namespace BrileDor.MathLib
 {
     // This class contains screw motion definition and algebra.
@@ -35,16 +34,16 @@ namespace BrileDor.MathLib
                                        Math.Sqrt((t[1, 1] - cosa) / (1.0 - cosa)),
                                        Math.Sqrt((t[2, 2] - cosa) / (1.0 - cosa)), 1);
                     // make axis pointing to the right direction
-                    if (Math.Abs(t[0, 1]) > Dt.DoubleEpsilon && t[0, 1] < 0.0)
+                    if (Math.Abs(t[0, 1]) > Constants.DoubleEpsilon && t[0, 1] < 0.0)
                     {
                         axis.Y = -axis.Y;
                     }
-                    if (Math.Abs(t[0, 2]) > Dt.DoubleEpsilon && t[0, 2] < 0.0)
+                    if (Math.Abs(t[0, 2]) > Constants.DoubleEpsilon && t[0, 2] < 0.0)
                     {
                         axis.Z = -axis.Z;
                     }
-                    if (Math.Abs(t[0, 1]) <= Dt.DoubleEpsilon && Math.Abs(t[0, 2]) <= Dt.DoubleEpsilon &&
-                        Math.Abs(t[1, 2]) > Dt.DoubleEpsilon && t[1, 2] < 0.0)
+                    if (Math.Abs(t[0, 1]) <= Constants.DoubleEpsilon && Math.Abs(t[0, 2]) <= Constants.DoubleEpsilon &&
+                        Math.Abs(t[1, 2]) > Constants.DoubleEpsilon && t[1, 2] < 0.0)
                     {
                         axis.Z = -axis.Z;
                     }
