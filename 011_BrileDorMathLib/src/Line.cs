@@ -1,5 +1,4 @@
 using System;
-using MathPoint = BrileDor.MathLib.Point3D;
 
 namespace BrileDor.MathLib
 {
@@ -23,7 +22,7 @@ namespace BrileDor.MathLib
             this.moment = point.Cross(this.dir);
         }
 
-        public Line(MathPoint point, HVector dir)
+        public Line(Point3D point, HVector dir)
         {
             this.dir = dir.Normal;
             this.moment = (new HVector(point.X, point.Y, point.Z, 1)).Cross(this.dir);
@@ -83,7 +82,7 @@ namespace BrileDor.MathLib
             return (this.dir.GetHashCode() * 17 + this.moment.GetHashCode());
         }
 
-        public double DistanceTo(MathPoint p1)
+        public double DistanceTo(Point3D p1)
         {
             HVector vec1 = (HVector)p1;
             HVector vec2 = vec1.Cross(this.dir);
@@ -97,7 +96,7 @@ namespace BrileDor.MathLib
 
         public double DistanceTo(HVector p1)
         {
-            return DistanceTo((MathPoint)p1);
+            return DistanceTo((Point3D)p1);
         }
 
         public double DistanceTo(Line l2)
@@ -226,7 +225,7 @@ namespace BrileDor.MathLib
             return P;
         }
 
-        public MathPoint GetIntersectPt(Line l2)
+        public Point3D GetIntersectPt(Line l2)
         {
             Point3D p1 = this.PointOnLine2;
             Point3D p2 = l2.PointOnLine2;
@@ -234,7 +233,7 @@ namespace BrileDor.MathLib
 
             t1 = Double.MaxValue;
 
-            MathPoint P = new MathPoint(Single.MaxValue, Single.MaxValue, Single.MaxValue);
+            Point3D P = new Point3D(Single.MaxValue, Single.MaxValue, Single.MaxValue);
 
             //try simple method
             if (Math.Abs(this.dir.Y * l2.dir.Z - this.dir.Z * l2.dir.Y) > Constants.DoubleEpsilon)
@@ -284,9 +283,9 @@ namespace BrileDor.MathLib
             get { return this.dir.Cross(this.moment); }
         }
 
-        public MathPoint PointOnLine2
+        public Point3D PointOnLine2
         {
-            get { return (MathPoint)this.dir.Cross(this.moment); }
+            get { return (Point3D)this.dir.Cross(this.moment); }
         }
 
         internal HVector Moment
