@@ -659,8 +659,8 @@ namespace BrileDor.MathLib
             if (this.Direction.Cross(q.Direction).Length > 0)
             {
                 // Each foot is clamped onto its own segment separately.
-                NewMethod(u, this, ref ip1);
-                NewMethod(v, q, ref ip2);
+                ClampOntoSegment(u, this, ref ip1);
+                ClampOntoSegment(v, q, ref ip2);
             }
             else //if lines are parallel
             {
@@ -691,7 +691,7 @@ namespace BrileDor.MathLib
 
         }
 
-        private void NewMethod(HVector P1, LineSeg s1, ref Point3D ip1)
+        private void ClampOntoSegment(HVector P1, LineSeg s1, ref Point3D ip1)
         {
 
             double
