@@ -14,7 +14,7 @@ namespace BrileDor.Graphics.Model
 
     Geometry3D Geometry3D { get; set; }
 
-    Model3D XXX { get; }
+    Model3D GeometryModel { get; }
 
     Color BackDiffuse { get; set; }
 

@@ -276,7 +276,7 @@ namespace BrileDor.Graphics.TkWrapper.Model
         public Geometry3D Geometry3D { get => null; set { } }
 
         [Browsable(false)]
-        public Model3D XXX => null;
+        public Model3D GeometryModel => null;
         #region Readonly properties
 
         [DisplayName("Average Edge Length")]

@@ -133,7 +133,7 @@ namespace BrileDor.Segmentation.Model
             set { geometry = value; OnChanged(nameof(Visibility)); }
         }
 
-        public Model3D XXX => geo;
+        public Model3D GeometryModel => geo;
 
         public Color BackDiffuse
         {
