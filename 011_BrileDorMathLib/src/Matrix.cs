@@ -518,19 +518,13 @@ namespace BrileDor.MathLib
                         if (Math.Abs(temp.data[j, pivotCol]) > maxVal)
                         {
                             maxVal = Math.Abs(temp.data[j, pivotCol]);
+                            pivotRow = (uint)j;
                         }
                     }
                 } while (maxVal < eps);
                 if (maxVal < eps)
                 {
                     break;
-                }
-                for (uint j = i + 1; j < temp.Row; j++)
-                {
-                    if (Math.Abs(temp.data[j, pivotCol]) > Math.Abs(temp.data[pivotRow, pivotCol]))
-                    {
-                        pivotRow = j;
-                    }
                 }
                 temp.RowSwitch(i, pivotRow);
                 for (uint j = i + 1; j < temp.Row; j++)
