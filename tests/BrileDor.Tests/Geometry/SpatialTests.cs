@@ -123,27 +123,5 @@ namespace BrileDor.Tests.Geometry
             var probe = new HVector(1, 2, 3, 1);
             Assert.Equal(0, (reg.Result * probe - t * probe).Length, 2);
         }
-
-        [Fact]
-        public void IcpStopsOnConvergenceAndAsyncPairSearchFinishes()
-        {
-            var target = MeshFactory.Merge(JobTests.Ellipsoid(16, 3, 4, 5), JobTests.Box(2, 3, 0, 2));
-            var t = XForm.Rotate(new HVector(0.2, 0.3, 1, 0).Normal, 0.03) * XForm.Translate(0.1, -0.1, 0.05);
-            var moved = MeshAndPolylineTool.TransformMesh(target, t.GetInverse());
-            var p = new HVector(1, 2, 3, 1);
-
-            // A converging run stops on its small residual step, well before the 300-round cap.
-            var unit = new BrileDor.Geometry.Registration.RegistUnit(moved, target);
-            Assert.InRange((unit.IterativeClosestPt() * p - t * p).Length, 0, 0.03);
-            Assert.InRange(unit.NumOfIteration, 2, 100);
-
-            // The asynchronous pair search has every pair when the matrix setter returns.
-            var sync = new BrileDor.Geometry.Registration.RegistUnit(moved, target);
-            var parallel = new BrileDor.Geometry.Registration.RegistUnit(moved, target, true);
-            var shift = XForm.Translate(0.5, 0, 0);
-            sync.SetMatrix(shift);
-            parallel.SetMatrix(shift);
-            Assert.Equal(sync.PairDistAvgWhole, parallel.PairDistAvgWhole, 6);
-        }
     }
 }

@@ -132,6 +132,19 @@ namespace BrileDor.Tests.Geometry
             var init = RegistFunc.InitialRegistration(parts.Select(m => MeshAndPolylineTool.TransformMesh(m, t.GetInverse())).ToList(), parts);
             Assert.Equal(0, (init.Keys.First() * p - t * p).Length, 3);
             Assert.Throws<ArgumentException>(() => new RegistFunc(new[] { moved }, new IMesh[0]));
+
+            // A converging run stops on its small residual step, well before the 300-round cap.
+            var converging = new RegistUnit(moved, target);
+            Assert.InRange((converging.IterativeClosestPt() * p - t * p).Length, 0, 0.03);
+            Assert.InRange(converging.NumOfIteration, 2, 100);
+
+            // The asynchronous pair search has every pair when the matrix setter returns.
+            var sync = new RegistUnit(moved, target);
+            var parallel = new RegistUnit(moved, target, true);
+            var shift = XForm.Translate(0.5, 0, 0);
+            sync.SetMatrix(shift);
+            parallel.SetMatrix(shift);
+            Assert.Equal(sync.PairDistAvgWhole, parallel.PairDistAvgWhole, 6);
         }
     }
 }
