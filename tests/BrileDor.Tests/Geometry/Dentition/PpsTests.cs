@@ -107,7 +107,7 @@ namespace BrileDor.Tests.Geometry
             Assert.True(cell.LoadWorkpieceAndPrintLabel("B1", "1234u05"));
             Assert.True(File.Exists(Path.Combine(root, "01_加工路徑CNC_SCARA", Aligner + ".SCARA")));
             Assert.True(File.Exists(Path.Combine(root, "02_備用標籤列印檔Label", "1234U05.bat")));
-            for (int i = 0; i < 100 && !File.Exists(printed); i++) Thread.Sleep(100);
+            for (int i = 0; i < 100 && !(File.Exists(printed) && new FileInfo(printed).Length > 0); i++) Thread.Sleep(100);
             Assert.Contains("ToPrint.btw /P", File.ReadAllText(printed));
 
             cell.FinishThisBatch("B1");
