@@ -1683,9 +1683,9 @@ namespace BrileDor.Geometry
 
                 // The order is actually by descending weight, so the teeth furthest from their
                 // destination are retucked first.
-                IEnumerable<int> untuckedsAccendingWeights = weights.OrderByDescending(kvp => kvp.Value).Select(kvp => kvp.Key);
+                IEnumerable<int> untuckedsDescendingWeights = weights.OrderByDescending(kvp => kvp.Value).Select(kvp => kvp.Key);
 
-                foreach (int item in untuckedsAccendingWeights)
+                foreach (int item in untuckedsDescendingWeights)
                     Retuck(ref keeperActive, item);
             }
 
@@ -1723,9 +1723,9 @@ namespace BrileDor.Geometry
                 foreach (int untucked in keeperActive.GetUntuckedInCurrentRoute())
                     weights.Add(untucked, GetItemWeight(untucked, mappers[untucked].GetMatrixForm(keeperActive.GetPreviousPos(untucked))));
 
-                IEnumerable<int> untuckedsAccendingWeights = weights.OrderByDescending(kvp => kvp.Value).Select(kvp => kvp.Key);
+                IEnumerable<int> untuckedsDescendingWeights = weights.OrderByDescending(kvp => kvp.Value).Select(kvp => kvp.Key);
 
-                foreach (int item in untuckedsAccendingWeights)
+                foreach (int item in untuckedsDescendingWeights)
                     Retuck(ref keeperActive, item);
             }
 
@@ -1984,9 +1984,9 @@ namespace BrileDor.Geometry
 
             // Teeth are packed heaviest first, and each packed position goes back into routePosArr
             // before the next tooth is packed.
-            IEnumerable<int> indWeightSortedAccending = weights.OrderByDescending(kvp => kvp.Value).Select(kvp=>kvp.Key);
+            IEnumerable<int> indWeightSortedDescending = weights.OrderByDescending(kvp => kvp.Value).Select(kvp=>kvp.Key);
 
-            foreach(int indPacked in indWeightSortedAccending)
+            foreach(int indPacked in indWeightSortedDescending)
             {
                 vecPackArr[indPacked] = methodToPack(routePosArr, indPacked);
                 routePosArr[indPacked] = MathLibXForm.Translate(vecPackArr[indPacked]) * routePosArr[indPacked];
