@@ -1021,36 +1021,36 @@ namespace BrileDor.Geometry
             // first widened in steps of that size, then rotation, each until the next step would
             // collide.
             double multiplier = 0.1;
-            double ratioTranScale = 1.0;
-            double ratioRotScale = 0.0;
+            double scaleStep = 1.0;
+            double scaleTrans = 0.0;
 
             double scaleRot = 0.0; // To confirm whether the translation influence the angle limit.
             do
             {
-                ratioTranScale *= multiplier;
-                while (ratioRotScale < 1.0)
+                scaleStep *= multiplier;
+                while (scaleTrans < 1.0)
                 {
                     MathLibXForm matAdjust = MathLibMatrixProcessor.ScaleTransAndRotInMat(matRelCurrOver,
-                        (ratioRotScale + ratioTranScale) > 1.0 ? 1.0 : ratioRotScale + ratioTranScale,
+                        (scaleTrans + scaleStep) > 1.0 ? 1.0 : scaleTrans + scaleStep,
                         scaleRot, ptcurrCenter);
 
                     if (CheckCollisionWithinStep(setupCurr, matAdjust * posCurr, indItem).Count != 0)
                         break;
-                    ratioRotScale = (ratioRotScale + ratioTranScale) > 1.0 ? 1.0 : ratioRotScale + ratioTranScale;
+                    scaleTrans = (scaleTrans + scaleStep) > 1.0 ? 1.0 : scaleTrans + scaleStep;
                 }
                 while (scaleRot < 1.0)
                 {
-                    MathLibXForm matAdjust = MathLibMatrixProcessor.ScaleTransAndRotInMat(matRelCurrOver, ratioRotScale,
-                        (scaleRot + ratioTranScale) > 1.0 ? 1.0 : scaleRot + ratioTranScale, ptcurrCenter);
+                    MathLibXForm matAdjust = MathLibMatrixProcessor.ScaleTransAndRotInMat(matRelCurrOver, scaleTrans,
+                        (scaleRot + scaleStep) > 1.0 ? 1.0 : scaleRot + scaleStep, ptcurrCenter);
 
                     if (CheckCollisionWithinStep(setupCurr, matAdjust * posCurr, indItem).Count != 0)
                         break;
-                    scaleRot = (scaleRot + ratioTranScale) > 1.0 ? 1.0 : scaleRot + ratioTranScale;
+                    scaleRot = (scaleRot + scaleStep) > 1.0 ? 1.0 : scaleRot + scaleStep;
                 }
-            } while (ratioTranScale * hvecTranCurrOver.Length > RatioTraceOverIncrementLimit * DistanceMaxInStep ||
-                    ratioTranScale * quatRotCurrOver.W > RatioTraceOverIncrementLimit * AngleMaxInStep);
+            } while (scaleStep * hvecTranCurrOver.Length > RatioTraceOverIncrementLimit * DistanceMaxInStep ||
+                    scaleStep * quatRotCurrOver.W > RatioTraceOverIncrementLimit * AngleMaxInStep);
 
-            MathLibXForm matAdjustClosest = MathLibMatrixProcessor.ScaleTransAndRotInMat(matRelCurrOver, ratioRotScale, scaleRot, ptcurrCenter);
+            MathLibXForm matAdjustClosest = MathLibMatrixProcessor.ScaleTransAndRotInMat(matRelCurrOver, scaleTrans, scaleRot, ptcurrCenter);
 
             return matAdjustClosest * posCurr;
         }
