@@ -26,17 +26,17 @@ namespace BrileDor.Geometry.Tracing
 
                     neighbors.Add(segsOrg[indNeighbor]);
                 }
-                var cenMid = new HVector();
+                var cenOrg = new HVector();
                 var cenDest = new HVector();
                 foreach (var seg in neighbors)
                 {
-                    cenMid += seg.Org;
+                    cenOrg += seg.Org;
                     cenDest += seg.Dest;
                 }
                 // neighbors always holds at least segsOrg[i], so the count is never zero.
-                cenMid /= neighbors.Count;
+                cenOrg /= neighbors.Count;
                 cenDest /= neighbors.Count;
-                segsProcessed.Add(new LineSeg(cenMid, cenDest));
+                segsProcessed.Add(new LineSeg(cenOrg, cenDest));
             }
 
             // With no neighbors each averaged segment equals its source, and the ends are not
