@@ -1200,10 +1200,10 @@ namespace BrileDor.Geometry.Tracing
             if (WorkingBatch == null || !WorkingBatch.ContainsKey(tagTarget))
                 return null;
 
-            HVector dirZ = MatrixProcessor.GetRotation(
+            HVector axisAndAngle = MatrixProcessor.GetRotation(
                         Tuple.Create(new HVector(1, 0, 0), new HVector(0, 0, 1)),
                         Tuple.Create(new HVector(0, 0, -1), new HVector(1, 0, 0)));
-            return XForm.Translate(IsCuttingTracerFiveAxisTracer() ? IndentationDisplacement : new HVector(0, 0, 0)) * XForm.Rotate(dirZ, dirZ.W);
+            return XForm.Translate(IsCuttingTracerFiveAxisTracer() ? IndentationDisplacement : new HVector(0, 0, 0)) * XForm.Rotate(axisAndAngle, axisAndAngle.W);
         }
 
         internal XForm GetLabelAttachmentMatrix(IMesh meshTarget)
@@ -1221,10 +1221,10 @@ namespace BrileDor.Geometry.Tracing
                 if (CoordGenerator.BasePlane.Normal.Dot(toRefer.Cross(normProject)) < 0)
                     normProject *= -1.0;
 
-            HVector dirZ = MatrixProcessor.GetRotation(
+            HVector axisAndAngle = MatrixProcessor.GetRotation(
                         Tuple.Create(new HVector(1, 0, 0, 0), new HVector(0, 1, 0, 0)),
                         Tuple.Create(toRefer, normProject));
-            return XForm.Translate(meshTarget[indCenter]) * XForm.Rotate(dirZ, dirZ.W);
+            return XForm.Translate(meshTarget[indCenter]) * XForm.Rotate(axisAndAngle, axisAndAngle.W);
         }
 
         private uint GetTargetVertexIndexFromMesh_BoundingBoxCentre(IMesh meshTarget, out HVector tangent)
