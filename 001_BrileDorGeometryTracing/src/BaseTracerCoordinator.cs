@@ -112,7 +112,7 @@ namespace BrileDor.Geometry.Tracing
             IMesh output;
             using (FileStream stream = new FileStream(ComponentPath + nameComponent.ToString() + ".stl", FileMode.Open, FileAccess.Read))
             {
-                output = MeshFactory.LoadStl(stream, (float)Criteria.MeshConstructionTolerance);
+                output = MeshFactory.LoadStl(stream, Criteria.MeshConstructionTolerance);
             }
             // Close must be called on the loaded mesh before it is used.
             output.Close();
@@ -1420,7 +1420,7 @@ namespace BrileDor.Geometry.Tracing
             string tag = this[tagUnit][TracerPurpose.Labeling].TracerTag;
 
             // The labeling tracer is rebuilt with the same type, keeping its checkpoints and tag.
-            this[tagUnit].ListOfWorkingTracers[TracerPurpose.Labeling] = InitializeTracer(Tuple.Create(TracerPurpose.Labeling, ((object)this[tagUnit][TracerPurpose.Labeling]).GetType()), inits);
+            this[tagUnit].ListOfWorkingTracers[TracerPurpose.Labeling] = InitializeTracer(Tuple.Create(TracerPurpose.Labeling, this[tagUnit][TracerPurpose.Labeling].GetType()), inits);
             this[tagUnit][TracerPurpose.Labeling].CheckpointInfo = info;
             this[tagUnit][TracerPurpose.Labeling].TracerTag = tag;
         }
