@@ -1445,7 +1445,7 @@ namespace BrileDor.Geometry
             var distCalculator = new Mesh2PointDistance(modTarget);
             var ptsAndDistances = new Dictionary<HVector, double>();
 
-            foreach (var pt in listContactPts) ptsAndDistances.Add(pt, distCalculator.GetDistanceToSurface(pt, (XForm)null));
+            foreach (var pt in listContactPts) ptsAndDistances.Add(pt, distCalculator.GetDistanceToSurface(pt, null));
 
             IEnumerable<double> distances = ptsAndDistances.Values;
             double distAvg = distances.Select(d => Math.Abs(d)).Average();

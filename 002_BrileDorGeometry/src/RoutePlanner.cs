@@ -314,7 +314,7 @@ namespace BrileDor.Geometry
             MeshLibIMesh meshRet = BrileDor.Geometry.DataAccess.MeshFactory.MakeMesh(meshOrg.ExtendBox, 0.0f);
 
             for (uint ii = 0; ii < meshOrg.NumOfTriangles; ii++)
-                meshRet.AddTriangle(matTransform * meshOrg[ii, (byte)0], matTransform * meshOrg[ii, (byte)1], matTransform * meshOrg[ii, (byte)2]);
+                meshRet.AddTriangle(matTransform * meshOrg[ii, 0], matTransform * meshOrg[ii, 1], matTransform * meshOrg[ii, 2]);
 
             meshRet.Close();
             return meshRet;
@@ -509,7 +509,7 @@ namespace BrileDor.Geometry
                 MathLibXForm matCurr = tupleCurr.Item2;
                 for (uint ii_i = 0; ii_i < 4; ii_i++)
                     sBuild.AppendLine(string.Format("{0}, {1}, {2}, {3}",
-                        matCurr[ii_i, (uint)0], matCurr[ii_i, (uint)1], matCurr[ii_i, (uint)2], matCurr[ii_i, (uint)3]));
+                        matCurr[ii_i, 0], matCurr[ii_i, 1], matCurr[ii_i, 2], matCurr[ii_i, 3]));
 
             }
 
@@ -627,9 +627,9 @@ namespace BrileDor.Geometry
 
                 MeshLibIMesh meshTrimmedDestined = BrileDor.Geometry.DataAccess.MeshFactory.MakeMesh(meshTrimmed.ExtendBox, 0.0f);
                 for (uint ii = 0; ii < meshTrimmed.NumOfTriangles; ii++)
-                    meshTrimmedDestined.AddTriangle(matCurr * meshTrimmed[ii, (byte)0],
-                        matCurr * meshTrimmed[ii, (byte)1],
-                        matCurr * meshTrimmed[ii, (byte)2]);
+                    meshTrimmedDestined.AddTriangle(matCurr * meshTrimmed[ii, 0],
+                        matCurr * meshTrimmed[ii, 1],
+                        matCurr * meshTrimmed[ii, 2]);
 
                 meshTrimmedDestined.Close();
 

@@ -11,7 +11,7 @@ namespace BrileDor.Geometry.Tracing
 {
     public abstract class Tracer
     {
-        public static IList<LineSeg> SmoothRoute(IList<LineSeg> segsOrg, uint numNeighborToSmooth = (uint)2)
+        public static IList<LineSeg> SmoothRoute(IList<LineSeg> segsOrg, uint numNeighborToSmooth = 2)
         {
             var segsProcessed = new List<LineSeg>();
             for (int i = 0; i < segsOrg.Count; i++)
