@@ -1505,7 +1505,7 @@ namespace BrileDor.Geometry.Tracing
             {
                 foreach (BaseGenerator.BoundarySide side in Enum.GetValues(typeof(BaseGenerator.BoundarySide)))
                 {
-                    IList<HVector> pts = CoordGenerator.GetCurveInformationPoints(2, side, iterationPerSide);
+                    IList<HVector> pts = CoordGenerator.GetCurveInformationPoints((int)BaseGenerator.BoundaryType.Bottom, side, iterationPerSide);
                     output.Add(side, pts.Select(pt => new AutomaticProcessing.Short2D(MatrixToGeneralProcessingPos * pt)).ToList());
                 }
             }

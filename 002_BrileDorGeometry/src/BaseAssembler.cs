@@ -407,7 +407,7 @@ namespace BrileDor.Geometry
 
                 // Each of the five parts is stitched across all units separately, so the slit
                 // stays open between the parts.
-                for( int nPart = 0; nPart < 5; nPart++ )
+                for( int nPart = 0; nPart < BaseStructureUnit.NumDistributeParts; nPart++ )
                     vertices.AddRange(
                         MeshAndPolylineTool.ApplyTriangleListFuncOnPolys(
                             from part in results select part[nPart], //In Shape[n] arrays, the indices specify the parts, topMost, footOuter, footInner, leftBranch, and rightBranch, respectively.
