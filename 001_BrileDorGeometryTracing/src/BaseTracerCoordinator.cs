@@ -345,8 +345,7 @@ namespace BrileDor.Geometry.Tracing
             // fill teethClosed.
             if (!(parameters.ParameterVersionName.Equals("VALVONIX_20230531") || parameters.ParameterVersionName.Equals("Brinono_20240731")))
             {
-                IList<IPolyline2> lstToTraceCuttingNotGiven = parameters.ApplyToTrimmersAndRetrieveGingivalLines(indicesAndTrimmers, out teethClosed).Values.ToList();
-                lstToTraceCuttingGiven = lstToTraceCuttingNotGiven;
+                lstToTraceCuttingGiven = parameters.ApplyToTrimmersAndRetrieveGingivalLines(indicesAndTrimmers, out teethClosed).Values.ToList();
             }
             else
             {
@@ -479,9 +478,7 @@ namespace BrileDor.Geometry.Tracing
             IMesh tray = GetDentalModelComponent(IsCuttingTracerFiveAxisTracer() ? DentalModelComponent.Tray_Simplified : DentalModelComponent.Tray_VacuumCup);
 
             BooleanOp bop = new BooleanOp(tray, meshBase);
-            IMesh output = bop.Union(new XForm(), matBaseToGeneralProcessingPos);
-
-            return output;
+            return bop.Union(new XForm(), matBaseToGeneralProcessingPos);
         }
 
 
@@ -1756,12 +1753,11 @@ namespace BrileDor.Geometry.Tracing
 
             private void InitializeTracerTag(string tagCurr)
             {
-                IMesh meshTag = new TextMesher(PalletPoolClientTool.ConvertLotNumberToPrintable(tagCurr), default(HVector), default(HVector))
+                TracerTagMesh = new TextMesher(PalletPoolClientTool.ConvertLotNumberToPrintable(tagCurr), default(HVector), default(HVector))
                 {
                     FontType = "微軟正黑體",
                     MeshThickness = 2.05f
                 }.GetStandardLabelMesh(TracerTagHeight, 1f);
-                TracerTagMesh = meshTag;
             }
 
             internal void AssessTracerTagScaling(double lengthToFit)
@@ -1771,8 +1767,7 @@ namespace BrileDor.Geometry.Tracing
                 // Example: 2 / 3.51 is about 0.57, so the scale is 0.7 + 0.3 * 2 / length.
                 if (lengthToFit / boxTag.Dimension.Y < 0.625)
                 {
-                    double scale = 0.7 + 0.3 * lengthToFit / boxTag.Dimension.Length;
-                    scaleTracerTag = scale;
+                    scaleTracerTag = 0.7 + 0.3 * lengthToFit / boxTag.Dimension.Length;
                     return;
                 }
                 scaleTracerTag = 1.0;
