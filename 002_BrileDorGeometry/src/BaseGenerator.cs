@@ -1294,9 +1294,7 @@ namespace BrileDor.Geometry
 
             // The sign is positive on the side that the normal-cross-tangent direction points to.
             // Points on that side form the Buccal width boundary.
-            double distance = vecPointToBaseCurve.Dot(dirPositive);
-
-            return distance;
+            return vecPointToBaseCurve.Dot(dirPositive);
         }
 
         internal IEnumerable<HVector> GetContactPoints(double t, PolylinePurpose tagPurpose = PolylinePurpose.GingivaSynthesis)
@@ -1324,8 +1322,7 @@ namespace BrileDor.Geometry
 
             // Contacts are ordered from lingual (negative side) to buccal (positive side).
             // GetContactRegion relies on this and takes the first and last as the region ends.
-            var orderedPt = ptsContact.OrderBy(pt => DetermineSideToBaseCurve(pt));
-            return orderedPt;
+            return ptsContact.OrderBy(pt => DetermineSideToBaseCurve(pt));
 
         }
 
@@ -1674,8 +1671,7 @@ namespace BrileDor.Geometry
             LineSeg regionContact = GetContactRegion(t, PolylinePurpose.GingivaSynthesis);
             if (regionContact.Length != 0) regionContact = GetAdjustedContactRegion(regionContact);
 
-            IPolyline2 poly = plateau.GetPolylineAdjustedToContactRegion_LingualBuccal(regionContact, out indices, ratioTrimmingOff, FlatInEdentulousRegion);
-            return poly;
+            return plateau.GetPolylineAdjustedToContactRegion_LingualBuccal(regionContact, out indices, ratioTrimmingOff, FlatInEdentulousRegion);
         }
 
         internal IPolyline2 GetPolylineForTracing(double t, out IList<int> indices, double ratioTrimmingOff = 0.0)
@@ -2057,9 +2053,7 @@ namespace BrileDor.Geometry
                 (ptsAnterior.First() - ptsAnterior.Last()).Length,
                 new LineSeg(ptsAnterior.First(), ptsAnterior.Last()).UnderlyingLine.DistanceTo(ptsAnterior[1])));
 
-            XForm matRegist = MathLib.Utilities.RegisterBySpringMassesSystem(ptsAnterior, ptsPinTarget) * matStd;
-
-            return matRegist;
+            return MathLib.Utilities.RegisterBySpringMassesSystem(ptsAnterior, ptsPinTarget) * matStd;
         }
 
         private XForm GetFiveAxisPosition_bf221019(IList<LineSeg> segsBottom_OrgCoord = null)

@@ -93,10 +93,9 @@ namespace BrileDor.Geometry
                         return;
                     }
 
-                var indicesFromCaller = indicesContact;
                 // The indices are sorted so that First and Last are the contact extremes elsewhere
                 // in this type.
-                ContactIndices = new List<int>(from ind in indicesFromCaller orderby ind select ind);
+                ContactIndices = new List<int>(from ind in indicesContact orderby ind select ind);
             }
         }
 
@@ -162,8 +161,7 @@ namespace BrileDor.Geometry
         {
             get
             {
-                double meshTol = Criteria.MeshConstructionTolerance;
-                var ply = new Polyline(CapUpper, (float)meshTol);
+                var ply = new Polyline(CapUpper, Criteria.MeshConstructionTolerance);
                 // The lower cap is appended in reverse so that the loop runs along the upper cap
                 // and back along the lower one.
                 foreach (var pt in CapLower.AsEnumerable().Reverse())

@@ -648,8 +648,7 @@ namespace BrileDor.Geometry
             public IPolyline2 GetDeformedPolyline(double ratioTrim = 0)
             {
                 // A ratioTrim outside [0,1] is treated as 0, meaning no straightening.
-                var polyCurr = BuildPolylineFromPts(StraightenEdgesFromDeformedPoints(GetDeformedPoints(), (ratioTrim >= 0 && ratioTrim <= 1 ? ratioTrim : 0)));
-                return polyCurr;
+                return BuildPolylineFromPts(StraightenEdgesFromDeformedPoints(GetDeformedPoints(), (ratioTrim >= 0 && ratioTrim <= 1 ? ratioTrim : 0)));
             }
 
             internal IPolyline2 AdjustPolylineHeightTo(double heightTarget)

@@ -1091,9 +1091,7 @@ namespace BrileDor.Geometry
                 maxDisp.Add(ii, extDisp);
             }
 
-            int[] ordered = maxDisp.OrderByDescending(kvp => kvp.Value).Select(kvp => kvp.Key).ToArray();
-           
-            return ordered;
+            return maxDisp.OrderByDescending(kvp => kvp.Value).Select(kvp => kvp.Key).ToArray();
         }
 
         /// <summary>
@@ -2282,9 +2280,7 @@ namespace BrileDor.Geometry
         {
             TransformationMapper mapper = this.mappers[indItem];
             DisplacementOrganizer dispCurr = mapper.GetDisplacementForm(keeperActive.GetPreviousPos(indItem));
-            DisplacementOrganizer dispNext = this.mappers[indItem].GetNextIncrementInDispForm(transPreexist, this.processorMatrix, dispCurr);
-
-            return dispNext;
+            return this.mappers[indItem].GetNextIncrementInDispForm(transPreexist, this.processorMatrix, dispCurr);
         }
 
         internal IList<MathLibXForm> ConvertRouteFromOrganizersToXForm(IList<DisplacementOrganizer> organizers)
@@ -2306,9 +2302,7 @@ namespace BrileDor.Geometry
                 if (extDisp != 0)
                     maxDisp.Add(ii, extDisp);
             }
-            int[] ordered = maxDisp.OrderByDescending(kvp => kvp.Value).Select(kvp => kvp.Key).ToArray();
-
-            return ordered;
+            return maxDisp.OrderByDescending(kvp => kvp.Value).Select(kvp => kvp.Key).ToArray();
         }
 
         internal DisplacementOrganizer TraceUntilCollide(IList<MathLibXForm> routeCurr, int indItem, DisplacementOrganizer posCurr, DisplacementOrganizer posToward)

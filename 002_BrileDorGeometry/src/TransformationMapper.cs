@@ -271,9 +271,8 @@ namespace BrileDor.Geometry
             if (dispAssigned is null) return null;
             // Rotates about centerRot, then applies the translation, so GetDisplacementForm
             // reverses this for a matrix rotating about the same axis.
-            XForm toRet = XForm.Translate(centerRot + dispAssigned.trans) * XForm.Rotate(plnAxis.Normal, dispAssigned.angRot)
+            return XForm.Translate(centerRot + dispAssigned.trans) * XForm.Rotate(plnAxis.Normal, dispAssigned.angRot)
                                * XForm.Translate(-centerRot);
-            return toRet;
         }
 
         /// <summary>
@@ -298,8 +297,7 @@ namespace BrileDor.Geometry
                 // must check the angle.
                 return new DisplacementOrganizer(double.NaN);
             }
-            DisplacementOrganizer toRet = new DisplacementOrganizer(rotationGiven.W, translationGiven);
-            return toRet;
+            return new DisplacementOrganizer(rotationGiven.W, translationGiven);
         }
         internal DisplacementOrganizer GetFullDisplacement(HVector transPreexist, MatrixProcessor processorLimit,
                                                                 DisplacementOrganizer posStart = null)

@@ -464,15 +464,13 @@ namespace BrileDor.Geometry.Tracing
             var matInv = mat.GetInverse();
             // Org and Dest are one unit apart, along the reversed laser direction taken back
             // through the command matrix. This makes the marker's size independent of the model.
-            var segAdj = new LineSeg(ptTarget, ptCommSynced - (matInv * DirectionLaser.Normal).Normal);
-            return segAdj;
+            return new LineSeg(ptTarget, ptCommSynced - (matInv * DirectionLaser.Normal).Normal);
         }
         internal virtual IMesh GetCheckpointMesh(LineSeg segAdjusted)
         {
-            var meshNew = MeshFactory.MakeMesh(new BoundingBox(segAdjusted.Org, 
+            return MeshFactory.MakeMesh(new BoundingBox(segAdjusted.Org, 
                 new HVector(segAdjusted.Length, segAdjusted.Length, segAdjusted.Length, 1)),
                 Criteria.MeshConstructionTolerance);
-            return meshNew;
         }
         void AddCheckpointMesh(ref IMesh meshDest, LineSeg rangeExtending)
         {
