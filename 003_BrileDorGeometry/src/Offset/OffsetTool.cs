@@ -123,7 +123,7 @@ namespace BrileDor.Geometry.Offset
                 bool convex = false;
                 for (byte vi = 0; vi < 3; vi++)
                 {
-                    Query.GetCurvature((uint)((IMeshLite)Mesh).IndexArray[ti * 3 + vi], out double k1, out double k2);
+                    Query.GetCurvature((uint)Mesh.IndexArray[ti * 3 + vi], out double k1, out double k2);
                     // A vertex counts as convex when, for any non-zero principal curvature,
                     // radius·(radius − amount) ≤ 0. That means the offset reaches or passes the
                     // centre of curvature, and the face itself is then left out.
@@ -163,12 +163,12 @@ namespace BrileDor.Geometry.Offset
 
                 for (byte vi = 0; vi < 3; vi++)
                 {
-                    int cei = Mesh.GetCommonEdge((uint)((IMeshLite)Mesh).IndexArray[ti * 3 + vi], (uint)((IMeshLite)Mesh).IndexArray[ti * 3 + (vi + 1) % 3], ti);
+                    int cei = Mesh.GetCommonEdge((uint)Mesh.IndexArray[ti * 3 + vi], (uint)Mesh.IndexArray[ti * 3 + (vi + 1) % 3], ti);
                     if (cei == -1)
                         continue;
-                    HVector nAdjTri = ((IMeshLite)Mesh).TriNormal((uint) cei);
+                    HVector nAdjTri = Mesh.TriNormal((uint) cei);
                     double anglethFirst = n.IncludedAngle(nAdjTri);
-                    int eo = Mesh.GetVertexIndex((uint) cei, (uint)((IMeshLite)Mesh).IndexArray[ti * 3 + vi], (uint)((IMeshLite)Mesh).IndexArray[ti * 3 + (vi + 1) % 3]);
+                    int eo = Mesh.GetVertexIndex((uint) cei, (uint)Mesh.IndexArray[ti * 3 + vi], (uint)Mesh.IndexArray[ti * 3 + (vi + 1) % 3]);
                     // The dihedral angle is negated when the opposite vertex of the neighbour lies
                     // above this face's plane. The sign then tells a convex edge from a concave
                     // one.
@@ -181,14 +181,14 @@ namespace BrileDor.Geometry.Offset
                         // The strip gets ceil(angle/threshold)+2 segments. For example, an angle
                         // 2.5 times the threshold gives 5 strips.
                         double numOfNewTri = Math.Ceiling(Math.Abs(anglethFirst) / angleThreshold) + 2;
-                        int ovi = Mesh.GetOrderInTriangle((uint)((IMeshLite)Mesh).IndexArray[ti * 3 + (vi + 1) % 3], (uint) cei);
-                        int evi = Mesh.GetOrderInTriangle((uint)((IMeshLite)Mesh).IndexArray[ti * 3 + vi], (uint)cei);
+                        int ovi = Mesh.GetOrderInTriangle((uint)Mesh.IndexArray[ti * 3 + (vi + 1) % 3], (uint) cei);
+                        int evi = Mesh.GetOrderInTriangle((uint)Mesh.IndexArray[ti * 3 + vi], (uint)cei);
 
                         var offsetovi = OffsetVertex((uint)Patches.IndexArray[cei * 3 + ovi], amount);
                         var offsetevi = OffsetVertex((uint)Patches.IndexArray[cei * 3 + evi], amount);
                         // Each shared edge is seen from both adjacent triangles. The index
                         // comparison makes only one of them emit the strip.
-                        if ((uint)((IMeshLite)Mesh).IndexArray[ti * 3 + vi] > (uint)((IMeshLite)Mesh).IndexArray[ti * 3 + (vi + 1) % 3])
+                        if ((uint)Mesh.IndexArray[ti * 3 + vi] > (uint)Mesh.IndexArray[ti * 3 + (vi + 1) % 3])
                             for (int nt = 0; nt < numOfNewTri; nt++)
                             {
                                 // This blends this face's offset direction toward the neighbour's
@@ -363,8 +363,8 @@ namespace BrileDor.Geometry.Offset
             {
                 // Each adjacent face's plane is shifted along its normal by amount. The quadric
                 // minimum is the point closest to all of those shifted planes.
-                Plane plane = new Plane(((IMeshLite)Mesh).TriNormal(adjacentTriangles[i]),
-                    Mesh[adjacentTriangles[i], 0] + amount * ((IMeshLite)Mesh).TriNormal(adjacentTriangles[i]));
+                Plane plane = new Plane(Mesh.TriNormal(adjacentTriangles[i]),
+                    Mesh[adjacentTriangles[i], 0] + amount * Mesh.TriNormal(adjacentTriangles[i]));
                 var quadric = new QuadricMetric(plane);
                 metric.Absorb(quadric);
             }
