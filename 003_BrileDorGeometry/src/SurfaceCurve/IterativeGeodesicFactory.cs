@@ -322,7 +322,7 @@ namespace BrileDor.Geometry.SurfaceCurve
                 if (mD > newDist)
                 {
                     mD = newDist;
-                    nextVertex = (int)Model.IndexArray[(int)tidx * 3 + i];
+                    nextVertex = Model.IndexArray[(int)tidx * 3 + i];
                 }
             }
 

@@ -112,7 +112,7 @@ namespace BrileDor.Geometry.SurfaceCurve
             var segmentSize = (int)Math.Ceiling((shortestPath.Count - 1) / 10.0);
             // Path indices per chunk, kept fractional so rounding spreads the anchors evenly: 24 /
             // 3 = 8, so anchors land at 8 and 16.
-            var step = (float)(shortestPath.Count - 1) / (float)segmentSize;
+            var step = (float)(shortestPath.Count - 1) / segmentSize;
             for (var p = 1; p <= segmentSize; p++)
             {
                 if (p < segmentSize)
@@ -122,7 +122,7 @@ namespace BrileDor.Geometry.SurfaceCurve
                     currPoint = shortestPath[closest];
                     // p / shortestPath.Count is integer division and is zero for every p here, so
                     // the line point is always Source.
-                    currPoint = FindClosestCenter(Source + (Destination - Source) * (double)(p / shortestPath.Count), shortestPath[closest]);
+                    currPoint = FindClosestCenter(Source + (Destination - Source) * (p / shortestPath.Count), shortestPath[closest]);
                 }
                 else currPoint = Destination;
                 RecursiveSubDivision(lastPoint, currPoint, 0, 0);
@@ -262,7 +262,7 @@ namespace BrileDor.Geometry.SurfaceCurve
                 if (edge.GetClosestConnection(subSource).Length < 1e-15)
                 {
                     found = true;
-                    Model.GetCommonTriangles((uint)Model.IndexArray[(int)sourceTriangle * 3 + k], (uint)Model.IndexArray[(int)sourceTriangle * 3 + ((k + 1) % 3)]);
+                    Model.GetCommonTriangles((uint)Model.IndexArray[sourceTriangle * 3 + k], (uint)Model.IndexArray[sourceTriangle * 3 + ((k + 1) % 3)]);
                 }
             }
 

@@ -323,7 +323,7 @@ namespace BrileDor.Geometry.Utilities
             {
                 for (uint i = 0; i < lsNewMesh[j].NumOfTriangles; i++)
                 {
-                    meshNew.AddTriangle(lsNewMat[j] * lsNewMesh[j][i, (byte)0], lsNewMat[j] * lsNewMesh[j][i, (byte)1], lsNewMat[j] * lsNewMesh[j][i, (byte)2]);
+                    meshNew.AddTriangle(lsNewMat[j] * lsNewMesh[j][i, 0], lsNewMat[j] * lsNewMesh[j][i, 1], lsNewMat[j] * lsNewMesh[j][i, 2]);
                 }
             }
             meshNew.Close();
@@ -337,7 +337,7 @@ namespace BrileDor.Geometry.Utilities
             IMesh meshNew = MeshFactory.MakeMesh(target.ExtendBox, target.Epsilon);
             for (uint i = 0; i < target.NumOfTriangles; i++)
             {
-                meshNew.AddTriangle(matApply*target[i, (byte)0], matApply * target[i, (byte)1], matApply * target[i, (byte)2]);
+                meshNew.AddTriangle(matApply*target[i, 0], matApply * target[i, 1], matApply * target[i, 2]);
             }
             meshNew.Close();
             return meshNew;

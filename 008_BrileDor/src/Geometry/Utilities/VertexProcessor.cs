@@ -55,7 +55,7 @@ namespace BrileDor.Geometry.Utilities
                 // used, so results depend on the order vertices are processed.
                 newCoord += this[key];
             }
-            newCoord /= (double)Dct_NearVert.Count;
+            newCoord /= Dct_NearVert.Count;
             return newCoord;
         }
         public IMesh BuildMeshFromProcessedVertices(float tolerance=0)

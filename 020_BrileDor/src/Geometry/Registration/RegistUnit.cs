@@ -357,7 +357,7 @@ namespace BrileDor.Geometry.Registration
             await Task.Run(() =>
             {
                 // 實際進行對點檢測
-                uint maxtarget = (uint)((indStart + numToProcess < VerSetOri.NumOfPoints) ? (indStart + numToProcess) : (uint)VerSetOri.NumOfPoints);
+                uint maxtarget = (indStart + numToProcess < VerSetOri.NumOfPoints) ? (indStart + numToProcess) : (uint)VerSetOri.NumOfPoints;
                 for (uint i = indStart; i < maxtarget; i++)
                 {
                     HVector point2MeasuteToTar = RegistRTMatrix * VerSetOri[i];
