@@ -378,8 +378,7 @@ namespace BrileDor.Geometry.BooleanOps
             var p1_proj = ClosestPointOnTri(ClosestPointOnTri(p1, p2, q2, r2, out t), p1, q1, r1, out t);
             var p2_proj = ClosestPointOnTri(p1_proj, p2, q2, r2, out t);
             // The segment runs from triangle 2 to triangle 1.
-            var line = new LineSeg(p2_proj, p1_proj);
-            return line;
+            return new LineSeg(p2_proj, p1_proj);
         }
     }
 }

@@ -258,10 +258,9 @@ namespace BrileDor.Geometry.Registration
 			// Units with more ori points start first, so the longest jobs begin early. Results are
 			// read from the units rather than from task order, so this ordering does not change
 			// what Register returns.
-			var tasks = listRegUnit.OrderByDescending(unit => unit.VerSetOri.NumOfPoints).Select(unit =>
+			return listRegUnit.OrderByDescending(unit => unit.VerSetOri.NumOfPoints).Select(unit =>
 					 unit.IterativeClosestPt_async(precisionGiven,
 					 flagClearUpData: false)).ToArray();
-			return tasks;
 		}
 
 		/// <summary>
