@@ -15,9 +15,9 @@ namespace BrileDor.Geometry.BooleanOps {
     /// </summary>
     internal class BooleanInterimData {
         private const sbyte UndefinedCategory = -1;
-        private const sbyte SectionedCategory = 1;
-        private const sbyte InsideCategory = 0;
-        private const sbyte OutsideCategory = 4;
+        internal const sbyte SectionedCategory = 1;
+        internal const sbyte InsideCategory = 0;
+        internal const sbyte OutsideCategory = 4;
 
         private IMesh mesh;
 

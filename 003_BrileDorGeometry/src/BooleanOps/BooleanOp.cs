@@ -74,7 +74,7 @@ namespace BrileDor.Geometry.BooleanOps
             var mesh = data.GeoModel;
             var part = MeshFactory.MakeMesh(mesh.ExtendBox, 0);
             data.SplitMesh(inside ? part : null, inside ? null : part, toOther, other);
-            sbyte wanted = (sbyte)(inside ? 0 : 4);
+            sbyte wanted = inside ? BooleanInterimData.InsideCategory : BooleanInterimData.OutsideCategory;
             for (uint i = 0; i < mesh.NumOfTriangles; i++)
                 if (data.prop.Category[i] == wanted)
                     part.AddTriangle(mesh[i, 0], mesh[i, 1], mesh[i, 2]);

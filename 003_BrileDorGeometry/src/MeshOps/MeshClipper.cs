@@ -64,9 +64,9 @@ namespace BrileDor.Geometry.MeshOps
             for (uint t = 0; t < mesh.NumOfTriangles; t++)
             {
                 sbyte category = data.prop.Category[t];
-                if (category == 0)
+                if (category == BooleanInterimData.InsideCategory)
                     Inside.AddTriangle(mesh[t, 0], mesh[t, 1], mesh[t, 2]);
-                else if (category != 1)
+                else if (category != BooleanInterimData.SectionedCategory)
                     Outside.AddTriangle(mesh[t, 0], mesh[t, 1], mesh[t, 2]);
             }
             Inside.Close();
