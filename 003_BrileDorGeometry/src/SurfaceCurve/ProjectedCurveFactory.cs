@@ -399,10 +399,10 @@ namespace BrileDor.Geometry.SurfaceCurve
             Source = curve.Position(0);
             Destination = curve.Position(1);
             DijkstraCurveFactory dijkstra = new DijkstraCurveFactory(Model, Obbtree);
-            var dummy = dijkstra.GetDistance(Source, Destination);
+            var dijkstraDist = dijkstra.GetDistance(Source, Destination);
             // Dijkstra is used only as a reachability check; float.MaxValue means the ends are not
             // connected.
-            if (dummy == float.MaxValue) return new Polyline(new List<HVector>(), 0);
+            if (dijkstraDist == float.MaxValue) return new Polyline(new List<HVector>(), 0);
             RecursiveSubDivision(curve, 0, Source, 1, Destination, 0, 0);
             PostProcess();
 
