@@ -154,21 +154,21 @@ namespace BrileDor.Geometry.LongAxis
         }
         public void PreProcess(VboHelper Vbo, int dim, int type, HVector pos)
         {
-            HVector seppaCnoise;
+            HVector sideDir;
             var disconti = new List<int>();
             // pos is moved into the rotated frame so it can be compared with the rotated vertices.
             pos = MatrixXVector(rotate, pos);
 
             if (dim == 2 || dim == 3)
-                seppaCnoise = new HVector(-1, 0, 0);
+                sideDir = new HVector(-1, 0, 0);
             else
-                seppaCnoise = new HVector(1, 0, 0);
+                sideDir = new HVector(1, 0, 0);
 
             for (int j = 0; j < Vbo.VertexArray.Count(); j++)
             {
                 // A vertex is kept only if its normal faces the side direction and it lies beyond
-                // pos on that side. The sign of seppaCnoise flips the side for dim 2 and 3.
-                if (Vbo.NormalArray[j].Dot(seppaCnoise) > 0 && Vbo.VertexArray[j].X * seppaCnoise.X > pos.X * seppaCnoise.X)
+                // pos on that side. The sign of sideDir flips the side for dim 2 and 3.
+                if (Vbo.NormalArray[j].Dot(sideDir) > 0 && Vbo.VertexArray[j].X * sideDir.X > pos.X * sideDir.X)
                 {
                     disconti.Add(0);
                     pointCloud.Add(Vbo.VertexArray[j]);
