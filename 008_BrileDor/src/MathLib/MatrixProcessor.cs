@@ -896,8 +896,8 @@ namespace BrileDor.MathLib
             var ptRotCenter = matStartPos * meshToMove[indTarDistMin];
             // The decomposition covers only the remaining motion from matStartPos to matDestined,
             // and it is centred on the current position of that vertex.
-            GetIndependentRotationTranslation(matDestined * matStartPos.GetNonOrthonormalInverse(), out var rotHVec, out var trans, ptRotCenter);
-            var axisAng = Quaternion2AngleAxis(rotHVec);
+            GetIndependentRotationTranslation(matDestined * matStartPos.GetNonOrthonormalInverse(), out var rotQn, out var trans, ptRotCenter);
+            var axisAng = Quaternion2AngleAxis(rotQn);
             var axisRot = new Line(ptRotCenter, axisAng);  // Direction normal line indicates direction it is pointing to
             var angIncr = GetMaxIncrementAngle(meshToMove, axisRot, matStartPos);   // Set max incremental angle
 
@@ -934,8 +934,8 @@ namespace BrileDor.MathLib
             HVector ptRotCenter = matCurr * centerOrg;
             // The remaining motion is decomposed about the current position of centreOrg, so the
             // same body point stays the pivot across successive steps.
-            GetIndependentRotationTranslation(matDest * matCurr.GetInverse(), out var rotHVec, out var trans, ptRotCenter);
-            HVector axisAng = Quaternion2AngleAxis(rotHVec);
+            GetIndependentRotationTranslation(matDest * matCurr.GetInverse(), out var rotQn, out var trans, ptRotCenter);
+            HVector axisAng = Quaternion2AngleAxis(rotQn);
             Line axisRot = new Line(ptRotCenter, axisAng);  // Direction normal line indicates direction it is pointing to
             double angIncr = GetMaxIncrementAngle(meshOrg, axisRot, matCurr);   // Set max incremental angle
             if (angIncr > axisAng.W)      // Cannot exceed given angle, Incr follow the sign of ar
@@ -1034,8 +1034,8 @@ namespace BrileDor.MathLib
         {
             // Rebuilding the matrix from a quaternion and a translation about the origin removes
             // any non-rigid part from the rotation block.
-            GetIndependentRotationTranslation(matOrg, out var axisAngOrg, out var transOrg, new HVector(0, 0, 0, 1));
-            return XForm.Translate(transOrg) * (XForm)axisAngOrg;
+            GetIndependentRotationTranslation(matOrg, out var rotOrg, out var transOrg, new HVector(0, 0, 0, 1));
+            return XForm.Translate(transOrg) * (XForm)rotOrg;
         }
 
         /// <summary>
