@@ -864,7 +864,7 @@ namespace BrileDor.MathLib
         public double GetMaxIncrementAngle(Geometry.MeshLib.IMesh meshToMove, Line axisRotGiven, XForm matPos = null)
         {
             // Safer smaller than real max, should be set >=1
-            double ratioDecr = 1.00001;
+            double ratioIncr = 1.00001;
             // The vertex farthest from the axis moves the most per radian, so it limits the step
             // angle.
             LineSeg distMax = GetMaxRadiusToAxis(meshToMove, axisRotGiven, matPos);
@@ -875,7 +875,7 @@ namespace BrileDor.MathLib
             // reaches the translation limit. For example, L = 1 and r = 10 give about 0.1 rad. The
             // result is capped by the rotation limit.
             while (lengthTransMaxIncre > 2 * distMax.Length * Math.Sin(0.5 * angleIncr))
-                angleIncr *= ratioDecr;
+                angleIncr *= ratioIncr;
             return angleIncr < angleRotMaxIncre ? angleIncr : angleRotMaxIncre;
         }
 
