@@ -11,7 +11,7 @@ namespace BrileDor.Ceph.ViewModel {
     /// </summary>
     public class NewMeasurementVM : Tools.CommonBase {
         public ObservableCollection<String> MethodListforViewer { get; set; } = new ObservableCollection<String>();
-        public ObservableCollection<ViewMeasurementClass> aaa { get; set; } = new ObservableCollection<ViewMeasurementClass>();
+        public ObservableCollection<ViewMeasurementClass> MeasurementListforViewer { get; set; } = new ObservableCollection<ViewMeasurementClass>();
         public Measurement2 OutputMeasurement { get; set; }
         public Record SelectedMethodAch { get; set; } = new Record("foo");
         private string _selectedmethod = string.Empty;
