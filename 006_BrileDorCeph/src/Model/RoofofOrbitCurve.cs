@@ -39,7 +39,7 @@ namespace BrileDor.Ceph.Model
             var scale = Math.Abs(DistanceS6_B9.X / ((Templete[0].X - Templete[4].X)  * pixelsPerMM));
             var widthScale = scale;
 
-            var Professional = new Point();
+            var b9r4Pos = new Point();
             foreach (var landmark in this.Templete)
             {
                 Landmark lv;
@@ -64,13 +64,13 @@ namespace BrileDor.Ceph.Model
                 else if(landmark.Name == "B9R4")
                 {
                     lv = new Landmark(landmark.Name, MathFunctions.AffinePoint(new System.Windows.Point(landmark.X * pixelsPerMM, landmark.Y * pixelsPerMM), angle, scale, widthScale, tx, ty));
-                    Professional = new Point(lv.Pos.X, lv.Pos.Y);
+                    b9r4Pos = new Point(lv.Pos.X, lv.Pos.Y);
                 }
                 else if(landmark.Name == "R44")
                 {
                     // R44 is the midpoint between the transformed B9R4 and Roof of Orbit.
-                    var vec = RoofodOrbit.Pos - Professional;//B9R4との差分をベクトルにする。
-                    lv = new Landmark(landmark.Name, Professional + 0.5 * vec);
+                    var vec = RoofodOrbit.Pos - b9r4Pos;//B9R4との差分をベクトルにする。
+                    lv = new Landmark(landmark.Name, b9r4Pos + 0.5 * vec);
                 }
                 else
                 {
