@@ -147,18 +147,18 @@ namespace BrileDor.Ceph.Model
                 Point left = this.DataPts[0].Pos;
                 Point right = this.DataPts[3].Pos;
 
-                Vector normal = this.DataPts[3].Pos - this.DataPts[0].Pos;
-                if (normal.Length > 0)
+                Vector direction = this.DataPts[3].Pos - this.DataPts[0].Pos;
+                if (direction.Length > 0)
                 {
-                    normal.Normalize();
+                    direction.Normalize();
                 }
 
                 double distance = (right - left).Length;
 
                 // Setting these positions raises their own change events, which come back into
                 // this handler.
-                this.DataPts[1].Pos = left + normal * distance * 0.33;
-                this.DataPts[2].Pos = left + normal * distance * 0.66;
+                this.DataPts[1].Pos = left + direction * distance * 0.33;
+                this.DataPts[2].Pos = left + direction * distance * 0.66;
                 this.renewing = false;
             }
 
