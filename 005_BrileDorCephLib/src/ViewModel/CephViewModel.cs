@@ -109,13 +109,13 @@ namespace BrileDor.CephLib.ViewModel
             // The temporary point is built from the Go–Gn and L1–L1r lines. It is rebuilt from
             // those landmarks on each read, so the L1toMP handler only needs to raise a
             // notification and never moves it.
-            Landmark2D palatalMandibularIntersect = new IntersectionPt("Tmp",
+            Landmark2D l1MandibularIntersect = new IntersectionPt("Tmp",
                 new Line(project.Landmarks[LandmarkName.Go], project.Landmarks[LandmarkName.Gn]),
                 new Line(project.Landmarks[LandmarkName.L1], project.Landmarks[LandmarkName.L1r]));
 
             L1toMP = new List<Landmark2D>();
             L1toMP.Add(project.Landmarks[LandmarkName.L1]);
-            L1toMP.Add(palatalMandibularIntersect);
+            L1toMP.Add(l1MandibularIntersect);
             L1toMP.Add(project.Landmarks[LandmarkName.Go]);
 
             project.Landmarks[LandmarkName.L1].PropertyChanged += OnL1toMPChanged;
