@@ -80,8 +80,8 @@ namespace BrileDor.Ceph.ViewModel
         /// to get headshot from XML
         /// </summary>
         /// <param name="filename">the path of the xml file</param>
-        /// <param name="selectedmmethod">medical number of the patient</param>
-        private string GetHeadshotFromXML(string filename, string selectedmmethod)
+        /// <param name="medicalNo">medical number of the patient</param>
+        private string GetHeadshotFromXML(string filename, string medicalNo)
         {
             string headshot = string.Empty;
             XmlDocument doc = new XmlDocument();
@@ -91,7 +91,7 @@ namespace BrileDor.Ceph.ViewModel
             {
                 // Exact, case-sensitive match on the record number, unlike the list filter, which
                 // ignores case.
-                if (_patien.GetAttribute("MedicalNo").CompareTo(selectedmmethod) == 0)
+                if (_patien.GetAttribute("MedicalNo").CompareTo(medicalNo) == 0)
                 {
                     headshot = _patien.GetAttribute("Headshot");
                     // The first element with that number wins; later duplicates are never read.
