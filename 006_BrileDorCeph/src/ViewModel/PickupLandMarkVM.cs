@@ -842,13 +842,13 @@ namespace BrileDor.Ceph.ViewModel
             {
                 if (LMChecked == true)
                 {
-                    Point mouseDownPos = e.GetPosition(e.Source as IInputElement);
+                    Point mousePos = e.GetPosition(e.Source as IInputElement);
 
                     // Positions are shifted by half the thumb diameter so the stored Pos is the
                     // top-left of the marker, with the marker centred on the cursor.
-                    mouseDownPos.X = mouseDownPos.X - ThumbDiameter / 2;
-                    mouseDownPos.Y = mouseDownPos.Y - ThumbDiameter / 2;
-                    Landmarks[SelectedLMIndex].Pos = mouseDownPos;
+                    mousePos.X = mousePos.X - ThumbDiameter / 2;
+                    mousePos.Y = mousePos.Y - ThumbDiameter / 2;
+                    Landmarks[SelectedLMIndex].Pos = mousePos;
                     DrawStructures(CephImageData.Analysis.Structures);
                 }
             }
@@ -899,16 +899,16 @@ namespace BrileDor.Ceph.ViewModel
 
             if (LMChecked == true)
             {
-                Point mouseDownPos = e.GetPosition(e.Source as IInputElement);
+                Point mouseUpPos = e.GetPosition(e.Source as IInputElement);
 
-                mouseDownPos.X = mouseDownPos.X - ThumbDiameter / 2;
-                mouseDownPos.Y = mouseDownPos.Y - ThumbDiameter / 2;
-                Landmarks[SelectedLMIndex].Pos = mouseDownPos;
+                mouseUpPos.X = mouseUpPos.X - ThumbDiameter / 2;
+                mouseUpPos.Y = mouseUpPos.Y - ThumbDiameter / 2;
+                Landmarks[SelectedLMIndex].Pos = mouseUpPos;
                 // For the BELLAZA analysis, tooth points are stored under two names. Placing either
                 // name moves its partner as well, so both spellings stay at the same position.
                 if (CephImageData.Analysis.Name == "BELLAZA")
                 {
-                    aliasLandmark(Landmarks[SelectedLMIndex].Name, mouseDownPos);
+                    aliasLandmark(Landmarks[SelectedLMIndex].Name, mouseUpPos);
                 }
                 DrawStructures(CephImageData.Analysis.Structures);
 
