@@ -662,13 +662,13 @@ namespace BrileDor.Ceph.ViewModel
                 cephnode = xmldoc.CreateElement("Cephimage");
                 patnode.AppendChild(cephnode);
             }
-            var cephNode = cephnode.SelectNodes("ImagePath");
+            var imagePathNodes = cephnode.SelectNodes("ImagePath");
             CephImage img;
 
             if ((img = obj as CephImage) != null)
             {
                 XmlElement node = null;
-                foreach (XmlElement imgPathNode in cephNode)
+                foreach (XmlElement imgPathNode in imagePathNodes)
                 {
                     var date = DateTime.Parse(imgPathNode.GetAttribute("ScanDate"), new CultureInfo("zh-TW", true));
                     if (img.ScanDate == date)
@@ -686,11 +686,11 @@ namespace BrileDor.Ceph.ViewModel
             }
             else //刪除資料
             {
-                foreach (XmlElement imgPathNode in cephNode)
+                foreach (XmlElement imgPathNode in imagePathNodes)
                 {
                     var date = DateTime.Parse(imgPathNode.GetAttribute("ScanDate"), new CultureInfo("zh-TW", true));
-                    var scanDate = PatientInformation.Patient.ImageHeaders.FirstOrDefault(o => o.ScanDate == date);
-                    if (scanDate == null)
+                    var header = PatientInformation.Patient.ImageHeaders.FirstOrDefault(o => o.ScanDate == date);
+                    if (header == null)
                     {
                         cephnode.RemoveChild(imgPathNode);
                     }
