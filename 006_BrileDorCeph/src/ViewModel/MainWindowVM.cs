@@ -775,9 +775,9 @@ namespace BrileDor.Ceph.ViewModel
                 ImageDatas.Add(this.LoadCephImage(xmlImg));
             }
             var superpositionVM = new SuperpositionVM(this, ImageDatas);
-            var addWeWnd = Factory.Resolve<ISuperpositionWnd>();
-            addWeWnd.DataContext = superpositionVM;
-            var querryWeW = addWeWnd.ShowDialog();
+            var superpositionWnd = Factory.Resolve<ISuperpositionWnd>();
+            superpositionWnd.DataContext = superpositionVM;
+            var querryWeW = superpositionWnd.ShowDialog();
             if (querryWeW == true)
             {
                 foreach (var item in ImageDatas)
