@@ -32,7 +32,7 @@ namespace BrileDor.CephLib.DataAccess
 
         bool SaveCephData(CephData data);
 
-        PatientEntry LoadEntryFromPatientDb(string v);
+        PatientEntry LoadEntryFromPatientDb(string patientID);
 
         IDictionary<string, string> GetPatientListFromMainDb(string partialID);
 
