@@ -113,7 +113,7 @@ namespace BrileDor.Ceph.ViewModel
                     ((Landmark)this.MethodObject.Resource[x.Value.Name]).Pos = x.Value.Pos;
                 }
             }
-            var x1 = cephImage.LandmarkPosition;
+            var landmarkPositions = cephImage.LandmarkPosition;
             this.PixelSpacing = cephImage.PixelSpacing;
 
             // Order matters: values are computed, then the table is built from them, then the
@@ -135,8 +135,8 @@ namespace BrileDor.Ceph.ViewModel
                 // length.
                 if (axisLine.ExtensionRatio.Count == 2 && axisLine.Landmarks.Count == 2)
                 {
-                    var p1 = x1[axisLine.Landmarks[0].Name].Pos;
-                    var p2 = x1[axisLine.Landmarks[1].Name].Pos;
+                    var p1 = landmarkPositions[axisLine.Landmarks[0].Name].Pos;
+                    var p2 = landmarkPositions[axisLine.Landmarks[1].Name].Pos;
                     var v = p2 - p1;
                     var distance = v.Length;
                     v /= distance;
