@@ -10,16 +10,16 @@ namespace BrileDor.ReportWriter
     /// </summary>
     public class PPTWriter
     {
-        private ApplicationClass template;
+        private ApplicationClass pptApplication;
         private Presentation pptPresentation;
 
         public PPTWriter(string templatePath)
         {
-            template = new ApplicationClass();
+            pptApplication = new ApplicationClass();
             object missing = Type.Missing;
             // Opens the template read-only and without a window, so results must go out through
             // save to a new path.
-            pptPresentation = template.Presentations.Open(templatePath, MsoTriState.msoTrue, MsoTriState.msoFalse, MsoTriState.msoFalse);
+            pptPresentation = pptApplication.Presentations.Open(templatePath, MsoTriState.msoTrue, MsoTriState.msoFalse, MsoTriState.msoFalse);
         }
         public bool AddImageByKey(string key, string imagePath)
         {
@@ -91,7 +91,7 @@ namespace BrileDor.ReportWriter
         public void quit()
         {
             pptPresentation.Close();
-            template.Quit();
+            pptApplication.Quit();
         }
         public void save(string dstPath)
         {
