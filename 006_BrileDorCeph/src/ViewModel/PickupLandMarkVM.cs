@@ -616,7 +616,7 @@ namespace BrileDor.Ceph.ViewModel
             {
                 if (Properties.Settings.Default.ThumbDiameter != value)
                 {
-                    Properties.Settings.Default.ThumbDiameter = (float)value;
+                    Properties.Settings.Default.ThumbDiameter = value;
                     Properties.Settings.Default.Save();
                     NotifyPropertyChanged("ThumbDiameter");
                 }
