@@ -13,8 +13,7 @@ namespace BrileDor.Ceph.View
             {
             InitializeComponent();
             // Each dialog instance gets its own view model as binding source.
-            NewMeasurementVM ds = new NewMeasurementVM();
-            this.DataContext = ds;
+            this.DataContext = new NewMeasurementVM();
             }
 
         private void Button_Click(object sender, RoutedEventArgs e)
