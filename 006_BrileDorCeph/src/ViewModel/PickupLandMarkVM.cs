@@ -1650,7 +1650,6 @@ namespace BrileDor.Ceph.ViewModel
                 LandmarksDic.Add(pair.Key, pt);
             }
 
-            var d = new Point(0, 0);
             // Landmarks follows the order of the analysis's required list, and that order is the
             // click order used by SelectedLMIndex. A required name missing from the stored
             // positions is added at (0,0), which means unplaced.
@@ -1661,7 +1660,7 @@ namespace BrileDor.Ceph.ViewModel
                 if (LandmarksDic.ContainsKey(pt.Name)) Landmarks.Add(LandmarksDic[pt.Name]);
                 else
                 {
-                    LandmarksDic[pt.Name] = new Landmark(pt.Name, d);
+                    LandmarksDic[pt.Name] = new Landmark(pt.Name, ZeroPoint);
                     Landmarks.Add(LandmarksDic[pt.Name]);
                 }
             }
