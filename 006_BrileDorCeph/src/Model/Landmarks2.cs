@@ -247,8 +247,8 @@ namespace BrileDor.Ceph.Model
                 else if (str == "Ma1" || str == "Ma2" || str == "Ma3")
                 {
                     Vector slope = Gonion.Pos - Menton.Pos;
-                    double pos = slope.Length;
-                    slope = slope / pos;
+                    double length = slope.Length;
+                    slope = slope / length;
 
                     double Dist = 0.0;
                     if (str == "Ma1")
@@ -266,7 +266,7 @@ namespace BrileDor.Ceph.Model
                     }
 
 
-                    Point pos9 = Menton.Pos + pos * Dist * slope;
+                    Point pos9 = Menton.Pos + length * Dist * slope;
                     Landmark mapoint = new Landmark(str, pos9);
                     ControlPoints.Add(mapoint);
                 }
@@ -283,9 +283,9 @@ namespace BrileDor.Ceph.Model
                 else if (str == "Ma6")
                 {
                     Vector slope = Articular.Pos - Ramus.Pos;
-                    double pos = slope.Length;
-                    slope = slope / pos;
-                    Point pos9 = Ramus.Pos + pos * 0.5 * slope;
+                    double length = slope.Length;
+                    slope = slope / length;
+                    Point pos9 = Ramus.Pos + length * 0.5 * slope;
                     Landmark ma6 = new Landmark(str, pos9);
                     ControlPoints.Add(ma6);
                     
@@ -298,14 +298,14 @@ namespace BrileDor.Ceph.Model
                 else if (str == "Ma8" || str == "Ma99")
                 {
                     Vector slope = Articular.Pos - Condylion.Pos;
-                    double pos = slope.Length;
-                    slope = slope / pos;
+                    double length = slope.Length;
+                    slope = slope / length;
 
                     Vector rslope = MathFunctions.AffineVector(slope, Utilities.Deg2Rad(50.0));
                     // Math.Cos here takes 50.0 as radians, not degrees, so the divisor is 4 *
                     // cos(50 rad), about 4 * 0.965 = 3.86. The result is a distance just over a
                     // quarter of Condylion-Articular.
-                    Point Pos9 = Condylion.Pos + pos / (4.0 * Math.Cos(50.0)) * rslope;
+                    Point Pos9 = Condylion.Pos + length / (4.0 * Math.Cos(50.0)) * rslope;
                     Vector Condyl_Ma8 = Pos9 - Condylion.Pos;
                     // Ma99 is the Ma8 offset turned by -135 degrees about Condylion, with the same
                     // length.
