@@ -541,16 +541,16 @@ namespace BrileDor.Ceph.ViewModel
             img.PixelSpacing = img.SetMMperPixel();
 
             // Curves
-            foreach (XmlElement wingNode in imgPathNode.SelectNodes("StructureCtrlPoints"))
+            foreach (XmlElement structureNode in imgPathNode.SelectNodes("StructureCtrlPoints"))
             {
-                var Name = wingNode.GetAttribute("Name");
+                var Name = structureNode.GetAttribute("Name");
                 // Curves named "Tooth..." are skipped here. A name missing from curveTemplates
                 // throws.
                 if (!Name.StartsWith("Tooth"))
                 {
                     img.StructureNames.Add(Name);
                     StructureLine curve = new StructureLine(Name, curveTemplates[Name].IsLoop, curveTemplates[Name].IsForceRenew);
-                    foreach (XmlElement ctrlNode in wingNode.SelectNodes("CtrlPoint"))
+                    foreach (XmlElement ctrlNode in structureNode.SelectNodes("CtrlPoint"))
                     {
                         Landmark landm0 = readLandmark(scaleFactor, ctrlNode);
                         // Control points that share a landmark's name reuse that Landmark object,
