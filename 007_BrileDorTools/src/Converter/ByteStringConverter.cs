@@ -80,7 +80,7 @@ namespace BrileDor.Tools.Converter
 					// Hex form: the length is encoded as an Int32, then each element in turn. For
 					// example, [1, 2] gives "02000000" + "01000000" + "02000000".
 					result += Convert(input.Length, typeof(string), parameter, culture);
-					foreach(var v in (int[])input)
+					foreach(var v in input)
 					{
 						result += Convert(v, typeof(string), parameter, culture);
 					}
@@ -158,7 +158,7 @@ namespace BrileDor.Tools.Converter
 			case "System.SByte":
 				return ((sbyte)bytes[0]);
 			case "System.Byte":
-				return ((byte)bytes[0]);
+				return bytes[0];
 			case "System.Int16":
 				return BitConverter.ToInt16(bytes,0);
 			case "System.UInt16":
