@@ -128,13 +128,13 @@ namespace BrileDor.Tools.IO
 
             // This is the start of the sequence value. The loop compares bytes consumed with
             // elementLength, so an undefined length runs until a sequence delimitation item.
-            long elementEnd = reader.BaseStream.Position;
-            while (reader.BaseStream.Position - elementEnd < elementLength)
+            long elementStart = reader.BaseStream.Position;
+            while (reader.BaseStream.Position - elementStart < elementLength)
             {
                 ushort itemGn = ReadUInt16BigE();
                 ushort itemEn = ReadUInt16BigE();
                 uint itemLength = ReadUInt32BigE();
-                long itemEnd = reader.BaseStream.Position;
+                long itemStart = reader.BaseStream.Position;
 
                 // The delimiter's 4-byte length has already been consumed, so the stream is left
                 // just past it.
@@ -154,7 +154,7 @@ namespace BrileDor.Tools.IO
                 else
                 {
                     List<Element> item = new List<Element>();
-                    while (reader.BaseStream.Position - itemEnd < itemLength)
+                    while (reader.BaseStream.Position - itemStart < itemLength)
                     {
                         ushort peekGn = ReadUInt16BigE();
                         ushort peekEn = ReadUInt16BigE();

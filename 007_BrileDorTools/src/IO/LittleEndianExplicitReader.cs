@@ -251,13 +251,13 @@ namespace BrileDor.Tools.IO
 
             SeqElement seq = new SeqElement(gn, en);
 
-            long elementEnd = reader.BaseStream.Position;
-            while (reader.BaseStream.Position - elementEnd < elementLength)
+            long elementStart = reader.BaseStream.Position;
+            while (reader.BaseStream.Position - elementStart < elementLength)
             {
                 ushort itemGn = reader.ReadUInt16();
                 ushort itemEn = reader.ReadUInt16();
                 uint itemLength = this.reader.ReadUInt32();
-                long itemEnd = reader.BaseStream.Position;
+                long itemStart = reader.BaseStream.Position;
 
                 if (itemGn == 0xFFFE && itemEn == SequenceDelimitationItem)
                 {
@@ -276,7 +276,7 @@ namespace BrileDor.Tools.IO
                 else
                 {
                     List<Element> item = new List<Element>();
-                    while (reader.BaseStream.Position - itemEnd < itemLength)
+                    while (reader.BaseStream.Position - itemStart < itemLength)
                     {
                         ushort peekGn = reader.ReadUInt16();
                         ushort peekEn = reader.ReadUInt16();
