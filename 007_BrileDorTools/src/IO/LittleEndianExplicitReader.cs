@@ -62,19 +62,19 @@ namespace BrileDor.Tools.IO
         }
 
         /// <summary>
-        /// Despite its name, isLittleEndian = 1 means one byte per character and 0 means two bytes
-        /// per character. The marker 0xFFFFFFFF switches to two-byte characters and is followed by
+        /// oneBytePerChar = 1 means one byte per character and 0 means two bytes per character.
+        /// The marker 0xFFFFFFFF switches to two-byte characters and is followed by
         /// the real length. A second marker returns an empty string. A length of 0 reads no bytes.
         /// </summary>
         public string ReadCString()
         {
             string s = string.Empty;
 
-            int isLittleEndian = 1; //1-little 0-big
+            int oneBytePerChar = 1;
             uint strLength = this.ReadStringLength();
             if (strLength == 0xFFFFFFFF)
             {
-                isLittleEndian = 1 - isLittleEndian;
+                oneBytePerChar = 1 - oneBytePerChar;
                 strLength = this.ReadStringLength();
 
                 if (strLength == 0xFFFFFFFF)
@@ -84,16 +84,16 @@ namespace BrileDor.Tools.IO
             }
 
             uint strRem = strLength;
-            // Byte count = strLength × (2 − isLittleEndian): 5 single-byte characters take 5
+            // Byte count = strLength × (2 − oneBytePerChar): 5 single-byte characters take 5
             // bytes, 5 two-byte characters take 10.
-            strRem = strRem + ((uint)(strRem * (1 - isLittleEndian)));
+            strRem = strRem + ((uint)(strRem * (1 - oneBytePerChar)));
 
             if (strLength != 0)
             {
                 byte[] val = this.ReadValueBytes(strRem);
                 StringBuilder sb = new StringBuilder();
 
-                if (isLittleEndian != 0)
+                if (oneBytePerChar != 0)
                 {
                     for (int i = 0; i < strLength; i++)
                     {
