@@ -123,9 +123,9 @@ namespace ModelReadWrite
         /// 读取ASCii STL文件
         /// </summary>
         /// <param name="filename"></param>
-        /// <param name="head"></param>
+        /// <param name="facets"></param>
         /// <returns></returns>
-        private static bool ReadASCiiSTL(string filename, out Facet[] head)
+        private static bool ReadASCiiSTL(string filename, out Facet[] facets)
         {
             StreamReader sr = new StreamReader(filename);
             string line = sr.ReadLine();
@@ -135,10 +135,10 @@ namespace ModelReadWrite
             // throws.
             if ((fi.Length - 80 - 4) % 50 == 0 && line[0] != 's' && line[1] != 'o' && line[2] != 'l')
             {
-                head = null;
+                facets = null;
                 return false;
             }
-            ArrayList points = new ArrayList();
+            ArrayList facetList = new ArrayList();
 
             while (!sr.EndOfStream)
             {
@@ -177,12 +177,12 @@ namespace ModelReadWrite
                     line = sr.ReadLine(); //\t\tendloop
                     line = sr.ReadLine(); //\tendfacet
                     Facet myFacet = new Facet(vector, point1, point2, point3);
-                    points.Add(myFacet);
+                    facetList.Add(myFacet);
                 }
             }
             sr.ReadLine();
             sr.Close();
-            head = (Facet[])points.ToArray(typeof(Facet));
+            facets = (Facet[])facetList.ToArray(typeof(Facet));
             return true;
 
         }
@@ -190,9 +190,9 @@ namespace ModelReadWrite
         /// 读取二进制STL文件
         /// </summary>
         /// <param name="filename"></param>
-        /// <param name="head"></param>
+        /// <param name="facets"></param>
         /// <returns></returns>
-        private static bool ReadBinarySTL(string filename, out Facet[] head)
+        private static bool ReadBinarySTL(string filename, out Facet[] facets)
         {
             FileInfo fileInfo = new FileInfo(filename);
             using (FileStream fileStream = File.Open(filename, FileMode.OpenOrCreate))
@@ -204,30 +204,30 @@ namespace ModelReadWrite
                 // gives a null array and false.
                 if (84 + facetCount * 50 != fileInfo.Length)
                 {
-                    head = null;
+                    facets = null;
                     return false;
                 }
-                head = new Facet[facetCount];
+                facets = new Facet[facetCount];
                 for (int i = 0; i < facetCount; i++)
                 {
-                    head[i] = new Facet();
+                    facets[i] = new Facet();
                     // Values are stored as 32-bit floats and widened to double, so precision
                     // beyond single precision is never present.
-                    head[i].N.X = br.ReadSingle();
-                    head[i].N.Y = br.ReadSingle();
-                    head[i].N.Z = br.ReadSingle();
+                    facets[i].N.X = br.ReadSingle();
+                    facets[i].N.Y = br.ReadSingle();
+                    facets[i].N.Z = br.ReadSingle();
 
-                    head[i].P1.X = br.ReadSingle();
-                    head[i].P1.Y = br.ReadSingle();
-                    head[i].P1.Z = br.ReadSingle();
+                    facets[i].P1.X = br.ReadSingle();
+                    facets[i].P1.Y = br.ReadSingle();
+                    facets[i].P1.Z = br.ReadSingle();
 
-                    head[i].P2.X = br.ReadSingle();
-                    head[i].P2.Y = br.ReadSingle();
-                    head[i].P2.Z = br.ReadSingle();
+                    facets[i].P2.X = br.ReadSingle();
+                    facets[i].P2.Y = br.ReadSingle();
+                    facets[i].P2.Z = br.ReadSingle();
 
-                    head[i].P3.X = br.ReadSingle();
-                    head[i].P3.Y = br.ReadSingle();
-                    head[i].P3.Z = br.ReadSingle();
+                    facets[i].P3.X = br.ReadSingle();
+                    facets[i].P3.Y = br.ReadSingle();
+                    facets[i].P3.Z = br.ReadSingle();
 
                     // Skips the 2-byte attribute field at the end of each 50-byte record without
                     // reading it.
@@ -242,18 +242,18 @@ namespace ModelReadWrite
         /// 导出ASCii STL文件
         /// </summary>
         /// <param name="filename"></param>
-        /// <param name="head"></param>
+        /// <param name="facets"></param>
         /// <returns></returns>
-        private static bool ExportASCiiSTL(string filename, params Facet[] head)
+        private static bool ExportASCiiSTL(string filename, params Facet[] facets)
         {
-            if (head == null)
+            if (facets == null)
             {
                 return false;
             }
             // Normals and vertices are written with three decimals, so the text loses precision.
             StreamWriter sw = new StreamWriter(filename);
             sw.WriteLine("solid " + Path.GetFileName(filename));
-            foreach (Facet facet in head)
+            foreach (Facet facet in facets)
             {
                 sw.WriteLine("\tfacet normal " + facet.N.X.ToString("0.000", CultureInfo.InvariantCulture) + " " + facet.N.Y.ToString("0.000", CultureInfo.InvariantCulture) + " " + facet.N.Z.ToString("0.000", CultureInfo.InvariantCulture));
                 sw.WriteLine("\t\touter loop");
@@ -273,11 +273,11 @@ namespace ModelReadWrite
         /// 导出二进制STL文件
         /// </summary>
         /// <param name="filename"></param>
-        /// <param name="head"></param>
+        /// <param name="facets"></param>
         /// <returns></returns>
-        private static bool ExportBinarySTL(string filename, params Facet[] head)
+        private static bool ExportBinarySTL(string filename, params Facet[] facets)
         {
-            if (head == null)
+            if (facets == null)
             {
                 return false;
             }
@@ -293,8 +293,8 @@ namespace ModelReadWrite
                 // The 80-byte header is all zero and the count is written as a 4-byte int,
                 // matching the 84-byte prefix that ReadSTL checks.
                 bw.Write(new byte[80]);
-                bw.Write(head.Length);
-                foreach (Facet facet in head)
+                bw.Write(facets.Length);
+                foreach (Facet facet in facets)
                 {
                     bw.Write(System.Convert.ToSingle(facet.N.X));
                     bw.Write(System.Convert.ToSingle(facet.N.Y));
