@@ -53,16 +53,16 @@ namespace MyGeometry
 
         public double GetX(double y)
         {
-            double x = End.Y - Begin.Y;
-            double fy = (y - Begin.Y) / x;
+            double dy = End.Y - Begin.Y;
+            double fy = (y - Begin.Y) / dy;
             Point pt = GetPosition(fy);
             return pt.X;
         }
 
         public double GetY(double x)
         {
-            double y = End.X - Begin.X;
-            double fx = (x - Begin.X) / y;
+            double dx = End.X - Begin.X;
+            double fx = (x - Begin.X) / dx;
             Point pt = GetPosition(fx);
             return pt.Y;
         }
@@ -96,15 +96,15 @@ namespace MyGeometry
                 Vector r_p1_p2 = p2 - p1;
                 Vector r_pt3_pt4 = pt4 - pt3;
                 Vector r_pt3_p1 = pt3 - p1;
-                Vector r_pt3_pt2 = pt4 - p1;
+                Vector r_pt4_p1 = pt4 - p1;
                 Vector r_p1_pt3 = p1 - pt3;
                 Vector r_p2_pt3 = p2 - pt3;
                 double t11 = r_pt3_p1.X / r_p1_p2.X;
-                double t12 = r_pt3_pt2.X / r_p1_p2.X;
+                double t12 = r_pt4_p1.X / r_p1_p2.X;
                 double t21 = r_p1_pt3.X / r_pt3_pt4.X;
                 double t22 = r_p2_pt3.X / r_pt3_pt4.X;
                 double s11 = r_pt3_p1.Y / r_p1_p2.Y;
-                double s12 = r_pt3_pt2.Y / r_p1_p2.Y;
+                double s12 = r_pt4_p1.Y / r_p1_p2.Y;
                 double s21 = r_p1_pt3.Y / r_pt3_pt4.Y;
                 double s22 = r_p2_pt3.Y / r_pt3_pt4.Y;
                 // The endpoint checks run in a fixed order, pt3, pt4, p1, p2, so when several
