@@ -289,28 +289,28 @@ namespace MyGeometry
             return false;
         }
         /// <summary>
-        /// b12, b23 and b31 mark whether P1, P2 and P3 respectively lie within 0.0001 of E. With
+        /// p1OnPlane, p2OnPlane and p3OnPlane mark whether P1, P2 and P3 respectively lie within 0.0001 of E. With
         /// two or more such vertices they are returned directly; otherwise the result is the edge
         /// crossings, or null when there are none.
         /// </summary>
         public Point3D[] IntersectionWithPlane(Plane E)
         {
-            bool b12 = false;
-            bool b23 = false;
-            bool b31 = false;
+            bool p1OnPlane = false;
+            bool p2OnPlane = false;
+            bool p3OnPlane = false;
             if (Math.Abs(E.Point2PlaneDistance(P1)) < 0.0001)
-                b12 = true;
+                p1OnPlane = true;
             if (Math.Abs(E.Point2PlaneDistance(P2)) < 0.0001)
-                b23 = true;
+                p2OnPlane = true;
             if (Math.Abs(E.Point2PlaneDistance(P3)) < 0.0001)
-                b31 = true;
-            if (b12 && b23 && b31)
+                p3OnPlane = true;
+            if (p1OnPlane && p2OnPlane && p3OnPlane)
                 return new Point3D[] { P1, P2, P3 };
-            else if (b12 && b23)
+            else if (p1OnPlane && p2OnPlane)
                 return new Point3D[] { P1, P2 };
-            else if (b23 && b31)
+            else if (p2OnPlane && p3OnPlane)
                 return new Point3D[] { P2, P3 };
-            else if (b31 && b12)
+            else if (p3OnPlane && p1OnPlane)
                 return new Point3D[] { P3, P1 };
             else
             {
