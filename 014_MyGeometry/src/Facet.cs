@@ -85,8 +85,7 @@ namespace MyGeometry
         /// <returns></returns>
         public Point3D Centroid()
         {
-            Point3D result = new Point3D((P1.X + P2.X + P3.X) / 3, (P1.Y + P2.Y + P3.Y) / 3, (P1.Z + P2.Z + P3.Z) / 3);
-            return result;
+            return new Point3D((P1.X + P2.X + P3.X) / 3, (P1.Y + P2.Y + P3.Y) / 3, (P1.Z + P2.Z + P3.Z) / 3);
         }
 
 
@@ -97,13 +96,12 @@ namespace MyGeometry
         public Point3D Gravity()
         {
             Point3D p12 = new Point3D(0.5 * (P1.X + P2.X), 0.5 * (P1.Y + P2.Y), 0.5 * (P1.Z + P2.Z));
-            Point3D result = new Point3D()
+            return new Point3D()
             {
                 X = ((p12.X * 2) + (P3.X * 1)) / 3,
                 Y = ((p12.Y * 2) + (P3.Y * 1)) / 3,
                 Z = ((p12.Z * 2) + (P3.Z * 1)) / 3,
             };
-            return result;
         }
 
         /// <summary>

@@ -142,8 +142,7 @@ namespace MyGeometry
             double a = Vector3D.DotProduct(v, this.Direction());
             // Pythagoras: distance² = |v|² − (v·dir)². For v=(3,4,0) and dir=(1,0,0), 25 − 9 = 16,
             // giving 4.
-            double d = System.Math.Sqrt(e * e - a * a);
-            return d;
+            return System.Math.Sqrt(e * e - a * a);
         }
     }
 }

@@ -196,10 +196,7 @@ namespace MyGeometry
             Vector3D n2 = new Vector3D(plane.A, plane.B, plane.C);
             Vector3D u = Vector3D.CrossProduct(n1, n2);
             Vector3D q = (-D * Vector3D.CrossProduct(n2, u) - plane.D * Vector3D.CrossProduct(u, n1)) / u.LengthSquared;
-            double x = q.X;
-            double y = q.Y;
-            double z = q.Z;
-            Point3D begin = new Point3D(x, y, z);
+            Point3D begin = new Point3D(q.X, q.Y, q.Z);
             Point3D end = new Point3D(begin.X + v.X * 10, begin.Y + v.Y * 10, begin.Z + v.Z * 10);
             return new Line(begin, end);
         }
