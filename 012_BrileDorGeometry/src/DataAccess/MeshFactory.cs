@@ -617,9 +617,9 @@ namespace BrileDor.Geometry.DataAccess
             bb.Expand(0.5);
             IMesh meshBox = MakeMesh(bb, 0);
             HVector p00 = centre - 0.5 * size.X * uDir - 0.5 * size.Y * vDir;
-            for (int i = 0; i < Math.Ceiling((double)size.X / gridSize); i++)
+            for (int i = 0; i < Math.Ceiling(size.X / gridSize); i++)
             {
-                for (int j = 0; j < Math.Ceiling((double)size.Y / gridSize); j++)
+                for (int j = 0; j < Math.Ceiling(size.Y / gridSize); j++)
                 {
                     HVector v00 = p00 + i * gridSize * uDir + j * gridSize * vDir;
                     meshBox.AddTriangle(v00, v00 + gridSize * uDir, v00 + gridSize * uDir + gridSize * vDir);
@@ -1289,7 +1289,7 @@ namespace BrileDor.Geometry.DataAccess
         /// <param name="tolerance"></param>
         public static IMesh Merge(IMesh mesh0, IMesh mesh1, float tolerance = 0)
         {
-            IMesh mesh = MeshFactory.MakeMesh(mesh0.ExtendBox.Union(mesh1.ExtendBox), (float)tolerance);
+            IMesh mesh = MeshFactory.MakeMesh(mesh0.ExtendBox.Union(mesh1.ExtendBox), tolerance);
             for (uint i = 0; i < mesh0.NumOfTriangles; i++)
             {
                 mesh.AddTriangle(mesh0[i, 0], mesh0[i, 1], mesh0[i, 2]);

@@ -227,7 +227,7 @@ namespace BrileDor.Geometry.MeshLib
             /// </summary>
             public bool IsFull()
             {
-                return indices.Count >= (uint) SIZE_LIM;
+                return indices.Count >= SIZE_LIM;
             }
 
             /// <summary>

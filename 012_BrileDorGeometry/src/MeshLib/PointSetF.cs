@@ -128,15 +128,15 @@ namespace BrileDor.Geometry.MeshLib
 			{
 				Array.Resize(ref posArr, Math.Max(posArr.Length * 2, (pointCount + 1) * DIMENSION));
 			}
-			posArr[pointCount * DIMENSION + 0] = (float)x;
-			posArr[pointCount * DIMENSION + 1] = (float)y;
-			posArr[pointCount * DIMENSION + 2] = (float)z;
+			posArr[pointCount * DIMENSION + 0] = x;
+			posArr[pointCount * DIMENSION + 1] = y;
+			posArr[pointCount * DIMENSION + 2] = z;
 			return (pointCount++);
 		}
 
 		public int Add(float x, float y, float z)
 		{
-			var p = new HVector((float)x, (float)y, (float)z, 1);
+			var p = new HVector(x, y, z, 1);
 			return Add(p);
 		}
 

@@ -46,7 +46,7 @@ namespace BrileDor.Geometry.Utilities
 				candidateQueue.Enqueue(seed);
 				// The label is set as the seed is enqueued, so no later step can queue the same
 				// triangle again.
-				Category[(int)seed] = (sbyte)category;
+				Category[(int)seed] = category;
 			}
 		}
 
