@@ -50,7 +50,7 @@ namespace BrileDor.Geometry.MeshLib
 
 		public bool IsSame(uint index, HVector pt)
 		{
-			return (posArr[index * 3] == pt.X && posArr[index * 3 + 1] == pt.Y && posArr[index * 3 + 2] == pt.Z);
+			return (posArr[index * DIMENSION] == pt.X && posArr[index * DIMENSION + 1] == pt.Y && posArr[index * DIMENSION + 2] == pt.Z);
 		}
 
 		/// <summary>
@@ -59,9 +59,9 @@ namespace BrileDor.Geometry.MeshLib
 		/// </summary>
 		public bool IsCloseEnough(uint index, HVector pt)
 		{
-			var dx = posArr[index * 3] - pt.X;
-			var dy = posArr[index * 3 + 1] - pt.Y;
-			var dz = posArr[index * 3 + 2] - pt.Z;
+			var dx = posArr[index * DIMENSION] - pt.X;
+			var dy = posArr[index * DIMENSION + 1] - pt.Y;
+			var dz = posArr[index * DIMENSION + 2] - pt.Z;
 			return (dx*dx + dy*dy + dz*dz) <= toleranceSqr;
 		}
 
@@ -114,15 +114,15 @@ namespace BrileDor.Geometry.MeshLib
 
 			// Doubling keeps appends amortised constant; with INIT_SIZE 1 the array grows 3, 6,
 			// 12 slots.
-			if (posArr.Length <= pointCount * 3)
+			if (posArr.Length <= pointCount * DIMENSION)
 			{
 				Array.Resize<double>(ref posArr, Math.Max(posArr.Length * 2, OctTree.INIT_SIZE * OctTree.DIMENSION));
 			}
 
 			actualExtend.AddPoint(pt);
-			posArr[pointCount * 3 + 0] = pt.X;
-			posArr[pointCount * 3 + 1] = pt.Y;
-			posArr[pointCount * 3 + 2] = pt.Z;
+			posArr[pointCount * DIMENSION + 0] = pt.X;
+			posArr[pointCount * DIMENSION + 1] = pt.Y;
+			posArr[pointCount * DIMENSION + 2] = pt.Z;
 
 			cur.indices.Add((uint)pointCount);
 			// The post-increment returns the index just written and then advances the count.
@@ -143,9 +143,9 @@ namespace BrileDor.Geometry.MeshLib
 					{
 						foreach (uint index in cur.indices)
 						{
-							var x = posArr[index * 3];
-							var y = posArr[index * 3 + 1];
-							var z = posArr[index * 3 + 2];
+							var x = posArr[index * DIMENSION];
+							var y = posArr[index * DIMENSION + 1];
+							var z = posArr[index * DIMENSION + 2];
 							var branch = cur.GetBranch(x, y, z);
 							if (cur.children[branch] == null)
 							{
@@ -210,7 +210,7 @@ namespace BrileDor.Geometry.MeshLib
 			{
 				foreach (var i in node.indices)
 				{
-					var w = new HVector(posArr[i * 3], posArr[i * 3 + 1], posArr[i * 3 + 2], 1);
+					var w = new HVector(posArr[i * DIMENSION], posArr[i * DIMENSION + 1], posArr[i * DIMENSION + 2], 1);
 					if ((box.Center - w).Length < Upper)
 					{
 						Upper = (box.Center - w).Length;
@@ -254,7 +254,7 @@ namespace BrileDor.Geometry.MeshLib
 				{
 					foreach (var index in curNode.indices)
 					{
-						var pos = new HVector(posArr[index * 3], posArr[index * 3 + 1], posArr[index * 3 + 2], 1);
+						var pos = new HVector(posArr[index * DIMENSION], posArr[index * DIMENSION + 1], posArr[index * DIMENSION + 2], 1);
 						if (box.Contains(pos))
 						{
 							resultIndices.Add((int)index);
