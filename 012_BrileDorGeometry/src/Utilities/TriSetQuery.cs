@@ -98,20 +98,19 @@ namespace BrileDor.Geometry.Utilities
         /// <returns></returns>
         public sbyte GetObtuseIndex(uint triIdx)
         {
-            const double M_PI = Math.PI;
             double angleSum = 0;
             // Only angles 0 and 1 are measured. The third is inferred because a triangle's angles
             // sum to pi.
             for (byte j = 0; j < 2; j++)
             {
                 var gamma = Angle(triIdx, j);
-                if (gamma > M_PI / 2.0)
+                if (gamma > Math.PI / 2.0)
                     return (sbyte)j;
                 angleSum += gamma;
             }
             // If the first two angles sum below pi/2, the third exceeds pi/2. E.g. 30° + 40°
             // leaves 110°, so corner 2 is obtuse. -1 means no obtuse angle.
-            if (angleSum < (M_PI / 2.0))
+            if (angleSum < (Math.PI / 2.0))
                 return 2;
             return -1;
         }
