@@ -343,7 +343,7 @@ namespace BrileDor.Geometry.Tessellation
             }
 
             // mid point is not the case for us choose the 
-            var spitPair = Tuple.Create(-1, -1);
+            var splitPair = Tuple.Create(-1, -1);
             var fitness = double.MaxValue;
             for (var i = 0; i < Count; i++)
             {
@@ -353,15 +353,15 @@ namespace BrileDor.Geometry.Tessellation
                     var optResult = SplitQuality(i, diag);
                     if (fitness > optResult)
                     {
-                        spitPair = Tuple.Create(i, diag);
+                        splitPair = Tuple.Create(i, diag);
                         fitness = optResult;
                     }
                 }
             }
 
-            if (spitPair.Item1 != -1)
+            if (splitPair.Item1 != -1)
             {
-                return(spitPair.Item1, spitPair.Item2);
+                return(splitPair.Item1, splitPair.Item2);
             }
 
             // Reached only if the scoring loop found nothing. Because it uses the same
@@ -495,14 +495,14 @@ namespace BrileDor.Geometry.Tessellation
         /// edge. Edges touching the candidate vertex are skipped, because they always meet the
         /// diagonal at its end point.
         /// </summary>
-        internal bool IsDiagonalViable(int spitPt, int candidate)
+        internal bool IsDiagonalViable(int splitPt, int candidate)
         {
-            if (!IsVisibleTo(spitPt % Count, this[candidate % Count]))
+            if (!IsVisibleTo(splitPt % Count, this[candidate % Count]))
             {
                 return false;
             }
 
-            if (!IsVisibleTo(candidate % Count, this[spitPt % Count]))
+            if (!IsVisibleTo(candidate % Count, this[splitPt % Count]))
             {
                 return false;
             }
@@ -510,14 +510,14 @@ namespace BrileDor.Geometry.Tessellation
             // the cut line is visible to both point?
 
             // compute seg intersect.
-            for (var i = spitPt + 1; i < Count + spitPt - 1; i++)
+            for (var i = splitPt + 1; i < Count + splitPt - 1; i++)
             {
                 if (candidate % Count == i % Count || candidate % Count == (i + 1) % Count)
                 {
                     continue;
                 }
 
-                if (Collided(this[i % Count], this[(i + 1) % Count], this[spitPt], GetPoint(candidate)))
+                if (Collided(this[i % Count], this[(i + 1) % Count], this[splitPt], GetPoint(candidate)))
                 {
                     return false;
                 }
