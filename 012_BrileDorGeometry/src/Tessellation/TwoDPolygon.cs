@@ -719,13 +719,13 @@ namespace BrileDor.Geometry.Tessellation
 
 
             var a0Proj = 0.0;
-            var a1Porj = n.Dot(a1) - n.Dot(a0);
+            var a1Proj = n.Dot(a1) - n.Dot(a0);
 
             var c0Proj = n.Dot(c0) - n.Dot(a0);
             var c1Proj = n.Dot(c1) - n.Dot(a0);
 
-            var min0 = Math.Min(a0Proj, a1Porj);
-            var max0 = Math.Max(a0Proj, a1Porj);
+            var min0 = Math.Min(a0Proj, a1Proj);
+            var max0 = Math.Max(a0Proj, a1Proj);
 
             var min1 = Math.Min(c0Proj, c1Proj);
             var max1 = Math.Max(c0Proj, c1Proj);
