@@ -156,7 +156,7 @@ namespace BrileDor.Geometry.Utilities
             // Closes the circle so the gap between the last and first angle is also considered.
             angles.Add(angles.Min + 2 * Math.PI);
             // FindLargestGap returns the midpoint of the widest gap, not its width.
-            float maxGap = FindLargestGap(angles);
+            float widestGapMid = FindLargestGap(angles);
             angles.Remove(angles.Max);
             SortedSet<double> angDisPos = new SortedSet<double>();
             foreach (var item in angles)
@@ -165,16 +165,16 @@ namespace BrileDor.Geometry.Utilities
                 // angles are contiguous. The second widest gap then becomes the cut. E.g. -2.0,
                 // 0.1, 0.3, 2.5 → -0.258, 1.842, 2.042, -2.042 with a cut at 0.79: {-2.0, 2.5} vs
                 // {0.1, 0.3}.
-                double newAngle = item - (Math.PI + maxGap);
+                double newAngle = item - (Math.PI + widestGapMid);
                 newAngle = NormalizeAngle(newAngle);
                 angDisPos.Add(newAngle);
             }
-            double maxGap2 = FindLargestGap(angDisPos);
+            double secondGapMid = FindLargestGap(angDisPos);
             var splitA = new List<HVector>();
             var splitB = new List<HVector>();
             foreach (HVector normal in normals)
             {
-                if (NormalizeAngle(Math.Atan2(s.Dot(normal), b.Dot(normal)) - (Math.PI + maxGap)) <= maxGap2)
+                if (NormalizeAngle(Math.Atan2(s.Dot(normal), b.Dot(normal)) - (Math.PI + widestGapMid)) <= secondGapMid)
                     splitA.Add(normal);
                 else splitB.Add(normal);
             }
@@ -272,18 +272,18 @@ namespace BrileDor.Geometry.Utilities
             var it = series.GetEnumerator();
             it.MoveNext();
             float prev = (float)it.Current;
-            float bigNum = prev;
+            float gapMid = prev;
             while (it.MoveNext())
             {
                 float curr = (float)it.Current;
                 if (maxInterval < curr - prev)
                 {
                     maxInterval = curr - prev;
-                    bigNum = 0.5F * (curr + prev);
+                    gapMid = 0.5F * (curr + prev);
                 }
                 prev = curr;
             }
-            return bigNum;
+            return gapMid;
         }
 
         public HVector VertexNormal(uint triIndex, byte index) => NormalArray[IndexArray[(int)triIndex * 3 + index]];
