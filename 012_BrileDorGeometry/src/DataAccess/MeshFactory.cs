@@ -1182,7 +1182,7 @@ namespace BrileDor.Geometry.DataAccess
         }
 
         private static void ReadBinaryPlyBody(Dictionary<string, int> elementCount, Dictionary<string, List<PropertyBase>> elementProperties,
-            BinaryReader binReader, IMesh result, HVector[] vertexBuffer, ReadDelegate method1)
+            BinaryReader binReader, IMesh result, HVector[] vertexBuffer, ReadDelegate readValue)
         {
             foreach (string e in elementCount.Keys)//iter through each element type in turn, header likely to be (vertex, face)
             {
@@ -1193,10 +1193,10 @@ namespace BrileDor.Geometry.DataAccess
                         List<int> point_indices = new();
                         if (elementProperties[e][0] is ListProperty fp)
                         {
-                            double fpNum = method1(binReader, fp.countType);
+                            double fpNum = readValue(binReader, fp.countType);
                             for (int k = 0; k < fpNum; k++)
                             {
-                                point_indices.Add((int)method1(binReader, fp.DataType));
+                                point_indices.Add((int)readValue(binReader, fp.DataType));
                             }
                         }
                         if (point_indices.Count < 3)
@@ -1209,7 +1209,7 @@ namespace BrileDor.Geometry.DataAccess
                         vertexBuffer[i] = default;
                         for (int j = 0; j < elementProperties[e].Count; j++)
                         {
-                            double value = method1(binReader, elementProperties[e][j].DataType);
+                            double value = readValue(binReader, elementProperties[e][j].DataType);
                             switch (elementProperties[e][j].Name)
                             {
                                 case "x": vertexBuffer[i].X = value; break;
