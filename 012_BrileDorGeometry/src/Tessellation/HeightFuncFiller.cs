@@ -119,7 +119,7 @@ namespace BrileDor.Geometry.Tessellation
                     // vertices.
                     if (!edgeVertexIndex.ContainsKey((int)iV))
                     {
-                        double lengthSumm = 0;
+                        double areaSum = 0;
                         var platform = cover.IndexLookup.ReverseLookup[(int)iV];
                         HVector barycentr = new HVector(0, 0, 0, 1);
                         foreach (var triIdx in platform)
@@ -133,10 +133,10 @@ namespace BrileDor.Geometry.Tessellation
                             for (byte i = 0; i < 3; ++i)
                             {
                                 barycentr += cover[triIdx, i] * area;
-                                lengthSumm += area;
+                                areaSum += area;
                             }
                         }
-                        barycentr/=lengthSumm;
+                        barycentr/=areaSum;
                         var diff = barycentr - cover[iV];
                         // A vertex counts as settled once its move is within one hundredth of the
                         // ideal edge length; the loop stops when nothing moves, or after 5000
