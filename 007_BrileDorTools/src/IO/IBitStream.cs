@@ -9,10 +9,10 @@ namespace BrileDor.Tools.IO {
         void WriteBit(byte value);
         byte[] GetBuffer();
         /// <summary>
-        /// Takes an int value and a byte count p; which bits of val are written depends on the
+        /// Takes an int value and a byte count len; which bits of val are written depends on the
         /// implementation.
         /// </summary>
-        void WriteBits(int val, byte p);
+        void WriteBits(int val, byte len);
         int Length { get; }
         bool CanRead { get; }
         bool CanWrite { get; }
