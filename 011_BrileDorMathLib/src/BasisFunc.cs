@@ -360,7 +360,7 @@ namespace BrileDor.MathLib
              return;
             }
 
-            this.NumberOfCtrlPoint = (uint)(this.NumberOfCtrlPoint + repeat);
+            this.NumberOfCtrlPoint = this.NumberOfCtrlPoint + repeat;
 
             for (uint i = 0; i < repeat; i++){
                 // New slots opened by the resize are filled with the knot, then sorting moves it

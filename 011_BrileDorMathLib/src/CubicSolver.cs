@@ -125,7 +125,7 @@ namespace BrileDor.MathLib
 		{
 			get
 			{
-				return ((double)this.delta_Tol);
+				return this.delta_Tol;
 			}
 		}
 

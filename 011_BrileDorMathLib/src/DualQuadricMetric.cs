@@ -28,7 +28,7 @@ namespace BrileDor.MathLib
 			param[6] = pos.X;
 			param[7] = pos.Y;
 			param[8] = pos.Z;
-			param[9] = (double)(1);
+			param[9] = 1;
 		}
 
 		public DualQuadricMetric(Point3D pos)
@@ -42,7 +42,7 @@ namespace BrileDor.MathLib
 			param[6] = pos.X;
 			param[7] = pos.Y;
 			param[8] = pos.Z;
-			param[9] = (double)(1);
+			param[9] = 1;
 		}
 
 		/// <summary>

@@ -246,8 +246,8 @@ namespace BrileDor.MathLib {
             double[] temp = new double[_vDirection.NumberOfCtrlPoint];
             double[,] nDerivs = new double[1, _vDirection.Order];
 
-            Matrix C = new Matrix((uint)numCtrl, (uint)numCtrl);
-            Matrix X = new Matrix((uint)numCtrl, 3);
+            Matrix C = new Matrix(numCtrl, numCtrl);
+            Matrix X = new Matrix(numCtrl, 3);
 
             //	Initialize the matrices
             for (int i = 0; i < dataPts.Length; i++) {
@@ -530,15 +530,15 @@ namespace BrileDor.MathLib {
                 return;
             }
 
-            double[,] uK = new double[2, (int)_uDirection.Order];
-            double[,] vK = new double[2, (int)_vDirection.Order];
+            double[,] uK = new double[2, _uDirection.Order];
+            double[,] vK = new double[2, _vDirection.Order];
 
             uint uFB = _uDirection.dBlendSlim(u, 1, ref uK);
             uint vFB = _vDirection.dBlendSlim(v, 1, ref vK);
 
             // Do the control points.
-            for (int j = 0; j < (int)_uDirection.Order; j++) {
-                for (int k = 0; k < (int)_vDirection.Order; k++) {
+            for (int j = 0; j < _uDirection.Order; j++) {
+                for (int k = 0; k < _vDirection.Order; k++) {
                     for (AxisDir i = AxisDir.X; i <= AxisDir.Z; i++) {
                         // Each coordinate is multiplied by its weight, so the sums are homogeneous
                         // and one division by Pos.W at the end gives the rational point.
@@ -593,15 +593,15 @@ namespace BrileDor.MathLib {
                 return;
             }
 
-            double[,] uK = new double[3, (int)_uDirection.Order];
-            double[,] vK = new double[3, (int)_vDirection.Order];
+            double[,] uK = new double[3, _uDirection.Order];
+            double[,] vK = new double[3, _vDirection.Order];
 
             uint uFB = _uDirection.dBlendSlim(u, 2, ref uK);
             uint vFB = _vDirection.dBlendSlim(v, 2, ref vK);
 
             // Do the control points.
-            for (int j = 0; j < (int)_uDirection.Order; j++) {
-                for (int k = 0; k < (int)_vDirection.Order; k++) {
+            for (int j = 0; j < _uDirection.Order; j++) {
+                for (int k = 0; k < _vDirection.Order; k++) {
                     for (AxisDir i = AxisDir.X; i <= AxisDir.Z; i++) {
                         Pos[i] += uK[0, j] * vK[0, k] * _ctrlPts[(j + uFB) * (int)_vDirection.NumberOfCtrlPoint + k + vFB][i] * _ctrlPts[(j + uFB) * (int)_vDirection.NumberOfCtrlPoint + k + vFB].W;
                         uPos[i] += uK[1, j] * vK[0, k] * _ctrlPts[(j + uFB) * (int)_vDirection.NumberOfCtrlPoint + k + vFB][i] * _ctrlPts[(j + uFB) * (int)_vDirection.NumberOfCtrlPoint + k + vFB].W;
@@ -758,14 +758,14 @@ namespace BrileDor.MathLib {
             }
 
             HVector Position = new HVector(0.0, 0.0, 0.0, 0.0);
-            double[,] uK = new double[1, (int)_uDirection.Order];
-            double[,] vK = new double[1, (int)_vDirection.Order];
+            double[,] uK = new double[1, _uDirection.Order];
+            double[,] vK = new double[1, _vDirection.Order];
 
             uint uFB = _uDirection.dBlendSlim(u, 0, ref uK);
             uint vFB = _vDirection.dBlendSlim(v, 0, ref vK);
 
-            for (int j = 0; j < (int)_uDirection.Order; j++) {
-                for (int k = 0; k < (int)_vDirection.Order; k++) {
+            for (int j = 0; j < _uDirection.Order; j++) {
+                for (int k = 0; k < _vDirection.Order; k++) {
                     Position.X +=
                         (uK[0, j] * vK[0, k] * _ctrlPts[(j + uFB) * (int)_vDirection.NumberOfCtrlPoint + k + vFB].X *
                         _ctrlPts[(j + uFB) * (int)_vDirection.NumberOfCtrlPoint + k + vFB].W);
@@ -983,8 +983,8 @@ namespace BrileDor.MathLib {
                 Pu = new HVector(0, 0, 0, 0);
                 Puu = new HVector(0, 0, 0, 0);
 
-                double[,] uK = new double[1, (int)_uDirection.Order];
-                double[,] vK = new double[3, (int)_vDirection.Order];
+                double[,] uK = new double[1, _uDirection.Order];
+                double[,] vK = new double[3, _vDirection.Order];
 
                 uint uFB = _uDirection.dBlendSlim(u, 0, ref uK);
                 uint vFB = _vDirection.dBlendSlim(v, 2, ref vK);
@@ -993,8 +993,8 @@ namespace BrileDor.MathLib {
                 Pu.W = 0.0;
                 Puu.W = 0.0;
 
-                for (int j = 0; j < (int)_uDirection.Order; j++) {
-                    for (int k = 0; k < (int)_vDirection.Order; k++) {
+                for (int j = 0; j < _uDirection.Order; j++) {
+                    for (int k = 0; k < _vDirection.Order; k++) {
                         P.X += (uK[0, j] * vK[0, k] * _ctrlPts[(j + uFB) * (int)_vDirection.NumberOfCtrlPoint + k + vFB].X * _ctrlPts[(j + uFB) * (int)_vDirection.NumberOfCtrlPoint + k + vFB].W);
                         Pu.X += (uK[0, j] * vK[1, k] * _ctrlPts[(j + uFB) * (int)_vDirection.NumberOfCtrlPoint + k + vFB].X * _ctrlPts[(j + uFB) * (int)_vDirection.NumberOfCtrlPoint + k + vFB].W);
                         Puu.X += (uK[0, j] * vK[2, k] * _ctrlPts[(j + uFB) * (int)_vDirection.NumberOfCtrlPoint + k + vFB].X * _ctrlPts[(j + uFB) * (int)_vDirection.NumberOfCtrlPoint + k + vFB].W);

@@ -460,8 +460,8 @@ namespace BrileDor.MathLib
             //计算每个数据点对控制顶点的影响
             double[] N = new double[BasisFunc.NumberOfCtrlPoint];
             double[,] ders = new double[1, BasisFunc.Order];
-            Matrix A = new Matrix((uint)ctrlNum, (uint)ctrlNum);
-            Matrix datas = new Matrix((uint)ctrlNum, 3);
+            Matrix A = new Matrix(ctrlNum, ctrlNum);
+            Matrix datas = new Matrix(ctrlNum, 3);
 
             for (int i = 0; i < dataPts.Count; ++i)
             {
