@@ -42,17 +42,17 @@ namespace BrileDor.MathLib.ImplicitFunc
             Matrix X = co.GetInverse() * XX;
             // Flips every sign so the diagonal terms sum to a positive value, making the quadratic
             // form positive for an ellipsoid.
-            bool isPositive = (X[0, 0] + X[1, 0] + X[2, 0]) <= 0;
-            a = isPositive ? (-X[0, 0]) : X[0, 0];
-            b = isPositive ? (-X[1, 0]) : X[1, 0];
-            c = isPositive ? (-X[2, 0]) : X[2, 0];
-            d = isPositive ? (-X[3, 0]) : X[3, 0];
-            e = isPositive ? (-X[4, 0]) : X[4, 0];
-            f = isPositive ? (-X[5, 0]) : X[5, 0];
-            g = isPositive ? (-X[6, 0]) : X[6, 0];
-            h = isPositive ? (-X[7, 0]) : X[7, 0];
-            i = isPositive ? (-X[8, 0]) : X[8, 0];
-            j = isPositive ? (-1.0) : 1.0;
+            bool flipSigns = (X[0, 0] + X[1, 0] + X[2, 0]) <= 0;
+            a = flipSigns ? (-X[0, 0]) : X[0, 0];
+            b = flipSigns ? (-X[1, 0]) : X[1, 0];
+            c = flipSigns ? (-X[2, 0]) : X[2, 0];
+            d = flipSigns ? (-X[3, 0]) : X[3, 0];
+            e = flipSigns ? (-X[4, 0]) : X[4, 0];
+            f = flipSigns ? (-X[5, 0]) : X[5, 0];
+            g = flipSigns ? (-X[6, 0]) : X[6, 0];
+            h = flipSigns ? (-X[7, 0]) : X[7, 0];
+            i = flipSigns ? (-X[8, 0]) : X[8, 0];
+            j = flipSigns ? (-1.0) : 1.0;
 
             Matrix A = new Matrix(3, 3);
             A[0, 0] = a; 
