@@ -238,13 +238,13 @@ namespace BrileDor.MathLib
 			Debug.Assert(phi >= 0.0 && phi <= Math.PI);
 
 			double root_Discriminant = 2.0 * Math.Sqrt(p_Third);
-			double frac_P_3 = (double)((b / 3.0M)); // The coefficient in the first term in S&M
+			double frac_ThirdB = (double)((b / 3.0M)); // The coefficient in the first term in S&M
 
 			// In the trigonometric form the roots are 2*sqrt(-p/3)*cos((phi + 2kπ)/3) - b/3 for k
 			// = 0, 1, 2. All three are real, and only the Real parts of root1 and root2 are set.
-			root0 = -frac_P_3 + root_Discriminant * Math.Cos(phi / 3.0);
-			root1.Real = -frac_P_3 + root_Discriminant * Math.Cos((phi + 2.0 * Math.PI) / 3.0);
-			root2.Real = -frac_P_3 + root_Discriminant * Math.Cos((phi + 4.0 * Math.PI) / 3.0);
+			root0 = -frac_ThirdB + root_Discriminant * Math.Cos(phi / 3.0);
+			root1.Real = -frac_ThirdB + root_Discriminant * Math.Cos((phi + 2.0 * Math.PI) / 3.0);
+			root2.Real = -frac_ThirdB + root_Discriminant * Math.Cos((phi + 4.0 * Math.PI) / 3.0);
 
 			return delta_Tol;
 		}
