@@ -410,14 +410,14 @@ namespace BrileDor.MathLib
                 var rotationQuaternion = new Quaternion(eigenVector[0, 0], eigenVector[1, 0], eigenVector[2, 0], eigenVector[3, 0]);
                 // Residual (N - λI)v, which is near zero only when the root is a true eigenvalue
                 // and the vector belongs to it.
-                var better = (quaternion - solver.Root0.Real * Matrix.IdentityMatrix(4)) * eigenVector;
+                var residual = (quaternion - solver.Root0.Real * Matrix.IdentityMatrix(4)) * eigenVector;
 
                 var error = 0.0;
 
                 // Math.Max returns NaN once any component is NaN, and NaN fails the greater-than
                 // test, hence the separate IsNaN check.
-                for (ushort i = 0; i < better.Row; i++)
-                    error = Math.Max(error, Math.Abs(better[i, 0u]));
+                for (ushort i = 0; i < residual.Row; i++)
+                    error = Math.Max(error, Math.Abs(residual[i, 0u]));
 
                 if (error > Constants.SingleEpsilon || double.IsNaN(error))
                     return RegisterBySpringMassesSystem(samples, targets);
