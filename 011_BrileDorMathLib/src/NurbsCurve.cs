@@ -566,7 +566,7 @@ namespace BrileDor.MathLib
         /// </summary>
         private static int SetLoopApproximateParameter(IList<Point3D> samples, IList<bool> activeFlags, IList<double> parameters)
         {
-            Point3D _firstActivePointHack = samples[0];
+            Point3D firstActivePoint = samples[0];
             //确认首个使用的点
             int firstActive = 0;
             double d = 0.0;
@@ -576,7 +576,7 @@ namespace BrileDor.MathLib
                 if (activeFlags[i]) //数据点可用时
                 {
                     firstActive = i;
-                    _firstActivePointHack = samples[i];
+                    firstActivePoint = samples[i];
                     last = samples[i];
                     parameters[firstActive] = 0.0;
                     break;
@@ -597,7 +597,7 @@ namespace BrileDor.MathLib
                         last = samples[i];
                     }
                     else
-                        val = (_firstActivePointHack - last).Length;
+                        val = (firstActivePoint - last).Length;
 
                     d += val;
                     parameters[i] = d;
