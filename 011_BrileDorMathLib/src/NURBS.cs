@@ -218,7 +218,7 @@ namespace BrileDor.MathLib {
         /// </summary>
         protected virtual double GetApproximateCurveError(HVector[] pData, double[] Param, double[] fError, bool[] bActive) {
             int count = 0;
-            double large_error = 0.0;
+            double avgError = 0.0;
 
             for (int j = 0; j < pData.Length; j++) {
                 if (bActive[j]) {
@@ -227,14 +227,14 @@ namespace BrileDor.MathLib {
                     HVector modelPoint = Position(0, v);
                     double error = (pData[j] - modelPoint).Length;
 
-                    large_error += error;
+                    avgError += error;
                     fError[j] = error;
                     count++;
                 }
             }
 
-            large_error /= count;
-            return (large_error);
+            avgError /= count;
+            return (avgError);
         }
         /// <summary>
         /// Least-squares fit for a periodic cubic. The last three control points repeat the first
@@ -454,7 +454,7 @@ namespace BrileDor.MathLib {
 
         // Calc the average error based on the approximated parameters and the active flags.
         private double GetApproximateAvgLoopError(HVector[] samples, bool[] activeFlags, double[] parameters, double[] errors, int firstActive) {
-            double bigError = 0.0;
+            double errorSum = 0.0;
             int count = 0;
             for (int j = 0; j < errors.Length; j++) {
                 if (activeFlags[j]) {
@@ -469,11 +469,11 @@ namespace BrileDor.MathLib {
 
                     double error = (modelPoint - samples[index]).Length;
                     errors[j] = error;
-                    bigError += error;
+                    errorSum += error;
                 }
             }
 
-            return bigError / count;
+            return errorSum / count;
         }
 
         //set the active and parameters based on the length and return the start of loop index.
