@@ -63,13 +63,11 @@ namespace BrileDor.MathLib
 
         public object Clone()
         {
-            Line objLine = new Line
+            return new Line
             {
                 dir = this.Direction,
                 moment = this.Moment
             };
-
-            return objLine;
         }
 
         public override bool Equals(object obj)
@@ -185,9 +183,7 @@ namespace BrileDor.MathLib
             HVector p1 = this.Intersect(l3);
             HVector p2 = l2.Intersect(l3);
 
-            LineSeg ls3 = new LineSeg(p1, p2);
-
-            return ls3;
+            return new LineSeg(p1, p2);
         }
 
         public BrileDor.MathLib.HVector Intersect(Line l2)
