@@ -1095,8 +1095,6 @@ namespace BrileDor.MathLib
 
             for (uint i = 0; i < chordLength.Count; ++i)
             {
-                _ = new double[1, BasisFunc.Order];
-
                 uint knotIndex = BasisFunc.dBlendSlim(chordLength[(int)i], 0, ref ders);
                 for (int j = 0; j < N.Length; j++) N[j] = 0;
                 for (uint j = 0; j < BasisFunc.Order; ++j) N[knotIndex + j] = ders[0, j];
