@@ -202,8 +202,6 @@ namespace BrileDor.PPS
 
         public static string GenerateRandomLotNumber(ProductType typeProduct = ProductType.C2, int year = 0, int numSerial = 0, int numInThisLot = 5, AlignerStyle style = AlignerStyle.Aligner)
         {
-            Random coming = new Random();
-
             if (typeProduct == ProductType.Unrecognized)
                 typeProduct = ProductType.C2;
             string yearTag = Geometry.Utilities.OtherTools.To36Incrementation(year, 1);
@@ -956,7 +954,6 @@ namespace BrileDor.PPS
                 {
                     TryParseDateTime(itemEle.Element(WorkpieceComponent.StartTime.ToString()).Value, out timeStart);
                     TryParseDateTime(itemEle.Element(WorkpieceComponent.EndTime.ToString()).Value, out timeEnd);
-                    double crystal = new TimeSpan(timeEnd.Ticks - timeStart.Ticks).TotalMilliseconds;
                 }
                 else if (itemEle.Element(WorkpieceComponent.Alarm.ToString()) != null)
                     alarmMsg = itemEle.Element(WorkpieceComponent.Alarm.ToString()).Value;
