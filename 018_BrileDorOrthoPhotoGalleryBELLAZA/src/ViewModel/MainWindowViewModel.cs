@@ -66,9 +66,9 @@ namespace BrileDor.OrthoPhotoGalleryBELLAZA.ViewModel
 				return;
 			}
 			SearchView sv = new SearchView();
-			SearchViewModel mwvm = new SearchViewModel();
-			sv.DataContext = mwvm;
-			mwvm.OnRequestCloseEvent += (s, e) =>
+			SearchViewModel svm = new SearchViewModel();
+			sv.DataContext = svm;
+			svm.OnRequestCloseEvent += (s, e) =>
 			{
 				sv.Close();
 			};
@@ -76,9 +76,9 @@ namespace BrileDor.OrthoPhotoGalleryBELLAZA.ViewModel
 			// When the search window closed through CreatePlaniMax, the chosen case path is kept
 			// in CaseFolder and the owner is asked to close. The close event is raised only if
 			// something subscribed.
-			if (mwvm.IsCreatePlaniMax)
+			if (svm.IsCreatePlaniMax)
 			{
-				CaseFolder = Path.Combine(Settings.Default.BaseDirectory, mwvm.SelectedCase.ToString());
+				CaseFolder = Path.Combine(Settings.Default.BaseDirectory, svm.SelectedCase.ToString());
 				if (OnRequestCloseEvent != null)
 				{
 					OnRequestCloseEvent(this, new EventArgs());

@@ -227,8 +227,8 @@ namespace BrileDor.OrthoPhotoGalleryBELLAZA.ViewModel
 				// characters, giving "ChenAmy". This text is passed as the gallery's name
 				// argument.
 				string[] caseParts = selectedItem.ToString().Split('-');
-				string caseIndex = caseParts.Length > 1 && caseParts[1].Length >= 3 ? caseParts[1].Substring(3) : selectedItem.ToString();
-				OrthodonticPhotoGallery.PhotoGalleryDialog pgd = new OrthodonticPhotoGallery.PhotoGalleryDialog("BELLAZA", "DR", caseIndex,
+				string patientName = caseParts.Length > 1 && caseParts[1].Length >= 3 ? caseParts[1].Substring(3) : selectedItem.ToString();
+				OrthodonticPhotoGallery.PhotoGalleryDialog pgd = new OrthodonticPhotoGallery.PhotoGalleryDialog("BELLAZA", "DR", patientName,
 					Path.Combine(Settings.Default.BaseDirectory, selectedItem.ToString()), cxml.Patient.Gender,
 					cxml.Patient.Birthday, cxml.Description, cxml.ID);
 				pgd.SetLanguage(new System.Globalization.CultureInfo("zh-TW"));
