@@ -15,8 +15,7 @@ namespace BrileDor.OrthoPhotoGalleryBELLAZA.DataAccess
         /// </summary>
         public string ToString()
         {
-            string _output = "Name: " + this.LastName + this.FirstName + "\nBirthday: " + this.Birthday + "\nGender: " + this.Gender + "\n";
-            return _output;
+            return "Name: " + this.LastName + this.FirstName + "\nBirthday: " + this.Birthday + "\nGender: " + this.Gender + "\n";
         }
     }
 }

@@ -35,8 +35,7 @@ namespace BrileDor.OrthoPhotoGalleryBELLAZA.ViewModel
 			foreach (Window win in Application.Current.Windows) { if (win.Title.Contains("CreateView")) { theWindow = win; } }
 			string year = DateTime.Today.ToString("yyyy");
 			// The ID prefix is the current year minus 1911. For example, 2024 gives "113".
-			int illYear = Convert.ToInt32(year) - 1911;
-			year = illYear.ToString();
+			year = (Convert.ToInt32(year) - 1911).ToString();
 			int i = 0;
 			DirectoryInfo d = new DirectoryInfo(Settings.Default.BaseDirectory);
 			foreach (DirectoryInfo folder in d.GetDirectories())
