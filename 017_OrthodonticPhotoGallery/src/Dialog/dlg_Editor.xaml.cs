@@ -239,7 +239,7 @@ namespace OrthodonticPhotoGallery.Dialog
         /// <summary>
         /// Corner where the current drag began, in canvas coordinates.
         /// </summary>
-        private Point temp;
+        private Point dragAnchor;
 
         private void canvas_Editor_OnPreviewMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
@@ -249,21 +249,21 @@ namespace OrthodonticPhotoGallery.Dialog
 
                 // Dragging left or up moves the box's left or top edge to the pointer, so the box
                 // stays positive-sized in any direction from the anchor.
-                var left = Math.Min(p.X, temp.X);
+                var left = Math.Min(p.X, dragAnchor.X);
                 Canvas.SetLeft(rect, left);
                 Canvas.SetLeft(rect_vc, left);
                 Canvas.SetLeft(rect_hc, left);
                 Canvas.SetLeft(rect_hu, left);
                 Canvas.SetLeft(rect_hb, left);
-                var top = Math.Min(p.Y, temp.Y);
+                var top = Math.Min(p.Y, dragAnchor.Y);
                 Canvas.SetTop(rect, top);
                 Canvas.SetTop(rect_vc, top);
                 Canvas.SetTop(rect_hc, top);
                 Canvas.SetTop(rect_hu, top);
                 Canvas.SetTop(rect_hb, top);
 
-                var w = Math.Abs(p.X - temp.X);
-                var h = Math.Abs(p.Y - temp.Y);
+                var w = Math.Abs(p.X - dragAnchor.X);
+                var h = Math.Abs(p.Y - dragAnchor.Y);
 
                 rect.Width = w;
                 rect.Height = h;
@@ -302,7 +302,7 @@ namespace OrthodonticPhotoGallery.Dialog
             Point p = e.GetPosition(canvas_Editor);
 
             // Each press starts a new box from this point; the drag then grows it from here.
-            temp = p;
+            dragAnchor = p;
 
             /* Rectangle Border */
             rect.Stroke = Brushes.DeepSkyBlue;
@@ -374,7 +374,7 @@ namespace OrthodonticPhotoGallery.Dialog
             canvas_Editor.Children.Remove(rect_hb);
 
             // Resets the anchor so a later drag with no new press starts from the origin.
-            temp = new Point();
+            dragAnchor = new Point();
         }
 
         private void img_Loaded(object sender, RoutedEventArgs e)
