@@ -411,10 +411,9 @@ namespace OrthodonticPhotoGallery.Dialog
         /// <param name="e"></param>
         private void rpbtn_Rotate_Click(object sender, RoutedEventArgs e)
         {
-            Double t = slider_RotateAngle.Value;
             // Each repeat turns the image again by the slider angle, so turns add up while the
             // button is held.
-            DisplayedImage = DisplayedImage.RotateFree(t, false);
+            DisplayedImage = DisplayedImage.RotateFree(slider_RotateAngle.Value, false);
         }
 
         /// <summary>
