@@ -549,12 +549,12 @@ namespace BrileDor.Graphics.ViewModel
 
          // The camera starts at the origin, looking from (0, -60, 0) with Z as up, which gives a
          // FocalLength of 60.
-         HVector vup = new HVector(0, -60.0, 0, 1);
+         HVector target = new HVector(0, -60.0, 0, 1);
          cameraXForm = XForm.Translate(new HVector(0, 0, 0, 1.0));
-         FocalLength = (ReverseCamXForm.Translation - vup).Length;
-         HVector viewDr = new HVector(0.0, 0.0, 1.0, 1.0);
-         HVector camDir = (ReverseCamXForm.Translation - vup).Normal;
-         SetCameraDirection(camDir, viewDr);
+         FocalLength = (ReverseCamXForm.Translation - target).Length;
+         HVector up = new HVector(0.0, 0.0, 1.0, 1.0);
+         HVector camDir = (ReverseCamXForm.Translation - target).Normal;
+         SetCameraDirection(camDir, up);
 
          GridSizeText = new ScreenMessage(string.Format(string.Format("Grid size = {0:0.0} mm", gridInterval)), 16)
          {
