@@ -123,7 +123,7 @@ namespace BrileDor.Geometry.Segment
 			if (!Boundaries.ContainsKey(key))
 				Boundaries.Add(key, new List<BoundaryCode>());
 
-			var NewBoundary = false;
+			var alreadyStored = false;
 			// Edges are stored oriented from the lower group id to the higher one, so the same
 			// shared edge seen from either side is found and not added twice.
 			foreach (var code in Boundaries[key])
@@ -132,19 +132,19 @@ namespace BrileDor.Geometry.Segment
 				{
 					if (v0 == code.V0 && v1 == code.V1)
 					{
-						NewBoundary = true;
+						alreadyStored = true;
 					}
 				}
 				else
 				{
 					if (v1 == code.V0 && v0 == code.V1)
 					{
-						NewBoundary = true;
+						alreadyStored = true;
 					}
 				}
 			}
 
-			if (!NewBoundary)
+			if (!alreadyStored)
 			{
 				if (triBucket[triIndex] < triBucket[neighbour])
 					Boundaries[key].Add(new BoundaryCode(v0, v1, triBucket[triIndex], triBucket[neighbour]));
@@ -250,12 +250,12 @@ namespace BrileDor.Geometry.Segment
 					{
 						//compute weight
 						var weight = Model.GetSimplifyCurvature(triIndex, i);
-						var startTriIdx = triBucket[triIndex];
+						var startGroup = triBucket[triIndex];
 						// Only groups with a nonzero low nibble are cut off at SoftLimit, measured
 						// from the seed's main position to the triangle being grown from.
-						if ((startTriIdx & 0xf) != 0)
-							if ((Model.GetTriCenter(triIndex) - Seeds[(byte)startTriIdx].Pos).Length >
-								Seeds[(byte)startTriIdx].SoftLimit)
+						if ((startGroup & 0xf) != 0)
+							if ((Model.GetTriCenter(triIndex) - Seeds[(byte)startGroup].Pos).Length >
+								Seeds[(byte)startGroup].SoftLimit)
 								continue;
 
 						InsertNode(new CurvatureWeightedEdge(weight, neighbour, triBucket[triIndex]));
