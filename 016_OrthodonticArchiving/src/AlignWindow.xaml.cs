@@ -309,7 +309,7 @@ namespace Orthodontic_Archiving
         /// Returns the unit normal of the plane through three points; its sign follows the order
         /// p1, p2, p3, so reordering the picks flips the final rotation by 180 degrees.
         /// </summary>
-        Vector3D getPlane(Point3D p1, Point3D p2, Point3D p3)
+        Vector3D getPlaneNormal(Point3D p1, Point3D p2, Point3D p3)
         {
             return new Plane(p1, p2, p3).Normal();
         }
@@ -364,7 +364,7 @@ namespace Orthodontic_Archiving
 
             // The plane normal is taken from the already rotated and shifted points, so the second
             // rotation only has to bring that normal onto -Z.
-            var normal2 = getPlane(p1.MultiMatrix(transform.Value),
+            var normal2 = getPlaneNormal(p1.MultiMatrix(transform.Value),
                 p2.MultiMatrix(transform.Value),
                 p3.MultiMatrix(transform.Value));
             var targetAxis2 = new Vector3D(0, 0, -1);
