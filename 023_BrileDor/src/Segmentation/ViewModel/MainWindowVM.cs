@@ -94,7 +94,7 @@ namespace BrileDor.Segmentation.ViewModel
             PointCountCommand = new RelayCommand(PointCountCmdExecute, PointCountCmdCanExecute);
 
             MorphGumCommand = new RelayCommand(MorphGumCmdExecute, MorphGumCmdCanExecute);
-            MorphGumNoParmCommand = new RelayCommand(MorphGumCmd2Execute, MorphGumCmd2CanExecute);
+            MorphGumNoParmCommand = new RelayCommand(MorphGumNoParmCmdExecute, MorphGumNoParmCmdCanExecute);
             AddSupplementaryCommand = new RelayCommand(AddSupplementaryCmdExecute, AddSupplementaryCmdCanExecute);
 
             Project.PropertyChanged += OnProjectChanged;
@@ -779,11 +779,11 @@ namespace BrileDor.Segmentation.ViewModel
         }
 
         public ICommand MorphGumNoParmCommand { get; }
-        private bool MorphGumCmd2CanExecute(object obj)
+        private bool MorphGumNoParmCmdCanExecute(object obj)
         {
             return Project.ExportModel != null;
         }
-        private void MorphGumCmd2Execute(object obj)
+        private void MorphGumNoParmCmdExecute(object obj)
         {
             if (!MorphGumNoParmCommand.CanExecute(obj)) return;
 
