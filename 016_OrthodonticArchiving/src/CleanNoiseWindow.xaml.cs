@@ -385,23 +385,23 @@ namespace Orthodontic_Archiving
                 // Split into connected pieces and keep the one with the most points, so stray
                 // islands are dropped.
                 var meshes = diag.SplitMesh();
-                // If no piece has more than zero points, max_count stays -1 and nothing is saved.
-                var max_count = -1;
+                // If no piece has more than zero points, max_index stays -1 and nothing is saved.
+                var max_index = -1;
                 int max_points = 0;
                 int j = 0;
                 foreach (var m in meshes)
                 {
                     if (m.NumOfPoints > max_points)
                     {
-                        max_count = j;
+                        max_index = j;
                         max_points = m.NumOfPoints;
                     }
                     j++;
                 }
 
-                if (max_count < 0)
+                if (max_index < 0)
                     return;
-                surface = meshes.ToArray()[max_count];
+                surface = meshes.ToArray()[max_index];
 
                 var builder = new MeshBuilder();
                 for (uint i = 0; i < surface.NumOfTriangles; i++)
