@@ -308,7 +308,7 @@ namespace Orthodontic_Archiving
         }
 
         //自动旋转
-        public void AutoRotation(bool isStart, double seconds)
+        public void AutoRotation(bool isStart, double speed)
         {
             //不能为空
             if (modelGroup == null)
@@ -335,7 +335,7 @@ namespace Orthodontic_Archiving
                 // The slider runs from 1 to 5, so one full turn takes 6 - value seconds: 5 s at
                 // the slowest setting and 1 s at the fastest. A larger Maximum would make the
                 // duration zero or negative.
-                rotateAnimation.Duration = new Duration(TimeSpan.FromSeconds(6 - seconds));
+                rotateAnimation.Duration = new Duration(TimeSpan.FromSeconds(6 - speed));
                 // Calling BeginAnimation again replaces the running animation, so a slider change
                 // restarts the spin at the new speed without stacking animations.
                 transAxisRotation.BeginAnimation(AxisAngleRotation3D.AngleProperty, rotateAnimation);

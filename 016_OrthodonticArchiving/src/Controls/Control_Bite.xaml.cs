@@ -389,7 +389,7 @@ namespace Orthodontic_Archiving.Controls
         /// 自動轉圈
         /// </summary>
         /// <param name="isStart"></param>
-        public void AutoRotation(bool isStart, double seconds)
+        public void AutoRotation(bool isStart, double speed)
         {
             if (isStart)
             {
@@ -410,9 +410,9 @@ namespace Orthodontic_Archiving.Controls
                 rt.CenterZ = r.Location.Z + r.SizeZ * 0.5;
 
                 AxisAngleRotation3D a = (AxisAngleRotation3D)rt.Rotation;
-                // Larger seconds give a faster spin: 1 gives a 5 s turn, 5 gives 1 s; 6 or more
+                // A larger speed gives a faster spin: 1 gives a 5 s turn, 5 gives 1 s; 6 or more
                 // gives a zero or negative duration.
-                rotateAnimation.Duration = new Duration(TimeSpan.FromSeconds(6 - seconds));
+                rotateAnimation.Duration = new Duration(TimeSpan.FromSeconds(6 - speed));
                 a.BeginAnimation(AxisAngleRotation3D.AngleProperty, rotateAnimation);
             }
             else

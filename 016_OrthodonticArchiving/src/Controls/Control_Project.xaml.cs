@@ -101,11 +101,11 @@ namespace Orthodontic_Archiving.Controls
             }
             return null;
         }
-        public void BiteModelAutoRotation(bool isStart, double seconds)
+        public void BiteModelAutoRotation(bool isStart, double speed)
         {
             Control_Bite ucb = GetBiteControl();
             if (ucb == null) return;
-            ucb.AutoRotation(isStart, seconds);
+            ucb.AutoRotation(isStart, speed);
         }
         public void Manipulator_AxisChanged(Vector3D direction)
         {

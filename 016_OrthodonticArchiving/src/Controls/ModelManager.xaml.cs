@@ -86,15 +86,15 @@ namespace Orthodontic_Archiving.Controls
         /// 模型自動旋轉
         /// </summary>
         /// <param name="isStart"></param>
-        /// <param name="seconds"></param>
-        public void BiteModelAutoRotation(bool isStart, double seconds)
+        /// <param name="speed"></param>
+        public void BiteModelAutoRotation(bool isStart, double speed)
         {
             // Ignored when no project has been created yet.
             Control_Project project = GetProjectControl();
             if (project == null)
                 return;
 
-            project.BiteModelAutoRotation(isStart, seconds);
+            project.BiteModelAutoRotation(isStart, speed);
         }
 
         /// <summary>
