@@ -46,53 +46,53 @@ namespace BrileDor.Geometry
 		{
 			for (int i = 0; i < Model.NumOfTriangles; i++)
 			{
-				float num = float.MaxValue;
-				double num2 = float.MaxValue;
+				float seedDist = float.MaxValue;
+				double outlineDist = float.MaxValue;
 				foreach (IPolyline2 item in poly)
 				{
 					double val = Math.Abs(item.CheckDistance(Model.GetTriCenter((uint)i)));
-					num2 = Math.Min(num2, val);
+					outlineDist = Math.Min(outlineDist, val);
 				}
 				// Only triangles whose center lies under 0.5 from an outline keep their distance;
 				// the rest get coreValue and cannot seed.
-				num2 = ((num2 < 0.5) ? num2 : coreValue);
+				outlineDist = ((outlineDist < 0.5) ? outlineDist : coreValue);
 				for (byte b = 0; b < 3; b++)
 				{
 					// A seed also needs an open edge (no neighbour across it), so outline distance
 					// only counts for border triangles.
-					if (Model.GetCommonEdge((uint)Model.IndexArray[i * 3 + b], (uint)Model.IndexArray[i * 3 + (b + 1) % 3], i) == -1 && num2 < num)
+					if (Model.GetCommonEdge((uint)Model.IndexArray[i * 3 + b], (uint)Model.IndexArray[i * 3 + (b + 1) % 3], i) == -1 && outlineDist < seedDist)
 					{
 						_ = 0.5 * (Model[(uint)i, b] + Model[(uint)i, (byte)((b + 1) % 3)]);
-						num = (float)num2;
+						seedDist = (float)outlineDist;
 					}
 				}
-				if (num < amount)
+				if (seedDist < amount)
 				{
-					flags[i] = num;
+					flags[i] = seedDist;
 					queue.Enqueue((uint)i);
 				}
 			}
 			while (queue.Count > 0)
 			{
-				uint num3 = queue.Dequeue();
+				uint current = queue.Dequeue();
 				for (byte b2 = 0; b2 < 3; b2++)
 				{
-					int num4 = Model.GetCommonEdge((uint)Model.IndexArray[(int)num3 * 3 + b2], (uint)Model.IndexArray[(int)num3 * 3 + (b2 + 1) % 3], (int)num3);
-					if (num4 != -1)
+					int neighbour = Model.GetCommonEdge((uint)Model.IndexArray[(int)current * 3 + b2], (uint)Model.IndexArray[(int)current * 3 + (b2 + 1) % 3], (int)current);
+					if (neighbour != -1)
 					{
 						// Distance grows by center-to-center steps; e.g. seed 0.2 plus a 1.5 step
 						// gives 1.7, kept only while below amount.
-						float num5 = flags[(int)num3] + (float)(Model.GetTriCenter(num3) - Model.GetTriCenter((uint)num4)).Length;
+						float neighbourDist = flags[(int)current] + (float)(Model.GetTriCenter(current) - Model.GetTriCenter((uint)neighbour)).Length;
 						// Only untouched neighbours are queued; an already-etched one just takes
 						// the smaller distance without being re-spread.
-						if (num5 < amount && flags[num4] == coreValue)
+						if (neighbourDist < amount && flags[neighbour] == coreValue)
 						{
-							flags[num4] = num5;
-							queue.Enqueue((uint)num4);
+							flags[neighbour] = neighbourDist;
+							queue.Enqueue((uint)neighbour);
 						}
-						else if (num5 < amount && flags[num4] > num5)
+						else if (neighbourDist < amount && flags[neighbour] > neighbourDist)
 						{
-							flags[num4] = num5;
+							flags[neighbour] = neighbourDist;
 						}
 					}
 				}
@@ -104,40 +104,40 @@ namespace BrileDor.Geometry
 		{
 			for (int i = 0; i < Model.NumOfTriangles; i++)
 			{
-				float num = float.MaxValue;
+				float seedDist = float.MaxValue;
 				for (byte b = 0; b < 3; b++)
 				{
 					int commonEdge = Model.GetCommonEdge((uint)Model.IndexArray[i * 3 + b], (uint)Model.IndexArray[i * 3 + (b + 1) % 3], i);
 					double length = new LineSeg(Model[(uint)i, b], Model[(uint)i, (byte)((b + 1) % 3)]).GetClosestConnection(Model.GetTriCenter((uint)i)).Length;
-					if (commonEdge == -1 && length < (double)num)
+					if (commonEdge == -1 && length < (double)seedDist)
 					{
 						_ = 0.5 * (Model[(uint)i, b] + Model[(uint)i, (byte)((b + 1) % 3)]);
-						num = (float)length;
+						seedDist = (float)length;
 					}
 				}
-				if (num < amount)
+				if (seedDist < amount)
 				{
-					flags[i] = num;
+					flags[i] = seedDist;
 					queue.Enqueue((uint)i);
 				}
 			}
 			while (queue.Count > 0)
 			{
-				uint num2 = queue.Dequeue();
+				uint current = queue.Dequeue();
 				for (byte b2 = 0; b2 < 3; b2++)
 				{
-					int num3 = Model.GetCommonEdge((uint)Model.IndexArray[(int)num2 * 3 + b2], (uint)Model.IndexArray[(int)num2 * 3 + (b2 + 1) % 3], (int)num2);
-					if (num3 != -1)
+					int neighbour = Model.GetCommonEdge((uint)Model.IndexArray[(int)current * 3 + b2], (uint)Model.IndexArray[(int)current * 3 + (b2 + 1) % 3], (int)current);
+					if (neighbour != -1)
 					{
-						float num4 = flags[(int)num2] + (float)(Model.GetTriCenter(num2) - Model.GetTriCenter((uint)num3)).Length;
-						if (num4 < amount && flags[num3] == coreValue)
+						float neighbourDist = flags[(int)current] + (float)(Model.GetTriCenter(current) - Model.GetTriCenter((uint)neighbour)).Length;
+						if (neighbourDist < amount && flags[neighbour] == coreValue)
 						{
-							flags[num3] = num4;
-							queue.Enqueue((uint)num3);
+							flags[neighbour] = neighbourDist;
+							queue.Enqueue((uint)neighbour);
 						}
-						else if (num4 < amount && flags[num3] > num4)
+						else if (neighbourDist < amount && flags[neighbour] > neighbourDist)
 						{
-							flags[num3] = num4;
+							flags[neighbour] = neighbourDist;
 						}
 					}
 				}
@@ -149,15 +149,15 @@ namespace BrileDor.Geometry
 		{
 			Result = MeshFactory.MakeMesh(Model.ExtendBox, 0f);
 			Excluded = MeshFactory.MakeMesh(Model.ExtendBox, 0f);
-			for (uint num = 0u; num < Model.NumOfTriangles; num++)
+			for (uint tri = 0u; tri < Model.NumOfTriangles; tri++)
 			{
-				if (flags[num] < val)
+				if (flags[tri] < val)
 				{
-					Excluded.AddTriangle(Model[num, 0], Model[num, 1], Model[num, 2]);
+					Excluded.AddTriangle(Model[tri, 0], Model[tri, 1], Model[tri, 2]);
 				}
 				else
 				{
-					Result.AddTriangle(Model[num, 0], Model[num, 1], Model[num, 2]);
+					Result.AddTriangle(Model[tri, 0], Model[tri, 1], Model[tri, 2]);
 				}
 			}
 			Result.Close();
@@ -185,19 +185,19 @@ namespace BrileDor.Geometry
 			}
 			while (queue.Count > 0)
 			{
-				uint num = queue.Dequeue();
+				uint current = queue.Dequeue();
 				for (byte b2 = 0; b2 < 3; b2++)
 				{
-					int num2 = Model.GetCommonEdge((uint)Model.IndexArray[(int)num * 3 + b2], (uint)Model.IndexArray[(int)num * 3 + (b2 + 1) % 3], (int)num);
-					if (num2 != -1 && flags[num2] != coreValue)
+					int neighbour = Model.GetCommonEdge((uint)Model.IndexArray[(int)current * 3 + b2], (uint)Model.IndexArray[(int)current * 3 + (b2 + 1) % 3], (int)current);
+					if (neighbour != -1 && flags[neighbour] != coreValue)
 					{
-						float num3 = flags[(int)num] - (float)(Model.GetTriCenter(num) - Model.GetTriCenter((uint)num2)).Length;
+						float neighbourFlag = flags[(int)current] - (float)(Model.GetTriCenter(current) - Model.GetTriCenter((uint)neighbour)).Length;
 						// A triangle is given back while it lies within amount of the kept region,
 						// e.g. 100 - 98.8 = 1.2 < 2.
-						if (coreValue - num3 < (double)amount && (flags[num2] < num3))
+						if (coreValue - neighbourFlag < (double)amount && (flags[neighbour] < neighbourFlag))
 						{
-							flags[num2] = num3;
-							queue.Enqueue((uint)num2);
+							flags[neighbour] = neighbourFlag;
+							queue.Enqueue((uint)neighbour);
 						}
 					}
 				}
