@@ -874,7 +874,7 @@ namespace BrileDor.Segmentation.Model
       // average from the seed's boundaries.
       foreach (IPolyline2 line in lines)
       {
-        double PAalpha = 0;
+        double meanDist = 0;
         foreach (HVector pt in line)
         {
           double min = float.MaxValue;
@@ -884,13 +884,13 @@ namespace BrileDor.Segmentation.Model
             if (min > dist)
               min = dist;
           }
-          PAalpha += min;
+          meanDist += min;
         }
-        PAalpha /= line.Count;
+        meanDist /= line.Count;
 
-        if (max < PAalpha)
+        if (max < meanDist)
         {
-          max = PAalpha;
+          max = meanDist;
           most = line;
         }
       }
