@@ -386,7 +386,7 @@ namespace BrileDor.Geometry.Segment
                 y[ci,cj] = samples[i].Z;
             }
 
-            double diffHack = float.MaxValue;
+            double previousDiff = float.MaxValue;
             for (int its = 0; its < 5000; its++)
             {
                 double diff = 0;
@@ -455,12 +455,12 @@ namespace BrileDor.Geometry.Segment
 
                 // The loop stops once the largest change varies by less than the relative
                 // tolerance between sweeps, or after 5000 sweeps.
-                if (Math.Abs(diffHack - diff) / diff < tolerence)
+                if (Math.Abs(previousDiff - diff) / diff < tolerence)
                 {
                     break;
                 }
 
-                diffHack = diff;
+                previousDiff = diff;
             }
 
             // After the swap x holds the heights before the sample values were reapplied in the
