@@ -58,10 +58,10 @@ namespace BrileDor.Graphics.Command
         oldPt = pt;
       Vector diff = pt - oldPt;
       // A horizontal drag moves against the camera's X axis. A vertical drag moves along CameraUp.
-      HVector horizontalDirection = -diff.X * cmdPos.X + diff.Y * vm.CameraUp;
+      HVector panDirection = -diff.X * cmdPos.X + diff.Y * vm.CameraUp;
       // Converts pixels to scene units. With FOV 1, a width of 500 and a 250-pixel drag, the
       // camera moves 1 unit.
-      cmdPos.Translation += horizontalDirection * vm.FOV * 2 / vm.CellSize.Width;
+      cmdPos.Translation += panDirection * vm.FOV * 2 / vm.CellSize.Width;
       cmdTranslation = cmdPos.Translation;
 
       vm.ReverseCamXForm = this.cmdPos;
