@@ -20,7 +20,7 @@ namespace BrileDor.Graphics.Command
   {
     protected static IValueConverter ByteConverter { get; } = new Tools.Converter.ByteStringConverter();
 
-    public ObjectScaleCmd(IGeometryNode node, Point pt, HVector transDir, Vector screenDir, ILog logger)
+    public ObjectScaleCmd(IGeometryNode node, Point pt, HVector scaleDir, Vector screenDir, ILog logger)
     {
       Node = node;
       // The clone is the undo state. CommandXForm starts as the node's live transform and is
@@ -28,16 +28,16 @@ namespace BrileDor.Graphics.Command
       OriginalXForm = node.Transform.Clone() as XForm;
       CommandXForm = node.Transform;
       ScreenDirection = screenDir;
-      TranslateDir = transDir;
+      ScaleDir = scaleDir;
       startPt = pt;
       Logger = logger;
     }
 
-    public ObjectScaleCmd(IGeometryNode node, Point pt, HVector transDir, Vector screenDir, HVector transDir2, Vector screenDir2, ILog logger)
-      : this(node, pt, transDir, screenDir, logger)
+    public ObjectScaleCmd(IGeometryNode node, Point pt, HVector scaleDir, Vector screenDir, HVector scaleDir2, Vector screenDir2, ILog logger)
+      : this(node, pt, scaleDir, screenDir, logger)
     {
       ScreenDirection2 = screenDir2;
-      TranslateDir2 = transDir2;
+      ScaleDir2 = scaleDir2;
     }
 
     /// <summary>
@@ -64,9 +64,9 @@ namespace BrileDor.Graphics.Command
 
     private Vector ScreenDirection2 { get; } = new Vector(0, 0);
 
-    private HVector TranslateDir { get; }
+    private HVector ScaleDir { get; }
 
-    private HVector TranslateDir2 { get; } = new HVector(0, 0, 0, 0);
+    private HVector ScaleDir2 { get; } = new HVector(0, 0, 0, 0);
 
     protected ILog Logger { get; }
 
@@ -102,20 +102,20 @@ namespace BrileDor.Graphics.Command
       var pt = (Point)parameter;
       var diff = pt - startPt;
       // Projects the drag onto ScreenDirection by dividing the dot product by the squared length.
-      // With screenDir (100,0) and a drag of (50,0), the result is 0.5 × TranslateDir.
-      var transDirN = TranslateDir * (diff.X * ScreenDirection.X + diff.Y * ScreenDirection.Y) / (ScreenDirection.Length * ScreenDirection.Length);
+      // With screenDir (100,0) and a drag of (50,0), the result is 0.5 × ScaleDir.
+      var scaleDirN = ScaleDir * (diff.X * ScreenDirection.X + diff.Y * ScreenDirection.Y) / (ScreenDirection.Length * ScreenDirection.Length);
       if (ScreenDirection2.LengthSquared > 0)
       {
-        var transDirN2 = TranslateDir2 * (diff.X * ScreenDirection2.X + diff.Y * ScreenDirection2.Y) / (ScreenDirection2.Length * ScreenDirection2.Length);
-        transDirN += transDirN2;
+        var scaleDirN2 = ScaleDir2 * (diff.X * ScreenDirection2.X + diff.Y * ScreenDirection2.Y) / (ScreenDirection2.Length * ScreenDirection2.Length);
+        scaleDirN += scaleDirN2;
       }
 
       // Adding 1 to each axis makes a zero drag give the identity scale. A projection of 0.5 along
       // X gives an X factor of 1.5. W is left as it is.
-      transDirN.X += 1;
-      transDirN.Y += 1;
-      transDirN.Z += 1;
-      var scale = XForm.Scale(transDirN);
+      scaleDirN.X += 1;
+      scaleDirN.Y += 1;
+      scaleDirN.Z += 1;
+      var scale = XForm.Scale(scaleDirN);
       if (AncestorXForm == null)
       {
         CommandXForm = this.OriginalXForm * scale;
