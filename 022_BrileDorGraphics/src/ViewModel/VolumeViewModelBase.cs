@@ -312,7 +312,7 @@ namespace BrileDor.Graphics.ViewModel
 
             // gd is the half interval if the block above ran and the full interval otherwise, so
             // the fine ticks are a fifth of either.
-            gd = (float) (gd / 5);
+            gd = gd / 5;
             for (var y = 0.0; y < PhysicalSize.Height; y += scale * gd)
                 Grid.Add(new Line {From = new Point(0, y), To = new Point(scale * gd, y)});
             for (var x = 0.0; x < PhysicalSize.Width; x += scale * gd)
