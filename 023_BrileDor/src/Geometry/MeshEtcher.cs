@@ -109,7 +109,7 @@ namespace BrileDor.Geometry
 				{
 					int commonEdge = Model.GetCommonEdge((uint)Model.IndexArray[i * 3 + b], (uint)Model.IndexArray[i * 3 + (b + 1) % 3], i);
 					double length = new LineSeg(Model[(uint)i, b], Model[(uint)i, (byte)((b + 1) % 3)]).GetClosestConnection(Model.GetTriCenter((uint)i)).Length;
-					if (commonEdge == -1 && length < (double)seedDist)
+					if (commonEdge == -1 && length < seedDist)
 					{
 						_ = 0.5 * (Model[(uint)i, b] + Model[(uint)i, (byte)((b + 1) % 3)]);
 						seedDist = (float)length;

@@ -181,7 +181,7 @@ namespace BrileDor.Segmentation.ViewModel
                         }
                     }
 
-                    (Markers as MarkerCollection).AddRange(markers);
+                    Markers.AddRange(markers);
                     ValidSeeds.Add(points);
 
                     // An empty property name signals that every bound property may have changed.
@@ -210,7 +210,7 @@ namespace BrileDor.Segmentation.ViewModel
                         ends.Clear();
 
                         var points = ExtractRelevantBoundaryPoints();
-                        (Markers as MarkerCollection).AddRange(points);
+                        Markers.AddRange(points);
 
                     }
 
@@ -306,7 +306,7 @@ namespace BrileDor.Segmentation.ViewModel
                             if (index == 0 || index == boundaryPoints.Count - 1)
                             {
                                 ends.Add(landmark);
-                                landmark.Color = Color.FromArgb((byte) 255, (byte) 255, 120, 00);
+                                landmark.Color = Color.FromArgb(255, 255, 120, 00);
                             }
 
                             markerList.Add(landmark);

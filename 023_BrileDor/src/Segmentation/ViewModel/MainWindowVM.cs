@@ -342,7 +342,7 @@ namespace BrileDor.Segmentation.ViewModel
             }
             else if (typeof(IVolumeViewModel).IsAssignableFrom(vms))
             {
-                result = this.ChildViewModel as IVolumeViewModel;
+                result = this.ChildViewModel;
             }
             return result;
         }
