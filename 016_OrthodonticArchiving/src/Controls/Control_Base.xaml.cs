@@ -244,14 +244,14 @@ namespace Orthodontic_Archiving.Controls
 
         public void control_MouseEnter(object sender, MouseEventArgs e)
         {
-            this.Background = AppSetting.MouseEnterStateBG as Brush;
+            this.Background = AppSetting.MouseEnterStateBG;
             // The event is left unhandled so that outer elements still receive it.
             e.Handled = false;
         }
 
         public void control_MouseLeave(object sender, MouseEventArgs e)
         {
-            this.Background = AppSetting.MouseLeaveStateBG as Brush;
+            this.Background = AppSetting.MouseLeaveStateBG;
             // The event is left unhandled so that outer elements still receive it.
             e.Handled = false;
         }
