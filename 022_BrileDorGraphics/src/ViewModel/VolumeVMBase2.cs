@@ -864,8 +864,7 @@ namespace BrileDor.Graphics.ViewModel
             rt = xdir.Normal;
          }
 
-         var tmp = camDir.Cross(rt);
-         up = tmp.Normal;
+         up = camDir.Cross(rt).Normal;
 
          //---- recompute this
          //
@@ -1104,8 +1103,7 @@ namespace BrileDor.Graphics.ViewModel
       public LineSeg GetRay(Point point)
       {
 
-         var mode = CameraMode;
-         switch (mode)
+         switch (CameraMode)
          {
             // In perspective mode the ray starts at the camera and passes through the point offset
             // on the plane NearPlane along the view direction.
