@@ -571,8 +571,7 @@ namespace BrileDor.Geometry.Segment
             var nor = (endPt - startPoint).Normal;
             for (int i = 0; i < count; i++)
             {
-                var step = startPoint + i * space * nor;
-                ret.Add(step);
+                ret.Add(startPoint + i * space * nor);
             }
 
             return ret;

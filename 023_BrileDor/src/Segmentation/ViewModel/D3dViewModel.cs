@@ -394,8 +394,7 @@ namespace BrileDor.Segmentation.ViewModel
 
         public override IMetaCommand2 GetCommand(params object[] parameter)
         {
-            var i_type = parameter[0] as string;
-            switch (i_type)
+            switch (parameter[0] as string)
             {
                 case "RingLMouseDown":
                 {
@@ -409,14 +408,12 @@ namespace BrileDor.Segmentation.ViewModel
                         case var code when Markers.Any(m => m is Seed && m.ToString() == code):
                         {
                             var label = Convert.ToByte(code, 16);
-                            var cmd = new MoveLandmarkCmd(SegProject.GetSeed(label), Logger);
-                            return cmd;
+                            return new MoveLandmarkCmd(SegProject.GetSeed(label), Logger);
                         }
                         case "S":
                         {
                             var label = Convert.ToByte(parameters[1], 16);
-                            var cmd = new MoveLandmarkCmd(SegProject.GetSeed(label ).AuxPosition[byte.Parse(parameters[2])], Logger);
-                            return cmd;
+                            return new MoveLandmarkCmd(SegProject.GetSeed(label ).AuxPosition[byte.Parse(parameters[2])], Logger);
                         }
                         case "B":
                         {
@@ -439,17 +436,15 @@ namespace BrileDor.Segmentation.ViewModel
                                 }
                             }
 
-                            var cmd = new MoveVectorCollectCmd(curve, parameter[1] as string, index, c_marker, l_marker,
+                            return new MoveVectorCollectCmd(curve, parameter[1] as string, index, c_marker, l_marker,
                                 r_marker, Logger);
-                            return cmd;
                         }
                         case "E":
                         {
                             // First throws when no E_ marker with this name exists, for example
                             // after the mode has left TrimModel.
                             var component = Markers.First(d => (d as Landmark).Name == parameters[0] + "_" + parameters[1]);
-                            var cmd = new MoveLandmarkCmd(component, Logger);
-                            return cmd;
+                            return new MoveLandmarkCmd(component, Logger);
                         }
                         default:
                             break;
@@ -483,8 +478,7 @@ namespace BrileDor.Segmentation.ViewModel
 
                     // Unlike the ring case, the whole parameter array is passed to the command
                     // instead of the marker name.
-                    var cmd = new MoveVectorCollectCmd(curve, parameter, index, c_marker, l_marker, r_marker, Logger);
-                    return cmd;
+                    return new MoveVectorCollectCmd(curve, parameter, index, c_marker, l_marker, r_marker, Logger);
                 }
             }
 
