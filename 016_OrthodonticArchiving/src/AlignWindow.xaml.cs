@@ -47,8 +47,7 @@ namespace Orthodontic_Archiving
 
         private void loadLanguage()
         {
-            var cultureInfo = myData.CurrentCultureInfo;
-            SetLanguage(cultureInfo);
+            SetLanguage(myData.CurrentCultureInfo);
         }
 
         public void SetLanguage(CultureInfo culture)

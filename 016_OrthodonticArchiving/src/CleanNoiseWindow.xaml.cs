@@ -65,9 +65,7 @@ namespace Orthodontic_Archiving
 
         private void loadLanguage()
         {
-            CultureInfo cn = myData.CurrentCultureInfo;
-
-            SetLanguage(cn);
+            SetLanguage(myData.CurrentCultureInfo);
         }
 
         public void SetLanguage(CultureInfo culture)

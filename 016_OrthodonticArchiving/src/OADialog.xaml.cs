@@ -82,8 +82,7 @@ namespace Orthodontic_Archiving
 
         private void loadLanguage()
         {
-            CultureInfo curCulture = myData.CurrentCultureInfo;
-            SetLanguage(curCulture);
+            SetLanguage(myData.CurrentCultureInfo);
         }
 
         public void SetLanguage(CultureInfo culture)

@@ -44,9 +44,7 @@ namespace Orthodontic_Archiving
 
         private void loadLanguage()
         {
-            CultureInfo ci = myData.CurrentCultureInfo;
-
-            SetLanguage(ci);
+            SetLanguage(myData.CurrentCultureInfo);
         }
 
         public void SetLanguage(CultureInfo culture)
