@@ -417,8 +417,7 @@ namespace Orthodontic_Archiving
                 result.MeshGeometry = builder.ToMesh();
                 StlExporter sve = new StlExporter();
                 //  Saving file
-                var output = filename;
-                using (var fs = File.Create(output))
+                using (var fs = File.Create(filename))
                 {
                     sve.Export(result, fs);
                 }

@@ -173,11 +173,8 @@ namespace Orthodontic_Archiving
             // window's life.
             isOpenModel = true;
 
-            Matrix3D upTmat = upTransform;
-            Matrix3D downTmat = downTransform;
-
-            STLFileHelper.Transform(upModel, new MatrixTransform3D(upTmat), myData.OutputPath + "\\SHANG.XING");
-            STLFileHelper.Transform(downModel, new MatrixTransform3D(downTmat), myData.OutputPath + "\\XIA.XING");
+            STLFileHelper.Transform(upModel, new MatrixTransform3D(upTransform), myData.OutputPath + "\\SHANG.XING");
+            STLFileHelper.Transform(downModel, new MatrixTransform3D(downTransform), myData.OutputPath + "\\XIA.XING");
 
             myData.OriginalUpModelLocation = upModel;
             myData.OriginalDownModelLocation = downModel;

@@ -397,9 +397,7 @@ namespace Orthodontic_Archiving
 
         private void MenuItem_Maximize_Click(object sender, RoutedEventArgs e)
         {
-            string senderTag = (sender as MenuItem).Tag as String;
-
-            switch (senderTag)
+            switch ((sender as MenuItem).Tag as String)
             {
                 case "up":
                     upViewport3d.ZoomExtents(100);

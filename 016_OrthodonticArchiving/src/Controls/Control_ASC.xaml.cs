@@ -132,10 +132,8 @@ namespace Orthodontic_Archiving.Controls
             {
                 for (int j = 0; j < ASCs[i].GetLength(0) - 1; j++)
                 {
-                    int CurrentPoint3D = j;
-                    int NextPoint3D = j + 1;
-                    DisplayModel.Points.Add(ASCs[i][CurrentPoint3D]);
-                    DisplayModel.Points.Add(ASCs[i][NextPoint3D]);
+                    DisplayModel.Points.Add(ASCs[i][j]);
+                    DisplayModel.Points.Add(ASCs[i][j + 1]);
                 }
             }
             this.ModelName = System.IO.Path.GetFileName(filename);

@@ -155,8 +155,7 @@ namespace Orthodontic_Archiving.Models
 
             meshBuilder.AddTriangle(CapitalPos[5, 1], CapitalPos[4, 1], CapitalPos[3, 1]);
 
-            var m = meshBuilder.ToMesh();
-            MeshGeometry = m;
+            MeshGeometry = meshBuilder.ToMesh();
             // The same half-transparent material is applied on both faces, so the plinth looks
             // alike from inside and outside.
             Material = MaterialHelper.CreateMaterial(Colors.LightCyan, 0.5);
