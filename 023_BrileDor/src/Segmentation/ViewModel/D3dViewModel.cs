@@ -228,8 +228,7 @@ namespace BrileDor.Segmentation.ViewModel
                     Markers.Clear();
                     if (MainVM.OpMode == SegOpMode.TrimModel)
                     {
-                        var base_triangles = new MeshDiagnosis(SegProject.Plaster);
-                        var groups = base_triangles.GetBadContour();
+                        var groups = new MeshDiagnosis(SegProject.Plaster).GetBadContour();
                         // Only the largest bad contour group is used. No markers are added when
                         // GetBadContour returns no groups.
                         var max_group = groups.OrderByDescending(cust => cust.Count()).FirstOrDefault();
