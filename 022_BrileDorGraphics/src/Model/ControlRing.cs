@@ -40,7 +40,7 @@ namespace BrileDor.Graphics.Model
     public HVector TranEnd2 { get; private set; }
 
     /// <summary>Start of translation arrow 1 or 2.</summary>
-    public HVector TO(int i) => i == 1 ? tranOrigin1 : tranOrigin2;
+    public HVector TranOrigin(int i) => i == 1 ? tranOrigin1 : tranOrigin2;
 
     public void ClearLines()
     {

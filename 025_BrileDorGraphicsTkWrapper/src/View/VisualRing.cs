@@ -158,8 +158,8 @@ namespace BrileDor.Graphics.TkWrapper.View
                 GL.Color3(Content.TranColor.R, Content.TranColor.G, Content.TranColor.B);
                 Cylinder.Color = Content.TranColor;
                 Cone.Color = Content.TranColor;
-                DrawArrow(Content.TO(1), Content.TranEnd1);
-                DrawArrow(Content.TO(2), Content.TranEnd2);
+                DrawArrow(Content.TranOrigin(1), Content.TranEnd1);
+                DrawArrow(Content.TranOrigin(2), Content.TranEnd2);
             }
             if (OverLay)
             {
