@@ -58,14 +58,14 @@ namespace BrileDor.U3dLibrary
                 BlockList.Add(block);
                 switch (dataBlock.BlockType)
                 {
-                    case 0x00443355:
+                    case Constants.FileStructureBlock:
                         {
                             var fileBlock = block as FileStructureBlock;
                             Encoding = fileBlock.Encoding;
                             _fileSize = fileBlock.FileSize;
                             break;
                         }
-                    case 0xFFFFFF14:
+                    case Constants.ModifierChain:
                         {
                             var chain = block as ModifierChain;
                             ModifierChains.Add(chain);

@@ -12,7 +12,7 @@ namespace BrileDor.U3dLibrary.FileStructure
     {
         private uint profileId;
 
-        public FileStructureBlock() : base(0x00443355) 
+        public FileStructureBlock() : base(Constants.FileStructureBlock) 
         {
             // Setting ProfileIdentifier through the property also resets DeclarationSize to 36.
             ProfileIdentifier = 0;

@@ -11,12 +11,12 @@ namespace BrileDor.U3dLibrary.FileStructure
 	/// </summary>
 	public class ModifierChain : U3dBlock 
 	{
-		public ModifierChain(string name) : base(0xFFFFFF14)
+		public ModifierChain(string name) : base(Constants.ModifierChain)
 		{
 			Name = name;
 		}
 
-		public ModifierChain(IBitStreamRead reader, Encoding encoding) : base(0xFFFFFF14)
+		public ModifierChain(IBitStreamRead reader, Encoding encoding) : base(Constants.ModifierChain)
 		{
 			Read(reader, encoding);
 		}

@@ -6,10 +6,10 @@ namespace BrileDor.U3dLibrary.FileStructure
 	//priority update 
 	public class PriorityUpdate : U3dBlock
 	{
-		public PriorityUpdate() : base(0xFFFFFF15)
+		public PriorityUpdate() : base(Constants.PriorityUpdate)
 		{}
 
-		public PriorityUpdate(IBitStreamRead read, Encoding encoding) : base(0xFFFFFF15)
+		public PriorityUpdate(IBitStreamRead read, Encoding encoding) : base(Constants.PriorityUpdate)
 		{
 			Read(read, encoding);
 		}

@@ -5,7 +5,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 {
 	public class ClodMeshDeclaration : GeometryDeclatation
 	{
-		public ClodMeshDeclaration() : base(0xFFFFFF31u)
+		public ClodMeshDeclaration() : base(Constants.ClodMeshDeclaration)
 		{
 
 		}

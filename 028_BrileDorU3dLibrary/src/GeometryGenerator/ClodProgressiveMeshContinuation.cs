@@ -32,7 +32,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         const byte LocalThirdPositionIndex = 0x01;
         const byte GlobalThirdPositionIndex = 0x02;
 
-        public ClodProgressiveMeshContinuation() : base(0xFFFFFF3C) { }
+        public ClodProgressiveMeshContinuation() : base(Constants.ClodProgressiveMeshContinuation) { }
         public ClodProgressiveMeshContinuation(IBitStreamRead reader, Encoding encoding, IList<ModifierChain> modifierChain) : this()
         {
             if(modifierChain != null)

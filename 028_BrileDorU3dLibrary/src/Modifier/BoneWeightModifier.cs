@@ -45,7 +45,7 @@ namespace BrileDor.U3dLibrary.Modifier
         /// immediately, so a stream that is too short fails inside the constructor.
         /// </summary>
         public BoneWeightModifier(IBitStreamRead reader, Encoding encoding)
-            : base(0xFFFFFF44)
+            : base(Constants.BoneWeightModifier)
         {
             Read(reader, encoding);
         }

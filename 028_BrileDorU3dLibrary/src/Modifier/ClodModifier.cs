@@ -9,7 +9,7 @@ namespace BrileDor.U3dLibrary.Modifier
         /// Constructing from a stream parses the whole block at once.
         /// </summary>
         public ClodModifier(IBitStreamRead reader, Encoding encoding)
-            : base(0xFFFFFF46)
+            : base(Constants.ClodModifier)
         {
             Read(reader, encoding);
         }

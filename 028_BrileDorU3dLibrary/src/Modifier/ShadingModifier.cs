@@ -14,14 +14,14 @@ namespace BrileDor.U3dLibrary.Modifier
         /// default.
         /// </summary>
         public ShadingModifier(string name)
-            : base(0xFFFFFF45)
+            : base(Constants.ShadingModifier)
         {
             Name = name;
             Attributes = 1;
         }
 
         public ShadingModifier(IBitStreamRead reader, Encoding encoding)
-            : base(0xFFFFFF45)
+            : base(Constants.ShadingModifier)
         {
             Read(reader, encoding);
         }

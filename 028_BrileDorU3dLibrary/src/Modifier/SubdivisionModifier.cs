@@ -9,7 +9,7 @@ namespace BrileDor.U3dLibrary.Modifier
         /// Parses the block as soon as it is constructed.
         /// </summary>
         public SubdivisionModifier(IBitStreamRead reader, Encoding encoding)
-            : base(0xFFFFFF42)
+            : base(Constants.SubdivisionModifier)
         {
             Read(reader, encoding);
         }

@@ -121,7 +121,7 @@ namespace BrileDor.U3dLibrary.Modifier
         }
 
         public _2DGlyphModifier(IBitStreamRead reader, Encoding encoding)
-            : base(0xFFFFFF41)
+            : base(Constants._2DGlyphModifier)
         {
             Read(reader, encoding);
         }

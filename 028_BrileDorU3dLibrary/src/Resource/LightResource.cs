@@ -7,12 +7,12 @@ namespace BrileDor.U3dLibrary.Resource
 {
     public class LightResource : U3dBlock
     {
-        public LightResource(IBitStreamRead reader, System.Text.Encoding encoding) : base(0xFFFFFF51)
+        public LightResource(IBitStreamRead reader, System.Text.Encoding encoding) : base(Constants.LightResource)
         {
             Read(reader, encoding);
         }
 
-        public LightResource(string name) : base(0xFFFFFF51)
+        public LightResource(string name) : base(Constants.LightResource)
         {
             Name = name;
             Attributes = 0x7;

@@ -7,12 +7,12 @@ namespace BrileDor.U3dLibrary.Resource
 {
     public class LitTextureShader : U3dBlock
     {
-        public LitTextureShader(IBitStreamRead reader, System.Text.Encoding encoding) : base(0xFFFFFF53)
+        public LitTextureShader(IBitStreamRead reader, System.Text.Encoding encoding) : base(Constants.LitTextureShader)
         {
             Read(reader, encoding);
         }
 
-        public LitTextureShader(string name, MaterialResource material) : base(0xFFFFFF53)
+        public LitTextureShader(string name, MaterialResource material) : base(Constants.LitTextureShader)
         {
             Name = $"Shader for {name}";
             MaterialName = material.Name;

@@ -50,12 +50,12 @@ namespace BrileDor.U3dLibrary.Resource
 
     public class MaterialResource : U3dBlock
     {
-        public MaterialResource(IBitStreamRead reader, System.Text.Encoding encoding) : base(0xFFFFFF54)
+        public MaterialResource(IBitStreamRead reader, System.Text.Encoding encoding) : base(Constants.MaterialResource)
         {
             Read(reader, encoding);
         }
 
-        public MaterialResource(string name) : base(0xFFFFFF54)
+        public MaterialResource(string name) : base(Constants.MaterialResource)
         {
             Name = $"Material for {name}";
             Attributes = 0x3F;
