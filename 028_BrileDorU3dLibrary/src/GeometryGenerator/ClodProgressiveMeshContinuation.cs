@@ -86,14 +86,14 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         void ReadResolutionUpdate(IBitStreamRead reader, uint curPos)
         {
             Console.WriteLine($"ResolutionUpdate\nrCurrentPosCount = {curPos}");
-            uint splitPositionIndex = reader.ReadCompressedU32((uint)(curPos > 0 ? 1024 + curPos : 1023));
+            uint splitPositionIndex = reader.ReadCompressedU32((uint)(curPos > 0 ? Context.StaticFull + curPos : Context.cZero));
             Console.WriteLine($"SplitPositionIndex = {splitPositionIndex}");
 
             ReadNewDiffuseColorInfo(reader);
             ReadNewSpecularColorInfo(reader);
             ReadNewTextureCoordInfo(reader);
 
-            uint newFaceCount = reader.ReadCompressedU32(1);
+            uint newFaceCount = reader.ReadCompressedU32(Context.cFaceCnt);
             Console.WriteLine($"NewFaceCount = {newFaceCount}");
 
             //
@@ -109,7 +109,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             for (int i = 0; i < prevFaceCount; i++)
             {
                 byte action = 0;
-                reader.ReadCompressedU8(27u + action);
+                reader.ReadCompressedU8(Context.cStayMove + action);
             }
 
             for (int i = 0; i < actions.Count; i++)
@@ -137,12 +137,12 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
         void ReadNewDiffuseColorInfo(IBitStreamRead reader)
         {
-            ushort newDiffuseColorInfoCount = reader.ReadCompressedU16(1);
+            ushort newDiffuseColorInfoCount = reader.ReadCompressedU16(Context.cDiffuseCount);
             Console.WriteLine($"newDiffuseColorInfoCount: {newDiffuseColorInfoCount}");
             for (int c = 0; c < newDiffuseColorInfoCount; c++)
             {
                 FColorA diffColor = U3dReader.InvQuantizeFColorA(
-                    new QuantizedVal4(reader.ReadCompressedU8(2), reader.ReadCompressedU32(3), reader.ReadCompressedU32(4), reader.ReadCompressedU32(5), reader.ReadCompressedU32(6)),
+                    new QuantizedVal4(reader.ReadCompressedU8(Context.cDiffuseColorSign), reader.ReadCompressedU32(Context.cColorDiffR), reader.ReadCompressedU32(Context.cColorDiffG), reader.ReadCompressedU32(Context.cColorDiffB), reader.ReadCompressedU32(Context.cColorDiffA)),
                     new FColorA(0, 0, 0, 0),
                     InverseQuantization.DiffuseColorInverseQuant
                 );
@@ -152,12 +152,12 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
         void ReadNewSpecularColorInfo(IBitStreamRead reader)
         {
-            ushort newSpecularColorInfoCount = reader.ReadCompressedU16(8);
+            ushort newSpecularColorInfoCount = reader.ReadCompressedU16(Context.cSpecularCount);
             Console.WriteLine($"newSpecularColorInfoCount: {newSpecularColorInfoCount}");
             for (int c = 0; c < newSpecularColorInfoCount; c++)
             {
                 FColorA specColor = U3dReader.InvQuantizeFColorA(
-                    new QuantizedVal4(reader.ReadCompressedU8(9), reader.ReadCompressedU32(3), reader.ReadCompressedU32(4), reader.ReadCompressedU32(5), reader.ReadCompressedU32(6)),
+                    new QuantizedVal4(reader.ReadCompressedU8(Context.cSpecularColorSign), reader.ReadCompressedU32(Context.cColorDiffR), reader.ReadCompressedU32(Context.cColorDiffG), reader.ReadCompressedU32(Context.cColorDiffB), reader.ReadCompressedU32(Context.cColorDiffA)),
                     new FColorA(0, 0, 0, 0),
                     InverseQuantization.SpecularColorInverseQuant
                 );
@@ -167,12 +167,12 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
         void ReadNewTextureCoordInfo(IBitStreamRead reader)
         {
-            ushort newTexCoordInfoCount = reader.ReadCompressedU16(16);
+            ushort newTexCoordInfoCount = reader.ReadCompressedU16(Context.cTexCoordCount);
             Console.WriteLine($"newTexCoodInfoCount: {newTexCoordInfoCount}");
             for (int c = 0; c < newTexCoordInfoCount; c++)
             {
                 TexCoord texCoord = U3dReader.InvQuantizeTexCoord(
-                    new QuantizedVal4(reader.ReadCompressedU8(17), reader.ReadCompressedU32(18), reader.ReadCompressedU32(19), reader.ReadCompressedU32(20), reader.ReadCompressedU32(21)),
+                    new QuantizedVal4(reader.ReadCompressedU8(Context.cTexCoordSign), reader.ReadCompressedU32(Context.cTexCDiffU), reader.ReadCompressedU32(Context.cTexCDiffV), reader.ReadCompressedU32(Context.cTexCDiffS), reader.ReadCompressedU32(Context.cTexCDiffT)),
                     new TexCoord(0, 0, 0, 0),
                     InverseQuantization.TexCoordInverseQuant
                 );
@@ -182,10 +182,10 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
         void ReadNewFacePosInfo(IBitStreamRead reader, uint splitPos, SortedSet<uint> set)
         {
-            uint shadingID = reader.ReadCompressedU32(1);
+            uint shadingID = reader.ReadCompressedU32(Context.cShading);
             Console.WriteLine($"shadingID: {shadingID}");
 
-            byte faceOrientation = reader.ReadCompressedU8(24);
+            byte faceOrientation = reader.ReadCompressedU8(Context.cFaceOrnt);
             Console.WriteLine($"faceOrientation: {faceOrientation}");
             switch (faceOrientation)
             {
@@ -203,13 +203,13 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
                     }
             }
 
-            byte thirdPosType = reader.ReadCompressedU8(25);
+            byte thirdPosType = reader.ReadCompressedU8(Context.cThirdPosType);
             Console.WriteLine($"thirdPosType: {thirdPosType}");
             switch (thirdPosType)
             {
                 case LocalThirdPositionIndex:
                     {
-                        uint localThirdPosIndex = reader.ReadCompressedU32(26);
+                        uint localThirdPosIndex = reader.ReadCompressedU32(Context.cLocal3rdPos);
                         Console.WriteLine($"localThirdPosIndex: {localThirdPosIndex}");
                         PosIdxArray.Add(localThirdPosIndex);
                         set.Add(localThirdPosIndex);
@@ -217,7 +217,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
                     }
                 case GlobalThirdPositionIndex:
                     {
-                        uint globalThirdPosIndex = reader.ReadCompressedU32((uint)(1024 + PosArray.Count));
+                        uint globalThirdPosIndex = reader.ReadCompressedU32((uint)(Context.StaticFull + PosArray.Count));
                         Console.WriteLine($"globalThirdPosIndex: {globalThirdPosIndex}");
                         PosIdxArray.Add(globalThirdPosIndex);
                         break;
@@ -237,54 +237,54 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
         void DiffuseColorFaceUpdate(IBitStreamRead reader)
         {
-            reader.ReadCompressedU8(32);
-            byte diffuseColorIndex = reader.ReadCompressedU8(33);
+            reader.ReadCompressedU8(Context.cDiffuseKeepChange);
+            byte diffuseColorIndex = reader.ReadCompressedU8(Context.cDiffuseChangeType);
             switch (diffuseColorIndex)
             {
                 case 1:
-                    reader.ReadCompressedU32(34);
+                    reader.ReadCompressedU32(Context.cDiffuseChangeIndexNew);
                     break;
                 case 2:
-                    reader.ReadCompressedU32(35);
+                    reader.ReadCompressedU32(Context.cDiffuseChangeLocal);
                     break;
                 case 3:
-                    reader.ReadCompressedU32(36);
+                    reader.ReadCompressedU32(Context.cDiffuseChangeIndexGlobal);
                     break;
             }
         }
 
         void SpecularColorFaceUpdate(IBitStreamRead reader)
         {
-            reader.ReadCompressedU8(37);
-            byte specularColorIndex = reader.ReadCompressedU8(38);
+            reader.ReadCompressedU8(Context.cSpecularKeepChange);
+            byte specularColorIndex = reader.ReadCompressedU8(Context.cSpecularChangeType);
             switch (specularColorIndex)
             {
                 case 1:
-                    reader.ReadCompressedU32(39);
+                    reader.ReadCompressedU32(Context.cSpecularChangeIndexNew);
                     break;
                 case 2:
-                    reader.ReadCompressedU32(40);
+                    reader.ReadCompressedU32(Context.cSpecularChangeIndexLocal);
                     break;
                 case 3:
-                    reader.ReadCompressedU32(41);
+                    reader.ReadCompressedU32(Context.cSpecularChangeIndexGlobal);
                     break;
             }
         }
 
         void TextureCoordinateFaceUpdate(IBitStreamRead reader)
         {
-            reader.ReadCompressedU8(42);
-            byte texCoordIndex = reader.ReadCompressedU8(43);
+            reader.ReadCompressedU8(Context.cTCKeepChange);
+            byte texCoordIndex = reader.ReadCompressedU8(Context.cTCChangeType);
             switch (texCoordIndex)
             {
                 case 1:
-                    reader.ReadCompressedU32(44);
+                    reader.ReadCompressedU32(Context.cTCChangeIndexNew);
                     break;
                 case 2:
-                    reader.ReadCompressedU32(45);
+                    reader.ReadCompressedU32(Context.cTCChangeIndexLocal);
                     break;
                 case 3:
-                    reader.ReadCompressedU32(46);
+                    reader.ReadCompressedU32(Context.cTCChangeIndexGlobal);
                     break;
             }
         }
@@ -298,7 +298,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
         void ReadNewFaceDiffuseColorInfo(IBitStreamRead reader)
         {
-            byte diffuseColorRefType = reader.ReadCompressedU8(48);
+            byte diffuseColorRefType = reader.ReadCompressedU8(Context.cColorDup);
             if (diffuseColorRefType == 1)
             {
                 ReadSpitVertexDiffuseColor(reader);
@@ -320,11 +320,11 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
         uint ReadColorIndex(IBitStreamRead reader)
         {
-            byte colorRelativeEncoding = reader.ReadCompressedU8(49);
+            byte colorRelativeEncoding = reader.ReadCompressedU8(Context.cColorIndexType);
             switch (colorRelativeEncoding)
             {
-                case 2: return reader.ReadCompressedU32(50);
-                case 3: return reader.ReadCompressedU32(51);
+                case 2: return reader.ReadCompressedU32(Context.cColorIndexLocal);
+                case 3: return reader.ReadCompressedU32(Context.cColorIndexGlobal);
                 default: return 0;
             }
         }
@@ -341,7 +341,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
         void ReadNewFaceSpecularColorInfo(IBitStreamRead reader)
         {
-            byte specularColorRefType = reader.ReadCompressedU8(48);
+            byte specularColorRefType = reader.ReadCompressedU8(Context.cColorDup);
             if (specularColorRefType == 1)
             {
                 ReadSpitVertexSpecularColor(reader);
@@ -375,7 +375,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         {
             for (uint t = 0; t < Declaration.ShadingDescriptions[0].TexLayerCount; t++)
             {
-                byte texCoordRefType = reader.ReadCompressedU8(52);
+                byte texCoordRefType = reader.ReadCompressedU8(Context.cTexCDup);
                 if (texCoordRefType == 1)
                 {
                     ReadSpitVertexTexCoord(reader);
@@ -398,11 +398,11 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
         uint ReadTexCoordIndex(IBitStreamRead reader)
         {
-            byte texCoordRelativeEncoding = reader.ReadCompressedU8(53);
+            byte texCoordRelativeEncoding = reader.ReadCompressedU8(Context.cTexCIndexType);
             switch (texCoordRelativeEncoding)
             {
-                case 2: return reader.ReadCompressedU32(54);
-                case 3: return reader.ReadCompressedU32(55);
+                case 2: return reader.ReadCompressedU32(Context.cTextureIndexLocal);
+                case 3: return reader.ReadCompressedU32(Context.cTextureIndexGlobal);
                 default: return 0;
             }
         }
@@ -419,17 +419,17 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
         public static HVector ReadNewPositionInfo(IBitStreamRead reader, HVector prediction, float posInverseQuant)
         {
-            return U3dReader.InvQuantizeHVector(new QuantizedVal3(reader.ReadCompressedU8(56), reader.ReadCompressedU32(57), reader.ReadCompressedU32(58), reader.ReadCompressedU32(59)), prediction, posInverseQuant);
+            return U3dReader.InvQuantizeHVector(new QuantizedVal3(reader.ReadCompressedU8(Context.cPosDiffSign), reader.ReadCompressedU32(Context.cPosDiffX), reader.ReadCompressedU32(Context.cPosDiffY), reader.ReadCompressedU32(Context.cPosDiffZ)), prediction, posInverseQuant);
         }
 
         void ReadNewNormalInfo(IBitStreamRead reader)
         {
-            uint newNormalCount = reader.ReadCompressedU32(64);
+            uint newNormalCount = reader.ReadCompressedU32(Context.cNormlCnt);
             Console.WriteLine($"\t newNormalCount = {newNormalCount}");
             for (int n = 0; n < newNormalCount; n++)
             {
                 HVector newNormal = U3dReader.InvQuantizeHVector(
-                    new QuantizedVal3(reader.ReadCompressedU8(65), reader.ReadCompressedU32(66), reader.ReadCompressedU32(67), reader.ReadCompressedU32(68)),
+                    new QuantizedVal3(reader.ReadCompressedU8(Context.cDiffNormalSign), reader.ReadCompressedU32(Context.cDiffNormalX), reader.ReadCompressedU32(Context.cDiffNormalY), reader.ReadCompressedU32(Context.cDiffNormalZ)),
                     new HVector(0, 0, 0, 1),
                     InverseQuantization.NorInverseQuant
                 );
@@ -451,10 +451,10 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         public static void WriteNewPositionInfo(IBitStreamWrite bitWriter, HVector posDiff, float posInverseQuant)
         {
             QuantizedVal3 vec = U3dWriter.QuantizeVector(posDiff, posInverseQuant);
-            bitWriter.WriteCompressedU8(56, vec.Signs);
-            bitWriter.WriteCompressedU32(57, vec.DiffVal1);
-            bitWriter.WriteCompressedU32(58, vec.DiffVal2);
-            bitWriter.WriteCompressedU32(59, vec.DiffVal3);
+            bitWriter.WriteCompressedU8(Context.cPosDiffSign, vec.Signs);
+            bitWriter.WriteCompressedU32(Context.cPosDiffX, vec.DiffVal1);
+            bitWriter.WriteCompressedU32(Context.cPosDiffY, vec.DiffVal2);
+            bitWriter.WriteCompressedU32(Context.cPosDiffZ, vec.DiffVal3);
         }
     }
 }

@@ -19,16 +19,16 @@ namespace BrileDor.U3dLibrary.Modifier
                 // The weight count comes first because it sizes both lists that follow; the
                 // numbers passed to ReadCompressedU32 pick the compression context and must match
                 // the writer's.
-                BoneWeightCount = reader.ReadCompressedU32(256);
+                BoneWeightCount = reader.ReadCompressedU32(Context.cBoneWeightCnt);
                 for (uint j = 0; j < BoneWeightCount; ++j)
                 {
-                    BoneIndex.Add(reader.ReadCompressedU32(257));
+                    BoneIndex.Add(reader.ReadCompressedU32(Context.cBoneIdx));
                 }
                 // Starts at 1, so a position with N bones stores N-1 quantized weights and a
                 // position with zero or one bone stores none.
                 for (uint j = 1; j < BoneWeightCount; ++j)
                 {
-                    QuantizedBoneWeight.Add(reader.ReadCompressedU32(258));
+                    QuantizedBoneWeight.Add(reader.ReadCompressedU32(Context.cQntBoneWeight));
                 }
             }
 

@@ -362,22 +362,22 @@ namespace BrileDor.U3dLibrary.Resource
             /// <param name="track">The track.</param>
             public void ReadQuantized(IBitStreamRead reader, KeyFrame previous, MotionResource motion, MotionTrack track)
             {
-                // Each numeric argument picks the compression context for that field; the writer
-                // must pass the same number for the same field in the same order.
-                byte timeDiffSign = reader.ReadCompressedU8(272);
-                uint timeval = reader.ReadCompressedU32(273);
+                // Each Context argument picks the compression context for that field; the writer
+                // must pass the same context for the same field in the same order.
+                byte timeDiffSign = reader.ReadCompressedU8(Context.cTimeSign);
+                uint timeval = reader.ReadCompressedU32(Context.cTimeDiff);
                 Time = U3dReader.InverseQuant(previous.Time, timeDiffSign, timeval, motion.TimeInverseQuant);
 
                 // One sign byte is followed by three magnitudes that share one context.
-                QuantizedVal3 displacements = new QuantizedVal3(reader.ReadCompressedU8(274), reader.ReadCompressedU32(275), reader.ReadCompressedU32(275), reader.ReadCompressedU32(275));
+                QuantizedVal3 displacements = new QuantizedVal3(reader.ReadCompressedU8(Context.cDispSign), reader.ReadCompressedU32(Context.cDispDiff), reader.ReadCompressedU32(Context.cDispDiff), reader.ReadCompressedU32(Context.cDispDiff));
                 Displacement = U3dReader.InvQuantizeHVector(displacements, previous.Displacement, track.DisplacementInverseQuant);
 
-                QuantizedVal3 rotations = new QuantizedVal3(reader.ReadCompressedU8(276), reader.ReadCompressedU32(277), reader.ReadCompressedU32(277), reader.ReadCompressedU32(277));
+                QuantizedVal3 rotations = new QuantizedVal3(reader.ReadCompressedU8(Context.cRotSign), reader.ReadCompressedU32(Context.cRotDiff), reader.ReadCompressedU32(Context.cRotDiff), reader.ReadCompressedU32(Context.cRotDiff));
                 // The decoded rotation is a change that is multiplied onto the previous rotation,
                 // not added to it.
                 Rotation = previous.Rotation * U3dReader.InvQuantizeQuaternion(rotations, motion.RotationInverseQuant);
 
-                QuantizedVal3 scales = new QuantizedVal3(reader.ReadCompressedU8(278), reader.ReadCompressedU32(279), reader.ReadCompressedU32(279), reader.ReadCompressedU32(279));
+                QuantizedVal3 scales = new QuantizedVal3(reader.ReadCompressedU8(Context.cScalSign), reader.ReadCompressedU32(Context.cScalDiff), reader.ReadCompressedU32(Context.cScalDiff), reader.ReadCompressedU32(Context.cScalDiff));
                 Scale = U3dReader.InvQuantizeHVector(scales, previous.Scale, track.ScaleInverseQuant);
             }
 
@@ -421,30 +421,30 @@ namespace BrileDor.U3dLibrary.Resource
                 // Quantizing rounds the difference to a multiple of TimeInverseQuant, so a
                 // rewritten file can differ slightly from the values held in memory.
                 uint quantizedTime = U3dWriter.Quantization(Time, previous.Time, motion.TimeInverseQuant, out timeSign);
-                writer.WriteCompressedU8(272, timeSign);
-                writer.WriteCompressedU32(273, quantizedTime);
+                writer.WriteCompressedU8(Context.cTimeSign, timeSign);
+                writer.WriteCompressedU32(Context.cTimeDiff, quantizedTime);
 
                 // The contexts and field order here must match ReadQuantized, or every later value
                 // in the block is decoded wrongly.
                 QuantizedVal3 displacements = U3dWriter.QuantizeVector(Displacement - previous.Displacement, track.DisplacementInverseQuant);
-                writer.WriteCompressedU8(274, displacements.Signs);
-                writer.WriteCompressedU32(275, displacements.DiffVal1);
-                writer.WriteCompressedU32(275, displacements.DiffVal2);
-                writer.WriteCompressedU32(275, displacements.DiffVal3);
+                writer.WriteCompressedU8(Context.cDispSign, displacements.Signs);
+                writer.WriteCompressedU32(Context.cDispDiff, displacements.DiffVal1);
+                writer.WriteCompressedU32(Context.cDispDiff, displacements.DiffVal2);
+                writer.WriteCompressedU32(Context.cDispDiff, displacements.DiffVal3);
 
                 // Rotation is quantized from the relation between the current and previous
                 // rotation, which ReadQuantized undoes by multiplying onto the previous one.
                 QuantizedVal3 rotations = U3dWriter.QuantizeQuaternion(Rotation, previous.Rotation, motion.RotationInverseQuant);
-                writer.WriteCompressedU8(276, rotations.Signs);
-                writer.WriteCompressedU32(277, rotations.DiffVal1);
-                writer.WriteCompressedU32(277, rotations.DiffVal2);
-                writer.WriteCompressedU32(277, rotations.DiffVal3);
+                writer.WriteCompressedU8(Context.cRotSign, rotations.Signs);
+                writer.WriteCompressedU32(Context.cRotDiff, rotations.DiffVal1);
+                writer.WriteCompressedU32(Context.cRotDiff, rotations.DiffVal2);
+                writer.WriteCompressedU32(Context.cRotDiff, rotations.DiffVal3);
 
                 QuantizedVal3 scales = U3dWriter.QuantizeVector(Scale - previous.Scale, track.ScaleInverseQuant);
-                writer.WriteCompressedU8(278, scales.Signs);
-                writer.WriteCompressedU32(279, scales.DiffVal1);
-                writer.WriteCompressedU32(279, scales.DiffVal2);
-                writer.WriteCompressedU32(279, scales.DiffVal3);
+                writer.WriteCompressedU8(Context.cScalSign, scales.Signs);
+                writer.WriteCompressedU32(Context.cScalDiff, scales.DiffVal1);
+                writer.WriteCompressedU32(Context.cScalDiff, scales.DiffVal2);
+                writer.WriteCompressedU32(Context.cScalDiff, scales.DiffVal3);
             }
         }
         #endregion
