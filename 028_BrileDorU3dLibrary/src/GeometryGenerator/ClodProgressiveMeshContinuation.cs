@@ -86,7 +86,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         void ReadResolutionUpdate(IBitStreamRead reader, uint curPos)
         {
             Console.WriteLine($"ResolutionUpdate\nrCurrentPosCount = {curPos}");
-            uint splitPositionIndex = reader.ReadCompressedU32((uint)(curPos > 0 ? Context.StaticFull + curPos : Context.cZero));
+            uint splitPositionIndex = reader.ReadCompressedU32(curPos > 0 ? Context.StaticFull + curPos : Context.cZero);
             Console.WriteLine($"SplitPositionIndex = {splitPositionIndex}");
 
             ReadNewDiffuseColorInfo(reader);

@@ -121,21 +121,21 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         /// </summary>
         void ReadLineDescription(IBitStreamRead read, UInt32 curPos) {
             //read position info
-            var posIndex = read.ReadCompressedU32((uint)Context.StaticFull + (uint)(PosArray.Count > 0 ? PosArray.Count : 1));
+            var posIndex = read.ReadCompressedU32(Context.StaticFull + (uint)(PosArray.Count > 0 ? PosArray.Count : 1));
             // An out-of-range index falls back to the origin instead of failing, so the first
             // position is decoded against (0,0,0).
             var lastPos = PosArray.Count > posIndex ? PosArray[(int)posIndex] : new HVector(0, 0, 0);
             PosArray.Add(ClodProgressiveMeshContinuation.ReadNewPositionInfo(read, lastPos, InverseQuantization.PosInverseQuant));
 
             //read normal info
-            var newNormalCnt = read.ReadCompressedU32((uint)Context.cNormlCnt);
+            var newNormalCnt = read.ReadCompressedU32(Context.cNormlCnt);
             for (int i = 0; i < newNormalCnt; i++)
             {
                 var s = new QuantizedVal3(
-                                        read.ReadCompressedU8((uint)Context.cDiffNormalSign),
-                                        read.ReadCompressedU32((uint)Context.cDiffNormalX),
-                                        read.ReadCompressedU32((uint)Context.cDiffNormalY),
-                                        read.ReadCompressedU32((uint)Context.cDiffNormalZ)
+                                        read.ReadCompressedU8(Context.cDiffNormalSign),
+                                        read.ReadCompressedU32(Context.cDiffNormalX),
+                                        read.ReadCompressedU32(Context.cDiffNormalY),
+                                        read.ReadCompressedU32(Context.cDiffNormalZ)
                                         );
                 // Normals are decoded against the origin, not the previous normal, so each one is
                 // stored whole.
@@ -143,7 +143,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             }
 
             //read new line info
-            var newLineCnt = read.ReadCompressedU32((uint)Context.cLineCnt);
+            var newLineCnt = read.ReadCompressedU32(Context.cLineCnt);
             for (int i = 0; i < newLineCnt; i++)
             {
                 // Every line read here ends at the current resolution, so curPos is the end index
@@ -155,30 +155,30 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         void ReadNewLineInfo(IBitStreamRead read, uint curPos)
         {
             //read shading info
-            var shadingID = read.ReadCompressedU32((uint)Context.cShading);
+            var shadingID = read.ReadCompressedU32(Context.cShading);
             // Bounds check before indexing, since the ID comes straight from the stream.
             if (shadingID >= (uint)Declaration.ShadingDescriptions.Count) throw new FileLoadException("Invalid shading ID");
             var shading = Declaration.ShadingDescriptions[(int)shadingID];
             //read Line data
 
-            var posIdx = read.ReadCompressedU32((uint)Context.StaticFull + curPos);
+            var posIdx = read.ReadCompressedU32(Context.StaticFull + curPos);
             LineIdxArray.Add(new Tuple<uint, uint>(posIdx, curPos));
 
             // One pass per line end point: start first, then end.
             for (int i = 0; i < 2; i++)
             {
-                var curNorIdx = read.ReadCompressedU32((uint)Context.cNormlIdx);
+                var curNorIdx = read.ReadCompressedU32(Context.cNormlIdx);
                 // Colour fields only exist in the stream when the shading declares diffuse;
                 // skipping this check misaligns every later read.
                 if ((shading.ShadingAttributes & (uint)LightingEquationType.DIFFUSE) == (uint)LightingEquationType.DIFFUSE)
-                    if (read.ReadCompressedU8((uint)Context.cDiffDup) == 0x0)
+                    if (read.ReadCompressedU8(Context.cDiffDup) == 0x0)
                     {
                         var newDifCInfo = new QuantizedVal4(
-                            read.ReadCompressedU8((uint)Context.cDiffuseColorSign)
-                            , read.ReadCompressedU32((uint)Context.cColorDiffR)
-                            , read.ReadCompressedU32((uint)Context.cColorDiffG)
-                            , read.ReadCompressedU32((uint)Context.cColorDiffB)
-                            , read.ReadCompressedU32((uint)Context.cColorDiffA)
+                            read.ReadCompressedU8(Context.cDiffuseColorSign)
+                            , read.ReadCompressedU32(Context.cColorDiffR)
+                            , read.ReadCompressedU32(Context.cColorDiffG)
+                            , read.ReadCompressedU32(Context.cColorDiffB)
+                            , read.ReadCompressedU32(Context.cColorDiffA)
                             );
 
                         // Colours are deltas from the last decoded colour, starting from
@@ -187,14 +187,14 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
                         diffuseColorArray.Add(U3dReader.InvQuantizeFColorA(newDifCInfo, last, InverseQuantization.DiffuseColorInverseQuant));
                     }
                 if ((shading.ShadingAttributes & (uint)LightingEquationType.SPECULAR) == (uint)LightingEquationType.SPECULAR)
-                    if (read.ReadCompressedU8((uint)Context.cSpecDup) == 0x0)
+                    if (read.ReadCompressedU8(Context.cSpecDup) == 0x0)
                     {
                         var newSpecCInfo = new QuantizedVal4(
-                            read.ReadCompressedU8((uint)Context.cSpecularColorSign)
-                            , read.ReadCompressedU32((uint)Context.cColorDiffR)
-                            , read.ReadCompressedU32((uint)Context.cColorDiffG)
-                            , read.ReadCompressedU32((uint)Context.cColorDiffB)
-                            , read.ReadCompressedU32((uint)Context.cColorDiffA)
+                            read.ReadCompressedU8(Context.cSpecularColorSign)
+                            , read.ReadCompressedU32(Context.cColorDiffR)
+                            , read.ReadCompressedU32(Context.cColorDiffG)
+                            , read.ReadCompressedU32(Context.cColorDiffB)
+                            , read.ReadCompressedU32(Context.cColorDiffA)
                             );
                         var last = specColorArray.Count > 0 ? specColorArray.Last() : new FColorA(0, 0, 0, 0);
                         specColorArray.Add(U3dReader.InvQuantizeFColorA(newSpecCInfo, last, InverseQuantization.SpecularColorInverseQuant));
@@ -202,14 +202,14 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
                 //read texture coordinate
                 for (int m = 0; m < shading.TexLayerCount; m++)
-                    if (read.ReadCompressedU8((uint)Context.cTexCDup) == 0x00)
+                    if (read.ReadCompressedU8(Context.cTexCDup) == 0x00)
                     {
                         var texCInfo = new QuantizedVal4(
-                            read.ReadCompressedU8((uint)Context.cTexCoordSign)
-                            , read.ReadCompressedU32((uint)Context.cTexCDiffU)
-                            , read.ReadCompressedU32((uint)Context.cTexCDiffV)
-                            , read.ReadCompressedU32((uint)Context.cTexCDiffS)
-                            , read.ReadCompressedU32((uint)Context.cTexCDiffT)
+                            read.ReadCompressedU8(Context.cTexCoordSign)
+                            , read.ReadCompressedU32(Context.cTexCDiffU)
+                            , read.ReadCompressedU32(Context.cTexCDiffV)
+                            , read.ReadCompressedU32(Context.cTexCDiffS)
+                            , read.ReadCompressedU32(Context.cTexCDiffT)
                             );
                         // Texture coordinates chain across all layers and line ends, each relative
                         // to the previous one added.
@@ -256,15 +256,15 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             // two points.
             if (curPos == 0)
             {
-                bitWriter.WriteCompressedU32((uint)Context.StaticFull + 1u, 0);
+                bitWriter.WriteCompressedU32(Context.StaticFull + 1u, 0);
                 //position info
                 ClodProgressiveMeshContinuation.WriteNewPositionInfo(bitWriter, PosArray[(int)curPos], InverseQuantization.PosInverseQuant);
 
                 //normal info
-                bitWriter.WriteCompressedU32((uint)Context.cNormlCnt, 0);
+                bitWriter.WriteCompressedU32(Context.cNormlCnt, 0);
 
                 //write new line info
-                bitWriter.WriteCompressedU32((uint)Context.cLineCnt, 0);
+                bitWriter.WriteCompressedU32(Context.cLineCnt, 0);
                 return;
             }
 
@@ -272,7 +272,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
 
             // The position is always coded relative to the previous one, e.g. step 3 codes index 2
             // with context 3.
-            bitWriter.WriteCompressedU32((uint)Context.StaticFull + curPos, lastPos);
+            bitWriter.WriteCompressedU32(Context.StaticFull + curPos, lastPos);
 
             //write position info
             var lastPosition = PosArray[(int)lastPos];
@@ -287,26 +287,26 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             var newNormalCnt = NorArray.Count > 0 ? newLineCnt : 0;
 
             //write normal info
-            bitWriter.WriteCompressedU32((uint)Context.cNormlCnt, 2 * newNormalCnt);
+            bitWriter.WriteCompressedU32(Context.cNormlCnt, 2 * newNormalCnt);
             for (int i = 0; i < newNormalCnt; i++)
             {
                 // Normals are stored as one pair per line, in the order of LineIdxArray.
                 var lineIdx = LineIdxArray.IndexOf(newLines[i]);
                 var normQ = U3dWriter.QuantizeVector(NorArray[lineIdx * 2], InverseQuantization.NorInverseQuant);
                 //write normal information
-                bitWriter.WriteCompressedU8((uint)Context.cDiffNormalSign, normQ.Signs);
-                bitWriter.WriteCompressedU32((uint)Context.cDiffNormalX, normQ.DiffVal1);
-                bitWriter.WriteCompressedU32((uint)Context.cDiffNormalY, normQ.DiffVal2);
-                bitWriter.WriteCompressedU32((uint)Context.cDiffNormalZ, normQ.DiffVal3);
+                bitWriter.WriteCompressedU8(Context.cDiffNormalSign, normQ.Signs);
+                bitWriter.WriteCompressedU32(Context.cDiffNormalX, normQ.DiffVal1);
+                bitWriter.WriteCompressedU32(Context.cDiffNormalY, normQ.DiffVal2);
+                bitWriter.WriteCompressedU32(Context.cDiffNormalZ, normQ.DiffVal3);
                 normQ = U3dWriter.QuantizeVector(NorArray[lineIdx * 2 + 1], InverseQuantization.NorInverseQuant);
                 //write normal information
-                bitWriter.WriteCompressedU8((uint)Context.cDiffNormalSign, normQ.Signs);
-                bitWriter.WriteCompressedU32((uint)Context.cDiffNormalX, normQ.DiffVal1);
-                bitWriter.WriteCompressedU32((uint)Context.cDiffNormalY, normQ.DiffVal2);
-                bitWriter.WriteCompressedU32((uint)Context.cDiffNormalZ, normQ.DiffVal3);
+                bitWriter.WriteCompressedU8(Context.cDiffNormalSign, normQ.Signs);
+                bitWriter.WriteCompressedU32(Context.cDiffNormalX, normQ.DiffVal1);
+                bitWriter.WriteCompressedU32(Context.cDiffNormalY, normQ.DiffVal2);
+                bitWriter.WriteCompressedU32(Context.cDiffNormalZ, normQ.DiffVal3);
             }
 
-            bitWriter.WriteCompressedU32((uint)Context.cLineCnt, newLineCnt);
+            bitWriter.WriteCompressedU32(Context.cLineCnt, newLineCnt);
             for (int i = 0; i < newLineCnt; i++)
                 WriteNewLineInfo(bitWriter, newLines, i, curPos, newNormalCnt);
         }
@@ -318,16 +318,16 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         void WriteNewLineInfo(IBitStreamWrite bitWriter, IList<Tuple<UInt32, UInt32>> newLines, int newLineInfoNumber, UInt32 curPos, UInt32 newNormalCnt)
         {
             //write shading info
-            bitWriter.WriteCompressedU32((uint)Context.cShading, 0);
+            bitWriter.WriteCompressedU32(Context.cShading, 0);
             // The end point is implied by curPos; only the start index is written.
-            bitWriter.WriteCompressedU32((uint)Context.StaticFull + curPos, newLines[newLineInfoNumber].Item1);//i_0
+            bitWriter.WriteCompressedU32(Context.StaticFull + curPos, newLines[newLineInfoNumber].Item1);//i_0
             //write _Line description
             for (int i = 0; i < 2; i++)
             {
                 // Normal indices count within this step, e.g. line 1 uses 2 and 3; without normals
                 // both are 0.
                 var curNorIdx = newNormalCnt > 0 ? 2 * (uint)newLineInfoNumber + (uint)i : 0;
-                bitWriter.WriteCompressedU32((uint)Context.cNormlIdx, curNorIdx);
+                bitWriter.WriteCompressedU32(Context.cNormlIdx, curNorIdx);
             }
         }
 

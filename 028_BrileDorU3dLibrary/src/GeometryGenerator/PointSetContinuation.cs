@@ -79,24 +79,24 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         void ReadPointDescription(IBitStreamRead read, uint cur) {
             // An index past the decoded positions falls back to the origin, so the first point
             // decodes against (0,0,0).
-            var posIndex = read.ReadCompressedU32((uint)Context.StaticFull + (uint)(PosArray.Count > 0 ? PosArray.Count : 1));
+            var posIndex = read.ReadCompressedU32(Context.StaticFull + (uint)(PosArray.Count > 0 ? PosArray.Count : 1));
             var lastPos = PosArray.Count > posIndex ? PosArray[(int)posIndex] : new HVector(0, 0, 0);
             var posDiff = ClodProgressiveMeshContinuation.ReadNewPositionInfo(read, lastPos, InverseQuantization.PosInverseQuant);
             PosArray.Add(posDiff);
 
-            var newNormalCnt = read.ReadCompressedU32((uint)Context.cNormlCnt);
+            var newNormalCnt = read.ReadCompressedU32(Context.cNormlCnt);
             for (int i = 0; i < newNormalCnt; i++)
             {
                 var newVecInfo = new QuantizedVal3(
-                                        read.ReadCompressedU8((uint)Context.cDiffNormalSign),
-                                        read.ReadCompressedU32((uint)Context.cDiffNormalX),
-                                        read.ReadCompressedU32((uint)Context.cDiffNormalY),
-                                        read.ReadCompressedU32((uint)Context.cDiffNormalZ));
+                                        read.ReadCompressedU8(Context.cDiffNormalSign),
+                                        read.ReadCompressedU32(Context.cDiffNormalX),
+                                        read.ReadCompressedU32(Context.cDiffNormalY),
+                                        read.ReadCompressedU32(Context.cDiffNormalZ));
                 // Each normal is decoded against the origin and stored whole.
                 NorArray.Add(U3dReader.InvQuantizeHVector(newVecInfo, new HVector(0, 0, 0), InverseQuantization.NorInverseQuant));
             }
 
-            var newPtInfoNumber = read.ReadCompressedU32((uint)Context.cPointCnt);
+            var newPtInfoNumber = read.ReadCompressedU32(Context.cPointCnt);
             for (int i = 0; i < newPtInfoNumber; i++)
                 ReadNewPointInfo(read, (uint)i, cur);
         }
@@ -106,21 +106,21 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
         /// after both reads.
         /// </summary>
         void ReadNewPointInfo(IBitStreamRead read, uint newPtInfoNumber, uint curpos) {
-            var shadingID = read.ReadCompressedU32((uint)Context.cShading);
-            var curNorIdx = read.ReadCompressedU32((uint)Context.cNormlIdx);
+            var shadingID = read.ReadCompressedU32(Context.cShading);
+            var curNorIdx = read.ReadCompressedU32(Context.cNormlIdx);
             if (shadingID >= (uint)Declaration.ShadingDescriptions.Count) throw new FileLoadException("Invalid shading ID");
             var shading = Declaration.ShadingDescriptions[(int)shadingID];
             // Colour fields appear only for shadings that declare diffuse; reading them otherwise
             // misaligns the stream.
             if ((shading.ShadingAttributes & (uint)LightingEquationType.DIFFUSE) == (uint)LightingEquationType.DIFFUSE)
-                if (read.ReadCompressedU8((uint)Context.cDiffDup) == 0x0) 
+                if (read.ReadCompressedU8(Context.cDiffDup) == 0x0) 
                 {
                     var newDifCInfo = new QuantizedVal4(
-                        read.ReadCompressedU8((uint)Context.cDiffuseColorSign)
-                        , read.ReadCompressedU32((uint)Context.cColorDiffR)
-                        , read.ReadCompressedU32((uint)Context.cColorDiffG)
-                        , read.ReadCompressedU32((uint)Context.cColorDiffB)
-                        , read.ReadCompressedU32((uint)Context.cColorDiffA)
+                        read.ReadCompressedU8(Context.cDiffuseColorSign)
+                        , read.ReadCompressedU32(Context.cColorDiffR)
+                        , read.ReadCompressedU32(Context.cColorDiffG)
+                        , read.ReadCompressedU32(Context.cColorDiffB)
+                        , read.ReadCompressedU32(Context.cColorDiffA)
                         );
 
                     // Each colour is a delta from the last decoded one, starting from transparent
@@ -129,28 +129,28 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
                     diffuseColorArray.Add(U3dReader.InvQuantizeFColorA(newDifCInfo, latest, InverseQuantization.DiffuseColorInverseQuant));
                 }
             if ((shading.ShadingAttributes & (uint)LightingEquationType.SPECULAR) == (uint)LightingEquationType.SPECULAR)
-                if (read.ReadCompressedU8((uint)Context.cSpecDup) == 0x0)
+                if (read.ReadCompressedU8(Context.cSpecDup) == 0x0)
                 {
                     var newSpecCInfo = new QuantizedVal4(
-                        read.ReadCompressedU8((uint)Context.cSpecularColorSign)
-                        , read.ReadCompressedU32((uint)Context.cColorDiffR)
-                        , read.ReadCompressedU32((uint)Context.cColorDiffG)
-                        , read.ReadCompressedU32((uint)Context.cColorDiffB)
-                        , read.ReadCompressedU32((uint)Context.cColorDiffA)
+                        read.ReadCompressedU8(Context.cSpecularColorSign)
+                        , read.ReadCompressedU32(Context.cColorDiffR)
+                        , read.ReadCompressedU32(Context.cColorDiffG)
+                        , read.ReadCompressedU32(Context.cColorDiffB)
+                        , read.ReadCompressedU32(Context.cColorDiffA)
                         );
                     var latest = specColorArray.Count > 0 ? specColorArray.Last() : new FColorA(0, 0, 0, 0);
                     specColorArray.Add(U3dReader.InvQuantizeFColorA(newSpecCInfo, latest, InverseQuantization.SpecularColorInverseQuant));
                 }
 
             for (int m = 0; m < shading.TexLayerCount; m++)
-                if (read.ReadCompressedU8((uint)Context.cTexCDup) == 0x00)
+                if (read.ReadCompressedU8(Context.cTexCDup) == 0x00)
                 {
                     var texCInfo = new QuantizedVal4(
-                        read.ReadCompressedU8((uint)Context.cTexCoordSign)
-                        , read.ReadCompressedU32((uint)Context.cTexCDiffU)
-                        , read.ReadCompressedU32((uint)Context.cTexCDiffV)
-                        , read.ReadCompressedU32((uint)Context.cTexCDiffS)
-                        , read.ReadCompressedU32((uint)Context.cTexCDiffT)
+                        read.ReadCompressedU8(Context.cTexCoordSign)
+                        , read.ReadCompressedU32(Context.cTexCDiffU)
+                        , read.ReadCompressedU32(Context.cTexCDiffV)
+                        , read.ReadCompressedU32(Context.cTexCDiffS)
+                        , read.ReadCompressedU32(Context.cTexCDiffT)
                         );
                     // Texture coordinates chain across layers and points, each relative to the one
                     // before.
@@ -177,8 +177,8 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             //get new position
             var lastPos = curPos - 1;
             // Step 0 uses the create hint; later steps name the previous position as the base.
-            if (curPos == 0) bitWriter.WriteCompressedU32((uint)Context.StaticFull + 1u, 0);
-            else bitWriter.WriteCompressedU32((uint)Context.StaticFull + curPos, lastPos);
+            if (curPos == 0) bitWriter.WriteCompressedU32(Context.StaticFull + 1u, 0);
+            else bitWriter.WriteCompressedU32(Context.StaticFull + curPos, lastPos);
 
             // For step 0, lastPos wraps to uint.MaxValue, so this check picks the origin.
             var lastPosition = PosArray.Count > lastPos ? PosArray[(int)lastPos] : new HVector(0, 0, 0);
@@ -187,7 +187,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             var newNormalcount = 1u;
             // At most one normal per point, and only when normals exist at all.
             var newNormalCnt = NorArray.Count > 0 ? newNormalcount : 0;
-            bitWriter.WriteCompressedU32((uint)Context.cNormlCnt, newNormalCnt);
+            bitWriter.WriteCompressedU32(Context.cNormlCnt, newNormalCnt);
             for (int i = 0; i < newNormalCnt; i++)
             {
                 //write only 1 normal per vertex
@@ -197,11 +197,11 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             //write new shading information
             var newShadingNo = 1u;
             // Exactly one point entry per step, using shading 0 and normal index 0.
-            bitWriter.WriteCompressedU32((uint)Context.cPointCnt, newShadingNo);
+            bitWriter.WriteCompressedU32(Context.cPointCnt, newShadingNo);
             for (uint i = 0; i < newShadingNo; i++)
             {
-                bitWriter.WriteCompressedU32((uint)Context.cShading, 0);
-                bitWriter.WriteCompressedU32((uint)Context.cNormlIdx, i);
+                bitWriter.WriteCompressedU32(Context.cShading, 0);
+                bitWriter.WriteCompressedU32(Context.cNormlIdx, i);
             }
         }
         #endregion
