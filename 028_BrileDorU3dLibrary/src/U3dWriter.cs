@@ -181,21 +181,21 @@ namespace BrileDor.U3dLibrary
             return null;
         }
 
-        public void AddPointSet(string name, ModifierChain ddd)
+        public void AddPointSet(string name, ModifierChain pointSetChain)
         {
             if (!_meshList.ContainsKey(name))
             {
-                _meshList.Add(name, ddd);
-                list.Add(ddd);
+                _meshList.Add(name, pointSetChain);
+                list.Add(pointSetChain);
             }
         }
 
-        public void AddLineSet(string name, ModifierChain ddd)
+        public void AddLineSet(string name, ModifierChain lineSetChain)
         {
             if (!_meshList.ContainsKey(name))
             {
-                _meshList.Add(name, ddd);
-                list.Add(ddd);
+                _meshList.Add(name, lineSetChain);
+                list.Add(lineSetChain);
             }
         }
 
