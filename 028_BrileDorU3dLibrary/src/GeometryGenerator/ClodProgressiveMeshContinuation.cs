@@ -301,7 +301,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             byte diffuseColorRefType = reader.ReadCompressedU8(Context.cColorDup);
             if (diffuseColorRefType == 1)
             {
-                ReadSpitVertexDiffuseColor(reader);
+                ReadSplitVertexDiffuseColor(reader);
             }
             if (diffuseColorRefType == 2)
             {
@@ -313,7 +313,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             }
         }
 
-        void ReadSpitVertexDiffuseColor(IBitStreamRead reader)
+        void ReadSplitVertexDiffuseColor(IBitStreamRead reader)
         {
             uint diffuseColorRelativeEncoding = ReadColorIndex(reader);
         }
@@ -344,7 +344,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             byte specularColorRefType = reader.ReadCompressedU8(Context.cColorDup);
             if (specularColorRefType == 1)
             {
-                ReadSpitVertexSpecularColor(reader);
+                ReadSplitVertexSpecularColor(reader);
             }
             if (specularColorRefType == 2)
             {
@@ -356,7 +356,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             }
         }
 
-        void ReadSpitVertexSpecularColor(IBitStreamRead reader)
+        void ReadSplitVertexSpecularColor(IBitStreamRead reader)
         {
             uint specularColorRelativeEncoding = ReadColorIndex(reader);
         }
@@ -378,7 +378,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
                 byte texCoordRefType = reader.ReadCompressedU8(Context.cTexCDup);
                 if (texCoordRefType == 1)
                 {
-                    ReadSpitVertexTexCoord(reader);
+                    ReadSplitVertexTexCoord(reader);
                 }
                 if (texCoordRefType == 2)
                 {
@@ -391,7 +391,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             }
         }
 
-        void ReadSpitVertexTexCoord(IBitStreamRead reader)
+        void ReadSplitVertexTexCoord(IBitStreamRead reader)
         {
             uint texCoordRelativeEncoding = ReadTexCoordIndex(reader);
         }
