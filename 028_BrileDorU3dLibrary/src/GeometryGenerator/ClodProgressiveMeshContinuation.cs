@@ -52,9 +52,9 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             var originalMaxMeshResolution = reader.ReadU32();
             uint finalMaxMeshRelution = reader.ReadU32();
 
-            foreach (var index in modifierChains)
+            foreach (var chain in modifierChains)
             {
-                foreach (var cm in index.ModifierDeclarationList)
+                foreach (var cm in chain.ModifierDeclarationList)
                 {
                     if (cm.Name == Name)
                     {
