@@ -151,8 +151,7 @@ namespace BrileDor.U3dLibrary
         {
             var v = new ViewResource("DefaultView");
             list.Add(v);
-            var vc = v.GetModifierChain();
-            list.Add(vc);
+            list.Add(v.GetModifierChain());
         }
 
         public void AddDefaultLight(FColor fColor)
@@ -160,8 +159,7 @@ namespace BrileDor.U3dLibrary
             var l = new LightResource("DefaultAmbientLight");
             l.LightColor = fColor;
             list.Add(l);
-            var lc = l.GetModifierChain();
-            list.Add(lc);
+            list.Add(l.GetModifierChain());
         }
 
         public ModelNode AddModelNode(string name, string groupName, string shaderName)

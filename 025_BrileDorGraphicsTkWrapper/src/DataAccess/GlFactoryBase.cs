@@ -21,8 +21,7 @@ namespace BrileDor.Graphics.TkWrapper.DataAccess {
             if (mesh.NumOfTriangles == 0) {
                 throw new ArgumentException("mesh.NumOfTriangle is 0");
             }
-            var ret = new GlGeometryNode(name, mesh);
-            return ret;
+            return new GlGeometryNode(name, mesh);
         }
 
         /// <summary>

@@ -99,15 +99,12 @@ namespace BrileDor.U3dLibrary.FileStructure
 					bitwriter.WriteVector(box.Center);
 					// Writes the length of the dimension vector divided by sqrt(3), for example a
 					// dimension of (2,2,2) gives 2.
-					var dim = (float)(box.Dimension.Length / System.Math.Sqrt(3.0));
-					bitwriter.WriteF32(dim);
+					bitwriter.WriteF32((float)(box.Dimension.Length / System.Math.Sqrt(3.0)));
 					break;
 				case 0b10:
 					// Chain has set bounding box (AABB). Values of X, Y, Z min and max.
-					var v1 = box[0];
-					bitwriter.WriteVector(v1);
-					var v2 = box[7];
-					bitwriter.WriteVector(v2);
+					bitwriter.WriteVector(box[0]);
+					bitwriter.WriteVector(box[7]);
 					break;
 			}
 

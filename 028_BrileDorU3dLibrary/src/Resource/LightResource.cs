@@ -85,8 +85,7 @@ namespace BrileDor.U3dLibrary.Resource
 
         public ModifierChain GetModifierChain()
         {
-            var ln = new LightNode(Name);
-            return ModifierChain.GenChain(Name, ln);
+            return ModifierChain.GenChain(Name, new LightNode(Name));
         }
 
         private void WriteLightColor(IBitStreamWrite writer)
