@@ -17,9 +17,9 @@ namespace BrileDor.Graphics.TkWrapper.Model
         private IEnumerable<Point3D> points;
         private float lineWidth = 1;
 
-        public GlPointCloudNode(string name, IEnumerable<Point3D> polyline) : base(name)
+        public GlPointCloudNode(string name, IEnumerable<Point3D> samples) : base(name)
         {
-            Samples = polyline;
+            Samples = samples;
             DrawMode = RenderMode.Points;
             lineWidth = 1;
             // The count is taken once here; assigning new samples later does not update it or
