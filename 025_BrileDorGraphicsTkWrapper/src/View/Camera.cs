@@ -77,7 +77,7 @@ namespace BrileDor.Graphics.TkWrapper.View
 
             // LookAt needs a target point, not a direction, so the look vector is added to the
             // eye. Eye (1,2,3) with look (0,0,-1) gives target (1,2,2).
-            Vector3 lookdirection =
+            Vector3 target =
               new Vector3(eye[0] + (float)LookDirection.X, eye[1] + (float)LookDirection.Y, eye[2] + (float)LookDirection.Z);
 
 
@@ -86,7 +86,7 @@ namespace BrileDor.Graphics.TkWrapper.View
 
             // Values are narrowed to float because OpenTK's Vector3 and Matrix4 are single
             // precision.
-            Matrix4 lookat = Matrix4.LookAt(eye, lookdirection, updirection);
+            Matrix4 lookat = Matrix4.LookAt(eye, target, updirection);
 
             GL.LoadMatrix(ref lookat);
 
