@@ -2395,15 +2395,15 @@ namespace FormDll {
             List<string> tplist = new List<string>();
 
             string ts;
-            StreamReader MyMkcbsFileRead;
-            MyMkcbsFileRead = new StreamReader(ResultOutputNCFileName);
+            StreamReader MyNCFileRead;
+            MyNCFileRead = new StreamReader(ResultOutputNCFileName);
             int ciR = 1;
             while(ciR == 1) {
-                ts = MyMkcbsFileRead.ReadLine();
+                ts = MyNCFileRead.ReadLine();
                 if(ts == null) break;
                 tplist.Add(ts);
             }
-            MyMkcbsFileRead.Close();
+            MyNCFileRead.Close();
 
             I3 = 0;
             A0 = 0;
@@ -2459,14 +2459,14 @@ namespace FormDll {
 
             // The file is read fully and closed before being reopened for writing, so it can be
             // rewritten in place.
-            StreamWriter MySYSAndMainProgramSaveWrite;
-            MySYSAndMainProgramSaveWrite = new StreamWriter(ResultOutputNCFileName);
+            StreamWriter MyNCFileWrite;
+            MyNCFileWrite = new StreamWriter(ResultOutputNCFileName);
             for(int i0 = 0; i0 <= tplist.Count - 1; i0++) {
                 ts = tplist[i0];
-                MySYSAndMainProgramSaveWrite.WriteLine(ts);
+                MyNCFileWrite.WriteLine(ts);
 
             }
-            MySYSAndMainProgramSaveWrite.Close();
+            MyNCFileWrite.Close();
         }
     }
 }
