@@ -110,8 +110,7 @@ namespace ModelReadWrite
                     writer.WriteStartElement("vertex");
                     writer.WriteStartElement("coordinates");
                     writer.WriteStartElement("x");
-                    // Eight fixed decimals, formatted with the current culture, so ReadAMF on a
-                    // machine with another separator may not read the value back.
+                    // Eight fixed decimals in the invariant culture, which ReadAMF also reads with.
                     writer.WriteString(facet[i].P1.X.ToString("0.00000000", CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
                     writer.WriteStartElement("y");
