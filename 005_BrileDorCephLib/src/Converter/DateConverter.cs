@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Windows;
 using System.Windows.Data;
 
 namespace BrileDor.CephLib.Converter
@@ -20,12 +21,13 @@ namespace BrileDor.CephLib.Converter
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // An unparsable string yields DateTime.MinValue because TryParse's result is ignored;
-            // a non-string throws InvalidCastException.
+            // An unparsable string gives no value, so the bound date is kept and the binding shows a
+            // conversion error; a non-string throws InvalidCastException.
             if (value is DateTime)
                 return value;
             var result = new DateTime();
-            DateTime.TryParse((string) value, out result);
+            if (!DateTime.TryParse((string) value, out result))
+                return DependencyProperty.UnsetValue;
             return result;
         }
 
