@@ -30,8 +30,8 @@ namespace BrileDor.Segmentation.Converter
             }
             else
             {
-                // Clearing a choice drops back to PointsSelection rather than keeping the old mode.
-                return (int)SegOpMode.PointsSelection;
+                // Clearing a choice keeps the mode that the newly checked choice has set.
+                return Binding.DoNothing;
             }
         }
     }

@@ -10,7 +10,7 @@ namespace BrileDor.Segmentation.ViewModel
 {
     /// <summary>
     /// The order matters because OpModeConverter compares against these as integers, and
-    /// PointsSelection = 0 is the fallback.
+    /// PointsSelection = 0 is the default mode.
     /// </summary>
     public enum SegOpMode
     {
