@@ -160,12 +160,12 @@ namespace BrileDor.Graphics.TkWrapper.View
                 // At most one face is culled; with both sides visible culling is turned off.
                 if (!FrontVisibility)
                 {
-                    GL.CullFace(CullFaceMode.Back);
+                    GL.CullFace(CullFaceMode.Front);
                     GL.Enable(EnableCap.CullFace);
                 }
                 else if (!BackVisibility)
                 {
-                    GL.CullFace(CullFaceMode.Front);
+                    GL.CullFace(CullFaceMode.Back);
                     GL.Enable(EnableCap.CullFace);
                 }
                 else
