@@ -237,13 +237,15 @@ namespace BrileDor.Graphics.TkWrapper.View
                 GL.End();
 
                 // Lighting is switched on here even if Lighting is false or it was off before
-                // Draw; texture and culling are switched off for later objects.
+                // Draw; texture and culling are switched off, and culling set back to back faces,
+                // for later objects.
                 GL.Enable(EnableCap.Lighting);
                 if (Texture != null)
                 {
                     GL.BindTexture(TextureTarget.Texture2D, 0);
                     GL.Disable(EnableCap.Texture2D);
                 }
+                GL.CullFace(CullFaceMode.Back);
                 GL.Disable(EnableCap.CullFace);
             }
         }
