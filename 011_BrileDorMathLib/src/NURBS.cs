@@ -844,7 +844,7 @@ namespace BrileDor.MathLib {
 
             // Curve case: a coarse search over 51 samples in v, then Newton steps on F(v) = (pos -
             // P) · Pv, whose derivative is -Pv · Pv + (pos - P) · Pvv. A zero derivative gives a
-            // zero step.
+            // zero step. At most numSamples steps are taken, so a zero step or a cycle ends.
             HVector diff;
             double vN = 0;
             for (int j = 0; j <= numSamples; j++) {
@@ -867,6 +867,7 @@ namespace BrileDor.MathLib {
             HVector temp_uv;
             double Fu;
             double denom;
+            int iteration = 0;
             do {
                 d2Position(u, v, out diff, out temp_d1, out r_v, out r_uu, out r_uv, out r_vv);
                 temp_uv = (pos - diff);
@@ -903,7 +904,7 @@ namespace BrileDor.MathLib {
                         v = v + delta_v;
                     }
                 }
-            } while ((Math.Abs(Fu)) > Constants.SingleEpsilon);
+            } while ((Math.Abs(Fu)) > Constants.SingleEpsilon && ++iteration < numSamples);
 
             return minDistance;
         }

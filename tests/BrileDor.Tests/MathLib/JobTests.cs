@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml;
 using BrileDor.MathLib;
 using BrileDor.MathLib.Collection;
@@ -47,6 +48,17 @@ namespace BrileDor.Tests.MathLib
             Assert.Equal(10, s.DistanceTo(new HVector(0, 20, 0, 1), out double u, out double v), 1);
             Assert.Equal(0.5, v, 1);
             Assert.Equal(0.1, Math.Abs(s.Curvature(0, 0.5, 0, 1)), 2);
+        }
+
+        [Fact]
+        public void NurbsDistanceEndsAndGivesTheNearestDistance()
+        {
+            // At the start of this cubic the Newton derivative is exactly zero while the residual is not.
+            var bezier = Nurbs.LineInterpolation(Arc(4).ToArray());
+            new[] { new HVector(0, 0, 0, 1), new HVector(1, 0, 0, 1), new HVector(2, 3, 0, 1), new HVector(3, 3, 0, 1) }.CopyTo(bezier.CtrlPts, 0);
+            var distance = Task.Run(() => bezier.DistanceTo(new HVector(-1, 0.5, 0, 1), out _, out _));
+            Assert.True(distance.Wait(10000));
+            Assert.Equal(Math.Sqrt(1.25), distance.Result, 9);
         }
 
         [Fact]
