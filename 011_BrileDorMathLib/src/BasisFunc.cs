@@ -162,11 +162,11 @@ namespace BrileDor.MathLib
             }
 
             // if at periphery, return edge value
-            if (u == this.knotVector[this.ctrlPtCount + 1])
+            if (u == this.knotVector[this.ctrlPtCount])
             {
-                // A parameter equal to this knot maps straight to the last span instead of
+                // A parameter equal to the end knot maps straight to the last span instead of
                 // entering the bisection.
-                return this.ctrlPtCount;
+                return this.ctrlPtCount - 1U;
             }
 
             // not there - do a bisecting search to find the correct span

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using BrileDor.MathLib;
 using BrileDor.MathLib.Collection;
 using Xunit;
@@ -36,6 +37,19 @@ namespace BrileDor.Tests.MathLib
             var before = curve.GetPoint(0.5);
             list.RemoveAt(0);
             Assert.Equal(0, (curve.GetPoint(0.5) - before).Length, 12);
+        }
+
+        [Fact]
+        public void OrderOneBasisGivesTheSpanOfEachControlPoint()
+        {
+            var basis = new BasisFunc(1, 3);
+            var blend = typeof(BasisFunc).GetMethod("dBlendSlim", BindingFlags.NonPublic | BindingFlags.Instance);
+            foreach (var (u, span) in new[] { (0.2, 0u), (0.5, 1u), (0.9, 2u) })
+            {
+                var args = new object[] { u, 0u, new double[1, 1] };
+                Assert.Equal(span, (uint)blend.Invoke(basis, args));
+                Assert.Equal(1, ((double[,])args[2])[0, 0]);
+            }
         }
 
         [Fact]
