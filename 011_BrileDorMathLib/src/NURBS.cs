@@ -334,15 +334,15 @@ namespace BrileDor.MathLib {
         /// maximum error within tolerance.
         /// </summary>
         public static Nurbs ApproximateLoop(ushort n, HVector[] pData, double tolerance) {
+            if (pData.Length < n) {
+                n = (ushort)pData.Length;
+            }
             Nurbs newCurveD = new Nurbs(1, 4, 1, (ushort)(n + 3));
 
             newCurveD._uDirection.Knots[0] = 0.0;
             newCurveD._uDirection.Knots[1] = 1.0;
             newCurveD.uClosed = false;
             newCurveD._vClosed = true;
-            if (pData.Length < n) {
-                n = (ushort)pData.Length;
-            }
 
             // These arrays have one more slot than pData. The extra slot, at index pData.Length,
             // stands for returning to the first active sample, so the fit sees the seam and the

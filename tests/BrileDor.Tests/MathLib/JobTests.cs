@@ -62,6 +62,14 @@ namespace BrileDor.Tests.MathLib
         }
 
         [Fact]
+        public void NurbsLoopOfFewerPointsThanAskedControlPoints()
+        {
+            var octagon = Enumerable.Range(0, 8).Select(i => new HVector(5 * Math.Cos(i * Math.PI / 4), 5 * Math.Sin(i * Math.PI / 4), 0, 1)).ToArray();
+            var loop = Nurbs.ApproximateLoop(12, octagon, 0.001);
+            Assert.Equal(5, Radius((Point3D)loop.Position(0, 0.3)), 1);
+        }
+
+        [Fact]
         public void XFormRotatesTranslatesAndRoundTripsXml()
         {
             var t = XForm.Translate(1, 2, 3) * XForm.Rotate(0, 0, 1, Math.PI / 2) * XForm.Scale(2, 2, 2);
