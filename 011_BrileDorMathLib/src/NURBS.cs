@@ -623,11 +623,11 @@ namespace BrileDor.MathLib {
             for (AxisDir i = AxisDir.X; i <= AxisDir.Z; i++) {
                 // The second-derivative numerators read the raw first-derivative sums, so they
                 // must be computed before uPos and vPos are overwritten two lines below.
-                uuPos[i] = uuPos[i] * Pos.W * Pos.W - (2 * uPos[i] * uPos.W + Pos[i] * uuPos.W) * Pos.W + 2 * uPos[i] * uPos.W * uPos.W;
+                uuPos[i] = uuPos[i] * Pos.W * Pos.W - (2 * uPos[i] * uPos.W + Pos[i] * uuPos.W) * Pos.W + 2 * Pos[i] * uPos.W * uPos.W;
                 uvPos[i] = uvPos[i] * Pos.W * Pos.W - (vPos[i] * uPos.W + uPos[i] * vPos.W + Pos[i] * uvPos.W) * Pos.W +
                     2 * Pos[i] * uPos.W * vPos.W;
                 vvPos[i] = vvPos[i] * Pos.W * Pos.W - (2 * vPos[i] * vPos.W + Pos[i] * vvPos.W) * Pos.W +
-                    2 * vPos[i] * vPos.W * vPos.W;
+                    2 * Pos[i] * vPos.W * vPos.W;
 
                 uPos[i] = uPos[i] * Pos.W - Pos[i] * uPos.W;
                 vPos[i] = vPos[i] * Pos.W - Pos[i] * vPos.W;
@@ -1015,13 +1015,13 @@ namespace BrileDor.MathLib {
                 }
 
                 // Apply quotient rule
-                Puu.X = Puu.X * P.W * P.W - (2 * Pu.X * Pu.W + P.X * Puu.W) * P.W + 2 * Pu.X * Pu.W * Pu.W;
+                Puu.X = Puu.X * P.W * P.W - (2 * Pu.X * Pu.W + P.X * Puu.W) * P.W + 2 * P.X * Pu.W * Pu.W;
                 Pu.X = Pu.X * P.W - P.X * Pu.W;
 
-                Puu.Y = Puu.Y * P.W * P.W - (2 * Pu.Y * Pu.W + P.Y * Puu.W) * P.W + 2 * Pu.Y * Pu.W * Pu.W;
+                Puu.Y = Puu.Y * P.W * P.W - (2 * Pu.Y * Pu.W + P.Y * Puu.W) * P.W + 2 * P.Y * Pu.W * Pu.W;
                 Pu.Y = Pu.Y * P.W - P.Y * Pu.W;
 
-                Puu.Z = Puu.Z * P.W * P.W - (2 * Pu.Z * Pu.W + P.Z * Puu.W) * P.W + 2 * Pu.Z * Pu.W * Pu.W;
+                Puu.Z = Puu.Z * P.W * P.W - (2 * Pu.Z * Pu.W + P.Z * Puu.W) * P.W + 2 * P.Z * Pu.W * Pu.W;
                 Pu.Z = Pu.Z * P.W - P.Z * Pu.W;
 
                 // Perform quotenet and weight division

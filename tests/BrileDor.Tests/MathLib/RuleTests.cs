@@ -40,6 +40,18 @@ namespace BrileDor.Tests.MathLib
         }
 
         [Fact]
+        public void RationalSecondDerivativesFollowTheQuotientRule()
+        {
+            // A quarter of the unit circle as a rational cubic, so its curvature is 1 everywhere.
+            var arc = Nurbs.LineInterpolation(JobTests.Arc(4).ToArray());
+            double s = Math.Sqrt(2), w = (1 + s) / 3;
+            new[] { new HVector(1, 0, 0, 1), new HVector(1, s / (1 + s), 0, w), new HVector(s / (1 + s), 1, 0, w), new HVector(0, 1, 0, 1) }.CopyTo(arc.CtrlPts, 0);
+            arc.d2Position(0, 0.3, out _, out _, out HVector pv, out _, out _, out HVector pvv);
+            Assert.Equal(1, pv.Cross(pvv).Length / Math.Pow(pv.Length, 3), 9);
+            Assert.Equal(1, arc.Curvature(0, 0.3, 0, 1), 9);
+        }
+
+        [Fact]
         public void OrderOneBasisGivesTheSpanOfEachControlPoint()
         {
             var basis = new BasisFunc(1, 3);
