@@ -839,7 +839,7 @@ namespace BrileDor.MathLib {
                 u = u0;
                 v = v0;
 
-                return 1.0;
+                return minDistance;
             }
 
             // Curve case: a coarse search over 51 samples in v, then Newton steps on F(v) = (pos -

@@ -59,6 +59,12 @@ namespace BrileDor.Tests.MathLib
             var distance = Task.Run(() => bezier.DistanceTo(new HVector(-1, 0.5, 0, 1), out _, out _));
             Assert.True(distance.Wait(10000));
             Assert.Equal(Math.Sqrt(1.25), distance.Result, 9);
+
+            var square = (Nurbs)Activator.CreateInstance(typeof(Nurbs), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { (byte)2, (byte)2, (ushort)2, (ushort)2 }, null);
+            new[] { new HVector(0, 0, 0, 1), new HVector(0, 1, 0, 1), new HVector(1, 0, 0, 1), new HVector(1, 1, 0, 1) }.CopyTo(square.CtrlPts, 0);
+            Assert.Equal(2, square.DistanceTo(new HVector(0.3, 0.7, 2, 1), out double u, out double v), 9);
+            Assert.Equal(0.3, u, 6);
+            Assert.Equal(0.7, v, 6);
         }
 
         [Fact]
