@@ -466,7 +466,7 @@ namespace BrileDor.MathLib
         {
             // g4 keeps four significant digits, so this text may not parse back to the same
             // values.
-            return string.Format("({0:g4}, {1:g4}, {2:g4}, {3:g4})", X, Y, Z, W);
+            return string.Format(CultureInfo.InvariantCulture, "({0:g4}, {1:g4}, {2:g4}, {3:g4})", X, Y, Z, W);
         }
         /// <summary>
         /// Converts the numeric X, Y, Z and W dimensions of this instance to its equivalent string representation.
@@ -477,7 +477,7 @@ namespace BrileDor.MathLib
         {
             // Math.Round accepts precision 0 to 15 and throws ArgumentOutOfRangeException
             // otherwise.
-            return string.Format("({0}, {1}, {2}, {3})", Math.Round(X, precision), Math.Round(Y, precision), Math.Round(Z, precision), Math.Round(W, precision));
+            return string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2}, {3})", Math.Round(X, precision), Math.Round(Y, precision), Math.Round(Z, precision), Math.Round(W, precision));
         }
 
         /// <summary>
@@ -586,10 +586,10 @@ namespace BrileDor.MathLib
                 throw new ArgumentException("HVector.Parse: argument has fewer than 3 elements");
             }
             // if the data only contains 3 elements, we assign 1 to W
-            double x = double.Parse(elements[0]);
-            double y = double.Parse(elements[1]);
-            double z = double.Parse(elements[2]);
-            double w = elements.Length >= 4 ?  double.Parse(elements[3]) : 1;
+            double x = double.Parse(elements[0], CultureInfo.InvariantCulture);
+            double y = double.Parse(elements[1], CultureInfo.InvariantCulture);
+            double z = double.Parse(elements[2], CultureInfo.InvariantCulture);
+            double w = elements.Length >= 4 ?  double.Parse(elements[3], CultureInfo.InvariantCulture) : 1;
             return new HVector(x, y, z, w);
         }
 
@@ -617,24 +617,24 @@ namespace BrileDor.MathLib
             {
                 // On failure, a field that failed is 0 (W is 1), while fields that parsed keep
                 // their values. result is always assigned.
-                if(!double.TryParse(elements[0], out x))
+                if(!double.TryParse(elements[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out x))
                 {
                     x = 0;
                     isSucceeded = false;
                 }
-                if (!double.TryParse(elements[1], out y))
+                if (!double.TryParse(elements[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y))
                 {
                     y = 0;
                     isSucceeded = false;
                 }
-                if (!double.TryParse(elements[2], out z))
+                if (!double.TryParse(elements[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out z))
                 {
                     z = 0;
                     isSucceeded = false;
                 }
                 if (elements.Length >= 4)
                 {
-                    if(!double.TryParse(elements[3], out w))
+                    if(!double.TryParse(elements[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out w))
                     {
                         w = 1;
                         isSucceeded = false;

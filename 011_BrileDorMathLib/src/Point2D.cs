@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace BrileDor.MathLib
 {
@@ -244,16 +245,16 @@ namespace BrileDor.MathLib
             text = text.Replace('(', ' ');
             text = text.Replace(')', ' ');
             // Only the first two comma-separated items are used, so "(1,2,3)" parses as (1, 2).
-            // Parsing uses the current culture, so a comma decimal separator clashes with this
-            // split.
+            // Parsing uses the invariant culture, as ToString does, so a decimal separator never
+            // clashes with this split.
             var items = text.Split(',');
             if (items.Length < 2)
             {
                 throw new ArgumentException("Point2D.Parse: argument has fewer than 2 elements");
             }
 
-            double x = double.Parse(items[0]);
-            double y = double.Parse(items[1]);
+            double x = double.Parse(items[0], CultureInfo.InvariantCulture);
+            double y = double.Parse(items[1], CultureInfo.InvariantCulture);
 
             return new Point2D(x, y);
         }
@@ -280,12 +281,12 @@ namespace BrileDor.MathLib
             }
             else
             {
-                if (!Double.TryParse(items[0], out x))
+                if (!Double.TryParse(items[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out x))
                 {
                     x = 0;
                     flag = false;
                 }
-                if (!Double.TryParse(items[1], out y))
+                if (!Double.TryParse(items[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y))
                 {
                     y = 0;
                     flag = false;
@@ -305,8 +306,8 @@ namespace BrileDor.MathLib
         public override string ToString()
         {
             // This prints the "(x, y)" form that Parse reads, with up to 14 significant digits in
-            // the current culture.
-            return string.Format("({0:g14}, {1:g14})",
+            // the invariant culture.
+            return string.Format(CultureInfo.InvariantCulture, "({0:g14}, {1:g14})",
                     this.X, this.Y);
         }
         /// <summary>
@@ -317,7 +318,7 @@ namespace BrileDor.MathLib
         {
             // Math.Round rounds midpoints to even by default, so 2.5 at precision 0 prints 2. A
             // precision outside 0..15 throws.
-            return string.Format("({0}, {1})",
+            return string.Format(CultureInfo.InvariantCulture, "({0}, {1})",
                 Math.Round(X, precision), Math.Round(Y, precision));
         }
         #endregion

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace BrileDor.MathLib
 {
@@ -320,7 +321,7 @@ namespace BrileDor.MathLib
         {
             // Only 4 significant digits are printed, so 1.23456 shows as 1.235. This text does not
             // round-trip through Parse.
-            return string.Format("({0:g4}, {1:g4}, {2:g4})",
+            return string.Format(CultureInfo.InvariantCulture, "({0:g4}, {1:g4}, {2:g4})",
                     this.X, this.Y, this.Z);
         }
 
@@ -331,7 +332,7 @@ namespace BrileDor.MathLib
         public string ToString(int precision)
         {
             // Midpoints round to even by default. Precision must be 0..15.
-            return string.Format("({0}, {1}, {2})",
+            return string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2})",
                 Math.Round(X, precision), Math.Round(Y, precision), Math.Round(Z, precision));
         }
 
@@ -360,9 +361,9 @@ namespace BrileDor.MathLib
             {
                 throw new ArgumentException("Point3D.Parse: argument has fewer than 3 elements");
             }
-            double x = double.Parse(items[0]);
-            double y = double.Parse(items[1]);
-            double z = double.Parse(items[2]);
+            double x = double.Parse(items[0], CultureInfo.InvariantCulture);
+            double y = double.Parse(items[1], CultureInfo.InvariantCulture);
+            double z = double.Parse(items[2], CultureInfo.InvariantCulture);
             return new Point3D(x, y, z);
         }
 
@@ -397,17 +398,17 @@ namespace BrileDor.MathLib
             else
             {
                 // Each coordinate is tried on its own, and a failed one is left at 0.
-                if (!Double.TryParse(items[0], out x))
+                if (!Double.TryParse(items[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out x))
                 {
                     x = 0;
                     flag = false;
                 }
-                if (!Double.TryParse(items[1], out y))
+                if (!Double.TryParse(items[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y))
                 {
                     y = 0;
                     flag = false;
                 }
-                if (!Double.TryParse(items[2], out z))
+                if (!Double.TryParse(items[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out z))
                 {
                     z = 0;
                     flag = false;

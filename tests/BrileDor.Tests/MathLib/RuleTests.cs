@@ -1,6 +1,9 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Xml;
 using BrileDor.MathLib;
 using BrileDor.MathLib.Collection;
 using Xunit;
@@ -110,6 +113,27 @@ namespace BrileDor.Tests.MathLib
             list.RemoveAt(1);
             Assert.Equal(3, list.Count);
             Assert.Equal(10, list[0].X);
+        }
+
+        [Fact]
+        public void PointsPrintedUnderACommaCultureParseBack()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var p = new Point2D(1.5, -2.25);
+                Assert.Equal(p, Point2D.Parse(p.ToString()));
+                Assert.True(Point2D.TryParse(p.ToString(2), out var q) && q == p);
+                var p3 = new Point3D(0.5, 1.25, -3.5);
+                Assert.Equal(p3, Point3D.Parse(p3.ToString(2)));
+                Assert.True(Point3D.TryParse(p3.ToString(), out var q3) && q3.Equals(p3));
+                var h = new HVector(0.5, 1.25, -3.5, 1);
+                Assert.True(HVector.Parse(h.ToString()).LooselyEquals(h, 0) && HVector.TryParse(h.ToString(2), out var g) && g.LooselyEquals(h, 0));
+                var r = new XForm(new HVector(0.3, -0.2, 0.5, 0), new HVector(4.5, 5, 6, 1));
+                Assert.True(XForm.LoadXmlElement(r.GenerateXmlElement(new XmlDocument(), "T", "ASCII")).LooselyEquals(r, 1e-9));
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]
