@@ -13,8 +13,8 @@ namespace BrileDor.Geometry.SurfaceCurve
     public class DijkstraDistance { }
 
     /// <summary>
-    /// Finds a surface path by growing two waves over mesh vertices at once, one from each end, and
-    /// stopping where they meet.
+    /// Finds a surface path by growing two waves over mesh vertices at once, one from each end, until
+    /// their distances settle, and taking the shortest place where they meet.
     /// </summary>
     public class DijkstraCurveFactory : ISurfaceCurveFactory
     {
@@ -111,10 +111,6 @@ namespace BrileDor.Geometry.SurfaceCurve
             {
                 if (queue1.Count > 0) ProcessQueue(queue1);
                 if (queue2.Count > 0) ProcessQueue(queue2);
-
-                // the chance is we hit the wall first.
-                // the opposite direction can't reach us, but we find the mid intersection
-                if (totalDist < float.MaxValue) return totalDist;
             }
 
             return totalDist;
