@@ -793,10 +793,13 @@ namespace BrileDor.Geometry.SurfaceCurve
                                             AddToQueue(child, CheckExisting);
                                         }
                                     }
-                                    // A child on the goal triangle that misses the goal goes
-                                    // through AddToQueue twice, once in the branch above and once
-                                    // here.
-                                    AddToQueue(child, CheckExisting);
+                                    else
+                                    {
+                                        // A child on the goal triangle was queued once above; a
+                                        // second AddToQueue would resolve it against itself and
+                                        // close it.
+                                        AddToQueue(child, CheckExisting);
+                                    }
                                 }
                             }
                         }
