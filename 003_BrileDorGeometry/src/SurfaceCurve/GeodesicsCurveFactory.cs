@@ -1482,11 +1482,11 @@ namespace BrileDor.Geometry.SurfaceCurve
             /// <param name="d1"></param>
             public static void CheckDistanceValidity(double b0, double b1, double d0, double d1)
             {
-                // Throws unless d0, d1 and the window width satisfy the triangle inequality, for
-                // example 1, 1 and 3 fails.
+                // Throws unless d0, d1 and the window width satisfy the triangle inequality within
+                // LooseEps, so a source on the edge's line passes despite rounding; 1, 1 and 3 fails.
                 double[] results = new double[] { d0, d1, Math.Abs(b1 - b0) };
                 double max = results.Max();
-                if (results.Sum() - max < max)
+                if (results.Sum() - max < max - LooseEps)
                 {
                     string error = $"b0:{b0}, b1:{b1}, d0:{d0}, d1:{d1} don't form a triangle";
                     throw new ArgumentException(error);
