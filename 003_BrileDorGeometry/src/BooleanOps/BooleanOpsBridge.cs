@@ -378,7 +378,19 @@ namespace BrileDor.Geometry.BooleanOps
             var p1_proj = ClosestPointOnTri(ClosestPointOnTri(p1, p2, q2, r2, out t), p1, q1, r1, out t);
             var p2_proj = ClosestPointOnTri(p1_proj, p2, q2, r2, out t);
             // The segment runs from triangle 2 to triangle 1.
-            return new LineSeg(p2_proj, p1_proj);
+            LineSeg closest = new LineSeg(p2_proj, p1_proj);
+            // Separate triangles come closest at a vertex of one against the other triangle or
+            // between an edge of each, so the shortest of those connections is the smallest distance.
+            HVector[] tri1 = { p1, q1, r1 }, tri2 = { p2, q2, r2 };
+            for (int i = 0; i < 3; i++)
+            {
+                var candidates = new List<LineSeg> { new LineSeg(ClosestPointOnTri(tri1[i], p2, q2, r2, out t), tri1[i]), new LineSeg(tri2[i], ClosestPointOnTri(tri2[i], p1, q1, r1, out t)) };
+                for (int j = 0; j < 3; j++)
+                    candidates.Add(new LineSeg(tri2[j], tri2[(j + 1) % 3]).GetClosestConnection(new LineSeg(tri1[i], tri1[(i + 1) % 3])));
+                foreach (var candidate in candidates)
+                    if (candidate.Length < closest.Length) closest = candidate;
+            }
+            return closest;
         }
     }
 }
