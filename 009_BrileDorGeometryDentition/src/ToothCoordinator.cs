@@ -108,12 +108,12 @@ namespace BrileDor.Geometry.Dentition
             tree = new ObbTree(toothOrg);
             orientationTooth = new Quaternion(1, 0, 0, 0);
             // An all-default HVector marks "no FA given". In that case only the position is reset,
-            // and the FA point and orientation keep their defaults: FA stays the default vector
-            // and the orientation stays the identity quaternion.
+            // the FA point is the centre of the mesh box and the orientation stays the identity
+            // quaternion.
             if (ptFAGiven.Equals(new HVector()))
             {
                 InitializeCurrentPosition();
-                ptFAGiven = toothOrg.ExtendBox.Center;
+                FaInOrg = toothOrg.ExtendBox.Center;
             }
             else
             { SetOnlySeedFA(ptFAGiven); }

@@ -79,6 +79,15 @@ namespace BrileDor.Tests.Geometry
         }
 
         [Fact]
+        public void ToothWithoutFaTakesItsBoxCentreAsFa()
+        {
+            var crown = Crown(2.5, 7, 20, 0);
+            var coordinator = new ToothCoordinator(crown);
+            Assert.Equal(0, (coordinator.FaInOrg - crown.ExtendBox.Center).Length, 6);
+            Assert.Equal(0, coordinator.GetPlaneSeparatingBuccalLingual().DistanceTo(crown.ExtendBox.Center), 6);
+        }
+
+        [Fact]
         public void OverlappingTeethGiveIprRangeAndAreClippedApart()
         {
             var ipr = new IPRTool(Tuple.Create(1, JobTests.Box(6), new HVector(1, 0, 0, 0)), Tuple.Create(2, JobTests.Box(6, 5), new HVector(1, 0, 0, 0)));
