@@ -224,8 +224,8 @@ namespace MyGeometry
             }
         }
         /// <summary>
-        /// t counts length units along the unit Direction(), so only crossings within distance 1 of
-        /// Begin pass the range check.
+        /// t counts length units along the unit Direction(), so only crossings between Begin and End
+        /// pass the range check.
         /// </summary>
         public bool IntersectionWithLine(Line line, ref Point3D intersect)
         {
@@ -236,7 +236,7 @@ namespace MyGeometry
             double D = ((Plane)this).D;
             // The denominator is zero when the line is parallel to the plane.
             double t = -(A * line.Begin.X + B * line.Begin.Y + C * line.Begin.Z + D) / (A * line.Direction().X + B * line.Direction().Y + C * line.Direction().Z);
-            if (double.IsNaN(t) || t < 0 || t > 1)
+            if (double.IsNaN(t) || t < 0 || t > line.Length())
             {
                 return false;
             }
