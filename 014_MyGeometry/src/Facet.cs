@@ -167,13 +167,13 @@ namespace MyGeometry
             Line line23 = new Line(this.P2, this.P3);
             Line line31 = new Line(this.P3, this.P1);
             double dt12 = line12.Point2LineDistance(p);
-            if (!line12.IsPtInLine(p))
+            if (!line12.IsPtInLine(line12.PointProjection(p)))
                 dt12 = double.MaxValue;
             double dt23 = line23.Point2LineDistance(p);
-            if (!line23.IsPtInLine(p))
+            if (!line23.IsPtInLine(line23.PointProjection(p)))
                 dt23 = double.MaxValue;
             double dt31 = line31.Point2LineDistance(p);
-            if (!line31.IsPtInLine(p))
+            if (!line31.IsPtInLine(line31.PointProjection(p)))
                 dt31 = double.MaxValue;
             double dtp1 = P1.DistanceToPoint(p);
             double dtp2 = P2.DistanceToPoint(p);
