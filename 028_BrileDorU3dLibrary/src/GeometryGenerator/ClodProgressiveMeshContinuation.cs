@@ -104,7 +104,7 @@ namespace BrileDor.U3dLibrary.GeometryGenerator
             {
                 ReadNewFacePosInfo(reader, splitPositionIndex, coinciding);
             }
-            uint prevFaceCount = newFaceCount;
+            uint prevFaceCount = (uint)PosIdxArray.Take(PosIdxArray.Count - 3 * (int)newFaceCount).Count(i => i == splitPositionIndex);
             List<uint> actions = new List<uint>();
             for (int i = 0; i < prevFaceCount; i++)
             {

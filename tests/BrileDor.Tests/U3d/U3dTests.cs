@@ -150,6 +150,48 @@ namespace BrileDor.Tests.U3d
         }
 
         [Fact]
+        public void ProgressiveMeshReadsStayOrMoveForTheFacesAroundTheSplitPosition()
+        {
+            var chain = new ClodBaseMeshContinuation("grow", MeshFactory.MakeMesh(new BoundingBox(), 0)).GetModifierChain();
+            float quant = ((ClodMeshDeclaration)chain.ModifierDeclarationList[0]).InverseQuantization.PosInverseQuant;
+            var p = new[] { new HVector(1, 0, 0), new HVector(2, 0, 0), new HVector(0, 3, 0), new HVector(0, 0, 4) };
+            var writer = new BitStreamWrite();
+            writer.WriteText("grow", Encoding.UTF8);
+            writer.WriteU32(0);
+            writer.WriteU32(0);
+            writer.WriteU32(4);
+            // Updates 2 and 3 split position 0 and add faces (0,2,1) and (0,3,2); only update 3
+            // finds an earlier face at position 0, so only it has a stay-or-move symbol.
+            for (uint cur = 0; cur < 4; cur++)
+            {
+                writer.WriteCompressedU32(cur > 0 ? Context.StaticFull + cur : Context.cZero, 0);
+                writer.WriteCompressedU16(Context.cDiffuseCount, 0);
+                writer.WriteCompressedU16(Context.cSpecularCount, 0);
+                writer.WriteCompressedU16(Context.cTexCoordCount, 0);
+                writer.WriteCompressedU32(Context.cFaceCnt, cur < 2 ? 0u : 1u);
+                if (cur >= 2)
+                {
+                    writer.WriteCompressedU32(Context.cShading, 0);
+                    writer.WriteCompressedU8(Context.cFaceOrnt, 1);
+                    writer.WriteCompressedU8(Context.cThirdPosType, 2);
+                    writer.WriteCompressedU32(Context.StaticFull + cur, cur - 1);
+                    if (cur == 3) writer.WriteCompressedU8(Context.cStayMove, 0);
+                    writer.WriteCompressedU8(Context.cColorDup, 0);
+                    writer.WriteCompressedU8(Context.cColorDup, 0);
+                }
+                ClodProgressiveMeshContinuation.WriteNewPositionInfo(writer, p[cur] - (cur > 0 ? p[0] : new HVector(0, 0, 0)), quant);
+            }
+            writer.GetDataBlock(out IDataBlock block);
+            var reader = new BitStreamRead();
+            reader.SetDataBlock(block);
+            var read = new ClodProgressiveMeshContinuation(reader, Encoding.UTF8, new[] { chain });
+            Assert.Equal(new uint[] { 0, 2, 1, 0, 3, 2 }, read.PosIdxArray);
+            Assert.Equal(4, read.PosArray.Count);
+            for (int i = 0; i < 4; i++)
+                Assert.True((read.PosArray[i] - p[i]).Length < 1e-3, "position " + i);
+        }
+
+        [Fact]
         public void ChainBoundingSphereKeepsItsRadius()
         {
             var points = new PointSetContinuation("dots");
