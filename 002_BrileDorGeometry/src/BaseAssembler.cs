@@ -349,7 +349,7 @@ namespace BrileDor.Geometry
             if( KeysHeadAndTail.Count > 0 ) {
                 var eHeadAndTail = new double[] { KeysHeadAndTail.Min, KeysHeadAndTail.Max };
                 foreach( var t in eHeadAndTail )
-                    if( CompleteStructureUnits[t].ContactRegion == null )
+                    if( !CompleteStructureUnits.ContainsKey( t ) || CompleteStructureUnits[t].ContactRegion == null )
                         ascendedKeys.Remove( t );
 
                 ascendedKeys.Remove( KeysHeadAndTail.Min );
