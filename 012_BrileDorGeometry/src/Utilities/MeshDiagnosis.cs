@@ -23,8 +23,7 @@ namespace BrileDor.Geometry.Utilities
         }
         public IMesh GeoModel { get; }
         /// <summary>
-        /// Accumulates over every call to GetNumOfBadEdges, because the constructor is the only
-        /// place that resets it. A second call on the same instance returns double the count.
+        /// Counts the open edges found by one call to GetNumOfBadEdges, which resets it first.
         /// </summary>
         int badEdgeCount;
 
@@ -51,6 +50,7 @@ namespace BrileDor.Geometry.Utilities
             // A fresh propagator starts every triangle at -1 (unvisited). Each flood fill marks
             // one connected piece, so every triangle is visited exactly once.
             MeshPropagator mp = new MeshPropagator(GeoModel);
+            badEdgeCount = 0;
             for (int i = 0; i < GeoModel.NumOfTriangles; i++)
             {
                 // Seeds only triangles that no earlier flood reached, so disconnected pieces are
@@ -70,8 +70,6 @@ namespace BrileDor.Geometry.Utilities
             // The tolerance here is ten times the mesh epsilon, while GetBadContour uses epsilon /
             // 8. The two methods can join open edges differently.
             LineSet ls = new LineSet(GeoModel.Epsilon * 10, GeoModel.ExtendBox);
-            // This call also adds to badEdgeCount, so it inflates any later GetNumOfBadEdges
-            // result on this instance.
             if (GetNumOfBadEdges() == 0)
             {
                 return ls;

@@ -203,7 +203,9 @@ namespace BrileDor.Tests.Geometry
             Assert.Equal(new[] { 12, 12 }, two.SplitMesh().Select(m => m.NumOfTriangles));
             var holed = MeshFactory.MakeMesh(new BoundingBox(), 0);
             for (uint t = 2; t < 12; t++) holed.AddTriangle(box[t, 0], box[t, 1], box[t, 2]);
-            Assert.Equal(4, new MeshDiagnosis(holed).GetNumOfBadEdges());
+            var holedDiag = new MeshDiagnosis(holed);
+            Assert.Equal(4, holedDiag.GetNumOfBadEdges());
+            Assert.Equal(4, holedDiag.GetNumOfBadEdges());
             Assert.Equal(4, new MeshDiagnosis(holed).GetBadContour().Single().Length, 5);
         }
 
