@@ -358,8 +358,8 @@ namespace BrileDor.Geometry.Utilities
             }
             // Walks left around endVertex until no left neighbour remains, collects that
             // triangle's boundary edges, and moves endVertex on. It stops once it comes back to
-            // initVertex.
-            do
+            // initVertex. A first triangle with no open edge leaves both at -1, so no walk starts.
+            while (initVertex != endVertex)
             {
                 idxStruct = new StepStruct(tIdx, 0);
                 do
@@ -416,7 +416,6 @@ namespace BrileDor.Geometry.Utilities
                     }
                 }
             }
-            while (initVertex != endVertex);
 
             // The result is the triangles touching the hole's boundary vertices, not the contour
             // lines. The factory's segments are never returned.

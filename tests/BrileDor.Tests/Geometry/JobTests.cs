@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using BrileDor.Geometry.DataAccess;
 using BrileDor.Geometry.MeshLib;
 using BrileDor.Geometry.Simplification;
@@ -206,6 +207,9 @@ namespace BrileDor.Tests.Geometry
             var holedDiag = new MeshDiagnosis(holed);
             Assert.Equal(4, holedDiag.GetNumOfBadEdges());
             Assert.Equal(4, holedDiag.GetNumOfBadEdges());
+            var noHole = Task.Run(() => new MeshDiagnosis(box).ExtractHole(0));
+            Assert.True(noHole.Wait(10000));
+            Assert.Equal(1, noHole.Result.NumOfTriangles);
             Assert.Equal(4, new MeshDiagnosis(holed).GetBadContour().Single().Length, 5);
         }
 
