@@ -144,9 +144,9 @@ namespace BrileDor.Geometry.MeshLib
                 }
             }
 
-            // With no crossing the polygon is returned whole as the first item and the second is
-            // null.
-            if (minIndex == -1)
+            // With no crossing, or with only one (a cut that touches a vertex), the polygon is
+            // returned whole as the first item and the second is null.
+            if (minIndex == maxIndex)
             {
                 return Tuple.Create(new Polygon(data), null as Polygon);
             }

@@ -61,6 +61,9 @@ namespace BrileDor.Tests.Geometry
             var halves = poly.Split(new LineSeg(new HVector(1, -1, 0, 1), new HVector(1, 3, 0, 1)));
             Assert.Equal(2, Math.Abs(halves.Item1.Area()), 6);
             Assert.Equal(2, Math.Abs(halves.Item2.Area()), 6);
+            var corner = poly.Split(new LineSeg(new HVector(2, 0, 0, 1), new HVector(3, 1, 0, 1)));
+            Assert.Equal(4, Math.Abs(corner.Item1.Area()), 6);
+            Assert.Null(corner.Item2);
             Assert.Throws<ArgumentException>(() => new Polygon(Square(1).Take(2).ToList()));
         }
 
