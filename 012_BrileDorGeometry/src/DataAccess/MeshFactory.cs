@@ -657,7 +657,7 @@ namespace BrileDor.Geometry.DataAccess
                 if (pointMax.Y < vLen)
                     pointMax.Y = vLen;
             }
-            return MeshFactory.GetPlaneMesh(uDir, vDir, box.Center, 1.1 * (pointMax - pointMin), gridSize);
+            return MeshFactory.GetPlaneMesh(uDir, vDir, sectionPlane.Project(box.Center), 1.1 * (pointMax - pointMin), gridSize);
         }
 
         #region Model factory

@@ -149,6 +149,8 @@ namespace BrileDor.Tests.Geometry
             Assert.InRange(new TriSetQuery(tube).Volumn(), 0.7 * Math.PI * 0.25 * 10, 1.05 * Math.PI * 0.25 * 10);
             var plane = MeshFactory.GetPlaneMesh(new HVector(1, 0, 0, 0), new HVector(0, 1, 0, 0), new HVector(0, 0, 0, 1), new HVector(4, 2, 0, 1), 0.5);
             Assert.Equal(8, new TriSetQuery(plane).SurfaceArea(), 5);
+            var section = MeshFactory.GeneratePlaneMesh(new Plane(new HVector(0, 0, 1, 0), new HVector(0, 0, 0.5, 1)), Box(2).ExtendBox, 0.5);
+            Assert.All(Enumerable.Range(0, section.NumOfPoints), i => Assert.Equal(0.5, section[(uint)i].Z, 5));
             Assert.Equal(12 * 2, MeshFactory.Merge(Box(), Box(1, 3)).NumOfTriangles);
 
             var strip = MeshFactory.MakeMesh(new BoundingBox(), 0);
