@@ -204,8 +204,8 @@ namespace BrileDor.MathLib
         // 2. assigns 1st n-1 columns of matrix
         // 3. calculates the nth column of matrix 
         // NB need to hold a temporary matrix (n-1)x(n-1) 
-        // corrected n to n+1 in the search bound due to array index error;
-        // the end check uses n, the end knot of the domain
+        // corrected n to n+1 due to array index error
+        // always used 'n+1' instead
         // also basis array assumed to be n+1 points
         internal uint dBlendSlim(double u, uint n, ref double[,] basis)
         {
